@@ -1,0 +1,304 @@
+using ArchiveStore;
+using BlockModel;
+using CarExchangeStorageLib;
+using ExchangeScripting;
+using RallaRix;
+using RallaRix.Properties;
+using ScriptAPILib;
+using ScriptModels;
+using System;
+using System.Collections.Generic;
+
+namespace EcuProtocol3
+{
+  internal class AmtVazEcuProtocol : ECUHelper
+  {
+    private object scriptLoader;
+    private object archive;
+    private uint flashStart;
+    private uint flashSize;
+    private uint lowSectorsStart;
+    private uint lowSectorsSize;
+    private uint dataFlashStart;
+    private uint dataFlashSize;
+    private uint dataFlash2Start;
+    private uint dataFlash2Size;
+
+    public AmtVazEcuProtocol(RallaRix.ECUHelper.ECUType e)
+      : base(e)
+    {
+      this.scriptLoader = (object) new ExchangeScriptLoader();
+      this.flashStart = 2684354560U;
+      this.flashSize = 2097152U;
+      this.lowSectorsStart = 2684354560U;
+      this.lowSectorsSize = 262144U;
+      this.dataFlashStart = 2950692864U;
+      this.dataFlashSize = 65536U;
+      this.dataFlash2Start = 2950758400U;
+      this.dataFlash2Size = 65536U;
+      if (e == RallaRix.ECUHelper.ECUType.AMT_VAZ_Repair)
+        return;
+      this.FireOnError(new RallaRix.ErrorEventArgs(RallaRix.ErrorEventArgs.ErrorType.GeneralError, ""));
+      throw new Exception(StringTable.StringTable.Resolve(30));
+    }
+
+    public override RallaRix.ECUHelper.ECUFunctions[] ecuFunctions
+    {
+      get
+      {
+        RallaRix.ECUHelper.ECUFunctions[] ecuFunctionsArray = new RallaRix.ECUHelper.ECUFunctions[2];
+        ecuFunctionsArray[1] = RallaRix.ECUHelper.ECUFunctions.Write;
+        return ecuFunctionsArray;
+      }
+    }
+
+    public override string GetProtocolData()
+    {
+      return Resources.AMT_VAZ_Script_Settings;
+    }
+
+    public override bool OnECUConnected(out string error)
+    {
+      error = (string) null;
+      if (this.api == null)
+        return false;
+      if (this.archive != null)
+        return true;
+      this.archive = (object) new ArchiveManager();
+      ((ArchiveManager) this.archive).AddEntry(StringTable.StringTable.Resolve(64));
+      ((ArchiveManager) this.archive).AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10504), StringTable.StringTable.Resolve(78), true, true, StringTable.StringTable.Resolve(92));
+      ((ArchiveManager) this.archive).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10504), StringTable.StringTable.Resolve(104), this.flashStart, this.flashSize, 0U);
+      ((ArchiveManager) this.archive).AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10848), StringTable.StringTable.Resolve(78), true, true, StringTable.StringTable.Resolve(92));
+      ((ArchiveManager) this.archive).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10848), StringTable.StringTable.Resolve(104), this.lowSectorsStart, this.lowSectorsSize, 0U);
+      ((ArchiveManager) this.archive).AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10872), StringTable.StringTable.Resolve(78), true, true, StringTable.StringTable.Resolve(92));
+      ((ArchiveManager) this.archive).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10872), StringTable.StringTable.Resolve(104), this.lowSectorsStart + this.lowSectorsSize, this.flashSize - this.lowSectorsSize, this.lowSectorsSize);
+      ((ArchiveManager) this.archive).AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(116), StringTable.StringTable.Resolve(144), true, true, StringTable.StringTable.Resolve(170));
+      ((ArchiveManager) this.archive).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(116), StringTable.StringTable.Resolve(194), this.dataFlashStart, this.dataFlashSize, 0U);
+      ((ArchiveManager) this.archive).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(116), StringTable.StringTable.Resolve(208), this.dataFlash2Start, this.dataFlash2Size, 65536U);
+      return true;
+    }
+
+    public override bool GenerateReadSequence(ref List<IExchangeStorage> sequences, object o)
+    {
+      if (sequences == null)
+        return false;
+      ((ArchiveManager) this.archive).ApplyFlags(true, true);
+      ((ArchiveManager) this.archive).amuge0Mvcl(StringTable.StringTable.Resolve(10848), false, false);
+      ((ArchiveManager) this.archive).amuge0Mvcl(StringTable.StringTable.Resolve(10872), false, false);
+      bool hasValues = false;
+      uint[] values = (uint[]) null;
+      string[] names = ((ArchiveManager) this.archive).CollectNames(ref hasValues, ref values);
+      uint[] columnWidths = new uint[1]{ 100U };
+      if (hasValues)
+        columnWidths = new uint[2]{ 70U, 30U };
+      CoScriptUtilities coScriptUtilities = new CoScriptUtilities();
+      string str = coScriptUtilities.ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), (object) columnWidths, (object) names, (object) values, true, StringTable.StringTable.Resolve(348));
+      if (string.IsNullOrEmpty(str))
+        return true;
+      ((ArchiveManager) this.archive).MarkSelectedFolders(str.Split('|'));
+      return this.BuildReadScript(ref sequences, (ArchiveManager) this.archive, (string) o, StringTable.StringTable.Resolve(64), 4096U);
+    }
+
+    private bool BuildReadScript(
+      ref List<IExchangeStorage> sequences,
+      ArchiveManager archiveManager,
+      string fileName,
+      string rootName,
+      uint maxChunkSize)
+    {
+      RangeList rangeList = (RangeList) null;
+      List<ResourceIndex.IndexEntry> entries = (List<ResourceIndex.IndexEntry>) null;
+      archiveManager.LookupRecords(rootName, fileName, out rangeList, out entries);
+      if (rangeList.ranges.Count <= 0 && entries.Count <= 0)
+        return true;
+      IExchangeStorage storage = (IExchangeStorage) new CoExchangeStorageClass();
+      sequences.Add(storage);
+      if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(354)))
+        return false;
+      if (0 < rangeList.ranges.Count)
+      {
+        if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(450)))
+          return false;
+        foreach (RangeList.RangeEntry range in rangeList.ranges)
+        {
+          uint offset = 0U;
+          while (offset < range.Length)
+          {
+            uint address = range.Start + offset;
+            uint size = range.Length - offset >= maxChunkSize ? maxChunkSize : range.Length - offset;
+            if (address == 2685403136U)
+            {
+              if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(10898) + rootName + StringTable.StringTable.Resolve(10944) + string.Format(StringTable.StringTable.Resolve(10992), (object) 2685403136U, (object) 1536) + StringTable.StringTable.Resolve(11028) + rootName + StringTable.StringTable.Resolve(11218) + string.Format(StringTable.StringTable.Resolve(11250), (object) 2685403136U, (object) 1535) + StringTable.StringTable.Resolve(11380)))
+                return false;
+              address += 1536U;
+              offset += 1536U;
+              size = 2560U;
+            }
+            if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(476) + rootName + StringTable.StringTable.Resolve(508), (object) address, (object) size)))
+              return false;
+            offset += size;
+          }
+        }
+      }
+      if (0 < entries.Count)
+      {
+        foreach (ResourceIndex.IndexEntry entry in entries)
+        {
+          string script = StringTable.StringTable.Resolve(598);
+          int index = 0;
+          foreach (ResourceIndex.ChannelSetting setting in entry.Settings.Values)
+          {
+            script += string.Format(StringTable.StringTable.Resolve(976), (object) index, (object) setting.Offset, (object) setting.Size, (object) setting.Stride);
+            ++index;
+          }
+          if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, script + string.Format(StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(1182), new object[0]) + entry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)) + StringTable.StringTable.Resolve(1526)))
+            return false;
+        }
+      }
+      return ((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(1580));
+    }
+
+    public override bool GenerateWriteSequence(
+      ref List<IExchangeStorage> sequences,
+      byte[] data,
+      object o)
+    {
+      if (sequences == null)
+        return false;
+      ((ArchiveManager) this.archive).ApplyFlags(false, false);
+      if ((long) data.Length < (long) this.flashSize)
+      {
+        if ((long) data.Length != (long) (this.dataFlashSize + this.dataFlash2Size))
+        {
+          System.Windows.Forms.MessageBox.Show(string.Format(StringTable.StringTable.Resolve(1664), (object) this.flashSize, (object) (this.dataFlashSize + this.dataFlash2Size)));
+          return false;
+        }
+        ((ArchiveManager) this.archive).amuge0Mvcl(StringTable.StringTable.Resolve(116), true, true);
+      }
+      else
+      {
+        bool hasExtraData = false;
+        for (uint index = this.flashSize; (long) index < (long) data.Length; ++index)
+        {
+          if (data[index] != (byte) 0)
+            hasExtraData = true;
+        }
+        if (hasExtraData)
+        {
+          System.Windows.Forms.MessageBox.Show(StringTable.StringTable.Resolve(11390) + this.flashSize);
+          return false;
+        }
+        bool hasLowSectorData = false;
+        for (int index = 0; (long) index < (long) this.lowSectorsSize; ++index)
+        {
+          if (data[index] != (byte) 0)
+          {
+            hasLowSectorData = true;
+            break;
+          }
+        }
+        if (hasLowSectorData)
+          ((ArchiveManager) this.archive).amuge0Mvcl(StringTable.StringTable.Resolve(10848), true, true);
+        ((ArchiveManager) this.archive).amuge0Mvcl(StringTable.StringTable.Resolve(10872), true, true);
+      }
+      bool hasValues = false;
+      uint[] values = (uint[]) null;
+      string[] names = ((ArchiveManager) this.archive).CollectNames(ref hasValues, ref values);
+      uint[] columnWidths = new uint[1]{ 100U };
+      if (hasValues)
+        columnWidths = new uint[2]{ 70U, 30U };
+      CoScriptUtilities coScriptUtilities = new CoScriptUtilities();
+      string str = coScriptUtilities.ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), (object) columnWidths, (object) names, (object) values, true, StringTable.StringTable.Resolve(348));
+      if (string.IsNullOrEmpty(str))
+        return true;
+      ((ArchiveManager) this.archive).MarkSelectedFolders(str.Split('|'));
+      return this.BuildWriteScript(ref sequences, (ArchiveManager) this.archive, (string) o, StringTable.StringTable.Resolve(64), 65536U, 4096U);
+    }
+
+    private bool BuildWriteScript(
+      ref List<IExchangeStorage> sequences,
+      ArchiveManager archiveManager,
+      string fileName,
+      string rootName,
+      uint maxEraseSize,
+      uint blockSize)
+    {
+      RangeList rangeList = (RangeList) null;
+      List<ResourceIndex.IndexEntry> entries = (List<ResourceIndex.IndexEntry>) null;
+      archiveManager.LookupRecords(rootName, fileName, out rangeList, out entries);
+      if (rangeList.ranges.Count <= 0 && entries.Count <= 0)
+        return true;
+      IExchangeStorage storage = (IExchangeStorage) new CoExchangeStorageClass();
+      sequences.Add(storage);
+      if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(354)))
+        return false;
+      if (0 < entries.Count)
+      {
+        if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(450)))
+          return false;
+        foreach (ResourceIndex.IndexEntry entry in entries)
+        {
+          foreach (ResourceIndex.ChannelSetting setting in entry.Settings.Values)
+          {
+            if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(1960), (object) entry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), (object) setting.Stride, (object) setting.Size, (object) setting.Offset)))
+              return false;
+          }
+        }
+      }
+      if (0 < rangeList.ranges.Count)
+      {
+        foreach (RangeList.RangeEntry range in rangeList.ranges)
+        {
+          if (range.Start == this.flashStart && range.Length == this.flashSize)
+          {
+            if (!this.EraseSectors(storage, 0U, 15U))
+              return false;
+          }
+          else if (range.Start == this.lowSectorsStart && range.Length == this.lowSectorsSize)
+          {
+            if (!this.EraseSectors(storage, 0U, 8U))
+              return false;
+          }
+          else if (range.Start == this.lowSectorsStart + this.lowSectorsSize && range.Length == this.flashSize - this.lowSectorsSize)
+          {
+            if (!this.EraseSectors(storage, 9U, 15U))
+              return false;
+          }
+          else if (0U < maxEraseSize)
+          {
+            uint erased = 0U;
+            while (erased < range.Length)
+            {
+              uint eraseSize = range.Length - erased >= maxEraseSize ? maxEraseSize : range.Length - erased;
+              if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(2300) + rootName + StringTable.StringTable.Resolve(508), (object) (range.Start + erased), (object) eraseSize)))
+                return false;
+              erased += eraseSize;
+            }
+          }
+          uint written = 0U;
+          while (written < range.Length)
+          {
+            uint writeSize = range.Length - written < blockSize ? range.Length - written : blockSize;
+            if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(2334) + rootName + StringTable.StringTable.Resolve(508), (object) (range.Start + written), (object) writeSize)))
+              return false;
+            written += writeSize;
+          }
+        }
+      }
+      return ((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(1580));
+    }
+
+    private bool EraseSectors(IExchangeStorage storage, uint firstSector, uint lastSector)
+    {
+      ulong address = 2684354560UL;
+      for (uint sector = 0U; sector <= lastSector; ++sector)
+      {
+        ulong sectorSize = sector < 8U ? 16384UL : (sector == 8U ? 131072UL : 262144UL);
+        if (sector >= firstSector && !((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(11634) + string.Format(StringTable.StringTable.Resolve(10992), (object) address, (object) sectorSize) + StringTable.StringTable.Resolve(11684)))
+          return false;
+        address += sectorSize;
+      }
+      return true;
+    }
+  }
+}

@@ -1,0 +1,442 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Forms;
+using ExchangeScripting;
+using CarExchange.Kwp2000Packets;
+using CarExchangeStorageLib;
+using CarAPILib;
+using ECUConfiguratorLib;
+using ScriptAPILib;
+using RallaRix;
+using ArchiveStore;
+using RallaRix.Properties;
+using Strings = StringTable.StringTable;
+
+namespace Mr140Diagnostics
+{
+	internal partial class Mr140EcuProtocol : ECUHelper
+	{
+		private ExchangeScriptLoader scriptLoader;
+
+		private Kwp2000ExchangeRecorder exchangeRecorder;
+
+		private ArchiveManager archiveManager;
+
+		private uint primaryAddress;
+
+		private uint primarySize;
+
+		private uint mainAddress;
+
+		private uint maxSegmentSize;
+
+		private uint mainSize;
+
+		private uint bootAddress;
+
+		private uint bootSize;
+
+		private uint transferSize;
+
+		private object auxState;
+
+		private uint addressPrefix;
+
+		private object auxContext;
+
+		private uint patchAddress;
+
+		private byte[] patchData;
+
+		public override ECUHelper.ECUFunctions[] ecuFunctions
+		{
+			get
+			{
+				ECUHelper.ECUFunctions[] array = new ECUHelper.ECUFunctions[2];
+				array[0] = ECUHelper.ECUFunctions.Write;
+				return array;
+			}
+		}
+
+		public override string GetProtocolData()
+		{
+			return Resources.MR140HV240_KWP2000_Settings;
+		}
+
+		public override bool OnECUConnected(out string sError)
+		{
+			sError = null;
+			bool flag = this.api == null;
+			if (flag)
+			{
+				return false;
+			}
+			bool flag2 = this.archiveManager != null;
+			if (flag2)
+			{
+				return true;
+			}
+			ScriptAPILib.IScriptHost scriptHost = (ScriptAPILib.IScriptHost)((ECUConfiguratorLib.IScript)((ECUConfiguratorLib.IProtocol)this.api.protocolManager.Protocol).Script).ScriptHost;
+			this.mainAddress = (uint)(int)scriptHost.Evaluate("MCU_STMIN", 1000.0);
+			this.maxSegmentSize = (uint)(int)scriptHost.Evaluate("MCU_P2MAX", 1000.0);
+			this.archiveManager = new ArchiveManager();
+			this.archiveManager.AddEntry("SitCheck");
+			this.archiveManager.AddFolder("SitCheck", "ReadNumberOfRowsAddress", "Number", true, true, "CalibrationId");
+			this.archiveManager.WriteBlock("SitCheck", "ReadNumberOfRowsAddress", "ReadMode", this.mainAddress, this.mainSize, 0u);
+			this.archiveManager.AddFolder("SitCheck", "DID", "String", true, false, "HardwareId");
+			this.archiveManager.WriteBlock("SitCheck", "DID", "ReadMode", this.primaryAddress, this.primarySize, 0u);
+			this.archiveManager.AddEntry("SitStruct");
+			this.archiveManager.AddFolder("SitStruct", "BootloaderArea", Strings.Resolve(9022), true, true, Strings.Resolve(9036));
+			this.archiveManager.WriteBlock("SitStruct", "BootloaderArea", "ReadMode", this.bootAddress, this.bootSize, 0u);
+			return true;
+		}
+
+		public override bool GenerateReadSequence(ref List<IExchangeStorage> exchanges, object objValidationInfo)
+		{
+			bool flag = exchanges == null;
+			if (flag)
+			{
+				return false;
+			}
+			this.archiveManager.SetRecordOffset("ReadNumberOfRowsAddress", "ReadMode", 0u);
+			this.archiveManager.SetRecordOffset("DID", "ReadMode", 0u);
+			this.archiveManager.SetRecordOffset("BootloaderArea", "ReadMode", 0u);
+			ScriptAPILib.IScriptHost scriptHost = (ScriptAPILib.IScriptHost)((ECUConfiguratorLib.IScript)((ECUConfiguratorLib.IProtocol)this.api.protocolManager.Protocol).Script).ScriptHost;
+			bool flag2 = (bool)scriptHost.Evaluate(Strings.Resolve(12530), 1000.0);
+			if (flag2)
+			{
+				MessageBox.Show(Strings.Resolve(13456));
+				this.archiveManager.ApplyFlags(false, false);
+				this.archiveManager.amuge0Mvcl("BootloaderArea", true, true);
+			}
+			else
+			{
+				this.archiveManager.ApplyFlags(true, true);
+				this.archiveManager.amuge0Mvcl("ReadNumberOfRowsAddress", true, false);
+			}
+			bool multiColumn = false;
+			uint[] checkStates = null;
+			string[] names = this.archiveManager.CollectNames(ref multiColumn, ref checkStates);
+			uint[] array2 = new uint[1];
+			array2[0] = 100u;
+			uint[] array3 = array2;
+			if (multiColumn)
+			{
+				uint[] array4 = new uint[2];
+				array4[0] = 70u;
+				array4[1] = 30u;
+				array3 = array4;
+			}
+			CoScriptUtilities coScriptUtilities = new CoScriptUtilitiesClass();
+			string text = (string)coScriptUtilities.ShowCheckList("Reading SIT", "(Sub-fct Prog-Modes)", array3, names, checkStates, true, "");
+			bool flag3 = string.IsNullOrEmpty(text);
+			bool result;
+			if (flag3)
+			{
+				result = true;
+			}
+			else
+			{
+				this.archiveManager.MarkSelectedFolders(text.Split(new char[]
+				{
+					'|'
+				}));
+				bool flag4 = !this.AppendReadRequests(ref exchanges, this.archiveManager, (string)objValidationInfo, "SitCheck", 240u);
+				if (flag4)
+				{
+					result = false;
+				}
+				else
+				{
+					result = this.AppendReadRequests(ref exchanges, this.archiveManager, (string)objValidationInfo, "SitStruct", 240u);
+				}
+			}
+			return result;
+		}
+
+		private bool AppendReadRequests(ref List<IExchangeStorage> exchanges, ArchiveManager manager, string fileName, string section, uint maxChunk)
+		{
+			BlockModel.RangeList rangeList = null;
+			List<ScriptModels.ResourceIndex.IndexEntry> entries = null;
+			manager.LookupRecords(section, fileName, out rangeList, out entries);
+			bool flag = 0 >= rangeList.ranges.Count && 0 >= entries.Count;
+			if (flag)
+			{
+				return true;
+			}
+			IExchangeStorage exchangeStorage = new CoExchangeStorageClass();
+			exchanges.Add(exchangeStorage);
+			bool flag2 = !this.scriptLoader.ExportScriptToStorage(exchangeStorage, "ScriptName");
+			if (flag2)
+			{
+				return false;
+			}
+			bool isStruct = section == "SitStruct";
+			if (0 < rangeList.ranges.Count)
+			{
+				bool flag3 = !this.scriptLoader.ExportScriptToStorage(exchangeStorage, Strings.Resolve(414) + section + Strings.Resolve(450));
+				if (flag3)
+				{
+					return false;
+				}
+				if (isStruct)
+				{
+					bool flag4 = !this.SendPatchBlocks(exchangeStorage, this.patchAddress, this.patchData, 240);
+					if (flag4)
+					{
+						return false;
+					}
+				}
+				foreach (BlockModel.RangeList.RangeEntry rangeEntry in rangeList.ranges)
+				{
+					string[] array = new string[7];
+					array[0] = "[ReadMemoryByAddress:";
+					array[1] = section;
+					array[2] = "]\r\nAddress=";
+					array[3] = string.Format("{0}{1}", rangeEntry.Start, rangeEntry.Length);
+					array[4] = "\r\nSize=";
+					array[5] = string.Format(Strings.Resolve(11250), rangeEntry.Start, rangeEntry.Length - 1u);
+					array[6] = "\r\nCaptureObject=TRUE\r\nCaptureEvalScript=Name.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Dsc.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Scl.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Unit.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Nr_Val.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"))";
+					bool flag5 = !this.scriptLoader.ExportScriptToStorage(exchangeStorage, string.Concat(array));
+					if (flag5)
+					{
+						return false;
+					}
+					if (isStruct)
+					{
+						bool flag6 = !this.jPrytTQD98(exchangeStorage, this.patchAddress, 225, rangeEntry.Start, rangeEntry.Length, 0, 0, 0, 0);
+						if (flag6)
+						{
+							return false;
+						}
+					}
+					uint length;
+					bool flag7 = rangeEntry.Start == this.mainAddress && this.mainSize > this.maxSegmentSize;
+					if (flag7)
+					{
+						length = this.maxSegmentSize;
+					}
+					else
+					{
+						length = rangeEntry.Length;
+					}
+					uint offset = 0u;
+					while (offset < length)
+					{
+						uint address = rangeEntry.Start + offset;
+						uint chunk;
+						bool flag8 = length - offset < maxChunk;
+						if (flag8)
+						{
+							chunk = length - offset;
+						}
+						else
+						{
+							chunk = maxChunk;
+						}
+						uint requestAddress = address;
+						if (isStruct)
+						{
+							requestAddress += 16756736u;
+						}
+						byte[] request = new byte[4];
+						request[0] = (byte)(requestAddress >> 16 & 255u);
+						request[1] = (byte)(requestAddress >> 8 & 255u);
+						request[2] = (byte)(requestAddress & 255u);
+						request[3] = (byte)chunk;
+						bool flag9 = !this.exchangeRecorder.SaveExchange(exchangeStorage, 35, request, new byte[0], true);
+						if (flag9)
+						{
+							return false;
+						}
+						IScriptableExchangeData scriptableExchangeData = (IScriptableExchangeData)exchangeStorage.get_Items(exchangeStorage.count - 1u);
+						string[] array2 = new string[7];
+						array2[0] = Strings.Resolve(414);
+						array2[1] = section;
+						array2[2] = Strings.Resolve(13880);
+						array2[3] = string.Format(Strings.Resolve(5026), address);
+						array2[4] = Strings.Resolve(13910);
+						array2[5] = string.Format(Strings.Resolve(5026), chunk);
+						array2[6] = Strings.Resolve(11684);
+						scriptableExchangeData.SetScriptEventByName("ReadSegment", string.Concat(array2));
+						offset += chunk;
+					}
+				}
+			}
+			if (0 < entries.Count)
+			{
+				foreach (ScriptModels.ResourceIndex.IndexEntry indexEntry in entries)
+				{
+					string text = string.Empty;
+					int num = 0;
+					foreach (ScriptModels.ResourceIndex.ChannelSetting channelSetting in indexEntry.Settings.Values)
+					{
+						text += string.Format("|AdditionalLines{0}={1}={2}={3}", new object[]
+						{
+							num,
+							channelSetting.Offset,
+							channelSetting.Size,
+							channelSetting.Stride
+						});
+						num++;
+					}
+					string script = text + string.Format(Strings.Resolve(414) + section + Strings.Resolve(1182)) + indexEntry.TargetPath.Replace(Strings.Resolve(1512), Strings.Resolve(1518)) + Strings.Resolve(1526);
+					bool flag10 = !this.scriptLoader.ExportScriptToStorage(exchangeStorage, script);
+					if (flag10)
+					{
+						return false;
+					}
+				}
+			}
+			return this.scriptLoader.ExportScriptToStorage(exchangeStorage, "Action");
+		}
+
+		public override bool GenerateWriteSequence(ref List<IExchangeStorage> exchanges, byte[] binaryData, object objFileName)
+		{
+			bool flag = exchanges == null;
+			if (flag)
+			{
+				return false;
+			}
+			ScriptAPILib.IScriptHost scriptHost = (ScriptAPILib.IScriptHost)((ECUConfiguratorLib.IScript)((ECUConfiguratorLib.IProtocol)this.api.protocolManager.Protocol).Script).ScriptHost;
+			scriptHost.Evaluate(Strings.Resolve(12530), 1000.0);
+			long num = new FileInfo((string)objFileName).Length;
+			this.archiveManager.ApplyFlags(false, false);
+			bool flag2 = num == (long)((ulong)this.primarySize);
+			if (flag2)
+			{
+				this.archiveManager.amuge0Mvcl("DID", true, true);
+				this.archiveManager.SetRecordOffset("DID", "ReadMode", 0u);
+				this.archiveManager.amuge0Mvcl("ReadNumberOfRowsAddress", true, false);
+				this.archiveManager.SetRecordOffset("ReadNumberOfRowsAddress", "ReadMode", this.mainAddress - 262144u);
+			}
+			else
+			{
+				bool flag3 = num == (long)((ulong)this.mainSize);
+				if (flag3)
+				{
+					this.archiveManager.amuge0Mvcl("ReadNumberOfRowsAddress", true, true);
+					this.archiveManager.SetRecordOffset("ReadNumberOfRowsAddress", "ReadMode", 0u);
+				}
+				else
+				{
+					bool flag4 = num == (long)((ulong)this.bootSize);
+					if (!flag4)
+					{
+						MessageBox.Show(string.Format("FATAL_ERROR|GenerateWriteSequence|ResultBinaryData.Length is not egual to the blockSize|FlashDataSize={0}|BlockSize={1}|SwdlHeaderSize={2}", this.primarySize, this.mainSize, this.bootSize));
+						return false;
+					}
+					this.archiveManager.amuge0Mvcl("BootloaderArea", true, true);
+					this.archiveManager.SetRecordOffset("BootloaderArea", "ReadMode", 0u);
+				}
+			}
+			bool multiColumn = false;
+			uint[] checkStates = null;
+			string[] names = this.archiveManager.CollectNames(ref multiColumn, ref checkStates);
+			uint[] array2 = new uint[1];
+			array2[0] = 100u;
+			uint[] array3 = array2;
+			if (multiColumn)
+			{
+				uint[] array4 = new uint[2];
+				array4[0] = 70u;
+				array4[1] = 30u;
+				array3 = array4;
+			}
+			CoScriptUtilities coScriptUtilities = new CoScriptUtilitiesClass();
+			string text = (string)coScriptUtilities.ShowCheckList("Writing SIT", "(Memory Adresses)", array3, names, checkStates, true, "");
+			bool flag5 = string.IsNullOrEmpty(text);
+			bool result;
+			if (flag5)
+			{
+				result = true;
+			}
+			else
+			{
+				this.archiveManager.MarkSelectedFolders(text.Split(new char[]
+				{
+					'|'
+				}));
+				bool flag6 = !this.J5my4T47i8(ref exchanges, this.archiveManager, (string)objFileName, "SitCheck", 240u, 240u);
+				if (flag6)
+				{
+					result = false;
+				}
+				else
+				{
+					bool flag7 = !this.J5my4T47i8(ref exchanges, this.archiveManager, (string)objFileName, "SitStruct", 240u, 240u);
+					result = !flag7;
+				}
+			}
+			return result;
+		}
+
+		private bool SendPatchBlocks(IExchangeStorage storage, uint startAddress, byte[] data, byte maxBlockLength)
+		{
+			uint num = 0u;
+			while ((ulong)num < (ulong)((long)data.Length))
+			{
+				byte b;
+				bool flag = (long)(data.Length - (int)num) > (long)maxBlockLength;
+				if (flag)
+				{
+					b = maxBlockLength;
+				}
+				else
+				{
+					b = (byte)(data.Length - (int)num);
+				}
+				byte b2 = b;
+				uint num2 = startAddress + num;
+				byte[] array = new byte[4 + (int)b2];
+				array[0] = (byte)(num2 >> 16 & 255u);
+				array[1] = (byte)(num2 >> 8 & 255u);
+				array[2] = (byte)(num2 & 255u);
+				array[3] = b2;
+				Array.Copy(data, (int)num, array, 4, (int)b2);
+				bool flag2 = !this.exchangeRecorder.SaveExchange(storage, 61, array, new byte[0], false);
+				if (flag2)
+				{
+					return false;
+				}
+				num += (uint)b2;
+			}
+			return true;
+		}
+
+		private bool SendAddress(IExchangeStorage storage, uint address)
+		{
+			byte[] data = new byte[]
+			{
+				(byte)(address >> 16 & 255u),
+				(byte)(address >> 8 & 255u),
+				(byte)(address & 255u)
+			};
+			return this.exchangeRecorder.SaveExchange(storage, 56, data, new byte[0], false);
+		}
+
+		private uint ComputeChecksum(byte[] data)
+		{
+			uint num = uint.MaxValue;
+			for (int i = 0; i < data.Length; i++)
+			{
+				num ^= (uint)data[i];
+				for (int j = 0; j < 8; j++)
+				{
+					bool flag = (num & 1u) > 0u;
+					if (flag)
+					{
+						num >>= 1;
+						num ^= 3988292384u;
+					}
+					else
+					{
+						num >>= 1;
+					}
+				}
+			}
+			return num;
+		}
+	}
+}

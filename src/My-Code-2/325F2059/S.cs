@@ -1,0 +1,129 @@
+using RallaRix.Properties;
+
+namespace EcuIsoTransfer
+{
+    internal partial class IsoTpEcuSession : RallaRix.ECUHelper
+    {
+        private object exchangeRecorder;
+
+        private object scriptLoader;
+
+        private object archiveManager;
+
+        private uint expectedFileLength;
+
+        private uint baseAddress;
+
+        private uint firstBlockAddress;
+
+        private uint firstBlockLength;
+
+        private uint secondBlockAddress;
+
+        private uint secondBlockLength;
+
+        private uint thirdBlockAddress;
+
+        private uint thirdBlockLength;
+
+        public IsoTpEcuSession(RallaRix.ECUHelper.ECUType e)
+            : base(e)
+        {
+            InitializeRuntime();
+            this.exchangeRecorder = new CarExchange.IsoTpPackets.IsoTpExchangeRecorder(default(CarExchangeStorageLib.ISOTPPacket_PacketType), default(CarExchangeStorageLib.ISOTPPacket_TargetAddressType));
+            this.scriptLoader = new ExchangeScripting.ExchangeScriptLoader();
+            switch (e)
+            {
+                default:
+                    base.FireOnError(new RallaRix.ErrorEventArgs(RallaRix.ErrorEventArgs.ErrorType.GeneralError, ""));
+                    break;
+                case RallaRix.ECUHelper.ECUType.M86_OBD_NoProtect:
+                    return;
+            }
+            throw new System.Exception(StringTable.StringTable.Resolve(30));
+        }
+
+        public override RallaRix.ECUHelper.ECUFunctions[] ecuFunctions
+        {
+            get
+            {
+                RallaRix.ECUHelper.ECUFunctions[] array = new RallaRix.ECUHelper.ECUFunctions[1];
+                array[0] = RallaRix.ECUHelper.ECUFunctions.Write;
+                return array;
+            }
+        }
+
+        public override string GetProtocolData()
+        {
+            return global::RallaRix.Properties.Resources.M86_NoProtect_ISO15765_Settings;
+        }
+
+        public override bool OnECUConnected(out string sErrorMessage)
+        {
+            sErrorMessage = null;
+            if (this.api == null)
+            {
+                return false;
+            }
+            if (archiveManager != null)
+            {
+                return true;
+            }
+            expectedFileLength = 1114112u;
+            baseAddress = 12582912u;
+            firstBlockAddress = 12587520u;
+            firstBlockLength = 128u;
+            secondBlockAddress = 12648448u;
+            secondBlockLength = 196608u;
+            thirdBlockAddress = 12910592u;
+            thirdBlockLength = 786432u;
+            archiveManager = new ArchiveStore.ArchiveManager();
+            ((ArchiveStore.ArchiveManager)archiveManager).AddEntry(StringTable.StringTable.Resolve(64));
+            ((ArchiveStore.ArchiveManager)archiveManager).AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(78), true, true, StringTable.StringTable.Resolve(92));
+            ((ArchiveStore.ArchiveManager)archiveManager).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(7758), firstBlockAddress, firstBlockLength, firstBlockAddress - baseAddress);
+            ((ArchiveStore.ArchiveManager)archiveManager).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(7774), secondBlockAddress, secondBlockLength, secondBlockAddress - baseAddress);
+            ((ArchiveStore.ArchiveManager)archiveManager).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(7790), thirdBlockAddress, thirdBlockLength, thirdBlockAddress - baseAddress);
+            return true;
+        }
+
+        public override bool GenerateWriteSequence(ref System.Collections.Generic.List<CarExchangeStorageLib.IExchangeStorage> esData, byte[] bPartNumber, object fileOrFolder)
+        {
+            if (esData == null)
+            {
+                return false;
+            }
+            long num = new System.IO.FileInfo((string)fileOrFolder).Length;
+            ((ArchiveStore.ArchiveManager)archiveManager).ApplyFlags(false, false);
+            if (num != expectedFileLength)
+            {
+                System.Windows.Forms.MessageBox.Show(string.Format(StringTable.StringTable.Resolve(7806), expectedFileLength));
+                return false;
+            }
+            ((ArchiveStore.ArchiveManager)archiveManager).amuge0Mvcl(StringTable.StringTable.Resolve(64), true, true);
+            bool flag = false;
+            uint[] array2 = null;
+            string[] array = ((ArchiveStore.ArchiveManager)archiveManager).CollectNames(ref flag, ref array2);
+            uint[] array3 = new uint[1];
+            array3[0] = 100u;
+            if (flag)
+            {
+                array3 = new uint[2];
+                array3[0] = 70u;
+                array3[1] = 30u;
+            }
+            ScriptAPILib.CoScriptUtilities coScriptUtilities = new ScriptAPILib.CoScriptUtilitiesClass();
+            string text = (string)coScriptUtilities.ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), array3, array, array2, true, StringTable.StringTable.Resolve(348));
+            if (string.IsNullOrEmpty(text))
+            {
+                return true;
+            }
+            ((ArchiveStore.ArchiveManager)archiveManager).MarkSelectedFolders(text.Split('|'));
+            return qt1WCI9aG(ref esData, (ArchiveStore.ArchiveManager)archiveManager, (string)fileOrFolder, StringTable.StringTable.Resolve(64), 128u, 256u);
+        }
+
+        internal static void InitializeRuntime()
+        {
+            Bootstrap.Bootstrapper.ogybWFgzfMMZU();
+        }
+    }
+}

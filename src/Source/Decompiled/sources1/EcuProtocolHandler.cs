@@ -1,0 +1,677 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using ArchiveStore;
+using BlockModel;
+using CarExchangeStorageLib;
+using ExchangeScripting;
+using RallaRix;
+using ScriptAPILib;
+
+namespace EcuProtocolScripts
+{
+	internal class EcuProtocolHandler : ECUHelper
+	{
+		private object scriptLoader;
+
+		private object archive;
+
+		private object scriptName;
+
+		private uint flashSize;
+
+		private uint flashBase;
+
+		private uint headerSize;
+
+		private uint calibrationStart;
+
+		private uint calibrationLength;
+
+		private uint bootloaderStart;
+
+		private uint bootloaderLength;
+
+		private uint idBlockStart;
+
+		private uint idBlockLength;
+
+		public override ECUFunctions[] ecuFunctions
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				ECUFunctions[] array = new ECUFunctions[2];
+				array[1] = ECUFunctions.Write;
+				return array;
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override string GetProtocolData()
+		{
+			switch (ecuType)
+			{
+			default:
+				return null;
+			case ECUType.M74_5:
+			case ECUType.M75:
+			case ECUType.Mikas12:
+				return (string)GetKwp2000Settings();
+			case ECUType.M74_5_CAN:
+				return (string)GetIso15765Settings();
+			case ECUType.M74_5_Repair:
+			case ECUType.M75_Repair:
+			case ECUType.Mikas12_Repair:
+				return (string)GetScriptSettings();
+			case ECUType.M86_Protect:
+				return (string)GetIso15765Settings();
+			case ECUType.M75_CAN:
+				return RallaRix.Properties.Resources.M74_5_ISO15765_Settings;
+			case ECUType.M86_Protect_Repair:
+				return (string)GetScriptSettings();
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override bool OnProtocolLoaded()
+		{
+			((IScriptHost)GetScriptHost(GetProtocolScript((ECUConfiguratorLib.IProtocol)((CarAPILib.IProtocolManager)api.protocolManager).Protocol))).Evaluate((string)ConcatStrings(LookupString(16106), scriptName, LookupString(16142)), 1000.0);
+			return true;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override bool OnECUConnected(out string error)
+		{
+			error = null;
+			if (api == null)
+			{
+				return false;
+			}
+			if (archive != null)
+			{
+				return true;
+			}
+			string fragment = (string)EvaluateScript((IScriptHost)GetScriptHost(((ECUConfiguratorLib.IProtocol)GetProtocol(api.protocolManager)).Script), LookupString(8780), 1000.0);
+			XDocument xDocument = (XDocument)ParseXml(fragment);
+			flashSize = ParseHexUInt(xDocument.Root.Attribute((XName)ToXName(LookupString(8848))).Value, 16);
+			object variant = GetAttributeValue(GetAttribute(GetRootElement(xDocument), ToXName(LookupString(16156))));
+			bool isProtected;
+			if (StringEquals(LookupString(16150), variant))
+			{
+				isProtected = true;
+			}
+			else if (StringEquals(LookupString(16198), variant))
+			{
+				isProtected = false;
+			}
+			else
+			{
+				return false;
+			}
+			flashBase = 12582912u;
+			headerSize = 4096u;
+			switch (ecuType)
+			{
+			case ECUType.M74_5:
+			case ECUType.M74_5_CAN:
+			case ECUType.M74_5_Repair:
+				if (851968u != flashSize)
+				{
+					error = (string)LookupString(16204);
+					return false;
+				}
+				calibrationStart = flashBase + headerSize;
+				calibrationLength = flashSize - headerSize - 65536u;
+				idBlockStart = calibrationStart + calibrationLength;
+				idBlockLength = 61440u;
+				bootloaderStart = idBlockStart + idBlockLength;
+				bootloaderLength = 4096u;
+				break;
+			case ECUType.M75:
+			case ECUType.M75_CAN:
+			case ECUType.M75_Repair:
+				if (851968u != flashSize)
+				{
+					error = (string)LookupString(16204);
+					return false;
+				}
+				calibrationStart = flashBase + headerSize;
+				calibrationLength = 782336u;
+				idBlockStart = calibrationStart + calibrationLength;
+				idBlockLength = 65536u;
+				bootloaderStart = 0u;
+				bootloaderLength = 0u;
+				break;
+			case ECUType.Mikas12:
+			case ECUType.Mikas12_Repair:
+				if (851968u == flashSize)
+				{
+					calibrationStart = flashBase + headerSize;
+					calibrationLength = 782336u;
+					idBlockStart = calibrationStart + calibrationLength;
+					idBlockLength = 65536u;
+					bootloaderStart = 0u;
+					bootloaderLength = 0u;
+				}
+				else if (1114112u == flashSize)
+				{
+					calibrationStart = flashBase + headerSize;
+					calibrationLength = 782336u;
+					idBlockStart = calibrationStart + calibrationLength;
+					idBlockLength = 61440u;
+					bootloaderStart = idBlockStart + idBlockLength;
+					bootloaderLength = 266240u;
+				}
+				else
+				{
+					error = (string)LookupString(16204);
+					return false;
+				}
+				break;
+			case ECUType.M86_Protect:
+			case ECUType.M86_Protect_Repair:
+				if (1114112u != flashSize)
+				{
+					error = (string)LookupString(16204);
+					return false;
+				}
+				if (!isProtected)
+				{
+					error = (string)LookupString(16264);
+					return false;
+				}
+				calibrationStart = flashBase + headerSize;
+				calibrationLength = 258048u;
+				idBlockStart = calibrationStart + calibrationLength;
+				idBlockLength = 65536u;
+				bootloaderStart = idBlockStart + idBlockLength;
+				bootloaderLength = 786432u;
+				break;
+			default:
+				return false;
+			}
+			archive = new ArchiveManager();
+			SetBridgeTarget(archive, LookupString(64));
+			AddBridgeItem(archive, LookupString(64), LookupString(64), LookupString(78), true, true, LookupString(92));
+			((ArchiveManager)archive).WriteBlock((string)LookupString(64), (string)LookupString(64), (string)LookupString(11978), flashBase, headerSize, 0u);
+			AddBridgeRange(archive, LookupString(64), LookupString(64), LookupString(104), calibrationStart, calibrationLength, calibrationStart - flashBase);
+			if (0u < bootloaderLength)
+			{
+				AddBridgeRange(archive, LookupString(64), LookupString(64), LookupString(16408), bootloaderStart, bootloaderLength, bootloaderStart - flashBase);
+			}
+			((ArchiveManager)archive).AddFolder((string)LookupString(64), (string)LookupString(116), (string)LookupString(144), true, true, (string)LookupString(170));
+			((ArchiveManager)archive).WriteBlock((string)LookupString(64), (string)LookupString(116), (string)LookupString(104), idBlockStart, idBlockLength, 0u);
+			AddBridgeItem(archive, LookupString(64), LookupString(10504), LookupString(10526), true, false, LookupString(10550));
+			AddBridgeRange(archive, LookupString(64), LookupString(10504), LookupString(11978), flashBase, headerSize, 0u);
+			AddBridgeRange(archive, LookupString(64), LookupString(10504), LookupString(16432), calibrationStart, flashSize - headerSize, calibrationStart - flashBase);
+			return true;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override bool GenerateReadSequence(ref List<IExchangeStorage> sequence, object file)
+		{
+			if (sequence == null)
+			{
+				return false;
+			}
+			SetBridgeFlag(archive, LookupString(64), LookupString(11978), true);
+			((ArchiveManager)archive).SetRecordFlag((string)LookupString(10504), (string)LookupString(11978), true);
+			SetBridgeValue(archive, LookupString(116), LookupString(104), 0u);
+			SetBridgeState(archive, true, true);
+			SetBridgeOption(archive, LookupString(10504), true, false);
+			bool hasDetails = false;
+			uint[] flags = null;
+			string[] names = ((ArchiveManager)archive).CollectNames(ref hasDetails, ref flags);
+			uint[] columnWidths = new uint[1] { 100u };
+			if (hasDetails)
+			{
+				columnWidths = new uint[2] { 70u, 30u };
+			}
+			CoScriptUtilities utilities = new CoScriptUtilitiesClass();
+			string text = (string)ShowCheckListPrompt(utilities, LookupString(222), LookupString(268), columnWidths, names, flags, true, LookupString(348));
+			AddBridgeLines(archive, SplitString(text, new char[1] { '|' }));
+			return BuildReadSteps(ref sequence, (ArchiveManager)archive, (string)file, (string)LookupString(64), 4096u);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private bool BuildReadSteps(ref List<IExchangeStorage> sequence, ArchiveManager manager, string file, string target, uint maxBlockLength)
+		{
+			RangeList ranges = null;
+			List<ScriptModels.ResourceIndex.IndexEntry> entries = null;
+			manager.LookupRecords(target, file, out ranges, out entries);
+			if (0 >= CountItems(ranges.ranges) && 0 >= entries.Count)
+			{
+				return true;
+			}
+			IExchangeStorage exchangeStorage = new CoExchangeStorageClass();
+			sequence.Add(exchangeStorage);
+			if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(exchangeStorage, (string)LookupString(354)))
+			{
+				return false;
+			}
+			if (0 < ranges.ranges.Count)
+			{
+				if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(exchangeStorage, (string)ConcatStrings(LookupString(414), target, LookupString(450))))
+				{
+					return false;
+				}
+				foreach (RangeList.RangeEntry range in ranges.ranges)
+				{
+					uint offset = 0u;
+					while (offset < range.Length)
+					{
+						uint address = range.Start + offset;
+						uint length = (range.Length - offset >= maxBlockLength) ? maxBlockLength : (range.Length - offset);
+						if (!CheckStorage(scriptLoader, exchangeStorage, FormatString(ConcatStrings(LookupString(476), target, LookupString(508)), address, length)))
+						{
+							return false;
+						}
+						offset += length;
+					}
+				}
+			}
+			if (0 < CountSegments(entries))
+			{
+				foreach (ScriptModels.ResourceIndex.IndexEntry entry in entries)
+				{
+					string command = (string)LookupString(598);
+					int index = 0;
+					foreach (ScriptModels.ResourceIndex.ChannelSetting setting in entry.Settings.Values)
+					{
+						object[] args = new object[4];
+						args[0] = index;
+						args[1] = setting.Offset;
+						args[2] = setting.Size;
+						args[3] = setting.Stride;
+						command = command + (string)FormatWithArgs(LookupString(9108), args);
+						index++;
+					}
+					if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(exchangeStorage, (string)ConcatParts(command, FormatWithArgs(string.Concat((string)LookupString(414), target, (string)LookupString(1182)), new object[0]), ReplaceString(entry.TargetPath, LookupString(1512), LookupString(1518)), LookupString(1526))))
+					{
+						return false;
+					}
+				}
+			}
+			return CheckStorage(scriptLoader, exchangeStorage, LookupString(1580));
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override bool GenerateWriteSequence(ref List<IExchangeStorage> sequence, byte[] data, object file)
+		{
+			if (sequence == null)
+			{
+				return false;
+			}
+			switch (ecuType)
+			{
+			case ECUType.M74_5:
+			case ECUType.M74_5_CAN:
+			case ECUType.M75:
+			case ECUType.M75_CAN:
+			case ECUType.Mikas12:
+			case ECUType.M86_Protect:
+				((ArchiveManager)archive).SetRecordFlag((string)LookupString(64), (string)LookupString(11978), false);
+				((ArchiveManager)archive).SetRecordFlag((string)LookupString(10504), (string)LookupString(11978), false);
+				break;
+			case ECUType.M74_5_Repair:
+			case ECUType.M75_Repair:
+			case ECUType.Mikas12_Repair:
+			case ECUType.M86_Protect_Repair:
+				SetBridgeFlag(archive, LookupString(64), LookupString(11978), true);
+				SetBridgeFlag(archive, LookupString(10504), LookupString(11978), true);
+				break;
+			default:
+				return false;
+			}
+			long fileLength = GetFileLength(new FileInfo((string)file));
+			switch (ecuType)
+			{
+			case ECUType.M74_5:
+			case ECUType.M74_5_CAN:
+			case ECUType.M74_5_Repair:
+				if (fileLength > flashSize)
+				{
+					ShowMessage(string.Format((string)LookupString(16442), fileLength, flashSize));
+					fileLength = flashSize;
+				}
+				if (fileLength == idBlockLength + bootloaderLength)
+				{
+					ShowMessage(FormatString(LookupString(16442), fileLength, idBlockLength));
+					fileLength = idBlockLength;
+				}
+				break;
+			}
+			SetBridgeState(archive, false, false);
+			uint calibrationSize = ((ArchiveManager)archive).GetRangeLength((string)LookupString(64));
+			if (fileLength == flashSize)
+			{
+				SetBridgeOption(archive, LookupString(64), true, true);
+				SetBridgeOption(archive, LookupString(116), true, false);
+				SetBridgeValue(archive, LookupString(116), LookupString(104), idBlockStart - flashBase);
+			}
+			else if (fileLength == calibrationSize)
+			{
+				SetBridgeOption(archive, LookupString(64), true, true);
+			}
+			else if (fileLength == idBlockLength)
+			{
+				((ArchiveManager)archive).amuge0Mvcl((string)LookupString(116), true, true);
+				SetBridgeValue(archive, LookupString(116), LookupString(104), 0u);
+			}
+			else
+			{
+				ShowMessage(string.Format((string)LookupString(16536), flashSize, calibrationSize, idBlockLength));
+				return false;
+			}
+			bool hasDetails = false;
+			uint[] flags = null;
+			string[] names = ((ArchiveManager)archive).CollectNames(ref hasDetails, ref flags);
+			uint[] columnWidths = new uint[1] { 100u };
+			if (hasDetails)
+			{
+				columnWidths = new uint[2] { 70u, 30u };
+			}
+			CoScriptUtilities utilities = new CoScriptUtilitiesClass();
+			string text = (string)ShowCheckListPrompt(utilities, LookupString(1832), LookupString(1878), columnWidths, names, flags, true, LookupString(348));
+			AddBridgeLines(archive, SplitString(text, new char[1] { '|' }));
+			return BuildWriteSteps(ref sequence, (ArchiveManager)archive, (string)file, (string)LookupString(64), 32768u, 4096u);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private bool BuildWriteSteps(ref List<IExchangeStorage> sequence, ArchiveManager manager, string file, string target, uint maxBlockLength, uint maxDataLength)
+		{
+			RangeList ranges = null;
+			List<ScriptModels.ResourceIndex.IndexEntry> entries = null;
+			manager.LookupRecords(target, file, out ranges, out entries);
+			if (0 >= CountItems(ranges.ranges) && 0 >= CountSegments(entries))
+			{
+				return true;
+			}
+			IExchangeStorage exchangeStorage = new CoExchangeStorageClass();
+			sequence.Add(exchangeStorage);
+			if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(exchangeStorage, (string)LookupString(354)))
+			{
+				return false;
+			}
+			if (0 < CountSegments(entries))
+			{
+				if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(exchangeStorage, (string)ConcatStrings(LookupString(414), target, LookupString(450))))
+				{
+					return false;
+				}
+				foreach (ScriptModels.ResourceIndex.IndexEntry entry in entries)
+				{
+					foreach (ScriptModels.ResourceIndex.ChannelSetting setting in entry.Settings.Values)
+					{
+						string format = string.Concat((string)LookupString(414), target, (string)LookupString(1960));
+						object[] args = new object[4];
+						args[0] = ReplaceString(entry.SourcePath, LookupString(1512), LookupString(1518));
+						args[1] = setting.Stride;
+						args[2] = setting.Size;
+						args[3] = setting.Offset;
+						if (!CheckStorage(scriptLoader, exchangeStorage, FormatWithArgs(format, args)))
+						{
+							return false;
+						}
+					}
+				}
+			}
+			if (0 < CountItems(ranges.ranges))
+			{
+				if (!CheckStorage(scriptLoader, exchangeStorage, FormatString(ConcatStrings(LookupString(2300), target, LookupString(508)), 12586752, 128)))
+				{
+					return false;
+				}
+				foreach (RangeList.RangeEntry range in ranges.ranges)
+				{
+					if (0u < maxBlockLength)
+					{
+						uint writeOffset = 0u;
+						while (writeOffset < range.Length)
+						{
+							uint address = range.Start + writeOffset;
+							uint length = (range.Length - writeOffset < maxBlockLength) ? (range.Length - writeOffset) : maxBlockLength;
+							if (!CheckStorage(scriptLoader, exchangeStorage, FormatString(ConcatStrings(LookupString(2300), target, LookupString(508)), address, length)))
+							{
+								return false;
+							}
+							writeOffset += length;
+						}
+					}
+					uint verifyOffset = 0u;
+					while (verifyOffset < range.Length)
+					{
+						uint address = range.Start + verifyOffset;
+						uint length = (range.Length - verifyOffset >= maxDataLength) ? maxDataLength : (range.Length - verifyOffset);
+						if (!CheckStorage(scriptLoader, exchangeStorage, FormatString(ConcatStrings(LookupString(2334), target, LookupString(508)), address, length)))
+						{
+							return false;
+						}
+						verifyOffset += length;
+					}
+				}
+			}
+			return ((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(exchangeStorage, (string)LookupString(1580));
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object LookupString(int id)
+		{
+			return StringTable.StringTable.Resolve(id);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void RaiseError(object A_0, object A_1)
+		{
+			((ECUHelper)A_0).FireOnError((RallaRix.ErrorEventArgs)A_1);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetKwp2000Settings()
+		{
+			return RallaRix.Properties.Resources.M74_5_KWP2000_Settings;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetIso15765Settings()
+		{
+			return RallaRix.Properties.Resources.M74_5_ISO15765_Settings;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetScriptSettings()
+		{
+			return RallaRix.Properties.Resources.M74_5_Script_Settings;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetProtocolScript(object A_0)
+		{
+			return ((ECUConfiguratorLib.IProtocol)A_0).Script;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetScriptHost(object A_0)
+		{
+			return ((ECUConfiguratorLib.IScript)A_0).ScriptHost;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object ConcatStrings(object A_0, object A_1, object A_2)
+		{
+			return string.Concat((string)A_0, (string)A_1, (string)A_2);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetProtocol(object A_0)
+		{
+			return ((CarAPILib.IProtocolManager)A_0).Protocol;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object EvaluateScript(object A_0, object A_1, double A_2)
+		{
+			return ((IScriptHost)A_0).Evaluate((string)A_1, A_2);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object ParseXml(object A_0)
+		{
+			return XDocument.Parse((string)A_0);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object ToXName(object A_0)
+		{
+			return (XName)(string)A_0;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static uint ParseHexUInt(object A_0, int A_1)
+		{
+			return Convert.ToUInt32((string)A_0, A_1);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetAttribute(object A_0, object A_1)
+		{
+			return ((XElement)A_0).Attribute((XName)A_1);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetAttributeValue(object A_0)
+		{
+			return ((XAttribute)A_0).Value;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static bool StringEquals(object A_0, object A_1)
+		{
+			return (string)A_0 == (string)A_1;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetRootElement(object A_0)
+		{
+			return ((XDocument)A_0).Root;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void SetBridgeTarget(object A_0, object A_1)
+		{
+			((ArchiveManager)A_0).AddEntry((string)A_1);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void AddBridgeItem(object A_0, object A_1, object A_2, object A_3, bool A_4, bool A_5, object A_6)
+		{
+			((ArchiveManager)A_0).AddFolder((string)A_1, (string)A_2, (string)A_3, A_4, A_5, (string)A_6);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void AddBridgeRange(object A_0, object A_1, object A_2, object A_3, uint A_4, uint A_5, uint A_6)
+		{
+			((ArchiveManager)A_0).WriteBlock((string)A_1, (string)A_2, (string)A_3, A_4, A_5, A_6);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void SetBridgeFlag(object A_0, object A_1, object A_2, bool A_3)
+		{
+			((ArchiveManager)A_0).SetRecordFlag((string)A_1, (string)A_2, A_3);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void SetBridgeValue(object A_0, object A_1, object A_2, uint A_3)
+		{
+			((ArchiveManager)A_0).SetRecordOffset((string)A_1, (string)A_2, A_3);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void SetBridgeState(object A_0, bool A_1, bool A_2)
+		{
+			((ArchiveManager)A_0).ApplyFlags(A_1, A_2);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void SetBridgeOption(object A_0, object A_1, bool A_2, bool A_3)
+		{
+			((ArchiveManager)A_0).amuge0Mvcl((string)A_1, A_2, A_3);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object ShowCheckListPrompt(object A_0, object A_1, object A_2, object A_3, object A_4, object A_5, bool A_6, object A_7)
+		{
+			return ((IScriptUtilities)A_0).ShowCheckList((string)A_1, (string)A_2, A_3, A_4, A_5, A_6, (string)A_7);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object SplitString(object A_0, object A_1)
+		{
+			return ((string)A_0).Split((char[])A_1);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void AddBridgeLines(object A_0, object A_1)
+		{
+			((ArchiveManager)A_0).MarkSelectedFolders((string[])A_1);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static int CountItems(object A_0)
+		{
+			return ((List<RangeList.RangeEntry>)A_0).Count;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object FormatString(object A_0, object A_1, object A_2)
+		{
+			return string.Format((string)A_0, A_1, A_2);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static bool CheckStorage(object A_0, object A_1, object A_2)
+		{
+			return ((ExchangeScriptLoader)A_0).ExportScriptToStorage((IExchangeStorage)A_1, (string)A_2);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static int CountSegments(object A_0)
+		{
+			return ((List<ScriptModels.ResourceIndex.IndexEntry>)A_0).Count;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object FormatWithArgs(object A_0, object A_1)
+		{
+			return string.Format((string)A_0, (object[])A_1);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object ReplaceString(object A_0, object A_1, object A_2)
+		{
+			return ((string)A_0).Replace((string)A_1, (string)A_2);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object ConcatParts(object A_0, object A_1, object A_2, object A_3)
+		{
+			return string.Concat((string)A_0, (string)A_1, (string)A_2, (string)A_3);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static long GetFileLength(object A_0)
+		{
+			return ((FileInfo)A_0).Length;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static DialogResult ShowMessage(object A_0)
+		{
+			return MessageBox.Show((string)A_0);
+		}
+	}
+}
