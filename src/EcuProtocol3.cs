@@ -36,7 +36,7 @@ namespace EcuProtocol3
       this.dataFlashSize = 65536U;
       this.dataFlash2Start = 2950758400U;
       this.dataFlash2Size = 65536U;
-      if (e == RallaRix.ECUHelper.ECUType.AMT_VAZ_Repair)
+      if (e == RallaRix.ECUHelper.ECUType.AMT_VAZ_Repair || e == RallaRix.ECUHelper.ECUType.AMT_VAZ)
         return;
       this.FireOnError(new RallaRix.ErrorEventArgs(RallaRix.ErrorEventArgs.ErrorType.GeneralError, ""));
       throw new Exception(StringTable.StringTable.Resolve(30));
@@ -83,8 +83,8 @@ namespace EcuProtocol3
       if (sequences == null)
         return false;
       ((ArchiveManager) this.archive).ApplyFlags(true, true);
-      ((ArchiveManager) this.archive).amuge0Mvcl(StringTable.StringTable.Resolve(10848), false, false);
-      ((ArchiveManager) this.archive).amuge0Mvcl(StringTable.StringTable.Resolve(10872), false, false);
+      ((ArchiveManager) this.archive).SetFolderFlags(StringTable.StringTable.Resolve(10848), false, false);
+      ((ArchiveManager) this.archive).SetFolderFlags(StringTable.StringTable.Resolve(10872), false, false);
       bool hasValues = false;
       uint[] values = (uint[]) null;
       string[] names = ((ArchiveManager) this.archive).CollectNames(ref hasValues, ref values);
@@ -173,7 +173,7 @@ namespace EcuProtocol3
           System.Windows.Forms.MessageBox.Show(string.Format(StringTable.StringTable.Resolve(1664), (object) this.flashSize, (object) (this.dataFlashSize + this.dataFlash2Size)));
           return false;
         }
-        ((ArchiveManager) this.archive).amuge0Mvcl(StringTable.StringTable.Resolve(116), true, true);
+        ((ArchiveManager) this.archive).SetFolderFlags(StringTable.StringTable.Resolve(116), true, true);
       }
       else
       {
@@ -198,8 +198,8 @@ namespace EcuProtocol3
           }
         }
         if (hasLowSectorData)
-          ((ArchiveManager) this.archive).amuge0Mvcl(StringTable.StringTable.Resolve(10848), true, true);
-        ((ArchiveManager) this.archive).amuge0Mvcl(StringTable.StringTable.Resolve(10872), true, true);
+          ((ArchiveManager) this.archive).SetFolderFlags(StringTable.StringTable.Resolve(10848), true, true);
+        ((ArchiveManager) this.archive).SetFolderFlags(StringTable.StringTable.Resolve(10872), true, true);
       }
       bool hasValues = false;
       uint[] values = (uint[]) null;

@@ -217,7 +217,7 @@ namespace EcuScripts
                 return false;
             }
 
-            ((ArchiveManager)archive).amuge0Mvcl(StringTable.StringTable.Resolve(64), true, true);
+            ((ArchiveManager)archive).SetFolderFlags(StringTable.StringTable.Resolve(64), true, true);
 
             bool fUnlock = false;
             uint[] timeouts = null;

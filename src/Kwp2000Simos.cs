@@ -193,12 +193,12 @@ namespace Kwp2000Simos
             if (data.Length == SectorMaxSize)
             {
                 uds_type.SetRecordOffset(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32028), 458752u);
-                uds_type.SetAccessMode(StringTable.StringTable.Resolve(12030), true, true);
+                uds_type.SetFolderFlags(StringTable.StringTable.Resolve(12030), true, true);
             }
             else if (data.Length == 4096)
             {
                 uds_type.SetRecordOffset(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32028), 0u);
-                uds_type.SetAccessMode(StringTable.StringTable.Resolve(12030), true, true);
+                uds_type.SetFolderFlags(StringTable.StringTable.Resolve(12030), true, true);
             }
             else
             {

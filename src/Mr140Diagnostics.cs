@@ -108,12 +108,12 @@ namespace Mr140Diagnostics
 			{
 				MessageBox.Show(Strings.Resolve(13456));
 				this.archiveManager.ApplyFlags(false, false);
-				this.archiveManager.amuge0Mvcl("BootloaderArea", true, true);
+				this.archiveManager.SetFolderFlags("BootloaderArea", true, true);
 			}
 			else
 			{
 				this.archiveManager.ApplyFlags(true, true);
-				this.archiveManager.amuge0Mvcl("ReadNumberOfRowsAddress", true, false);
+				this.archiveManager.SetFolderFlags("ReadNumberOfRowsAddress", true, false);
 			}
 			bool multiColumn = false;
 			uint[] checkStates = null;
@@ -306,9 +306,9 @@ namespace Mr140Diagnostics
 			bool flag2 = num == (long)((ulong)this.primarySize);
 			if (flag2)
 			{
-				this.archiveManager.amuge0Mvcl("DID", true, true);
+				this.archiveManager.SetFolderFlags("DID", true, true);
 				this.archiveManager.SetRecordOffset("DID", "ReadMode", 0u);
-				this.archiveManager.amuge0Mvcl("ReadNumberOfRowsAddress", true, false);
+				this.archiveManager.SetFolderFlags("ReadNumberOfRowsAddress", true, false);
 				this.archiveManager.SetRecordOffset("ReadNumberOfRowsAddress", "ReadMode", this.mainAddress - 262144u);
 			}
 			else
@@ -316,7 +316,7 @@ namespace Mr140Diagnostics
 				bool flag3 = num == (long)((ulong)this.mainSize);
 				if (flag3)
 				{
-					this.archiveManager.amuge0Mvcl("ReadNumberOfRowsAddress", true, true);
+					this.archiveManager.SetFolderFlags("ReadNumberOfRowsAddress", true, true);
 					this.archiveManager.SetRecordOffset("ReadNumberOfRowsAddress", "ReadMode", 0u);
 				}
 				else
@@ -327,7 +327,7 @@ namespace Mr140Diagnostics
 						MessageBox.Show(string.Format("FATAL_ERROR|GenerateWriteSequence|ResultBinaryData.Length is not egual to the blockSize|FlashDataSize={0}|BlockSize={1}|SwdlHeaderSize={2}", this.primarySize, this.mainSize, this.bootSize));
 						return false;
 					}
-					this.archiveManager.amuge0Mvcl("BootloaderArea", true, true);
+					this.archiveManager.SetFolderFlags("BootloaderArea", true, true);
 					this.archiveManager.SetRecordOffset("BootloaderArea", "ReadMode", 0u);
 				}
 			}

@@ -157,7 +157,7 @@ public partial class RallaRix : Form
     {
         IKWP2000Exchange iKWP2000Exchange = (IKWP2000Exchange)connectionControl!.Exchange;
         IKWP2000 iKWP = (IKWP2000)connectionControl;
-        return RunKwp2000Exchange(iKWP2000Exchange, (CarAPILib.IExchangeStorage)exchangeStorages![currentIndex], LookupString(22930), broadcastRequest: false, GetKwpSourceAddress(iKWP), GetKwpTargetAddress(iKWP));
+        return RunKwp2000Exchange(iKWP2000Exchange, (CarExchangeStorageLib.IExchangeStorage)exchangeStorages![currentIndex], LookupString(22930), broadcastRequest: false, GetKwpSourceAddress(iKWP), GetKwpTargetAddress(iKWP));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -165,7 +165,7 @@ public partial class RallaRix : Form
     {
         IISO15765 iSO = (IISO15765)connectionControl;
         IISOTP iSOTP = (IISOTP)GetTransport(connectionControl);
-        return RunIsoTpExchange(iSOTP, (CarAPILib.IExchangeStorage)exchangeStorages![currentIndex], LookupString(22930), broadcastRequest: false, GetIsoRequestId(iSO), GetIsoResponseId(iSO));
+        return RunIsoTpExchange(iSOTP, (CarExchangeStorageLib.IExchangeStorage)exchangeStorages![currentIndex], LookupString(22930), broadcastRequest: false, GetIsoRequestId(iSO), GetIsoResponseId(iSO));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -173,11 +173,11 @@ public partial class RallaRix : Form
     {
         IScriptExchange scriptExchange = (IScriptExchange)connectionControl!.Exchange;
         _ = (CarAPILib.IScript)connectionControl;
-        return RunScriptExchange(scriptExchange, (CarAPILib.IExchangeStorage)exchangeStorages![currentIndex], LookupString(22930), broadcastRequest: false);
+        return RunScriptExchange(scriptExchange, (CarExchangeStorageLib.IExchangeStorage)exchangeStorages![currentIndex], LookupString(22930), broadcastRequest: false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void QueueReadRequest(CarAPILib.IExchangeStorage storage, object key, uint startAddress, uint byteCount)
+    private void QueueReadRequest(CarExchangeStorageLib.IExchangeStorage storage, object key, uint startAddress, uint byteCount)
     {
         if ((string)LookupString(22930) == (string)key)
         {
@@ -189,7 +189,7 @@ public partial class RallaRix : Form
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void HandleExchangeResult(CarAPILib.IExchangeStorage storage, object key, bool result)
+    private void HandleExchangeResult(CarExchangeStorageLib.IExchangeStorage storage, object key, bool result)
     {
         if ((string)LookupString(22930) == (string)key)
         {

@@ -34,6 +34,26 @@ namespace Iso15765Protocol
         private uint variablesLength;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public Iso15765EcuHelper(ECUType e)
+            : base(e)
+        {
+            scriptLoader = new ExchangeScriptLoader();
+            // Program flash
+            readStart = 0xA0000000U;
+            readLength = 0x180000U;
+            // Data flash
+            writeStart = 0xAFE00000U;
+            writeLength = 0x8000U;
+            variablesStart = 0xAFE10000U;
+            variablesLength = 0x8000U;
+            if (e != ECUType.ME17_9_71)
+            {
+                RaiseError(this, new RallaRix.ErrorEventArgs(RallaRix.ErrorEventArgs.ErrorType.GeneralError, ""));
+                throw new Exception(StringTable.StringTable.Resolve(30));
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override string GetProtocolData()
         {
             return RallaRix.Properties.Resources.ME17971_ISO15765_Settings;
@@ -196,11 +216,11 @@ namespace Iso15765Protocol
                 archive.ApplyFlags(false, false);
                 if (length == readLength)
                 {
-                    archive.ApplyFolderFlags(StringTable.StringTable.Resolve(64), true, true);
+                    archive.SetFolderFlags(StringTable.StringTable.Resolve(64), true, true);
                 }
                 else if (length == (writeLength + variablesLength))
                 {
-                    archive.ApplyFolderFlags(StringTable.StringTable.Resolve(116), true, true);
+                    archive.SetFolderFlags(StringTable.StringTable.Resolve(116), true, true);
                 }
                 else
                 {

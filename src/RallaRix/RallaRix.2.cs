@@ -51,8 +51,8 @@ namespace RallaRix
         private void RunOnUiThread(object sender, EventArgs e)
         {
             InvokeContext context = new InvokeContext();
-            context.Sender = sender;
-            Invoke(new Action(context.Run));
+            context.comboBox = sender;
+            Invoke(new Action(context.ClearSelection));
         }
 
         private void OnDeviceKeyPress(object sender, KeyPressEventArgs e)
@@ -64,15 +64,15 @@ namespace RallaRix
             char key = e.KeyChar;
             if (key == '\r')
             {
-                if (!carApi.DeviceOpened())
+                if (!carApi.IsDeviceOpen())
                 {
-                    OpenDevice((ECUHelper.ECUType)((ComboBoxItem)deviceComboBox.SelectedItem).Value);
+                    InitDevice((ECUHelper.ECUType)((ComboBoxItem)deviceComboBox.SelectedItem).Value);
                 }
                 connectButton.Focus();
             }
             else if (key == (char)27)
             {
-                if (carApi.DeviceOpened())
+                if (carApi.IsDeviceOpen())
                 {
                     WaitForDisconnect();
                 }

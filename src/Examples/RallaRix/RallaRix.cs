@@ -194,12 +194,12 @@ namespace RallaRix
             Font baseFont = comboBox.Font;
             Font font;
             Brush brush;
-            if (item.IsAvailable)
+            if (item.IsSelectable)
             {
                 brush = Brushes.Black;
                 font = new Font(baseFont, FontStyle.Regular);
             }
-            else if (item.IsGroup)
+            else if (item.GroupItem)
             {
                 brush = Brushes.Black;
                 font = new Font(baseFont, FontStyle.Bold);

@@ -99,7 +99,7 @@ namespace EcuIsoTransfer
                 System.Windows.Forms.MessageBox.Show(string.Format(StringTable.StringTable.Resolve(7806), expectedFileLength));
                 return false;
             }
-            ((ArchiveStore.ArchiveManager)archiveManager).amuge0Mvcl(StringTable.StringTable.Resolve(64), true, true);
+            ((ArchiveStore.ArchiveManager)archiveManager).SetFolderFlags(StringTable.StringTable.Resolve(64), true, true);
             bool flag = false;
             uint[] array2 = null;
             string[] array = ((ArchiveStore.ArchiveManager)archiveManager).CollectNames(ref flag, ref array2);
@@ -123,7 +123,7 @@ namespace EcuIsoTransfer
 
         internal static void InitializeRuntime()
         {
-            Bootstrap.Bootstrapper.ogybWFgzfMMZU();
+            Bootstrap.Bootstrapper.Start();
         }
     }
 }

@@ -23,7 +23,7 @@ namespace EcuRepairScripts
     internal class ScriptedEcuProtocol : RallaRix.ECUHelper
     {
         private readonly ExchangeScriptLoader scriptLoader;
-        private ArchiveManager archive;
+        protected ArchiveManager archive;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="ScriptedEcuProtocol"/> class.
@@ -42,6 +42,8 @@ namespace EcuRepairScripts
                 case ECUType.Simos7_1_Repair:
                 case ECUType.ME744_Repair:
                 case ECUType.ME28_Repair:
+                case ECUType.ME17_9_7_Repair:
+                case ECUType.MT80_Repair:
                     return;
 
                 default:
@@ -308,7 +310,7 @@ namespace EcuRepairScripts
 
             if (fileLength == flashSize)
             {
-                this.archive.amuge0Mvcl(LookupString(64), true, true);
+                this.archive.SetFolderFlags(LookupString(64), true, true);
             }
             else if (fileLength == dataSize)
             {
@@ -318,7 +320,7 @@ namespace EcuRepairScripts
                     return false;
                 }
 
-                this.archive.amuge0Mvcl(LookupString(8990), true, true);
+                this.archive.SetFolderFlags(LookupString(8990), true, true);
             }
             else
             {

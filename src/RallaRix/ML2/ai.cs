@@ -42,7 +42,7 @@ namespace RallaRix
         {
             DiscoAPILib.IDevice measureUnit = new CoDiscoAPIClass();
             string adapter = LookupString(21642);
-            string reserveAdapter = StringTable.Resolve(21656);
+            string reserveAdapter = StringTable.StringTable.Resolve(21656);
             string appData = LookupString(21670);
 
             if (measureUnit.InitEx(ref adapter, ref appData, DiscoAPILib.DeviceOpenMode.dmOBD1, DiscoAPILib.DeviceUpdateMode.dmNoUpdate)
@@ -75,8 +75,8 @@ namespace RallaRix
                 return false;
             }
 
-            if (!carApi.OpenDevice(CarAPILib.DeviceType.dtDisco, LookupString(21642), StringTable.Resolve(21670))
-                && !carApi.OpenDevice(CarAPILib.DeviceType.dtDisco, LookupString(21656), StringTable.Resolve(21670)))
+            if (!carApi.OpenDevice(CarAPILib.DeviceType.dtDisco, LookupString(21642), StringTable.StringTable.Resolve(21670))
+                && !carApi.OpenDevice(CarAPILib.DeviceType.dtDisco, LookupString(21656), StringTable.StringTable.Resolve(21670)))
             {
                 MessageBox.Show(LookupString(22214));
                 return false;
@@ -94,12 +94,12 @@ namespace RallaRix
                 connectionControl = (CarAPILib.IConnectionControl)carApi.protocolManager.CurrentProtocol.ConnectionControl;
                 sequenceExecutor = ((IExchange)connectionControl.Exchange).SequenceExecutor;
                 PrepareSession();
-                RefreshControls();
+                UpdateControls();
                 return connectionControl.Connect();
             }
             catch (Exception)
             {
-                MessageBox.Show(StringTable.Resolve(22342));
+                MessageBox.Show(StringTable.StringTable.Resolve(22342));
                 carApi.CloseDevice();
                 return false;
             }
@@ -205,7 +205,7 @@ namespace RallaRix
             }
 
             ReleaseSession();
-            ResetControls();
+            UpdateControls();
             connectionControl = null;
             ecuHelper = null;
             carApi.CloseDevice();

@@ -2,7 +2,7 @@ using CarExchangeStorageLib;
 
 namespace CarExchange.Kwp2000Packets;
 
-internal class Kwp2000ExchangeRecorder
+internal class Kwp2000ExchangeRecorder : IExchangeRecorder
 {
 	private KWP2000Packet_PacketType packetType;
 
@@ -36,6 +36,13 @@ internal class Kwp2000ExchangeRecorder
 		{
 			AddExchangeItem(storage, BuildExchangeData(sid, requestData, responseData, verificationMask));
 		}
+		return true;
+	}
+
+	public bool SaveEmptyExchange(IExchangeStorage storage)
+	{
+		CoScriptableExchangeData scriptableData = new CoScriptableExchangeDataClass();
+		AddExchangeItem(storage, scriptableData);
 		return true;
 	}
 

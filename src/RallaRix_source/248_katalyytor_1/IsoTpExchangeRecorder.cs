@@ -2,7 +2,7 @@ using CarExchangeStorageLib;
 
 namespace CarExchange.IsoTpPackets;
 
-internal class IsoTpExchangeRecorder
+internal class IsoTpExchangeRecorder : IExchangeRecorder
 {
 	private ISOTPPacket_PacketType packetType;
 
@@ -15,6 +15,12 @@ internal class IsoTpExchangeRecorder
 	public ushort sourceAddress;
 
 	private bool sourceAddressSet;
+
+	public IsoTpExchangeRecorder(ISOTPPacket_PacketType packetType, ISOTPPacket_TargetAddressType targetAddressType)
+	{
+		this.packetType = packetType;
+		this.targetAddressType = targetAddressType;
+	}
 
 	public ushort TargetAddress
 	{

@@ -20,7 +20,7 @@ namespace SiriusEcu
             : base(e)
         {
             scriptLoader = new ExchangeScriptLoader();
-            if (e != ECUHelper.ECUType.SiriusD3xorD4x_Repair)
+            if (e != ECUHelper.ECUType.SiriusD3xorD4x_Repair && e != ECUHelper.ECUType.SiriusD3xorD4x)
             {
                 FireOnError(new RallaRix.ErrorEventArgs(RallaRix.ErrorEventArgs.ErrorType.GeneralError, LookupString(0)));
                 throw new Exception(LookupString(30));
@@ -194,12 +194,12 @@ namespace SiriusEcu
             }
             else if (o.Length == 32768L)
             {
-                archive.amuge0Mvcl(LookupString(12030), true, true);
+                archive.SetFolderFlags(LookupString(12030), true, true);
                 archive.SetRecordOffset(LookupString(12030), LookupString(104), 0u);
             }
             else if (o.Length == 16384L)
             {
-                archive.amuge0Mvcl(LookupString(116), true, true);
+                archive.SetFolderFlags(LookupString(116), true, true);
                 archive.SetRecordOffset(LookupString(116), LookupString(104), 0u);
             }
             else

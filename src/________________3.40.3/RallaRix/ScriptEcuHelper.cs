@@ -28,6 +28,18 @@ namespace EcuScripting
         private ExchangeScriptLoader scriptLoader;
         private ArchiveManager archiveManager;
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public ScriptEcuHelper(ECUType e) : base(e)
+        {
+            scriptLoader = new ExchangeScriptLoader();
+
+            if (e != ECUType.M74_orCAN)
+            {
+                FireOnError(new RallaRix.ErrorEventArgs(RallaRix.ErrorEventArgs.ErrorType.GeneralError, ""));
+                throw new Exception(Strings.Resolve(30));
+            }
+        }
+
         public override ECUFunctions[] ecuFunctions
         {
             
@@ -123,7 +135,7 @@ namespace EcuScripting
             }
 
             archiveManager.ApplyFlags(true, true);
-            archiveManager.SetOption(Strings.Resolve(10504), true, false);
+            archiveManager.SetFolderFlags(Strings.Resolve(10504), true, false);
 
             bool grouped = false;
             uint[] cellsizes = null;
@@ -256,12 +268,12 @@ namespace EcuScripting
 
             if (fileLength == textOffset)
             {
-                archiveManager.SetOption(Strings.Resolve(64), true, true);
+                archiveManager.SetFolderFlags(Strings.Resolve(64), true, true);
                 archiveManager.SetRecordOffset(Strings.Resolve(64), Strings.Resolve(104), 0);
             }
             else if (fileLength == blockSize)
             {
-                archiveManager.SetOption(Strings.Resolve(116), true, true);
+                archiveManager.SetFolderFlags(Strings.Resolve(116), true, true);
                 archiveManager.SetRecordOffset(Strings.Resolve(116), Strings.Resolve(104), 0);
             }
             else if (fileLength == secondaryLength)
@@ -272,14 +284,14 @@ namespace EcuScripting
                     return false;
                 }
 
-                archiveManager.SetOption(Strings.Resolve(8990), true, true);
+                archiveManager.SetFolderFlags(Strings.Resolve(8990), true, true);
                 archiveManager.SetRecordOffset(Strings.Resolve(8990), Strings.Resolve(104), 0);
             }
             else if (fileLength == textOffset + blockSize)
             {
-                archiveManager.SetOption(Strings.Resolve(64), true, true);
+                archiveManager.SetFolderFlags(Strings.Resolve(64), true, true);
                 archiveManager.SetRecordOffset(Strings.Resolve(64), Strings.Resolve(104), 0);
-                archiveManager.SetOption(Strings.Resolve(116), true, true);
+                archiveManager.SetFolderFlags(Strings.Resolve(116), true, true);
                 archiveManager.SetRecordOffset(Strings.Resolve(116), Strings.Resolve(104), textOffset);
             }
             else

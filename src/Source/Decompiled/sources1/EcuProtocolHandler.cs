@@ -39,6 +39,30 @@ namespace EcuProtocolScripts
 
 		private uint idBlockLength;
 
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public EcuProtocolHandler(ECUType e)
+			: base(e)
+		{
+			scriptLoader = new ExchangeScriptLoader();
+			switch (e)
+			{
+			case ECUType.M74_5:
+			case ECUType.M74_5_CAN:
+			case ECUType.M74_5_Repair:
+			case ECUType.M75:
+			case ECUType.M75_CAN:
+			case ECUType.M75_Repair:
+			case ECUType.Mikas12:
+			case ECUType.Mikas12_Repair:
+			case ECUType.M86_Protect:
+			case ECUType.M86_Protect_Repair:
+				scriptName = e.ToString();
+				return;
+			}
+			RaiseError(this, new RallaRix.ErrorEventArgs(RallaRix.ErrorEventArgs.ErrorType.GeneralError, ""));
+			throw new Exception((string)LookupString(30));
+		}
+
 		public override ECUFunctions[] ecuFunctions
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
@@ -359,7 +383,7 @@ namespace EcuProtocolScripts
 			}
 			else if (fileLength == idBlockLength)
 			{
-				((ArchiveManager)archive).amuge0Mvcl((string)LookupString(116), true, true);
+				((ArchiveManager)archive).SetFolderFlags((string)LookupString(116), true, true);
 				SetBridgeValue(archive, LookupString(116), LookupString(104), 0u);
 			}
 			else
@@ -599,7 +623,7 @@ namespace EcuProtocolScripts
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void SetBridgeOption(object A_0, object A_1, bool A_2, bool A_3)
 		{
-			((ArchiveManager)A_0).amuge0Mvcl((string)A_1, A_2, A_3);
+			((ArchiveManager)A_0).SetFolderFlags((string)A_1, A_2, A_3);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using RallaRix;
 using RallaRix.Properties;
+using CarExchange;
 using CarExchange.IsoTpPackets;
 using CarExchangeStorageLib;
 
@@ -17,7 +18,7 @@ namespace EcuFlashing
             FinalBlock = 0x83
         }
 
-        private IsoTpExchangeRecorder exchangeRecorder;
+        private IExchangeRecorder exchangeRecorder;
         private uint readStartAddress;
         private uint binSize;
         private uint calibrationStart;
@@ -51,6 +52,7 @@ namespace EcuFlashing
             switch (ecuType)
             {
                 case ECUType.EMS3120:
+                case ECUType.EMS3132:
                     readStartAddress = 0;
                     binSize = 0x200000;
                     calibrationStart = 0x1C000;
@@ -132,7 +134,7 @@ namespace EcuFlashing
                 return false;
             exchangeData = (IScriptableExchangeData)storage.get_Items(storage.count - 1);
             exchangeData.SetScriptEventByName(LookupString(4970), LookupString(5764));
-            uint lastAddress = calibrationStart + calibrationLength + programLength - 1,
+            uint lastAddress = programStart + programLength - 1,
                 address = calibrationStart,
                 blockLength;
             while (address <= lastAddress)
