@@ -195,7 +195,7 @@ namespace Kwp2000Simos
                 uds_type.SetRecordOffset(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32028), 458752u);
                 uds_type.SetFolderFlags(StringTable.StringTable.Resolve(12030), true, true);
             }
-            else if (data.Length == 4096)
+            else if (data.Length == 65536)
             {
                 uds_type.SetRecordOffset(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32028), 0u);
                 uds_type.SetFolderFlags(StringTable.StringTable.Resolve(12030), true, true);
