@@ -17,7 +17,7 @@ namespace EcuProtocolScripts
 	{
 		private object scriptLoader;
 
-		private object archive;
+		protected object archive;
 
 		private object scriptName;
 
@@ -56,6 +56,7 @@ namespace EcuProtocolScripts
 			case ECUType.Mikas12_Repair:
 			case ECUType.M86_Protect:
 			case ECUType.M86_Protect_Repair:
+			case ECUType.M86_NoProtect:
 				scriptName = e.ToString();
 				return;
 			}

@@ -12,16 +12,15 @@ using ScriptAPILib;
 
 namespace EcuProtocol5
 {
-	// M86 without protection, by script (the protected M86 is EcuProtocolScripts.EcuProtocolHandler).
-	internal class M86ScriptProtocol : ECUHelper
+	// M86 without protection, by script: the protected M86's protocol load and read sequence
+	// (EcuProtocolScripts.EcuProtocolHandler), with its own layout, protection rule and write sequence.
+	internal class M86ScriptProtocol : EcuProtocolScripts.EcuProtocolHandler
 	{
 		private ExchangeScriptLoader scriptLoader;
 
-		private ArchiveManager archive;
-
-		private string scriptName;
-
 		private uint flashSize;
+
+		private ArchiveManager Archive => (ArchiveManager)archive;
 
 		private uint flashBase;
 
@@ -46,35 +45,16 @@ namespace EcuProtocol5
 			scriptLoader = new ExchangeScriptLoader();
 			if (e == ECUType.M86_NoProtect)
 			{
-				scriptName = e.ToString();
 				return;
 			}
 			FireOnError(new RallaRix.ErrorEventArgs(RallaRix.ErrorEventArgs.ErrorType.GeneralError, ""));
 			throw new Exception(LookupString(30));
 		}
 
-		public override ECUFunctions[] ecuFunctions
-		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
-			get
-			{
-				ECUFunctions[] array = new ECUFunctions[2];
-				array[1] = ECUFunctions.Write;
-				return array;
-			}
-		}
-
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override string GetProtocolData()
 		{
 			return RallaRix.Properties.Resources.M74_5_Script_Settings;
-		}
-
-		[MethodImpl(MethodImplOptions.NoInlining)]
-		public override bool OnProtocolLoaded()
-		{
-			GetScriptHost().Evaluate(LookupString(16106) + scriptName + LookupString(16142), 1000.0);
-			return true;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -115,102 +95,19 @@ namespace EcuProtocol5
 			bootloaderStart = idBlockStart + idBlockLength;
 			bootloaderLength = 786432u;
 			archive = new ArchiveManager();
-			archive.AddEntry(LookupString(64));
-			archive.AddFolder(LookupString(64), LookupString(64), LookupString(78), true, true, LookupString(92));
-			archive.WriteBlock(LookupString(64), LookupString(64), LookupString(11978), flashBase, headerSize, 0u);
-			archive.WriteBlock(LookupString(64), LookupString(64), LookupString(104), calibrationStart, calibrationLength, calibrationStart - flashBase);
-			archive.WriteBlock(LookupString(64), LookupString(64), LookupString(16408), bootloaderStart, bootloaderLength, bootloaderStart - flashBase);
-			archive.AddFolder(LookupString(64), LookupString(12030), LookupString(12042), true, true, LookupString(12066));
-			archive.WriteBlock(LookupString(64), LookupString(12030), LookupString(104), calibrationStart, calibrationLength, 0u);
-			archive.AddFolder(LookupString(64), LookupString(116), LookupString(144), true, true, LookupString(170));
-			archive.WriteBlock(LookupString(64), LookupString(116), LookupString(104), idBlockStart, idBlockLength, 0u);
-			archive.AddFolder(LookupString(64), LookupString(10504), LookupString(10526), true, false, LookupString(10550));
-			archive.WriteBlock(LookupString(64), LookupString(10504), LookupString(11978), flashBase, headerSize, 0u);
-			archive.WriteBlock(LookupString(64), LookupString(10504), LookupString(16432), calibrationStart, flashSize - headerSize, calibrationStart - flashBase);
+			Archive.AddEntry(LookupString(64));
+			Archive.AddFolder(LookupString(64), LookupString(64), LookupString(78), true, true, LookupString(92));
+			Archive.WriteBlock(LookupString(64), LookupString(64), LookupString(11978), flashBase, headerSize, 0u);
+			Archive.WriteBlock(LookupString(64), LookupString(64), LookupString(104), calibrationStart, calibrationLength, calibrationStart - flashBase);
+			Archive.WriteBlock(LookupString(64), LookupString(64), LookupString(16408), bootloaderStart, bootloaderLength, bootloaderStart - flashBase);
+			Archive.AddFolder(LookupString(64), LookupString(12030), LookupString(12042), true, true, LookupString(12066));
+			Archive.WriteBlock(LookupString(64), LookupString(12030), LookupString(104), calibrationStart, calibrationLength, 0u);
+			Archive.AddFolder(LookupString(64), LookupString(116), LookupString(144), true, true, LookupString(170));
+			Archive.WriteBlock(LookupString(64), LookupString(116), LookupString(104), idBlockStart, idBlockLength, 0u);
+			Archive.AddFolder(LookupString(64), LookupString(10504), LookupString(10526), true, false, LookupString(10550));
+			Archive.WriteBlock(LookupString(64), LookupString(10504), LookupString(11978), flashBase, headerSize, 0u);
+			Archive.WriteBlock(LookupString(64), LookupString(10504), LookupString(16432), calibrationStart, flashSize - headerSize, calibrationStart - flashBase);
 			return true;
-		}
-
-		[MethodImpl(MethodImplOptions.NoInlining)]
-		public override bool GenerateReadSequence(ref List<IExchangeStorage> sequence, object file)
-		{
-			if (sequence == null)
-			{
-				return false;
-			}
-			archive.SetRecordFlag(LookupString(64), LookupString(11978), true);
-			archive.SetRecordFlag(LookupString(10504), LookupString(11978), true);
-			archive.SetRecordOffset(LookupString(116), LookupString(104), 0u);
-			archive.ApplyFlags(true, true);
-			archive.SetFolderFlags(LookupString(10504), true, false);
-			bool hasDetails = false;
-			uint[] flags = null;
-			string[] names = archive.CollectNames(ref hasDetails, ref flags);
-			uint[] columnWidths = new uint[1] { 100u };
-			if (hasDetails)
-			{
-				columnWidths = new uint[2] { 70u, 30u };
-			}
-			string text = ((IScriptUtilities)new CoScriptUtilitiesClass()).ShowCheckList(LookupString(222), LookupString(268), columnWidths, names, flags, true, LookupString(348));
-			if (string.IsNullOrEmpty(text))
-			{
-				return true;
-			}
-			archive.MarkSelectedFolders(text.Split('|'));
-			return BuildReadSteps(ref sequence, archive, (string)file, LookupString(64), 4096u);
-		}
-
-		[MethodImpl(MethodImplOptions.NoInlining)]
-		private bool BuildReadSteps(ref List<IExchangeStorage> sequence, ArchiveManager manager, string file, string target, uint maxBlockLength)
-		{
-			RangeList ranges = null;
-			List<ScriptModels.ResourceIndex.IndexEntry> entries = null;
-			manager.LookupRecords(target, file, out ranges, out entries);
-			if (0 >= ranges.ranges.Count && 0 >= entries.Count)
-			{
-				return true;
-			}
-			IExchangeStorage exchangeStorage = new CoExchangeStorageClass();
-			sequence.Add(exchangeStorage);
-			if (!scriptLoader.ExportScriptToStorage(exchangeStorage, LookupString(354)))
-			{
-				return false;
-			}
-			if (0 < ranges.ranges.Count)
-			{
-				if (!scriptLoader.ExportScriptToStorage(exchangeStorage, LookupString(414) + target + LookupString(450)))
-				{
-					return false;
-				}
-				foreach (RangeList.RangeEntry range in ranges.ranges)
-				{
-					uint offset = 0u;
-					while (offset < range.Length)
-					{
-						uint address = range.Start + offset;
-						uint length = (range.Length - offset >= maxBlockLength) ? maxBlockLength : (range.Length - offset);
-						if (!scriptLoader.ExportScriptToStorage(exchangeStorage, string.Format(LookupString(476) + target + LookupString(508), address, length)))
-						{
-							return false;
-						}
-						offset += length;
-					}
-				}
-			}
-			foreach (ScriptModels.ResourceIndex.IndexEntry entry in entries)
-			{
-				string command = LookupString(598);
-				int index = 0;
-				foreach (ScriptModels.ResourceIndex.ChannelSetting setting in entry.Settings.Values)
-				{
-					command += string.Format(LookupString(9108), index, setting.Offset, setting.Size, setting.Stride);
-					index++;
-				}
-				if (!scriptLoader.ExportScriptToStorage(exchangeStorage, command + string.Format(LookupString(414) + target + LookupString(1182), new object[0]) + entry.TargetPath.Replace(LookupString(1512), LookupString(1518)) + LookupString(1526)))
-				{
-					return false;
-				}
-			}
-			return scriptLoader.ExportScriptToStorage(exchangeStorage, LookupString(1580));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -220,23 +117,23 @@ namespace EcuProtocol5
 			{
 				return false;
 			}
-			archive.SetRecordFlag(LookupString(64), LookupString(11978), false);
-			archive.SetRecordFlag(LookupString(10504), LookupString(11978), false);
-			archive.ApplyFlags(false, false);
+			Archive.SetRecordFlag(LookupString(64), LookupString(11978), false);
+			Archive.SetRecordFlag(LookupString(10504), LookupString(11978), false);
+			Archive.ApplyFlags(false, false);
 			if (data.Length == flashSize)
 			{
-				archive.SetFolderFlags(LookupString(64), true, true);
-				archive.SetFolderFlags(LookupString(116), true, false);
-				archive.SetRecordOffset(LookupString(116), LookupString(104), idBlockStart - flashBase);
+				Archive.SetFolderFlags(LookupString(64), true, true);
+				Archive.SetFolderFlags(LookupString(116), true, false);
+				Archive.SetRecordOffset(LookupString(116), LookupString(104), idBlockStart - flashBase);
 			}
 			else if (data.Length == calibrationLength)
 			{
-				archive.SetFolderFlags(LookupString(12030), true, true);
+				Archive.SetFolderFlags(LookupString(12030), true, true);
 			}
 			else if (data.Length == idBlockLength)
 			{
-				archive.SetFolderFlags(LookupString(116), true, true);
-				archive.SetRecordOffset(LookupString(116), LookupString(104), 0u);
+				Archive.SetFolderFlags(LookupString(116), true, true);
+				Archive.SetRecordOffset(LookupString(116), LookupString(104), 0u);
 			}
 			else
 			{
@@ -245,7 +142,7 @@ namespace EcuProtocol5
 			}
 			bool hasDetails = false;
 			uint[] flags = null;
-			string[] names = archive.CollectNames(ref hasDetails, ref flags);
+			string[] names = Archive.CollectNames(ref hasDetails, ref flags);
 			uint[] columnWidths = new uint[1] { 100u };
 			if (hasDetails)
 			{
@@ -256,8 +153,8 @@ namespace EcuProtocol5
 			{
 				return true;
 			}
-			archive.MarkSelectedFolders(text.Split('|'));
-			return BuildWriteSteps(ref sequence, archive, (string)file, LookupString(64), 32768u, 4096u);
+			Archive.MarkSelectedFolders(text.Split('|'));
+			return BuildWriteSteps(ref sequence, Archive, (string)file, LookupString(64), 32768u, 4096u);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -326,7 +223,7 @@ namespace EcuProtocol5
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static string LookupString(int id)
+		internal static new string LookupString(int id)
 		{
 			return StringTable.StringTable.Resolve(id);
 		}
