@@ -194,9 +194,9 @@ namespace Mr140Diagnostics
 					array[0] = "[ReadMemoryByAddress:";
 					array[1] = section;
 					array[2] = "]\r\nAddress=";
-					array[3] = string.Format("{0}{1}", rangeEntry.Start, rangeEntry.Length);
+					array[3] = string.Format("{0}", rangeEntry.Start);
 					array[4] = "\r\nSize=";
-					array[5] = string.Format(Strings.Resolve(11250), rangeEntry.Start, rangeEntry.Length - 1u);
+					array[5] = string.Format("{0}", rangeEntry.Length);
 					array[6] = "\r\nCaptureObject=TRUE\r\nCaptureEvalScript=Name.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Dsc.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Scl.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Unit.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Nr_Val.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"))";
 					bool flag5 = !this.scriptLoader.ExportScriptToStorage(exchangeStorage, string.Concat(array));
 					if (flag5)

@@ -206,7 +206,7 @@ public partial class RallaRix : Form
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateProgress(uint done, uint total)
     {
-        int num = (int)(done * 100 / total);
+        int num = total == 0u ? 0 : (int)((ulong)done * 100uL / total);
         progressBar.Value = num;
         statusLabel.Text = string.Concat(num, LookupString(22944), done, LookupString(22924), total, LookupString(22528));
     }

@@ -44,8 +44,11 @@ namespace RallaRix
                 readButton.Enabled = false;
                 utilitiesButton.Enabled = false;
             }
-            NavigateBrowser(item);
-            ApplyDeviceSelection(item);
+            if (item != null)
+            {
+                NavigateBrowser(item);
+                ApplyDeviceSelection(item);
+            }
         }
 
         private void RunOnUiThread(object sender, EventArgs e)

@@ -93,6 +93,12 @@ namespace RallaRix.Tests
             {
                 Assert.Null(List(window).SelectedItem);
                 Assert.Equal(new[] { Text(22096) }, Answer(() => Call(window, "ConnectButtonClick", null, EventArgs.Empty), Press(DialogResult.OK)));
+
+                // A selection that becomes empty disables the functions and keeps the saved ECU.
+                Choose(window, ECUHelper.ECUType.ME17_9_71);
+                List(window).SelectedIndex = -1;
+                Assert.False(Enabled(window, "connectButton") || Enabled(window, "readButton") || Enabled(window, "writeButton"));
+                Assert.Equal((int)ECUHelper.ECUType.ME17_9_71, Settings.Default.SelectedDevice);
             }
         }
 
@@ -197,10 +203,31 @@ namespace RallaRix.Tests
                 Assert.Contains("50" + Text(22944) + "1" + Text(22924) + "2" + Text(22528), states);
                 Assert.Contains("100" + Text(22944) + "3" + Text(22924) + "3" + Text(22528), states);
 
+                // Large done counts and a zero total.
+                ProgressBar bar = Field<ProgressBar>(window, "progressBar");
+                Call(window, "UpdateProgress", 50000000u, 100000000u);
+                Assert.Equal(50, bar.Value);
+                Call(window, "UpdateProgress", 0u, 0u);
+                Assert.Equal(0, bar.Value);
+
                 Call(window, "OnDeviceKeyPress", List(window), new KeyPressEventArgs((char)27));
                 Assert.False(carApi.IsDeviceOpen());
                 Assert.Equal(Text(22820), Field<Button>(window, "connectButton").Text);
                 Assert.True(List(window).Enabled);
+            }
+        }
+
+        [Fact]
+        public void WriteOfAFileTheHelperCannotTakeSaysSoAndRunsNothing()
+        {
+            using (Window window = Start(ECUHelper.ECUType.ME17_9_7_VAZ))
+            {
+                ConnectBehindTheLicenceCheck(window, ECUHelper.ECUType.ME17_9_7_VAZ);
+                Field<OpenFileDialog>(window, "openFileDialog").FileName = File(16, out _); // too short: the helper throws while building the sequence
+                List<string> seen = Answer(() => Call(window, "OpenAndLoadFile", null, EventArgs.Empty),
+                    form => form.Controls.OfType<Button>().First(button => button.Text == "Open").PerformClick(), Press(DialogResult.OK));
+                Assert.Equal(new[] { "Open", Text(23268) }, seen);
+                Assert.Null(Field<List<IExchangeStorage>>(window, "exchangeStorages"));
             }
         }
 

@@ -303,6 +303,8 @@ namespace RallaRix.Tests
             Run r = Read(h);
             byte[] routine = Support.Field<byte[]>(h, "patchData");
             Assert.Equal(new[] { Get(0x40000, 0x1C0000), Put(routine, 0xFFF000, 40).Concat(Routine(0xE1, 0, 0x4000, 0)).Concat(Get(0xFFB000, 0x4000)) }, r.Storages);
+            Assert.Contains(r.Scripts, s => s.StartsWith("[ReadMemoryByAddress:SitCheck]\r\nAddress=262144\r\nSize=1835008\r\n"));
+            Assert.Contains(r.Scripts, s => s.StartsWith("[ReadMemoryByAddress:SitStruct]\r\nAddress=0\r\nSize=16384\r\n"));
             Assert.Contains("|AdditionalLines0=262144=1835008=0[Section:SitCheck]\r\nSaveToFile=\"" + Path.ChangeExtension(ReadPath, "HardwareId") + "\"", r.Scripts);
             Assert.Contains("|AdditionalLines0=0=16384=0[Section:SitStruct]\r\nSaveToFile=\"" + Path.ChangeExtension(ReadPath, "eep") + "\"", r.Scripts);
         }

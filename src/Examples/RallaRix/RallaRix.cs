@@ -123,6 +123,8 @@ namespace RallaRix
             {
                 ((ILogHelper)this.logHelper).PostString(LogStringType.Error, StringTable.StringTable.Resolve(23344) + ex.Message);
                 this.logHelper.PostBytes(this.openFileDialog.FileName, array);
+                _ = MessageBox.Show(StringTable.StringTable.Resolve(23268));
+                return;
             }
             this.currentIndex = 0;
             this.isBusy = false;
