@@ -45,7 +45,7 @@ namespace Mr140Diagnostics
 
 		// Runs the RAM routine at routineAddress: its command, range and the range's expected checksum are
 		// written right behind the routine, then the routine is started by address.
-		private bool jPrytTQD98(IExchangeStorage storage, uint routineAddress, byte command, uint start, uint length, byte check3, byte check2, byte check1, byte check0)
+		private bool RunRamRoutine(IExchangeStorage storage, uint routineAddress, byte command, uint start, uint length, byte check3, byte check2, byte check1, byte check0)
 		{
 			byte[] parameters = new byte[]
 			{
@@ -71,7 +71,7 @@ namespace Mr140Diagnostics
 
 		// Writes the selected blocks of the file: the RAM routine, then per block write requests of at most
 		// maxChunk bytes and the routine's check of the block against its checksum.
-		private bool J5my4T47i8(ref List<IExchangeStorage> exchanges, ArchiveManager manager, string fileName, string section, uint maxChunk, uint maxPatchChunk)
+		private bool AppendWriteRequests(ref List<IExchangeStorage> exchanges, ArchiveManager manager, string fileName, string section, uint maxChunk, uint maxPatchChunk)
 		{
 			BlockModel.RangeList rangeList = null;
 			List<ScriptModels.ResourceIndex.IndexEntry> entries = null;
@@ -123,7 +123,7 @@ namespace Mr140Diagnostics
 							return false;
 						}
 						uint checksum = this.ComputeChecksum(block);
-						bool flag6 = !this.jPrytTQD98(exchangeStorage, this.patchAddress, 226, channelSetting.Offset, channelSetting.Size, (byte)(checksum >> 24), (byte)(checksum >> 16), (byte)(checksum >> 8), (byte)checksum);
+						bool flag6 = !this.RunRamRoutine(exchangeStorage, this.patchAddress, 226, channelSetting.Offset, channelSetting.Size, (byte)(checksum >> 24), (byte)(checksum >> 16), (byte)(checksum >> 8), (byte)checksum);
 						if (flag6)
 						{
 							return false;

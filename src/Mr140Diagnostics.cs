@@ -205,7 +205,7 @@ namespace Mr140Diagnostics
 					}
 					if (isStruct)
 					{
-						bool flag6 = !this.jPrytTQD98(exchangeStorage, this.patchAddress, 225, rangeEntry.Start, rangeEntry.Length, 0, 0, 0, 0);
+						bool flag6 = !this.RunRamRoutine(exchangeStorage, this.patchAddress, 225, rangeEntry.Start, rangeEntry.Length, 0, 0, 0, 0);
 						if (flag6)
 						{
 							return false;
@@ -358,14 +358,14 @@ namespace Mr140Diagnostics
 				{
 					'|'
 				}));
-				bool flag6 = !this.J5my4T47i8(ref exchanges, this.archiveManager, (string)objFileName, "SitCheck", 240u, 240u);
+				bool flag6 = !this.AppendWriteRequests(ref exchanges, this.archiveManager, (string)objFileName, "SitCheck", 240u, 240u);
 				if (flag6)
 				{
 					result = false;
 				}
 				else
 				{
-					bool flag7 = !this.J5my4T47i8(ref exchanges, this.archiveManager, (string)objFileName, "SitStruct", 240u, 240u);
+					bool flag7 = !this.AppendWriteRequests(ref exchanges, this.archiveManager, (string)objFileName, "SitStruct", 240u, 240u);
 					result = !flag7;
 				}
 			}

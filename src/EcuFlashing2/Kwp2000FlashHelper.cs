@@ -189,7 +189,7 @@ namespace EcuFlashing2
 
                     if (ecuType == ECUType.ME7_9_7 || ecuType == ECUType.MSE3_0)
                     {
-                        if (lgZyskQeQ6(response, d) == false)
+                        if (VerifyImage(response, d) == false)
                         {
                             return false;
                         }

@@ -4,7 +4,7 @@ namespace EcuIsoTransfer
     {
         // Write sequence of the selected blocks: the blocks' data from the file, each block erased and
         // written in pieces of at most eraseBlockSize and writeBlockSize bytes, then the ECU is reset.
-        private bool qt1WCI9aG(ref System.Collections.Generic.List<CarExchangeStorageLib.IExchangeStorage> esData, ArchiveStore.ArchiveManager archive, string fileName, string section, uint eraseBlockSize, uint writeBlockSize)
+        private bool AppendWriteBlocks(ref System.Collections.Generic.List<CarExchangeStorageLib.IExchangeStorage> esData, ArchiveStore.ArchiveManager archive, string fileName, string section, uint eraseBlockSize, uint writeBlockSize)
         {
             BlockModel.RangeList rangeList = null;
             System.Collections.Generic.List<ScriptModels.ResourceIndex.IndexEntry> entries = null;

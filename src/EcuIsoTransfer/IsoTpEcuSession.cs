@@ -118,7 +118,7 @@ namespace EcuIsoTransfer
                 return true;
             }
             ((ArchiveStore.ArchiveManager)archiveManager).MarkSelectedFolders(text.Split('|'));
-            return qt1WCI9aG(ref esData, (ArchiveStore.ArchiveManager)archiveManager, (string)fileOrFolder, StringTable.StringTable.Resolve(64), 128u, 256u);
+            return AppendWriteBlocks(ref esData, (ArchiveStore.ArchiveManager)archiveManager, (string)fileOrFolder, StringTable.StringTable.Resolve(64), 128u, 256u);
         }
 
         internal static void InitializeRuntime()
