@@ -218,7 +218,7 @@ namespace EcuProtocol2
                     int index = 0;
                     foreach (ResourceIndex.ChannelSetting setting in entry.Settings.Values)
                     {
-                        settings += string.Format(GetString(9108), index, setting.Offset, setting.Size, setting.Stride);
+                        settings += string.Format(GetString(9108), index, setting.Offset, setting.Size, setting.FileOffset);
                         index++;
                     }
 
@@ -341,7 +341,7 @@ namespace EcuProtocol2
                     foreach (ResourceIndex.ChannelSetting setting in entry.Settings.Values)
                     {
                         if (!m_scriptExchanger.ExportScriptToStorage(scriptBlock, string.Format(GetString(414) + name + GetString(13038),
-                            entry.SourcePath.Replace(GetString(1512), GetString(1518)), setting.Stride, setting.Size, setting.Offset)))
+                            entry.SourcePath.Replace(GetString(1512), GetString(1518)), setting.FileOffset, setting.Size, setting.Offset)))
                         {
                             return false;
                         }

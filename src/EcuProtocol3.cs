@@ -148,7 +148,7 @@ namespace EcuProtocol3
           int index = 0;
           foreach (ResourceIndex.ChannelSetting setting in entry.Settings.Values)
           {
-            script += string.Format(StringTable.StringTable.Resolve(976), (object) index, (object) setting.Offset, (object) setting.Size, (object) setting.Stride);
+            script += string.Format(StringTable.StringTable.Resolve(976), (object) index, (object) setting.Offset, (object) setting.Size, (object) setting.FileOffset);
             ++index;
           }
           if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, script + string.Format(StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(1182), new object[0]) + entry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)) + StringTable.StringTable.Resolve(1526)))
@@ -240,7 +240,7 @@ namespace EcuProtocol3
         {
           foreach (ResourceIndex.ChannelSetting setting in entry.Settings.Values)
           {
-            if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(1960), (object) entry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), (object) setting.Stride, (object) setting.Size, (object) setting.Offset)))
+            if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(1960), (object) entry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), (object) setting.FileOffset, (object) setting.Size, (object) setting.Offset)))
               return false;
           }
         }

@@ -161,7 +161,7 @@ namespace EcuScripts
                     int cnt = 0;
                     foreach (ResourceIndex.ChannelSetting addr in map.Settings.Values)
                     {
-                        cmd_body += String.Format(StringTable.StringTable.Resolve(976), cnt, addr.Offset, addr.Size, addr.Stride);
+                        cmd_body += String.Format(StringTable.StringTable.Resolve(976), cnt, addr.Offset, addr.Size, addr.FileOffset);
                         cnt++;
                     }
                     if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, string.Concat(cmd_body, string.Format(StringTable.StringTable.Resolve(414) + ecu_type + StringTable.StringTable.Resolve(1182), new object[0]), map.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), StringTable.StringTable.Resolve(1526))))
@@ -275,7 +275,7 @@ namespace EcuScripts
                 {
                     foreach (ResourceIndex.ChannelSetting Item in map.Settings.Values)
                     {
-                        if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(414) + ecu_type + StringTable.StringTable.Resolve(1960), map.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), Item.Stride, Item.Size, Item.Offset)))
+                        if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(414) + ecu_type + StringTable.StringTable.Resolve(1960), map.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), Item.FileOffset, Item.Size, Item.Offset)))
                         {
                             return false;
                         }

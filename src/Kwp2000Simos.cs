@@ -168,7 +168,7 @@ namespace Kwp2000Simos
                     int index = 0;
                     foreach (var setting in entry.Settings.Values)
                     {
-                        script = script + string.Format(StringTable.StringTable.Resolve(9108), new object[] { index, setting.Offset, setting.Size, setting.Stride });
+                        script = script + string.Format(StringTable.StringTable.Resolve(9108), new object[] { index, setting.Offset, setting.Size, setting.FileOffset });
                         index++;
                     }
                     if (!machine_state.ExportScriptToStorage(storage, string.Concat(script, string.Format(StringTable.StringTable.Resolve(31126), new object[0]), entry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), StringTable.StringTable.Resolve(7110))))
@@ -244,7 +244,7 @@ namespace Kwp2000Simos
                         if (!machine_state.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(31464), new object[]
                         {
                             entry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)),
-                            setting.Stride,
+                            setting.FileOffset,
                             setting.Size,
                             setting.Offset
                         })))

@@ -111,7 +111,7 @@ namespace Mr140Diagnostics
 							continue;
 						}
 						byte[] block = new byte[channelSetting.Size];
-						Array.Copy(file, (int)channelSetting.Stride, block, 0, (int)channelSetting.Size);
+						Array.Copy(file, (int)channelSetting.FileOffset, block, 0, (int)channelSetting.Size);
 						uint address = channelSetting.Offset;
 						if (isStruct)
 						{

@@ -277,7 +277,7 @@ namespace Mr140Diagnostics
 							num,
 							channelSetting.Offset,
 							channelSetting.Size,
-							channelSetting.Stride
+							channelSetting.FileOffset
 						});
 						num++;
 					}

@@ -14,39 +14,39 @@ namespace ArchiveStore
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void AddEntry(string ECUName)
+		public void AddEntry(string sectionName)
 		{
-			while (!this.indexes.ContainsKey(ECUName))
+			while (!this.indexes.ContainsKey(sectionName))
 			{
-				this.indexes[ECUName] = new ScriptModels.ResourceIndex();
+				this.indexes[sectionName] = new ScriptModels.ResourceIndex();
 				return;
 			}
 			throw new Exception();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public bool Contains(string ECUName)
+		public bool Contains(string sectionName)
 		{
-			return this.indexes.ContainsKey(ECUName);
+			return this.indexes.ContainsKey(sectionName);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void AddFolder(string ECUName, string paramName, string dataname, bool isLibParam, bool isReadOnly, string paramCaption)
+		public void AddFolder(string sectionName, string folderName, string folderCategory, bool isListed, bool isSelected, string fileExtension)
 		{
-			while (this.indexes.Keys.Contains(ECUName))
+			while (this.indexes.Keys.Contains(sectionName))
 			{
-				this.indexes[ECUName].AddEntry(paramName, dataname, isLibParam, isReadOnly, paramCaption);
+				this.indexes[sectionName].AddEntry(folderName, folderCategory, isListed, isSelected, fileExtension);
 				return;
 			}
 			throw new Exception();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void WriteSegment(string ECUName, string paramName, string calibrationName, uint adress, uint length, uint setPoint, bool reload)
+		public void WriteSegment(string sectionName, string folderName, string blockName, uint blockStart, uint length, uint blockFileOffset, bool isActive)
 		{
-			while (this.indexes.Keys.Contains(ECUName))
+			while (this.indexes.Keys.Contains(sectionName))
 			{
-				if (this.indexes[ECUName].TryAddSetting(paramName, calibrationName, adress, length, setPoint, reload, false))
+				if (this.indexes[sectionName].TryAddSetting(folderName, blockName, blockStart, length, blockFileOffset, isActive, false))
 				{
 					return;
 				}
@@ -56,11 +56,11 @@ namespace ArchiveStore
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void WriteBlock(string ECUName, string paramName, string calibrationName, uint adress, uint length, uint setPoint)
+		public void WriteBlock(string sectionName, string folderName, string blockName, uint blockStart, uint length, uint blockFileOffset)
 		{
-			while (this.indexes.Keys.Contains(ECUName))
+			while (this.indexes.Keys.Contains(sectionName))
 			{
-				if (this.indexes[ECUName].TryAddSetting(paramName, calibrationName, adress, length, setPoint, true, false))
+				if (this.indexes[sectionName].TryAddSetting(folderName, blockName, blockStart, length, blockFileOffset, true, false))
 				{
 					return;
 				}
@@ -70,11 +70,11 @@ namespace ArchiveStore
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void WriteBlockVerified(string ECUName, string paramName, string calibrationName, uint adress, uint length, uint setPoint, bool reload)
+		public void WriteBlockVerified(string sectionName, string folderName, string blockName, uint blockStart, uint length, uint blockFileOffset, bool isActive)
 		{
-			while (this.indexes.Keys.Contains(ECUName))
+			while (this.indexes.Keys.Contains(sectionName))
 			{
-				if (this.indexes[ECUName].TryAddSetting(paramName, calibrationName, adress, length, setPoint, reload, true))
+				if (this.indexes[sectionName].TryAddSetting(folderName, blockName, blockStart, length, blockFileOffset, isActive, true))
 				{
 					return;
 				}
@@ -84,11 +84,11 @@ namespace ArchiveStore
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void WriteBlockForced(string ECUName, string paramName, string calibrationName, uint adress, uint length, uint setPoint)
+		public void WriteBlockForced(string sectionName, string folderName, string blockName, uint blockStart, uint length, uint blockFileOffset)
 		{
-			while (this.indexes.Keys.Contains(ECUName))
+			while (this.indexes.Keys.Contains(sectionName))
 			{
-				if (this.indexes[ECUName].TryAddSetting(paramName, calibrationName, adress, length, setPoint, true, true))
+				if (this.indexes[sectionName].TryAddSetting(folderName, blockName, blockStart, length, blockFileOffset, true, true))
 				{
 					return;
 				}
@@ -98,138 +98,138 @@ namespace ArchiveStore
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void GetRange(string ECUName, out uint ecuRangeBegin, out uint ecuRangeLength)
+		public void GetRange(string folderName, out uint rangeStart, out uint rangeLength)
 		{
-			ecuRangeBegin = 0U;
-			ecuRangeLength = 0U;
-			uint num = uint.MaxValue;
-			uint num2 = 0U;
-			foreach (ScriptModels.ResourceIndex ecConfigurator in this.indexes.Values)
+			rangeStart = 0U;
+			rangeLength = 0U;
+			uint lowest = uint.MaxValue;
+			uint highest = 0U;
+			foreach (ScriptModels.ResourceIndex sectionIndex in this.indexes.Values)
 			{
-				if (!ecConfigurator.GetEntries().ContainsKey(ECUName))
+				if (!sectionIndex.GetEntries().ContainsKey(folderName))
 				{
 					continue;
 				}
-				foreach (ScriptModels.ResourceIndex.ChannelSetting value in ecConfigurator.GetEntries()[ECUName].Settings.Values)
+				foreach (ScriptModels.ResourceIndex.ChannelSetting blockSetting in sectionIndex.GetEntries()[folderName].Settings.Values)
 				{
-					if (value.Size == 0U)
+					if (blockSetting.Size == 0U)
 					{
 						continue;
 					}
-					if (value.Offset < num)
+					if (blockSetting.Offset < lowest)
 					{
-						num = value.Offset;
+						lowest = blockSetting.Offset;
 					}
-					uint end = value.Offset + value.Size - 1U;
-					if (end > num2)
+					uint end = blockSetting.Offset + blockSetting.Size - 1U;
+					if (end > highest)
 					{
-						num2 = end;
+						highest = end;
 					}
 				}
 			}
-			if (num2 < num)
+			if (highest < lowest)
 			{
 				throw new Exception();
 			}
-			ecuRangeBegin = num;
-			ecuRangeLength = num2 - num + 1U;
+			rangeStart = lowest;
+			rangeLength = highest - lowest + 1U;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public uint GetRangeLength(string ECUName)
+		public uint GetRangeLength(string folderName)
 		{
-			uint num = 0U;
-			uint result;
-			this.GetRange(ECUName, out result, out num);
-			return num;
+			uint rangeLength = 0U;
+			uint rangeStart;
+			this.GetRange(folderName, out rangeStart, out rangeLength);
+			return rangeLength;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public string[] CollectNames(ref bool hasCategories, ref uint[] cachedIndexes)
+		public string[] CollectNames(ref bool hasCategories, ref uint[] selectedIndexes)
 		{
-			bool flag = false;
-			foreach (ScriptModels.ResourceIndex ecConfigurator in this.indexes.Values)
+			bool anyCategory = false;
+			foreach (ScriptModels.ResourceIndex sectionIndex in this.indexes.Values)
 			{
-				foreach (ScriptModels.ResourceIndex.IndexEntry entry in ecConfigurator.GetEntries().Values.ToArray<ScriptModels.ResourceIndex.IndexEntry>())
+				foreach (ScriptModels.ResourceIndex.IndexEntry entry in sectionIndex.GetEntries().Values.ToArray<ScriptModels.ResourceIndex.IndexEntry>())
 				{
 					if (!string.IsNullOrEmpty(entry.Category))
 					{
-						flag = true;
+						anyCategory = true;
 						break;
 					}
 				}
-				if (flag)
+				if (anyCategory)
 				{
 					break;
 				}
 			}
-			List<string> list = new List<string>();
-			List<uint> list2 = new List<uint>();
-			uint num = 0U;
-			foreach (ScriptModels.ResourceIndex ecConfigurator in this.indexes.Values)
+			List<string> folderNames = new List<string>();
+			List<uint> selectedIndexList = new List<uint>();
+			uint listPosition = 0U;
+			foreach (ScriptModels.ResourceIndex sectionIndex in this.indexes.Values)
 			{
-				foreach (ScriptModels.ResourceIndex.IndexEntry entry in ecConfigurator.GetEntries().Values.ToArray<ScriptModels.ResourceIndex.IndexEntry>())
+				foreach (ScriptModels.ResourceIndex.IndexEntry entry in sectionIndex.GetEntries().Values.ToArray<ScriptModels.ResourceIndex.IndexEntry>())
 				{
-					if (!entry.Exported)
+					if (!entry.Listed)
 					{
 						continue;
 					}
-					list.Add(entry.Name);
+					folderNames.Add(entry.Name);
 					if (string.IsNullOrEmpty(entry.Category))
 					{
-						list.Add("");
+						folderNames.Add("");
 					}
 					else
 					{
-						list.Add(entry.Category);
+						folderNames.Add(entry.Category);
 					}
-					if (entry.Cached)
+					if (entry.Selected)
 					{
-						list2.Add(num);
+						selectedIndexList.Add(listPosition);
 					}
-					num += 1U;
+					listPosition += 1U;
 				}
 			}
-			hasCategories = flag;
-			cachedIndexes = list2.ToArray();
-			return list.ToArray();
+			hasCategories = anyCategory;
+			selectedIndexes = selectedIndexList.ToArray();
+			return folderNames.ToArray();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void ApplyFlags(bool Set, bool scaleModelMode)
+		public void ApplyFlags(bool isListed, bool isSelected)
 		{
 			while (true)
 			{
-				this.ApplyFlagsAll(Set, scaleModelMode, false);
+				this.ApplyFlagsAll(isListed, isSelected, false);
 				return;
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void ApplyFlagsAll(bool Set, bool scaleModelMode, bool applyToSettings)
+		public void ApplyFlagsAll(bool isListed, bool isSelected, bool applyToSettings)
 		{
-			if (scaleModelMode && !Set)
+			if (isSelected && !isListed)
 			{
 				throw new Exception();
 			}
-			foreach (ScriptModels.ResourceIndex ecConfigurator in this.indexes.Values)
+			foreach (ScriptModels.ResourceIndex sectionIndex in this.indexes.Values)
 			{
 				for (int i = 0;
-				i < ecConfigurator.GetEntries().Count;
+				i < sectionIndex.GetEntries().Count;
 				i++)
 				{
-					string text = ecConfigurator.GetEntries().Keys.ToArray<string>()[i];
-					ScriptModels.ResourceIndex.IndexEntry value = ecConfigurator.GetEntries()[text];
-					value.Exported = Set;
-					value.Cached = scaleModelMode;
-					ecConfigurator.GetEntries()[text] = value;
+					string folderName = sectionIndex.GetEntries().Keys.ToArray<string>()[i];
+					ScriptModels.ResourceIndex.IndexEntry folder = sectionIndex.GetEntries()[folderName];
+					folder.Listed = isListed;
+					folder.Selected = isSelected;
+					sectionIndex.GetEntries()[folderName] = folder;
 					if (applyToSettings)
 					{
-						foreach (string key in value.Settings.Keys.ToArray<string>())
+						foreach (string key in folder.Settings.Keys.ToArray<string>())
 						{
-							ScriptModels.ResourceIndex.ChannelSetting value2 = value.Settings[key];
-							value2.IsActive = scaleModelMode;
-							value.Settings[key] = value2;
+							ScriptModels.ResourceIndex.ChannelSetting blockSetting = folder.Settings[key];
+							blockSetting.IsActive = isSelected;
+							folder.Settings[key] = blockSetting;
 						}
 					}
 				}
@@ -237,41 +237,41 @@ namespace ArchiveStore
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void SetFolderFlags(string ECUName, bool Set, bool scaleModelMode)
+		public void SetFolderFlags(string folderName, bool isListed, bool isSelected)
 		{
 			while (true)
 			{
-				this.ApplyFolderFlags(ECUName, Set, scaleModelMode, false);
+				this.ApplyFolderFlags(folderName, isListed, isSelected, false);
 				break;
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void ApplyFolderFlags(string ECUName, bool Set, bool scaleModelMode, bool applyToSettings)
+		public void ApplyFolderFlags(string folderName, bool isListed, bool isSelected, bool applyToSettings)
 		{
-			if (scaleModelMode && !Set)
+			if (isSelected && !isListed)
 			{
 				throw new Exception();
 			}
 			bool found = false;
-			foreach (ScriptModels.ResourceIndex ecConfigurator in this.indexes.Values)
+			foreach (ScriptModels.ResourceIndex sectionIndex in this.indexes.Values)
 			{
-				if (!ecConfigurator.GetEntries().ContainsKey(ECUName))
+				if (!sectionIndex.GetEntries().ContainsKey(folderName))
 				{
 					continue;
 				}
-				ScriptModels.ResourceIndex.IndexEntry value = ecConfigurator.GetEntries()[ECUName];
-				value.Exported = Set;
-				value.Cached = scaleModelMode;
-				ecConfigurator.GetEntries()[ECUName] = value;
+				ScriptModels.ResourceIndex.IndexEntry folder = sectionIndex.GetEntries()[folderName];
+				folder.Listed = isListed;
+				folder.Selected = isSelected;
+				sectionIndex.GetEntries()[folderName] = folder;
 				found = true;
 				if (applyToSettings)
 				{
-					foreach (string key in value.Settings.Keys.ToArray<string>())
+					foreach (string key in folder.Settings.Keys.ToArray<string>())
 					{
-						ScriptModels.ResourceIndex.ChannelSetting value2 = value.Settings[key];
-						value2.IsActive = scaleModelMode;
-						value.Settings[key] = value2;
+						ScriptModels.ResourceIndex.ChannelSetting blockSetting = folder.Settings[key];
+						blockSetting.IsActive = isSelected;
+						folder.Settings[key] = blockSetting;
 					}
 				}
 			}
@@ -282,21 +282,21 @@ namespace ArchiveStore
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void ApplyPatch(string ECUName, string ECUGroup, byte[] ecuData, byte fillValue, bool restrictAddresses, bool scaleModelMode)
+		public void ApplyPatch(string sectionName, string folderName, byte[] ecuData, byte fillValue, bool restrictAddresses, bool isSelected)
 		{
-			if (!this.indexes.Keys.Contains(ECUName))
+			if (!this.indexes.Keys.Contains(sectionName))
 			{
 				throw new Exception();
 			}
-			ScriptModels.ResourceIndex.IndexEntry[] entries = this.indexes[ECUName].GetEntries().Values.ToArray<ScriptModels.ResourceIndex.IndexEntry>();
+			ScriptModels.ResourceIndex.IndexEntry[] entries = this.indexes[sectionName].GetEntries().Values.ToArray<ScriptModels.ResourceIndex.IndexEntry>();
 			for (int i = 0; i < entries.Length; i++)
 			{
 				ScriptModels.ResourceIndex.IndexEntry entry = entries[i];
-				if (!string.IsNullOrEmpty(ECUGroup) && ECUGroup != entry.Name)
+				if (!string.IsNullOrEmpty(folderName) && folderName != entry.Name)
 				{
 					continue;
 				}
-				List<string> list = new List<string>();
+				List<string> usedRecords = new List<string>();
 				bool allUsed = true;
 				foreach (string key in entry.Settings.Keys.ToArray<string>())
 				{
@@ -305,17 +305,17 @@ namespace ArchiveStore
 					{
 						continue;
 					}
-					if (ecuData.Length < setting.Stride + setting.Size)
+					if (ecuData.Length < setting.FileOffset + setting.Size)
 					{
 						continue;
 					}
 					bool differs = false;
 					for (uint num = 0U; num < setting.Size; num++)
 					{
-						if (fillValue != ecuData[setting.Stride + num])
+						if (fillValue != ecuData[setting.FileOffset + num])
 						{
 							differs = true;
-							list.Add(key);
+							usedRecords.Add(key);
 							break;
 						}
 					}
@@ -324,15 +324,14 @@ namespace ArchiveStore
 						allUsed = false;
 					}
 				}
-				if (!allUsed && (restrictAddresses || list.Count == 0))
+				if (!allUsed && (restrictAddresses || usedRecords.Count == 0))
 				{
 					continue;
 				}
-				ScriptModels.ResourceIndex.IndexEntry value = entry;
-				value.Exported = true;
-				value.Cached = scaleModelMode;
-				this.indexes[ECUName].GetEntries()[entry.Name] = value;
-				foreach (string key in list)
+				entry.Listed = true;
+				entry.Selected = isSelected;
+				this.indexes[sectionName].GetEntries()[entry.Name] = entry;
+				foreach (string key in usedRecords)
 				{
 					ScriptModels.ResourceIndex.ChannelSetting setting = entry.Settings[key];
 					setting.IsActive = true;
@@ -342,97 +341,93 @@ namespace ArchiveStore
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void SetRecordOffset(string ECUName, string ECUGroup, uint RAMLength)
+		public void SetRecordOffset(string folderName, string blockName, uint blockFileOffset)
 		{
-			bool flag = false;
+			bool found = false;
 			using (Dictionary<string, ScriptModels.ResourceIndex>.ValueCollection.Enumerator enumerator = this.indexes.Values.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
-					ScriptModels.ResourceIndex ecConfigurator = enumerator.Current;
-					bool flag2 = ecConfigurator.GetEntries().ContainsKey(ECUName);
-					if (flag2)
+					ScriptModels.ResourceIndex sectionIndex = enumerator.Current;
+					if (sectionIndex.GetEntries().ContainsKey(folderName))
 					{
-						ScriptModels.ResourceIndex.IndexEntry value = ecConfigurator.GetEntries()[ECUName];
-						bool flag3 = value.Settings.ContainsKey(ECUGroup);
-						if (flag3)
+						ScriptModels.ResourceIndex.IndexEntry folder = sectionIndex.GetEntries()[folderName];
+						if (folder.Settings.ContainsKey(blockName))
 						{
-							ScriptModels.ResourceIndex.ChannelSetting value2 = value.Settings[ECUGroup];
-							value2.Stride = RAMLength;
-							value.Settings[ECUGroup] = value2;
-							flag = true;
+							ScriptModels.ResourceIndex.ChannelSetting blockSetting = folder.Settings[blockName];
+							blockSetting.FileOffset = blockFileOffset;
+							folder.Settings[blockName] = blockSetting;
+							found = true;
 						}
 					}
 				}
 			}
-			while (!flag)
+			while (!found)
 			{
 				throw new Exception();
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void SetRecordFlag(string ECUName, string ECUGroup, bool restrictAddresses)
+		public void SetRecordFlag(string folderName, string blockName, bool isActive)
 		{
-			bool flag = false;
+			bool found = false;
 			using (Dictionary<string, ScriptModels.ResourceIndex>.ValueCollection.Enumerator enumerator = this.indexes.Values.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
-					ScriptModels.ResourceIndex ecConfigurator = enumerator.Current;
-					bool flag2 = ecConfigurator.GetEntries().ContainsKey(ECUName);
-					if (flag2)
+					ScriptModels.ResourceIndex sectionIndex = enumerator.Current;
+					if (sectionIndex.GetEntries().ContainsKey(folderName))
 					{
-						ScriptModels.ResourceIndex.IndexEntry value = ecConfigurator.GetEntries()[ECUName];
-						bool flag3 = value.Settings.ContainsKey(ECUGroup);
-						if (flag3)
+						ScriptModels.ResourceIndex.IndexEntry folder = sectionIndex.GetEntries()[folderName];
+						if (folder.Settings.ContainsKey(blockName))
 						{
-							ScriptModels.ResourceIndex.ChannelSetting value2 = value.Settings[ECUGroup];
-							value2.IsActive = restrictAddresses;
-							value.Settings[ECUGroup] = value2;
-							flag = true;
+							ScriptModels.ResourceIndex.ChannelSetting blockSetting = folder.Settings[blockName];
+							blockSetting.IsActive = isActive;
+							folder.Settings[blockName] = blockSetting;
+							found = true;
 						}
 					}
 				}
 			}
-			while (!flag)
+			while (!found)
 			{
 				throw new Exception();
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void MarkSelectedFolders(string[] useAddresses)
+		public void MarkSelectedFolders(string[] selectedFolders)
 		{
-			foreach (ScriptModels.ResourceIndex ecConfigurator in this.indexes.Values)
+			foreach (ScriptModels.ResourceIndex sectionIndex in this.indexes.Values)
 			{
 				for (int i = 0;
-				i < ecConfigurator.GetEntries().Count;
+				i < sectionIndex.GetEntries().Count;
 				i++)
 				{
-					string key = ecConfigurator.GetEntries().Keys.ToArray<string>()[i];
-					ScriptModels.ResourceIndex.IndexEntry value = ecConfigurator.GetEntries()[key];
-					bool selected = Enumerable.Contains<string>(useAddresses, key);
-					if (selected && !value.Exported)
+					string folderName = sectionIndex.GetEntries().Keys.ToArray<string>()[i];
+					ScriptModels.ResourceIndex.IndexEntry folder = sectionIndex.GetEntries()[folderName];
+					bool selected = Enumerable.Contains<string>(selectedFolders, folderName);
+					if (selected && !folder.Listed)
 					{
 						throw new Exception();
 					}
-					value.Cached = selected;
-					ecConfigurator.GetEntries()[key] = value;
+					folder.Selected = selected;
+					sectionIndex.GetEntries()[folderName] = folder;
 				}
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void LookupRecords(string ECUName, string ECUGroup, out BlockModel.RangeList ranges, out List<ScriptModels.ResourceIndex.IndexEntry> calibrSet)
+		public void LookupRecords(string sectionName, string filePath, out BlockModel.RangeList ranges, out List<ScriptModels.ResourceIndex.IndexEntry> entries)
 		{
-			if (!this.indexes.Keys.Contains(ECUName))
+			if (!this.indexes.Keys.Contains(sectionName))
 			{
 				ranges = new BlockModel.RangeList();
-				calibrSet = new List<ScriptModels.ResourceIndex.IndexEntry>();
+				entries = new List<ScriptModels.ResourceIndex.IndexEntry>();
 				return;
 			}
-			this.indexes[ECUName].FindMatches(ECUGroup, out ranges, out calibrSet);
+			this.indexes[sectionName].FindMatches(filePath, out ranges, out entries);
 		}
 
 		private Dictionary<string, ScriptModels.ResourceIndex> indexes;

@@ -30,7 +30,7 @@ namespace EcuIsoTransfer
                 {
                     foreach (ScriptModels.ResourceIndex.ChannelSetting setting in entry.Settings.Values)
                     {
-                        if (!loader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(414) + section + StringTable.StringTable.Resolve(1960), entry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), setting.Stride, setting.Size, setting.Offset)))
+                        if (!loader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(414) + section + StringTable.StringTable.Resolve(1960), entry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), setting.FileOffset, setting.Size, setting.Offset)))
                         {
                             return false;
                         }

@@ -183,7 +183,7 @@ namespace EcuProtocol5
 				{
 					foreach (ScriptModels.ResourceIndex.ChannelSetting setting in entry.Settings.Values)
 					{
-						if (!scriptLoader.ExportScriptToStorage(exchangeStorage, string.Format(LookupString(414) + target + LookupString(1960), entry.SourcePath.Replace(LookupString(1512), LookupString(1518)), setting.Stride, setting.Size, setting.Offset)))
+						if (!scriptLoader.ExportScriptToStorage(exchangeStorage, string.Format(LookupString(414) + target + LookupString(1960), entry.SourcePath.Replace(LookupString(1512), LookupString(1518)), setting.FileOffset, setting.Size, setting.Offset)))
 						{
 							return false;
 						}

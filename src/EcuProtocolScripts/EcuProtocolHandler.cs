@@ -311,7 +311,7 @@ namespace EcuProtocolScripts
 						args[0] = index;
 						args[1] = setting.Offset;
 						args[2] = setting.Size;
-						args[3] = setting.Stride;
+						args[3] = setting.FileOffset;
 						command = command + (string)FormatWithArgs(LookupString(9108), args);
 						index++;
 					}
@@ -435,7 +435,7 @@ namespace EcuProtocolScripts
 						string format = string.Concat((string)LookupString(414), target, (string)LookupString(1960));
 						object[] args = new object[4];
 						args[0] = ReplaceString(entry.SourcePath, LookupString(1512), LookupString(1518));
-						args[1] = setting.Stride;
+						args[1] = setting.FileOffset;
 						args[2] = setting.Size;
 						args[3] = setting.Offset;
 						if (!CheckStorage(scriptLoader, exchangeStorage, FormatWithArgs(format, args)))

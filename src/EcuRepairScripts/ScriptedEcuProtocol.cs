@@ -268,7 +268,7 @@ namespace EcuRepairScripts
                     int index = 0;
                     foreach (ResourceIndex.ChannelSetting setting in entry.Settings.Values)
                     {
-                        text += string.Format(LookupString(9108), index, setting.Offset, setting.Size, setting.Stride);
+                        text += string.Format(LookupString(9108), index, setting.Offset, setting.Size, setting.FileOffset);
                         index++;
                     }
 
@@ -395,7 +395,7 @@ namespace EcuRepairScripts
                         if (!scriptLoader.ExportScriptToStorage(storage,
                                 string.Format(string.Concat(LookupString(414), section, LookupString(1960)),
                                     entry.SourcePath.Replace(LookupString(1512), LookupString(1518)),
-                                    setting.Stride, setting.Size, setting.Offset)))
+                                    setting.FileOffset, setting.Size, setting.Offset)))
                         {
                             return false;
                         }

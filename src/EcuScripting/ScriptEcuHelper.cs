@@ -231,7 +231,7 @@ namespace EcuScripting
 
                     foreach (ChannelSetting setting in entry.Settings.Values)
                     {
-                        settings = settings + string.Format(Strings.Resolve(9108), new object[] { index, setting.Offset, setting.Size, setting.Stride });
+                        settings = settings + string.Format(Strings.Resolve(9108), new object[] { index, setting.Offset, setting.Size, setting.FileOffset });
                         index++;
                     }
 
@@ -367,7 +367,7 @@ namespace EcuScripting
                     {
                         string source = entry.SourcePath.Replace(Strings.Resolve(1512), Strings.Resolve(1518));
 
-                        if (!scriptLoader.ExportScriptToStorage(storage, string.Format(Strings.Resolve(414) + key + Strings.Resolve(1960), new object[] { source, setting.Stride, setting.Size, setting.Offset })))
+                        if (!scriptLoader.ExportScriptToStorage(storage, string.Format(Strings.Resolve(414) + key + Strings.Resolve(1960), new object[] { source, setting.FileOffset, setting.Size, setting.Offset })))
                         {
                             return false;
                         }

@@ -196,7 +196,7 @@ namespace Iso15765Protocol
                 int channel = 0;
                 foreach (ResourceIndex.ChannelSetting setting in entry.Settings.Values)
                 {
-                    script = script + string.Format(StringTable.StringTable.Resolve(976), channel, setting.Offset, setting.Size, setting.Stride);
+                    script = script + string.Format(StringTable.StringTable.Resolve(976), channel, setting.Offset, setting.Size, setting.FileOffset);
                     channel++;
                 }
                 if (!scriptLoader.ExportScriptToStorage(storage, script + string.Format(StringTable.StringTable.Resolve(414) + file + StringTable.StringTable.Resolve(1182)) + entry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)) + StringTable.StringTable.Resolve(1526)))
@@ -276,7 +276,7 @@ namespace Iso15765Protocol
                 {
                     foreach (ResourceIndex.ChannelSetting setting in entry.Settings.Values)
                     {
-                        if (!scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(414) + file + StringTable.StringTable.Resolve(1960), entry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), setting.Stride, setting.Size, setting.Offset)))
+                        if (!scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(414) + file + StringTable.StringTable.Resolve(1960), entry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), setting.FileOffset, setting.Size, setting.Offset)))
                         {
                             return false;
                         }

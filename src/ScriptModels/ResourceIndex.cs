@@ -13,7 +13,7 @@ namespace ScriptModels
             public bool IsActive;
             public UInt32 Offset;
             public UInt32 Size;
-            public UInt32 Stride;
+            public UInt32 FileOffset;
             public Boolean Flag;
         }
 
@@ -21,8 +21,8 @@ namespace ScriptModels
         {
             public string Name;
             public string Category;
-            public Boolean Exported;
-            public Boolean Cached;
+            public Boolean Listed;
+            public Boolean Selected;
             public Dictionary<string, ChannelSetting> Settings;
             public string SourcePath;
             public string TargetPath, Extension;
@@ -34,7 +34,7 @@ namespace ScriptModels
 
         public ResourceIndex() { entries = new Dictionary<string, IndexEntry>(); }
 
-        public void AddEntry(string name, string category, Boolean exported, Boolean cached, string extension)
+        public void AddEntry(string name, string category, Boolean listed, Boolean selected, string extension)
         {
             if (entries.ContainsKey(name))
             {
@@ -43,8 +43,8 @@ namespace ScriptModels
             IndexEntry entry = new IndexEntry();
             entry.Name = name;
             entry.Category = category;
-            entry.Exported = exported;
-            entry.Cached = cached;
+            entry.Listed = listed;
+            entry.Selected = selected;
             entry.Settings = new Dictionary<string, ChannelSetting>();
             entry.SourcePath = null;
             entry.TargetPath = null;
@@ -52,7 +52,7 @@ namespace ScriptModels
             entries.Add(name, entry);
         }
 
-        public Boolean TryAddSetting(string name, string key, UInt32 offset, UInt32 size, UInt32 stride, Boolean isActive, Boolean flag)
+        public Boolean TryAddSetting(string name, string key, UInt32 offset, UInt32 size, UInt32 fileOffset, Boolean isActive, Boolean flag)
         {
             if (!entries.ContainsKey(name))
             {
@@ -65,7 +65,7 @@ namespace ScriptModels
             ChannelSetting setting = new ChannelSetting();
             setting.Offset = offset;
             setting.Size = size;
-            setting.Stride = stride;
+            setting.FileOffset = fileOffset;
             setting.IsActive = isActive;
             setting.Flag = flag;
             entries[name].Settings.Add(key, setting);
@@ -79,11 +79,11 @@ namespace ScriptModels
             var allEntries = entries.Values.ToArray();
             for (int i = 0; i < allEntries.Length; i++)
             {
-                if (!allEntries[i].Cached)
+                if (!allEntries[i].Selected)
                 {
                     continue;
                 }
-                if (!allEntries[i].Exported)
+                if (!allEntries[i].Listed)
                 {
                     throw new Exception();
                 }

@@ -156,7 +156,7 @@ namespace SiriusEcu
                     int index = 0;
                     foreach (ResourceIndex.ChannelSetting setting in entry.Settings.Values)
                     {
-                        script += string.Format(LookupString(9108), index, setting.Offset, setting.Size, setting.Stride);
+                        script += string.Format(LookupString(9108), index, setting.Offset, setting.Size, setting.FileOffset);
                         index++;
                     }
 
@@ -263,7 +263,7 @@ namespace SiriusEcu
                     {
                         string command = string.Format(LookupString(414) + prefix + LookupString(1960),
                             entry.SourcePath.Replace(LookupString(1512), LookupString(1518)),
-                            setting.Stride,
+                            setting.FileOffset,
                             setting.Size,
                             setting.Offset);
                         if (!scriptLoader.ExportScriptToStorage(storage, command))

@@ -175,7 +175,7 @@ namespace RallaRix.Tests
         {
             ECUHelper h = Connect(type, e);
             Support.Field<ArchiveManager>(h, field).LookupRecords("Flash", ReadPath, out _, out var entries);
-            Assert.Equal(layout, string.Join(" ", entries.Single(x => x.Name == "Flash").Settings.Select(s => s.Key + "=" + s.Value.Offset.ToString("X") + "+" + s.Value.Size.ToString("X") + "@" + s.Value.Stride.ToString("X"))));
+            Assert.Equal(layout, string.Join(" ", entries.Single(x => x.Name == "Flash").Settings.Select(s => s.Key + "=" + s.Value.Offset.ToString("X") + "+" + s.Value.Size.ToString("X") + "@" + s.Value.FileOffset.ToString("X"))));
             IProtocol protocol = (IProtocol)Support.Field<ICarAPI>(h, "api").protocolManager.Protocol;
             Assert.Equal(size, ((IResponseParameter)protocol.Parameters.ParametersList.ItemByName(parameter)).value);
         }

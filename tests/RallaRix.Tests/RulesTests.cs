@@ -134,7 +134,7 @@ namespace RallaRix.Tests
             archive.SetRecordOffset("Program", "Main", 0x40);
             archive.LookupRecords("Flash", "f.bin", out RangeList ranges, out List<ResourceIndex.IndexEntry> entries);
             Assert.Equal("2000+200", Ranges(ranges));
-            Assert.Equal(0x40u, Assert.Single(entries).Settings["Main"].Stride);
+            Assert.Equal(0x40u, Assert.Single(entries).Settings["Main"].FileOffset);
         }
 
         [Fact]

@@ -102,7 +102,7 @@ namespace RallaRix.Tests
         // The archive's folders in order: "name: key=start+size@fileOffset, ..." joined by " | ".
         static string Layout(ECUHelper h) =>
             string.Join(" | ", Field<Dictionary<string, ResourceIndex>>(Field<ArchiveManager>(h, "archive"), "indexes").Values.SelectMany(i => i.GetEntries().Values)
-                .Select(e => e.Name + ": " + string.Join(", ", e.Settings.Select(s => $"{s.Key}={s.Value.Offset:X}+{s.Value.Size:X}@{s.Value.Stride:X}"))));
+                .Select(e => e.Name + ": " + string.Join(", ", e.Settings.Select(s => $"{s.Key}={s.Value.Offset:X}+{s.Value.Size:X}@{s.Value.FileOffset:X}"))));
 
         static string Norm(List<string> scripts, string path, int[] ids)
         {
