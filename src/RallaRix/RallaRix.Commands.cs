@@ -10,7 +10,7 @@ namespace RallaRix
 {
     public partial class RallaRix : Form
     {
-        private void ConnectAndVerify(bool success)
+        private void OnSequenceFinished(bool success)
         {
             if (success)
             {
@@ -28,7 +28,7 @@ namespace RallaRix
                     this.isBusy = false;
                     this.countLabel.Text = "";
                     this.stopwatch.Stop();
-                    this.pollTimer.Enabled = false;
+                    this.elapsedTimer.Enabled = false;
                     this.StopTiming();
                     _ = MessageBox.Show(StringTable.StringTable.Resolve(23070));
                     return;
@@ -67,22 +67,21 @@ namespace RallaRix
         private void StopTiming()
         {
             this.stopwatch.Stop();
-            this.pollTimer.Enabled = false;
+            this.elapsedTimer.Enabled = false;
         }
-        private void SaveLogFile(object sender, EventArgs e)
+        private void ReadButtonClick(object sender, EventArgs e)
         {
             if (this.ecuHelper == null)
             {
                 _ = MessageBox.Show(StringTable.StringTable.Resolve(23126), StringTable.StringTable.Resolve(7270));
                 return;
             }
-            SaveFileDialog sfd = this.saveFileDialog;
-            sfd.Title = string.Concat(this.deviceComboBox.SelectedItem, StringTable.StringTable.Resolve(23206), DateTime.Now.ToString(StringTable.StringTable.Resolve(23212)));
-            if (DialogResult.OK != sfd.ShowDialog())
+            this.saveFileDialog.Title = string.Concat(this.deviceComboBox.SelectedItem, StringTable.StringTable.Resolve(23206), DateTime.Now.ToString(StringTable.StringTable.Resolve(23212)));
+            if (DialogResult.OK != this.saveFileDialog.ShowDialog())
             {
                 return;
             }
-            ((ILogHelper)this.logHelper).PostString(LogStringType.Info, this.deviceComboBox.SelectedItem.ToString() + StringTable.StringTable.Resolve(23246) + this.saveFileDialog.FileName);
+            this.logHelper.PostString(LogStringType.Info, this.deviceComboBox.SelectedItem.ToString() + StringTable.StringTable.Resolve(23246) + this.saveFileDialog.FileName);
             List<IExchangeStorage> storages = new List<IExchangeStorage>();
             if (this.ecuHelper.GenerateReadSequence(ref storages, this.saveFileDialog.FileName))
             {
@@ -95,7 +94,7 @@ namespace RallaRix
                 _ = MessageBox.Show(StringTable.StringTable.Resolve(23268));
             }
         }
-        private void OpenAndLoadFile(object sender, EventArgs e)
+        private void WriteButtonClick(object sender, EventArgs e)
         {
             if (this.ecuHelper == null)
             {
@@ -106,14 +105,14 @@ namespace RallaRix
             {
                 return;
             }
-            ((ILogHelper)this.logHelper).PostString(LogStringType.Info, this.deviceComboBox.SelectedItem.ToString() + StringTable.StringTable.Resolve(23316) + this.openFileDialog.FileName);
+            this.logHelper.PostString(LogStringType.Info, this.deviceComboBox.SelectedItem.ToString() + StringTable.StringTable.Resolve(23316) + this.openFileDialog.FileName);
             BinaryReader binaryReader = new BinaryReader(File.OpenRead(this.openFileDialog.FileName), new ASCIIEncoding());
-            byte[] array = binaryReader.ReadBytes((int)binaryReader.BaseStream.Length);
+            byte[] fileData = binaryReader.ReadBytes((int)binaryReader.BaseStream.Length);
             binaryReader.Close();
             List<IExchangeStorage> storages = new List<IExchangeStorage>();
             try
             {
-                if (!this.ecuHelper.GenerateWriteSequence(ref storages, array, this.openFileDialog.FileName))
+                if (!this.ecuHelper.GenerateWriteSequence(ref storages, fileData, this.openFileDialog.FileName))
                 {
                     _ = MessageBox.Show(StringTable.StringTable.Resolve(23268));
                     return;
@@ -121,8 +120,8 @@ namespace RallaRix
             }
             catch (Exception ex)
             {
-                ((ILogHelper)this.logHelper).PostString(LogStringType.Error, StringTable.StringTable.Resolve(23344) + ex.Message);
-                this.logHelper.PostBytes(this.openFileDialog.FileName, array);
+                this.logHelper.PostString(LogStringType.Error, StringTable.StringTable.Resolve(23344) + ex.Message);
+                this.logHelper.PostBytes(this.openFileDialog.FileName, fileData);
                 _ = MessageBox.Show(StringTable.StringTable.Resolve(23268));
                 return;
             }
@@ -130,14 +129,14 @@ namespace RallaRix
             this.isBusy = false;
             this.exchangeStorages = storages;
         }
-        private void LoadUtilities(object sender, EventArgs e)
+        private void UtilitiesButtonClick(object sender, EventArgs e)
         {
             if (this.ecuHelper == null)
             {
                 _ = MessageBox.Show(StringTable.StringTable.Resolve(23126), StringTable.StringTable.Resolve(7270));
                 return;
             }
-            ((ILogHelper)this.logHelper).PostString(LogStringType.Info, this.deviceComboBox.SelectedItem.ToString() + StringTable.StringTable.Resolve(23410));
+            this.logHelper.PostString(LogStringType.Info, this.deviceComboBox.SelectedItem.ToString() + StringTable.StringTable.Resolve(23410));
             List<IExchangeStorage> storages = new List<IExchangeStorage>();
             if (!this.ecuHelper.GenerateUtilitiesSequence(ref storages, null))
             {
@@ -163,11 +162,11 @@ namespace RallaRix
             }
             domDocument.save(fileName);
         }
-        private void OnCheckBoxChanged(object sender, EventArgs e)
+        private void OnTopMostChanged(object sender, EventArgs e)
         {
             this.TopMost = ((CheckBox)sender).Checked;
         }
-        private void OnLinkLabelClicked(object sender, LinkLabelLinkClickedEventArgs e)
+        private void OnServiceLinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             if (e.Button == MouseButtons.Right)
             {

@@ -40,16 +40,16 @@ namespace RallaRix
         // Инициализация устройства
         private bool InitDevice(ECUHelper.ECUType e)
         {
-            DiscoAPILib.IDevice measureUnit = new CoDiscoAPIClass();
+            DiscoAPILib.IDevice device = new CoDiscoAPIClass();
             string adapter = LookupString(21642);
             string reserveAdapter = StringTable.StringTable.Resolve(21656);
             string appData = LookupString(21670);
 
-            if (measureUnit.InitEx(ref adapter, ref appData, DiscoAPILib.DeviceOpenMode.dmOBD1, DiscoAPILib.DeviceUpdateMode.dmNoUpdate)
-                || measureUnit.InitEx(ref reserveAdapter, ref appData, DiscoAPILib.DeviceOpenMode.dmOBD1, DiscoAPILib.DeviceUpdateMode.dmNoUpdate))
+            if (device.InitEx(ref adapter, ref appData, DiscoAPILib.DeviceOpenMode.dmOBD1, DiscoAPILib.DeviceUpdateMode.dmNoUpdate)
+                || device.InitEx(ref reserveAdapter, ref appData, DiscoAPILib.DeviceOpenMode.dmOBD1, DiscoAPILib.DeviceUpdateMode.dmNoUpdate))
             {
-                byte[] serial = (byte[])measureUnit.GetSerialNumber();
-                measureUnit.Close();
+                byte[] serial = (byte[])device.GetSerialNumber();
+                device.Close();
 
                 CoSenselockUtilityClass senselock = new CoSenselockUtilityClass();
                 try
@@ -218,55 +218,43 @@ namespace RallaRix
             for (int i = 0; i < keys.Length; i++)
             {
                 int key = keys[i];
-                CacheEntry parameterData = entryCache[key];
-                ((IResponseParameter)parameterData.Parameter).RemoveListener(LookupString(22462));
-                parameterData.Owner = null;
-                entryCache[key] = parameterData;
+                CacheEntry entry = entryCache[key];
+                entry.Parameter.RemoveListener(LookupString(22462));
+                entry.Value = null;
+                entryCache[key] = entry;
             }
             SetElementValue("");
         }
 
-        private void ExportParameters()
+        private void ShowParameters()
         {
-            string defVal = LookupString(22472);
+            string parametersText = LookupString(22472);
             CacheEntry[] parameters = entryCache.Values.ToArray();
 
             for (int d = 0; d < parameters.Length; d++)
             {
-                CacheEntry parameterData2 = parameters[d];
-                if (parameterData2.Owner == null)
+                CacheEntry entry = parameters[d];
+                if (entry.Value == null)
                 {
                     continue;
                 }
 
-                if (parameterData2.Parameter.IsActive)
+                if (entry.Parameter.IsActive)
                 {
-                    ((IResponseParameter)parameterData2.Parameter).RemoveListener(LookupString(22462));
+                    entry.Parameter.RemoveListener(LookupString(22462));
                 }
 
-                string valueHex = parameterData2.Owner.ToString();
-                if (valueHex.IndexOf(LookupString(22512)) == 0)
+                string valueText = entry.Value.ToString();
+                if (valueText.IndexOf(LookupString(22512)) == 0)
                 {
-                    object[] args = new object[4];
-                    args[0] = Convert.ToInt32(valueHex.Substring(2), 16);
-                    args[1] = LookupString(22520);
-                    args[2] = valueHex;
-                    args[3] = LookupString(22528);
-                    valueHex = string.Concat(args);
+                    valueText = string.Concat(Convert.ToInt32(valueText.Substring(2), 16), LookupString(22520), valueText, LookupString(22528));
                 }
 
-                string[] val = new string[6];
-                val[0] = defVal;
-                val[1] = LookupString(22534);
-                val[2] = ((IResponseParameter)parameterData2.Parameter).Abbreviation;
-                val[3] = LookupString(22554);
-                val[4] = valueHex;
-                val[5] = LookupString(22576);
-                defVal = string.Concat(val);
+                parametersText = string.Concat(parametersText, LookupString(22534), entry.Parameter.Abbreviation, LookupString(22554), valueText, LookupString(22576));
             }
 
-            defVal += LookupString(22600);
-            SetElementValue(defVal);
+            parametersText += LookupString(22600);
+            SetElementValue(parametersText);
         }
     }
 }

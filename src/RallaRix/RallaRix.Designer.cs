@@ -14,11 +14,11 @@ namespace RallaRix
         private Label statusLabel;
         private Label countLabel;
         private Label elapsedLabel;
-        private LinkLabel statusLink;
+        private LinkLabel infoLink;
         private LinkLabel serviceLink;
         private CheckBox topMostCheckBox;
         private WebBrowser browser;
-        private Timer pollTimer;
+        private Timer elapsedTimer;
         private SaveFileDialog saveFileDialog;
         private OpenFileDialog openFileDialog;
 
@@ -34,11 +34,11 @@ namespace RallaRix
             this.statusLabel = new Label();
             this.countLabel = new Label();
             this.elapsedLabel = new Label();
-            this.statusLink = new LinkLabel();
+            this.infoLink = new LinkLabel();
             this.serviceLink = new LinkLabel();
             this.topMostCheckBox = new CheckBox();
             this.browser = new WebBrowser();
-            this.pollTimer = new Timer(this.components);
+            this.elapsedTimer = new Timer(this.components);
             this.saveFileDialog = new SaveFileDialog();
             this.openFileDialog = new OpenFileDialog();
             this.SuspendLayout();
@@ -54,7 +54,7 @@ namespace RallaRix
             this.deviceComboBox.TabIndex = 0;
             this.deviceComboBox.DrawItem += new DrawItemEventHandler(this.OnDeviceComboBoxDrawItem);
             this.deviceComboBox.SelectedIndexChanged += new System.EventHandler(this.OnDeviceSelected);
-            this.deviceComboBox.DropDownClosed += new System.EventHandler(this.RunOnUiThread);
+            this.deviceComboBox.DropDownClosed += new System.EventHandler(this.OnDeviceDropDownClosed);
             this.deviceComboBox.KeyPress += new KeyPressEventHandler(this.OnDeviceKeyPress);
             //
             // connectButton
@@ -75,7 +75,7 @@ namespace RallaRix
             this.readButton.Size = new System.Drawing.Size(64, 23);
             this.readButton.TabIndex = 2;
             this.readButton.Text = "Read";
-            this.readButton.Click += new System.EventHandler(this.SaveLogFile);
+            this.readButton.Click += new System.EventHandler(this.ReadButtonClick);
             //
             // writeButton
             //
@@ -85,7 +85,7 @@ namespace RallaRix
             this.writeButton.Size = new System.Drawing.Size(64, 23);
             this.writeButton.TabIndex = 3;
             this.writeButton.Text = "Write";
-            this.writeButton.Click += new System.EventHandler(this.OpenAndLoadFile);
+            this.writeButton.Click += new System.EventHandler(this.WriteButtonClick);
             //
             // utilitiesButton
             //
@@ -95,7 +95,7 @@ namespace RallaRix
             this.utilitiesButton.Size = new System.Drawing.Size(64, 23);
             this.utilitiesButton.TabIndex = 4;
             this.utilitiesButton.Text = "Utilities";
-            this.utilitiesButton.Click += new System.EventHandler(this.LoadUtilities);
+            this.utilitiesButton.Click += new System.EventHandler(this.UtilitiesButtonClick);
             //
             // progressBar
             //
@@ -122,13 +122,13 @@ namespace RallaRix
             this.elapsedLabel.Size = new System.Drawing.Size(56, 16);
             this.elapsedLabel.TextAlign = System.Drawing.ContentAlignment.TopRight;
             //
-            // statusLink
+            // infoLink
             //
-            this.statusLink.Location = new System.Drawing.Point(8, 98);
-            this.statusLink.Name = "statusLink";
-            this.statusLink.Size = new System.Drawing.Size(84, 16);
-            this.statusLink.TabIndex = 5;
-            this.statusLink.LinkClicked += new LinkLabelLinkClickedEventHandler(this.OnStatusLinkClicked);
+            this.infoLink.Location = new System.Drawing.Point(8, 98);
+            this.infoLink.Name = "infoLink";
+            this.infoLink.Size = new System.Drawing.Size(84, 16);
+            this.infoLink.TabIndex = 5;
+            this.infoLink.LinkClicked += new LinkLabelLinkClickedEventHandler(this.OnInfoLinkClicked);
             //
             // serviceLink
             //
@@ -137,7 +137,7 @@ namespace RallaRix
             this.serviceLink.Size = new System.Drawing.Size(56, 16);
             this.serviceLink.TabIndex = 6;
             this.serviceLink.Text = "Service";
-            this.serviceLink.LinkClicked += new LinkLabelLinkClickedEventHandler(this.OnLinkLabelClicked);
+            this.serviceLink.LinkClicked += new LinkLabelLinkClickedEventHandler(this.OnServiceLinkClicked);
             //
             // topMostCheckBox
             //
@@ -146,7 +146,7 @@ namespace RallaRix
             this.topMostCheckBox.Size = new System.Drawing.Size(116, 20);
             this.topMostCheckBox.TabIndex = 7;
             this.topMostCheckBox.Text = "Always on top";
-            this.topMostCheckBox.CheckedChanged += new System.EventHandler(this.OnCheckBoxChanged);
+            this.topMostCheckBox.CheckedChanged += new System.EventHandler(this.OnTopMostChanged);
             //
             // browser
             //
@@ -157,10 +157,10 @@ namespace RallaRix
             this.browser.TabIndex = 8;
             this.browser.Visible = false;
             //
-            // pollTimer
+            // elapsedTimer
             //
-            this.pollTimer.Interval = 1000;
-            this.pollTimer.Tick += new System.EventHandler(this.OnElapsedTimerTick);
+            this.elapsedTimer.Interval = 1000;
+            this.elapsedTimer.Tick += new System.EventHandler(this.OnElapsedTimerTick);
             //
             // saveFileDialog
             //
@@ -183,7 +183,7 @@ namespace RallaRix
             this.Controls.Add(this.statusLabel);
             this.Controls.Add(this.countLabel);
             this.Controls.Add(this.elapsedLabel);
-            this.Controls.Add(this.statusLink);
+            this.Controls.Add(this.infoLink);
             this.Controls.Add(this.serviceLink);
             this.Controls.Add(this.topMostCheckBox);
             this.Controls.Add(this.browser);

@@ -12,16 +12,16 @@ using System.Linq;
 public partial class RallaRix : Form
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateCacheEntry(int key, object owner, double progress)
+    private void OnParameterValueChanged(int key, object value, double progress)
     {
-        if (entryCache[key].Owner == owner)
+        if (entryCache[key].Value == value)
         {
             return;
         }
         CacheEntry entry = entryCache[key];
-        entry.Owner = owner;
+        entry.Value = value;
         entryCache[key] = entry;
-        Invoke(new MethodInvoker(RefreshCacheView));
+        Invoke(new MethodInvoker(RefreshParameters));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -39,11 +39,11 @@ public partial class RallaRix : Form
         switch (state)
         {
             case ConnectionState.Disconnected:
-                statusLabel.Text = (string)LookupString(22620);
+                statusLabel.Text = LookupString(22620);
                 ClearParameters();
                 break;
             case ConnectionState.Connected:
-                statusLabel.Text = (string)LookupString(22646);
+                statusLabel.Text = LookupString(22646);
                 connectButton.Text = StringTable.StringTable.Resolve(22670);
                 deviceComboBox.Enabled = false;
                 if (ecuHelper != null && !ecuHelper.OnECUConnected(out var message))
@@ -61,20 +61,20 @@ public partial class RallaRix : Form
                 }
                 break;
             case ConnectionState.Connecting:
-                statusLabel.Text = (string)LookupString(22692);
+                statusLabel.Text = LookupString(22692);
                 break;
             case ConnectionState.Initializing:
                 statusLabel.Text = StringTable.StringTable.Resolve(22712);
                 break;
             case ConnectionState.Identifying:
-                statusLabel.Text = (string)LookupString(22740);
+                statusLabel.Text = LookupString(22740);
                 break;
             case ConnectionState.Disconnecting:
-                statusLabel.Text = (string)LookupString(22764);
+                statusLabel.Text = LookupString(22764);
                 break;
             case ConnectionState.Idle:
-                statusLabel.Text = (string)LookupString(22798);
-                connectButton.Text = (string)LookupString(22820);
+                statusLabel.Text = LookupString(22798);
+                connectButton.Text = LookupString(22820);
                 deviceComboBox.Enabled = true;
                 break;
         }
@@ -97,12 +97,12 @@ public partial class RallaRix : Form
             stopwatch.Reset();
             stopwatch.Start();
         }
-        pollTimer.Enabled = true;
+        elapsedTimer.Enabled = true;
 
         CarExchangeStorageLib.IExchangeData data = (CarExchangeStorageLib.IExchangeData)GetPacket(exchangeStorages[currentIndex], 0u);
         if (GetPacketType(data) == CarExchangeStorageLib.Packet_PacketType.Scriptable)
         {
-            data = (CarExchangeStorageLib.IExchangeData)ResolveScriptableData((object)data as CarExchangeStorageLib.IScriptableExchangeData);
+            data = (CarExchangeStorageLib.IExchangeData)ResolveScriptableData(data as CarExchangeStorageLib.IScriptableExchangeData);
         }
         bool started = false;
         if (data != null)
@@ -136,36 +136,31 @@ public partial class RallaRix : Form
         if (!started)
         {
             string error = (string)GetLastErrorText(carApi);
-            object[] parts = new object[5];
-            parts[0] = LookupString(22844);
-            parts[1] = currentIndex + 1;
-            parts[2] = LookupString(22902);
-            parts[3] = exchangeStorages.Count;
-            parts[4] = "" == error ? "" : string.Concat(StringTable.StringTable.Resolve(22914), error);
-            ShowMessage(string.Concat(parts));
+            ShowMessage(string.Concat(LookupString(22844), currentIndex + 1, LookupString(22902), exchangeStorages.Count,
+                "" == error ? "" : string.Concat(StringTable.StringTable.Resolve(22914), error)));
             exchangeStorages = null;
             isBusy = false;
             return;
         }
 
-        countLabel.Text = string.Concat((object)(currentIndex + 1), StringTable.StringTable.Resolve(22924), (object)exchangeStorages.Count);
+        countLabel.Text = string.Concat(currentIndex + 1, StringTable.StringTable.Resolve(22924), exchangeStorages.Count);
         isBusy = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TryRunKwp2000Exchange()
     {
-        IKWP2000Exchange iKWP2000Exchange = (IKWP2000Exchange)connectionControl!.Exchange;
-        IKWP2000 iKWP = (IKWP2000)connectionControl;
-        return RunKwp2000Exchange(iKWP2000Exchange, (CarExchangeStorageLib.IExchangeStorage)exchangeStorages![currentIndex], LookupString(22930), broadcastRequest: false, GetKwpSourceAddress(iKWP), GetKwpTargetAddress(iKWP));
+        IKWP2000Exchange kwpExchange = (IKWP2000Exchange)connectionControl!.Exchange;
+        IKWP2000 kwp = (IKWP2000)connectionControl;
+        return RunKwp2000Exchange(kwpExchange, exchangeStorages![currentIndex], LookupString(22930), broadcastRequest: false, GetKwpSourceAddress(kwp), GetKwpTargetAddress(kwp));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TryRunIsoTpExchange()
     {
-        IISO15765 iSO = (IISO15765)connectionControl;
-        IISOTP iSOTP = (IISOTP)GetTransport(connectionControl);
-        return RunIsoTpExchange(iSOTP, (CarExchangeStorageLib.IExchangeStorage)exchangeStorages![currentIndex], LookupString(22930), broadcastRequest: false, GetIsoRequestId(iSO), GetIsoResponseId(iSO));
+        IISO15765 iso = (IISO15765)connectionControl;
+        IISOTP isoTp = (IISOTP)GetTransport(connectionControl);
+        return RunIsoTpExchange(isoTp, exchangeStorages![currentIndex], LookupString(22930), broadcastRequest: false, GetIsoRequestId(iso), GetIsoResponseId(iso));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -173,25 +168,25 @@ public partial class RallaRix : Form
     {
         IScriptExchange scriptExchange = (IScriptExchange)connectionControl!.Exchange;
         _ = (CarAPILib.IScript)connectionControl;
-        return RunScriptExchange(scriptExchange, (CarExchangeStorageLib.IExchangeStorage)exchangeStorages![currentIndex], LookupString(22930), broadcastRequest: false);
+        return RunScriptExchange(scriptExchange, exchangeStorages![currentIndex], LookupString(22930), broadcastRequest: false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void QueueReadRequest(CarExchangeStorageLib.IExchangeStorage storage, object key, uint startAddress, uint byteCount)
+    private void OnExchangeProgress(CarExchangeStorageLib.IExchangeStorage storage, object key, uint done, uint total)
     {
-        if ((string)LookupString(22930) == (string)key)
+        if (LookupString(22930) == (string)key)
         {
             Invoke(new MethodInvoker(delegate
             {
-                UpdateProgress(startAddress, byteCount);
+                UpdateProgress(done, total);
             }));
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void HandleExchangeResult(CarExchangeStorageLib.IExchangeStorage storage, object key, bool result)
+    private void ResetProgressOnFailure(CarExchangeStorageLib.IExchangeStorage storage, object key, bool result)
     {
-        if ((string)LookupString(22930) == (string)key)
+        if (LookupString(22930) == (string)key)
         {
             Invoke(new MethodInvoker(delegate
             {
@@ -206,8 +201,8 @@ public partial class RallaRix : Form
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateProgress(uint done, uint total)
     {
-        int num = total == 0u ? 0 : (int)((ulong)done * 100uL / total);
-        progressBar.Value = num;
-        statusLabel.Text = string.Concat(num, LookupString(22944), done, LookupString(22924), total, LookupString(22528));
+        int percent = total == 0u ? 0 : (int)((ulong)done * 100uL / total);
+        progressBar.Value = percent;
+        statusLabel.Text = string.Concat(percent, LookupString(22944), done, LookupString(22924), total, LookupString(22528));
     }
 }

@@ -6,7 +6,7 @@ namespace RallaRix {
 		private sealed partial class ExchangeAction {
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void Invoke() {
-				this.owner.ConnectAndVerify(this.IsVisible);
+				this.owner.OnSequenceFinished(this.Succeeded);
 			}
 		}
 
@@ -21,7 +21,7 @@ namespace RallaRix {
 
 		private struct CacheEntry {
 			public global::ECUConfiguratorLib.CoResponseParameter Parameter;
-			public object Owner;
+			public object Value;
 		}
 	}
 }

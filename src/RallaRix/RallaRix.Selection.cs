@@ -47,11 +47,11 @@ namespace RallaRix
             if (item != null)
             {
                 NavigateBrowser(item);
-                ApplyDeviceSelection(item);
+                SaveSelectedDevice(item);
             }
         }
 
-        private void RunOnUiThread(object sender, EventArgs e)
+        private void OnDeviceDropDownClosed(object sender, EventArgs e)
         {
             InvokeContext context = new InvokeContext();
             context.comboBox = sender;
@@ -73,7 +73,7 @@ namespace RallaRix
                 }
                 connectButton.Focus();
             }
-            else if (key == (char)27)
+            else if (key == (char)Keys.Escape)
             {
                 if (carApi.IsDeviceOpen())
                 {
@@ -83,7 +83,7 @@ namespace RallaRix
             }
         }
 
-        private void OnStatusLinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
+        private void OnInfoLinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             ApplyLayout(!browser.Visible);
         }
@@ -101,14 +101,14 @@ namespace RallaRix
                     ComboBoxItem item = (ComboBoxItem)deviceComboBox.SelectedItem;
                     NavigateBrowser(item);
                 }
-                ExportParameters();
-                statusLink.Text = (string)StringTable.StringTable.Resolve(23454);
+                ShowParameters();
+                infoLink.Text = StringTable.StringTable.Resolve(23454);
             }
             else
             {
                 browser.Visible = false;
                 Size = new Size(300, 165);
-                statusLink.Text = (string)StringTable.StringTable.Resolve(23492);
+                infoLink.Text = StringTable.StringTable.Resolve(23492);
             }
         }
 
@@ -118,8 +118,8 @@ namespace RallaRix
             {
                 return;
             }
-            string url = string.Format((string)StringTable.StringTable.Resolve(23516),
-                new Uri(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), (string)StringTable.StringTable.Resolve(23548))),
+            string url = string.Format(StringTable.StringTable.Resolve(23516),
+                new Uri(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), StringTable.StringTable.Resolve(23548))),
                 item.Text);
             if (browser.Url == null || browser.Url.ToString() != url)
             {
@@ -137,7 +137,7 @@ namespace RallaRix
             {
                 return;
             }
-            HtmlElement element = browser.Document.GetElementById((string)StringTable.StringTable.Resolve(23646));
+            HtmlElement element = browser.Document.GetElementById(StringTable.StringTable.Resolve(23646));
             if (element == null)
             {
                 return;
@@ -145,13 +145,13 @@ namespace RallaRix
             element.InnerText = value;
         }
 
-        private void ApplyDeviceSelection(object selection)
+        private void SaveSelectedDevice(object selection)
         {
             Properties.Settings.Default.SelectedDevice = (int)((ComboBoxItem)selection).Value;
             Properties.Settings.Default.Save();
         }
 
-        private void SelectMatchingItem()
+        private void SelectSavedDevice()
         {
             int selectedDevice = Properties.Settings.Default.SelectedDevice;
             foreach (object item in deviceComboBox.Items)
@@ -167,7 +167,7 @@ namespace RallaRix
         private void OnElapsedTimerTick(object sender, EventArgs e)
         {
             TimeSpan elapsed = stopwatch.Elapsed;
-            elapsedLabel.Text = string.Format((string)StringTable.StringTable.Resolve(23660), elapsed.Hours, elapsed.Minutes, elapsed.Seconds);
+            elapsedLabel.Text = string.Format(StringTable.StringTable.Resolve(23660), elapsed.Hours, elapsed.Minutes, elapsed.Seconds);
         }
 
         protected override void Dispose(bool disposing)

@@ -29,14 +29,14 @@ namespace RallaRix
             stopwatch = new Stopwatch();
             entryCache = new Dictionary<int, CacheEntry>();
             PopulateEcuList();
-            SelectMatchingItem();
+            SelectSavedDevice();
             ApplyLayout(false);
         }
 
         private sealed partial class ExchangeAction
         {
             public RallaRix owner;
-            public bool IsVisible;
+            public bool Succeeded;
         }
 
         private string LookupString(int id)
@@ -49,11 +49,11 @@ namespace RallaRix
             MessageBox.Show(message);
         }
 
-        private void RefreshCacheView()
+        private void RefreshParameters()
         {
             if (browser.Visible)
             {
-                ExportParameters();
+                ShowParameters();
             }
         }
 
@@ -65,13 +65,13 @@ namespace RallaRix
             {
                 CacheEntry entry = new CacheEntry();
                 entry.Parameter = (CoResponseParameter)parameters.get_Items(i);
-                entry.Parameter.AddListener(LookupString(22462), UpdateCacheEntry);
+                entry.Parameter.AddListener(LookupString(22462), OnParameterValueChanged);
                 entryCache[(int)i] = entry;
             }
             connectionControl.StateChanged += OnConnectionStateChanged;
             IExchange exchange = (IExchange)connectionControl.Exchange;
-            exchange.Progress += QueueReadRequest;
-            exchange.Finished += HandleExchangeResult;
+            exchange.Progress += OnExchangeProgress;
+            exchange.Finished += ResetProgressOnFailure;
             exchange.Finished += OnExchangeFinished;
         }
 
@@ -84,8 +84,8 @@ namespace RallaRix
             entryCache.Clear();
             connectionControl.StateChanged -= OnConnectionStateChanged;
             IExchange exchange = (IExchange)connectionControl.Exchange;
-            exchange.Progress -= QueueReadRequest;
-            exchange.Finished -= HandleExchangeResult;
+            exchange.Progress -= OnExchangeProgress;
+            exchange.Finished -= ResetProgressOnFailure;
             exchange.Finished -= OnExchangeFinished;
         }
 
@@ -98,7 +98,7 @@ namespace RallaRix
         {
             ExchangeAction action = new ExchangeAction();
             action.owner = this;
-            action.IsVisible = result;
+            action.Succeeded = result;
             Invoke(new MethodInvoker(action.Invoke));
         }
 
@@ -110,7 +110,7 @@ namespace RallaRix
             connectButton.Text = LookupString(connected ? 22670 : 22820);
             if (deviceComboBox.SelectedItem == null)
             {
-                SelectMatchingItem();
+                SelectSavedDevice();
             }
         }
 

@@ -103,9 +103,9 @@ namespace RallaRix.Tests
         }
 
         [Theory]
-        [InlineData("SaveLogFile")]
-        [InlineData("OpenAndLoadFile")]
-        [InlineData("LoadUtilities")]
+        [InlineData("ReadButtonClick")]
+        [InlineData("WriteButtonClick")]
+        [InlineData("UtilitiesButtonClick")]
         public void FunctionsWhileNotConnectedSaySo(string handler)
         {
             using (Window window = Start(ECUHelper.ECUType.ME17_9_71))
@@ -120,11 +120,11 @@ namespace RallaRix.Tests
             using (Window window = Start(ECUHelper.ECUType.ME17_9_71))
             {
                 LinkLabel link = Field<LinkLabel>(window, "serviceLink");
-                Assert.Equal(new[] { "Service" }, Answer(() => Call(window, "OnLinkLabelClicked", link, new LinkLabelLinkClickedEventArgs(link.Links[0], MouseButtons.Left)), Press(DialogResult.Cancel)));
+                Assert.Equal(new[] { "Service" }, Answer(() => Call(window, "OnServiceLinkClicked", link, new LinkLabelLinkClickedEventArgs(link.Links[0], MouseButtons.Left)), Press(DialogResult.Cancel)));
                 Assert.Equal(ECUHelper.ECUType.ME17_9_71, ((ComboBoxItem)List(window).SelectedItem).Value);
 
                 new ServiceAPILib.CoLogHelperClass().PostString(ServiceAPILib.LogStringType.Info, "saved line");
-                Call(window, "OnLinkLabelClicked", link, new LinkLabelLinkClickedEventArgs(link.Links[0], MouseButtons.Right));
+                Call(window, "OnServiceLinkClicked", link, new LinkLabelLinkClickedEventArgs(link.Links[0], MouseButtons.Right));
                 Form viewer = Application.OpenForms.Cast<Form>().Last();
                 Assert.EndsWith(".log", viewer.Text);
                 Assert.Contains("saved line", System.IO.File.ReadAllText(viewer.Text));
@@ -224,7 +224,7 @@ namespace RallaRix.Tests
             {
                 ConnectBehindTheLicenceCheck(window, ECUHelper.ECUType.ME17_9_7_VAZ);
                 Field<OpenFileDialog>(window, "openFileDialog").FileName = File(16, out _); // too short: the helper throws while building the sequence
-                List<string> seen = Answer(() => Call(window, "OpenAndLoadFile", null, EventArgs.Empty),
+                List<string> seen = Answer(() => Call(window, "WriteButtonClick", null, EventArgs.Empty),
                     form => form.Controls.OfType<Button>().First(button => button.Text == "Open").PerformClick(), Press(DialogResult.OK));
                 Assert.Equal(new[] { "Open", Text(23268) }, seen);
                 Assert.Null(Field<List<IExchangeStorage>>(window, "exchangeStorages"));
