@@ -35,10 +35,8 @@ namespace RallaRix
             CheckBox chkCheck = new CheckBox();                // CheckBox
             Button btnOk = new Button();                // Button
             
-            Button btn;
-            btn = btnOk;
-            btn.Click += delegate (object sender, EventArgs args) { Dialog.Close(); };
-            Dialog.Controls.Add(btn);
+            btnOk.Click += delegate (object sender, EventArgs args) { Dialog.Close(); };
+            Dialog.Controls.Add(btnOk);
 
             lblText.Left = 0;
             lblText.Top = 10;

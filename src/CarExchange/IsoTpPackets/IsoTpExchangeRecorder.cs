@@ -58,7 +58,7 @@ internal class IsoTpExchangeRecorder : IExchangeRecorder
 		if (scriptable)
 		{
 			CoScriptableExchangeData scriptableData = new CoScriptableExchangeDataClass();
-			((IScriptableExchangeData)scriptableData).exchangeData = BuildExchangeData(sid, requestData, responseData, verificationMask);
+			scriptableData.exchangeData = BuildExchangeData(sid, requestData, responseData, verificationMask);
 			AddExchangeItem(storage, scriptableData);
 		}
 		else
@@ -71,7 +71,7 @@ internal class IsoTpExchangeRecorder : IExchangeRecorder
 	public bool SaveEmptyExchange(IExchangeStorage storage)
 	{
 		CoScriptableExchangeData scriptableData = new CoScriptableExchangeDataClass();
-		storage.AddItem((IExchangeData)scriptableData);
+		storage.AddItem(scriptableData);
 		return true;
 	}
 
@@ -80,16 +80,16 @@ internal class IsoTpExchangeRecorder : IExchangeRecorder
 		CoExchangeData exchangeData = new CoExchangeDataClass();
 		CoISOTPPacket request = new CoISOTPPacketClass();
 		SetIsoTpPacketType(request, packetType);
-		((IISOTPPacket)request).TargetAddressType = targetAddressType;
+		request.TargetAddressType = targetAddressType;
 		if (targetAddressSet)
 		{
-			((IISOTPPacket)request).TargetAddress = targetAddress;
+			request.TargetAddress = targetAddress;
 		}
 		if (sourceAddressSet)
 		{
-			((IISOTPPacket)request).SourceAddress = sourceAddress;
+			request.SourceAddress = sourceAddress;
 		}
-		((IISOTPPacket)request).SID = sid;
+		request.SID = sid;
 		if (requestData != null)
 		{
 			SetData(request, requestData);

@@ -54,7 +54,7 @@ internal class Kwp2000ExchangeRecorder : IExchangeRecorder
 		SetSid(request, sid);
 		if (useAdditionalLength)
 		{
-			((IKWP2000Packet)request).UseAdditionalLength = true;
+			request.UseAdditionalLength = true;
 		}
 		if (requestData != null)
 		{
