@@ -18,14 +18,14 @@ namespace Kwp2000Simos
 {
     internal class Simos71or91Helper : ECUHelper
     {
-        ArchiveManager uds_type;
-        ExchangeScriptLoader machine_state = new ExchangeScriptLoader();
-        Kwp2000ExchangeRecorder helper;
-        uint SectorMaxSize;
+        ArchiveManager ecuArchive;
+        ExchangeScriptLoader loader = new ExchangeScriptLoader();
+        Kwp2000ExchangeRecorder exchangeRecorder;
+        uint imageSize;
 
         public Simos71or91Helper(ECUHelper.ECUType e) : base(e)
         {
-            helper = new Kwp2000ExchangeRecorder(KWP2000Packet_PacketType.KWP2000Packet_TP20);
+            exchangeRecorder = new Kwp2000ExchangeRecorder(KWP2000Packet_PacketType.KWP2000Packet_TP20);
             if (e != ECUHelper.ECUType.Simos7_1or9_1)
             {
                 FireOnError(new ErrorEventArgs(ErrorEventArgs.ErrorType.GeneralError, ""));
@@ -59,50 +59,50 @@ namespace Kwp2000Simos
         {
             errMessage = null;
             if (api == null) return false;
-            if (uds_type != null) return true;
-            uds_type = new ArchiveManager();
-            uds_type.AddEntry(StringTable.StringTable.Resolve(64));
-            SectorMaxSize = Convert.ToUInt32(((ScriptAPILib.IScriptHost)((ECUConfiguratorLib.IScript)((ECUConfiguratorLib.IProtocol)((CarAPILib.IProtocolManager)api.protocolManager).Protocol).Script).ScriptHost).Evaluate(StringTable.StringTable.Resolve(9736), 1000d));
-            uds_type.AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(12042), true, true, StringTable.StringTable.Resolve(12066));
-            uds_type.WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32028), 8847360u, 63488u, 0u);
-            uds_type.WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32044), 8910848u, 2048u, 63488u);
+            if (ecuArchive != null) return true;
+            ecuArchive = new ArchiveManager();
+            ecuArchive.AddEntry(StringTable.StringTable.Resolve(64));
+            imageSize = Convert.ToUInt32(((ScriptAPILib.IScriptHost)((ECUConfiguratorLib.IScript)((ECUConfiguratorLib.IProtocol)((CarAPILib.IProtocolManager)api.protocolManager).Protocol).Script).ScriptHost).Evaluate(StringTable.StringTable.Resolve(9736), 1000d));
+            ecuArchive.AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(12042), true, true, StringTable.StringTable.Resolve(12066));
+            ecuArchive.WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32028), 8847360u, 63488u, 0u);
+            ecuArchive.WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32044), 8910848u, 2048u, 63488u);
             return true;
         }
 
         #region Reading
         public override Boolean GenerateReadSequence(ref List<IExchangeStorage> exchanges, object obj)
         {
-            string[] initial;
-            uint[] weights, initial_weights;
+            string[] folderNames;
+            uint[] selectedIndexes, listColumnWidths;
             CoScriptUtilities scriptUtilities;
-            string param_str;
+            string selectedNames;
 
             if (exchanges == null) return false;
-            uds_type.SetRecordOffset(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32028), 0u);
-            uds_type.SetRecordFlag(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32044), true);
-            uds_type.ApplyFlags(true, true);
+            ecuArchive.SetRecordOffset(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32028), 0u);
+            ecuArchive.SetRecordFlag(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32044), true);
+            ecuArchive.ApplyFlags(true, true);
 
-            bool noInitial = false;
-            weights = null;
-            initial = uds_type.CollectNames(ref noInitial, ref weights);
-            initial_weights = new uint[] { 100 };
-            if (noInitial) initial_weights = new uint[] { 70, 30 };
+            bool withCategories = false;
+            selectedIndexes = null;
+            folderNames = ecuArchive.CollectNames(ref withCategories, ref selectedIndexes);
+            listColumnWidths = new uint[] { 100 };
+            if (withCategories) listColumnWidths = new uint[] { 70, 30 };
             scriptUtilities = new CoScriptUtilitiesClass();
-            param_str = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), initial_weights, initial, weights, true, StringTable.StringTable.Resolve(348));
-            if (string.IsNullOrEmpty(param_str)) return true;
-            uds_type.MarkSelectedFolders(param_str.Split(new char[] { '|' }));
-            if (!BuildReadExchanges(ref exchanges, uds_type, (string)obj, StringTable.StringTable.Resolve(64), 254)) return false;
+            selectedNames = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
+            if (string.IsNullOrEmpty(selectedNames)) return true;
+            ecuArchive.MarkSelectedFolders(selectedNames.Split(new char[] { '|' }));
+            if (!BuildReadExchanges(ref exchanges, ecuArchive, (string)obj, StringTable.StringTable.Resolve(64), 254)) return false;
             return true;
         }
 
         private bool BuildReadExchanges(ref List<IExchangeStorage> exchanges,
-            ArchiveManager uds, string odxFile, string node_name, uint SegmentSizeLimit)
+            ArchiveManager layout, string imageFile, string sectionName, uint segmentSizeLimit)
         {
             RangeList ranges = null;
             List<ResourceIndex.IndexEntry> entries = null;
-            IScriptableExchangeData req;
+            IScriptableExchangeData lastExchange;
 
-            uds.LookupRecords(node_name, odxFile, out ranges, out entries);
+            layout.LookupRecords(sectionName, imageFile, out ranges, out entries);
 
             if (ranges.ranges.Count <= 0 && entries.Count <= 0) return true;
 
@@ -112,14 +112,14 @@ namespace Kwp2000Simos
 
             if (ranges.ranges.Count > 0)
             {
-                if (!helper.SaveExchangeWithMask(storage, 39, new byte[] { 3 }, new byte[] { 3, 0, 0 }, null, false))
+                if (!exchangeRecorder.SaveExchangeWithMask(storage, 39, new byte[] { 3 }, new byte[] { 3, 0, 0 }, null, false))
                     return false;
-                if (!machine_state.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(30832)))
+                if (!loader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(30832)))
                     return false;
 
                 foreach (var segment in ranges.ranges)
                 {
-                    if (!machine_state.ExportScriptToStorage(storage, string.Concat(new string[]
+                    if (!loader.ExportScriptToStorage(storage, string.Concat(new string[]
                     {
                         StringTable.StringTable.Resolve(30866),
                         string.Format(StringTable.StringTable.Resolve(10992), segment.Start, segment.Length),
@@ -129,7 +129,7 @@ namespace Kwp2000Simos
                     })))
                         return false;
 
-                    if (!helper.SaveExchangeWithMask(storage, 53, new byte[]
+                    if (!exchangeRecorder.SaveExchangeWithMask(storage, 53, new byte[]
                     {
                         GetByte(segment.Start, 2),
                         GetByte(segment.Start, 1),
@@ -141,21 +141,21 @@ namespace Kwp2000Simos
                     }, new byte[0], null, false))
                         return false;
 
-                    if (!machine_state.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(32058) + string.Format(StringTable.StringTable.Resolve(5026), segment.Start) + StringTable.StringTable.Resolve(6024)))
+                    if (!loader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(32058) + string.Format(StringTable.StringTable.Resolve(5026), segment.Start) + StringTable.StringTable.Resolve(6024)))
                         return false;
 
                     uint step = segment.Length / 100u;
                     uint offset = 0;
                     while (offset < segment.Length)
                     {
-                        if (!helper.SaveExchangeWithMask(storage, 54, new byte[0], new byte[0], null, true))
+                        if (!exchangeRecorder.SaveExchangeWithMask(storage, 54, new byte[0], new byte[0], null, true))
                             return false;
-                        req = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
-                        req.SetScriptEventByName(StringTable.StringTable.Resolve(4970), StringTable.StringTable.Resolve(32096) + string.Format(StringTable.StringTable.Resolve(5026), segment.Start + offset + step) + StringTable.StringTable.Resolve(32472));
+                        lastExchange = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
+                        lastExchange.SetScriptEventByName(StringTable.StringTable.Resolve(4970), StringTable.StringTable.Resolve(32096) + string.Format(StringTable.StringTable.Resolve(5026), segment.Start + offset + step) + StringTable.StringTable.Resolve(32472));
                         offset += step;
                     }
 
-                    if (!helper.SaveExchangeWithMask(storage, 55, new byte[0], new byte[0], null, false))
+                    if (!exchangeRecorder.SaveExchangeWithMask(storage, 55, new byte[0], new byte[0], null, false))
                         return false;
                 }
             }
@@ -171,7 +171,7 @@ namespace Kwp2000Simos
                         script = script + string.Format(StringTable.StringTable.Resolve(9108), new object[] { index, setting.Offset, setting.Size, setting.FileOffset });
                         index++;
                     }
-                    if (!machine_state.ExportScriptToStorage(storage, string.Concat(script, string.Format(StringTable.StringTable.Resolve(31126), new object[0]), entry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), StringTable.StringTable.Resolve(7110))))
+                    if (!loader.ExportScriptToStorage(storage, string.Concat(script, string.Format(StringTable.StringTable.Resolve(31126), new object[0]), entry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), StringTable.StringTable.Resolve(7110))))
                         return false;
                 }
             }
@@ -182,51 +182,51 @@ namespace Kwp2000Simos
         #region Writing
         public override Boolean GenerateWriteSequence(ref List<IExchangeStorage> exchanges, byte[] data, object obj)
         {
-            string[] initial;
-            uint[] weights, initial_weights;
+            string[] folderNames;
+            uint[] selectedIndexes, listColumnWidths;
             CoScriptUtilities scriptUtilities;
-            string param_str;
+            string selectedNames;
 
             if (exchanges == null) return false;
-            uds_type.SetRecordFlag(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32044), false);
-            uds_type.ApplyFlags(false, false);
-            if (data.Length == SectorMaxSize)
+            ecuArchive.SetRecordFlag(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32044), false);
+            ecuArchive.ApplyFlags(false, false);
+            if (data.Length == imageSize)
             {
-                uds_type.SetRecordOffset(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32028), 458752u);
-                uds_type.SetFolderFlags(StringTable.StringTable.Resolve(12030), true, true);
+                ecuArchive.SetRecordOffset(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32028), 458752u);
+                ecuArchive.SetFolderFlags(StringTable.StringTable.Resolve(12030), true, true);
             }
             else if (data.Length == 65536)
             {
-                uds_type.SetRecordOffset(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32028), 0u);
-                uds_type.SetFolderFlags(StringTable.StringTable.Resolve(12030), true, true);
+                ecuArchive.SetRecordOffset(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32028), 0u);
+                ecuArchive.SetFolderFlags(StringTable.StringTable.Resolve(12030), true, true);
             }
             else
             {
-                MessageBox.Show(string.Format(StringTable.StringTable.Resolve(12710), SectorMaxSize, 65536));
+                MessageBox.Show(string.Format(StringTable.StringTable.Resolve(12710), imageSize, 65536));
                 return false;
             }
 
-            bool noInitial = false;
-            weights = null;
-            initial = uds_type.CollectNames(ref noInitial, ref weights);
-            initial_weights = new uint[] { 100 };
-            if (noInitial) initial_weights = new uint[] { 70, 30 };
+            bool withCategories = false;
+            selectedIndexes = null;
+            folderNames = ecuArchive.CollectNames(ref withCategories, ref selectedIndexes);
+            listColumnWidths = new uint[] { 100 };
+            if (withCategories) listColumnWidths = new uint[] { 70, 30 };
             scriptUtilities = new CoScriptUtilitiesClass();
-            param_str = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), initial_weights, initial, weights, true, StringTable.StringTable.Resolve(348));
-            if (string.IsNullOrEmpty(param_str)) return true;
-            uds_type.MarkSelectedFolders(param_str.Split(new char[] { '|' }));
-            if (!BuildWriteExchanges(ref exchanges, uds_type, (string)obj, StringTable.StringTable.Resolve(64), 254)) return false;
+            selectedNames = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
+            if (string.IsNullOrEmpty(selectedNames)) return true;
+            ecuArchive.MarkSelectedFolders(selectedNames.Split(new char[] { '|' }));
+            if (!BuildWriteExchanges(ref exchanges, ecuArchive, (string)obj, StringTable.StringTable.Resolve(64), 254)) return false;
             return true;
         }
 
         private bool BuildWriteExchanges(ref List<IExchangeStorage> exchanges,
-            ArchiveManager uds, string odxFile, string node_name, uint SegmentSizeLimit)
+            ArchiveManager layout, string imageFile, string sectionName, uint segmentSizeLimit)
         {
             RangeList ranges = null;
             List<ResourceIndex.IndexEntry> entries = null;
-            IScriptableExchangeData resp;
+            IScriptableExchangeData lastExchange;
 
-            uds.LookupRecords(node_name, odxFile, out ranges, out entries);
+            layout.LookupRecords(sectionName, imageFile, out ranges, out entries);
 
             if (ranges.ranges.Count <= 0 && entries.Count <= 0) return true;
 
@@ -235,13 +235,13 @@ namespace Kwp2000Simos
 
             if (entries.Count > 0)
             {
-                if (!machine_state.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(30832)))
+                if (!loader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(30832)))
                     return false;
                 foreach (var entry in entries)
                 {
                     foreach (var setting in entry.Settings.Values)
                     {
-                        if (!machine_state.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(31464), new object[]
+                        if (!loader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(31464), new object[]
                         {
                             entry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)),
                             setting.FileOffset,
@@ -255,12 +255,12 @@ namespace Kwp2000Simos
 
             if (ranges.ranges.Count <= 0) return true;
 
-            if (!helper.SaveExchangeWithMask(storage, 39, new byte[] { 1 }, new byte[] { 1, 0, 0 }, null, false))
+            if (!exchangeRecorder.SaveExchangeWithMask(storage, 39, new byte[] { 1 }, new byte[] { 1, 0, 0 }, null, false))
                 return false;
 
             foreach (var seg in ranges.ranges)
             {
-                if (!helper.SaveExchangeWithMask(storage, 53, new byte[]
+                if (!exchangeRecorder.SaveExchangeWithMask(storage, 53, new byte[]
                 {
                     GetByte(seg.Start, 2),
                     GetByte(seg.Start, 1),
@@ -272,35 +272,35 @@ namespace Kwp2000Simos
                 }, new byte[0], null, true))
                     return false;
 
-                resp = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
-                resp.SetScriptEventByName(StringTable.StringTable.Resolve(4970), StringTable.StringTable.Resolve(32622));
-                if (!machine_state.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(32058) + string.Format(StringTable.StringTable.Resolve(5026), seg.Start) + StringTable.StringTable.Resolve(6024)))
+                lastExchange = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
+                lastExchange.SetScriptEventByName(StringTable.StringTable.Resolve(4970), StringTable.StringTable.Resolve(32622));
+                if (!loader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(32058) + string.Format(StringTable.StringTable.Resolve(5026), seg.Start) + StringTable.StringTable.Resolve(6024)))
                     return false;
 
                 uint offset = 0, size;
                 while (offset < seg.Length)
                 {
-                    if (seg.Length - offset < SegmentSizeLimit)
+                    if (seg.Length - offset < segmentSizeLimit)
                         size = seg.Length - offset;
                     else
-                        size = SegmentSizeLimit;
+                        size = segmentSizeLimit;
 
-                    if (!helper.SaveExchange(storage, 54, new byte[0], new byte[0], true))
+                    if (!exchangeRecorder.SaveExchange(storage, 54, new byte[0], new byte[0], true))
                         return false;
                     offset += size;
                 }
 
-                if (!helper.SaveExchange(storage, 55, new byte[0], new byte[0], false))
+                if (!exchangeRecorder.SaveExchange(storage, 55, new byte[0], new byte[0], false))
                     return false;
             }
 
-            if (!helper.SaveExchange(storage, 49, new byte[] { 2 }, new byte[] { 2 }, true))
+            if (!exchangeRecorder.SaveExchange(storage, 49, new byte[] { 2 }, new byte[] { 2 }, true))
                 return false;
 
-            resp = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
-            resp.SetScriptEventByName(StringTable.StringTable.Resolve(5318), StringTable.StringTable.Resolve(31760));
-            resp.SetScriptEventByName(StringTable.StringTable.Resolve(5052), StringTable.StringTable.Resolve(30730));
-            resp.SetScriptEventByName(StringTable.StringTable.Resolve(4970), StringTable.StringTable.Resolve(30730));
+            lastExchange = (IScriptableExchangeData)storage.get_Items(storage.count - 1u);
+            lastExchange.SetScriptEventByName(StringTable.StringTable.Resolve(5318), StringTable.StringTable.Resolve(31760));
+            lastExchange.SetScriptEventByName(StringTable.StringTable.Resolve(5052), StringTable.StringTable.Resolve(30730));
+            lastExchange.SetScriptEventByName(StringTable.StringTable.Resolve(4970), StringTable.StringTable.Resolve(30730));
             return true;
         }
 
