@@ -15,7 +15,7 @@ namespace EcuIsoTransfer
             }
             CarExchangeStorageLib.IExchangeStorage storage = new CarExchangeStorageLib.CoExchangeStorageClass();
             esData.Add(storage);
-            ExchangeScripting.ExchangeScriptLoader loader = (ExchangeScripting.ExchangeScriptLoader)scriptLoader;
+            ExchangeScripting.ExchangeScriptLoader loader = scriptLoader;
             if (!loader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(354)))
             {
                 return false;
@@ -60,7 +60,7 @@ namespace EcuIsoTransfer
             {
                 return false;
             }
-            return ((CarExchange.IsoTpPackets.IsoTpExchangeRecorder)exchangeRecorder).SaveExchange(storage, 0x11, new byte[] { 1 }, new byte[0], false);
+            return exchangeRecorder.SaveExchange(storage, 0x11, new byte[] { 1 }, new byte[0], false);
         }
     }
 }

@@ -4,11 +4,11 @@ namespace EcuIsoTransfer
 {
     internal partial class IsoTpEcuSession : RallaRix.ECUHelper
     {
-        private object exchangeRecorder;
+        private CarExchange.IsoTpPackets.IsoTpExchangeRecorder exchangeRecorder;
 
-        private object scriptLoader;
+        private ExchangeScripting.ExchangeScriptLoader scriptLoader;
 
-        private object archiveManager;
+        private ArchiveStore.ArchiveManager archiveManager;
 
         private uint expectedFileLength;
 
@@ -78,11 +78,11 @@ namespace EcuIsoTransfer
             thirdBlockAddress = 12910592u;
             thirdBlockLength = 786432u;
             archiveManager = new ArchiveStore.ArchiveManager();
-            ((ArchiveStore.ArchiveManager)archiveManager).AddEntry(StringTable.StringTable.Resolve(64));
-            ((ArchiveStore.ArchiveManager)archiveManager).AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(78), true, true, StringTable.StringTable.Resolve(92));
-            ((ArchiveStore.ArchiveManager)archiveManager).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(7758), firstBlockAddress, firstBlockLength, firstBlockAddress - baseAddress);
-            ((ArchiveStore.ArchiveManager)archiveManager).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(7774), secondBlockAddress, secondBlockLength, secondBlockAddress - baseAddress);
-            ((ArchiveStore.ArchiveManager)archiveManager).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(7790), thirdBlockAddress, thirdBlockLength, thirdBlockAddress - baseAddress);
+            archiveManager.AddEntry(StringTable.StringTable.Resolve(64));
+            archiveManager.AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(78), true, true, StringTable.StringTable.Resolve(92));
+            archiveManager.WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(7758), firstBlockAddress, firstBlockLength, firstBlockAddress - baseAddress);
+            archiveManager.WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(7774), secondBlockAddress, secondBlockLength, secondBlockAddress - baseAddress);
+            archiveManager.WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(7790), thirdBlockAddress, thirdBlockLength, thirdBlockAddress - baseAddress);
             return true;
         }
 
@@ -93,16 +93,16 @@ namespace EcuIsoTransfer
                 return false;
             }
             long num = new System.IO.FileInfo((string)fileOrFolder).Length;
-            ((ArchiveStore.ArchiveManager)archiveManager).ApplyFlags(false, false);
+            archiveManager.ApplyFlags(false, false);
             if (num != expectedFileLength)
             {
                 System.Windows.Forms.MessageBox.Show(string.Format(StringTable.StringTable.Resolve(7806), expectedFileLength));
                 return false;
             }
-            ((ArchiveStore.ArchiveManager)archiveManager).SetFolderFlags(StringTable.StringTable.Resolve(64), true, true);
+            archiveManager.SetFolderFlags(StringTable.StringTable.Resolve(64), true, true);
             bool flag = false;
             uint[] array2 = null;
-            string[] array = ((ArchiveStore.ArchiveManager)archiveManager).CollectNames(ref flag, ref array2);
+            string[] array = archiveManager.CollectNames(ref flag, ref array2);
             uint[] array3 = new uint[1];
             array3[0] = 100u;
             if (flag)
@@ -117,8 +117,8 @@ namespace EcuIsoTransfer
             {
                 return true;
             }
-            ((ArchiveStore.ArchiveManager)archiveManager).MarkSelectedFolders(text.Split('|'));
-            return AppendWriteBlocks(ref esData, (ArchiveStore.ArchiveManager)archiveManager, (string)fileOrFolder, StringTable.StringTable.Resolve(64), 128u, 256u);
+            archiveManager.MarkSelectedFolders(text.Split('|'));
+            return AppendWriteBlocks(ref esData, archiveManager, (string)fileOrFolder, StringTable.StringTable.Resolve(64), 128u, 256u);
         }
 
         internal static void InitializeRuntime()
