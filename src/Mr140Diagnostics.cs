@@ -67,13 +67,11 @@ namespace Mr140Diagnostics
 		public override bool OnECUConnected(out string sError)
 		{
 			sError = null;
-			bool flag = this.api == null;
-			if (flag)
+			if (this.api == null)
 			{
 				return false;
 			}
-			bool flag2 = this.archiveManager != null;
-			if (flag2)
+			if (this.archiveManager != null)
 			{
 				return true;
 			}
@@ -94,8 +92,7 @@ namespace Mr140Diagnostics
 
 		public override bool GenerateReadSequence(ref List<IExchangeStorage> exchanges, object objValidationInfo)
 		{
-			bool flag = exchanges == null;
-			if (flag)
+			if (exchanges == null)
 			{
 				return false;
 			}
@@ -103,8 +100,7 @@ namespace Mr140Diagnostics
 			this.archiveManager.SetRecordOffset("DID", "ReadMode", 0u);
 			this.archiveManager.SetRecordOffset("BootloaderArea", "ReadMode", 0u);
 			ScriptAPILib.IScriptHost scriptHost = (ScriptAPILib.IScriptHost)((ECUConfiguratorLib.IScript)((ECUConfiguratorLib.IProtocol)this.api.protocolManager.Protocol).Script).ScriptHost;
-			bool flag2 = (bool)scriptHost.Evaluate(Strings.Resolve(12530), 1000.0);
-			if (flag2)
+			if ((bool)scriptHost.Evaluate(Strings.Resolve(12530), 1000.0))
 			{
 				MessageBox.Show(Strings.Resolve(13456));
 				this.archiveManager.ApplyFlags(false, false);
@@ -130,9 +126,8 @@ namespace Mr140Diagnostics
 			}
 			CoScriptUtilities coScriptUtilities = new CoScriptUtilitiesClass();
 			string text = (string)coScriptUtilities.ShowCheckList("Reading SIT", "(Sub-fct Prog-Modes)", array3, names, checkStates, true, "");
-			bool flag3 = string.IsNullOrEmpty(text);
 			bool result;
-			if (flag3)
+			if (string.IsNullOrEmpty(text))
 			{
 				result = true;
 			}
@@ -142,8 +137,7 @@ namespace Mr140Diagnostics
 				{
 					'|'
 				}));
-				bool flag4 = !this.AppendReadRequests(ref exchanges, this.archiveManager, (string)objValidationInfo, "SitCheck", 240u);
-				if (flag4)
+				if (!this.AppendReadRequests(ref exchanges, this.archiveManager, (string)objValidationInfo, "SitCheck", 240u))
 				{
 					result = false;
 				}
@@ -160,30 +154,26 @@ namespace Mr140Diagnostics
 			BlockModel.RangeList rangeList = null;
 			List<ScriptModels.ResourceIndex.IndexEntry> entries = null;
 			manager.LookupRecords(section, fileName, out rangeList, out entries);
-			bool flag = 0 >= rangeList.ranges.Count && 0 >= entries.Count;
-			if (flag)
+			if (0 >= rangeList.ranges.Count && 0 >= entries.Count)
 			{
 				return true;
 			}
 			IExchangeStorage exchangeStorage = new CoExchangeStorageClass();
 			exchanges.Add(exchangeStorage);
-			bool flag2 = !this.scriptLoader.ExportScriptToStorage(exchangeStorage, "ScriptName");
-			if (flag2)
+			if (!this.scriptLoader.ExportScriptToStorage(exchangeStorage, "ScriptName"))
 			{
 				return false;
 			}
 			bool isStruct = section == "SitStruct";
 			if (0 < rangeList.ranges.Count)
 			{
-				bool flag3 = !this.scriptLoader.ExportScriptToStorage(exchangeStorage, Strings.Resolve(414) + section + Strings.Resolve(450));
-				if (flag3)
+				if (!this.scriptLoader.ExportScriptToStorage(exchangeStorage, Strings.Resolve(414) + section + Strings.Resolve(450)))
 				{
 					return false;
 				}
 				if (isStruct)
 				{
-					bool flag4 = !this.SendPatchBlocks(exchangeStorage, this.patchAddress, this.patchData, 240);
-					if (flag4)
+					if (!this.SendPatchBlocks(exchangeStorage, this.patchAddress, this.patchData, 240))
 					{
 						return false;
 					}
@@ -198,22 +188,19 @@ namespace Mr140Diagnostics
 					array[4] = "\r\nSize=";
 					array[5] = string.Format("{0}", rangeEntry.Length);
 					array[6] = "\r\nCaptureObject=TRUE\r\nCaptureEvalScript=Name.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Dsc.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Scl.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Unit.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Nr_Val.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"))";
-					bool flag5 = !this.scriptLoader.ExportScriptToStorage(exchangeStorage, string.Concat(array));
-					if (flag5)
+					if (!this.scriptLoader.ExportScriptToStorage(exchangeStorage, string.Concat(array)))
 					{
 						return false;
 					}
 					if (isStruct)
 					{
-						bool flag6 = !this.RunRamRoutine(exchangeStorage, this.patchAddress, 225, rangeEntry.Start, rangeEntry.Length, 0, 0, 0, 0);
-						if (flag6)
+						if (!this.RunRamRoutine(exchangeStorage, this.patchAddress, 225, rangeEntry.Start, rangeEntry.Length, 0, 0, 0, 0))
 						{
 							return false;
 						}
 					}
 					uint length;
-					bool flag7 = rangeEntry.Start == this.mainAddress && this.mainSize > this.maxSegmentSize;
-					if (flag7)
+					if (rangeEntry.Start == this.mainAddress && this.mainSize > this.maxSegmentSize)
 					{
 						length = this.maxSegmentSize;
 					}
@@ -226,8 +213,7 @@ namespace Mr140Diagnostics
 					{
 						uint address = rangeEntry.Start + offset;
 						uint chunk;
-						bool flag8 = length - offset < maxChunk;
-						if (flag8)
+						if (length - offset < maxChunk)
 						{
 							chunk = length - offset;
 						}
@@ -245,8 +231,7 @@ namespace Mr140Diagnostics
 						request[1] = (byte)(requestAddress >> 8 & 255u);
 						request[2] = (byte)(requestAddress & 255u);
 						request[3] = (byte)chunk;
-						bool flag9 = !this.exchangeRecorder.SaveExchange(exchangeStorage, 35, request, new byte[0], true);
-						if (flag9)
+						if (!this.exchangeRecorder.SaveExchange(exchangeStorage, 35, request, new byte[0], true))
 						{
 							return false;
 						}
@@ -282,8 +267,7 @@ namespace Mr140Diagnostics
 						num++;
 					}
 					string script = text + string.Format(Strings.Resolve(414) + section + Strings.Resolve(1182)) + indexEntry.TargetPath.Replace(Strings.Resolve(1512), Strings.Resolve(1518)) + Strings.Resolve(1526);
-					bool flag10 = !this.scriptLoader.ExportScriptToStorage(exchangeStorage, script);
-					if (flag10)
+					if (!this.scriptLoader.ExportScriptToStorage(exchangeStorage, script))
 					{
 						return false;
 					}
@@ -294,8 +278,7 @@ namespace Mr140Diagnostics
 
 		public override bool GenerateWriteSequence(ref List<IExchangeStorage> exchanges, byte[] binaryData, object objFileName)
 		{
-			bool flag = exchanges == null;
-			if (flag)
+			if (exchanges == null)
 			{
 				return false;
 			}
@@ -303,8 +286,7 @@ namespace Mr140Diagnostics
 			scriptHost.Evaluate(Strings.Resolve(12530), 1000.0);
 			long num = new FileInfo((string)objFileName).Length;
 			this.archiveManager.ApplyFlags(false, false);
-			bool flag2 = num == (long)((ulong)this.primarySize);
-			if (flag2)
+			if (num == this.primarySize)
 			{
 				this.archiveManager.SetFolderFlags("DID", true, true);
 				this.archiveManager.SetRecordOffset("DID", "ReadMode", 0u);
@@ -313,16 +295,14 @@ namespace Mr140Diagnostics
 			}
 			else
 			{
-				bool flag3 = num == (long)((ulong)this.mainSize);
-				if (flag3)
+				if (num == this.mainSize)
 				{
 					this.archiveManager.SetFolderFlags("ReadNumberOfRowsAddress", true, true);
 					this.archiveManager.SetRecordOffset("ReadNumberOfRowsAddress", "ReadMode", 0u);
 				}
 				else
 				{
-					bool flag4 = num == (long)((ulong)this.bootSize);
-					if (!flag4)
+					if (num != this.bootSize)
 					{
 						MessageBox.Show(string.Format("FATAL_ERROR|GenerateWriteSequence|ResultBinaryData.Length is not egual to the blockSize|FlashDataSize={0}|BlockSize={1}|SwdlHeaderSize={2}", this.primarySize, this.mainSize, this.bootSize));
 						return false;
@@ -346,9 +326,8 @@ namespace Mr140Diagnostics
 			}
 			CoScriptUtilities coScriptUtilities = new CoScriptUtilitiesClass();
 			string text = (string)coScriptUtilities.ShowCheckList("Writing SIT", "(Memory Adresses)", array3, names, checkStates, true, "");
-			bool flag5 = string.IsNullOrEmpty(text);
 			bool result;
-			if (flag5)
+			if (string.IsNullOrEmpty(text))
 			{
 				result = true;
 			}
@@ -358,15 +337,13 @@ namespace Mr140Diagnostics
 				{
 					'|'
 				}));
-				bool flag6 = !this.AppendWriteRequests(ref exchanges, this.archiveManager, (string)objFileName, "SitCheck", 240u, 240u);
-				if (flag6)
+				if (!this.AppendWriteRequests(ref exchanges, this.archiveManager, (string)objFileName, "SitCheck", 240u, 240u))
 				{
 					result = false;
 				}
 				else
 				{
-					bool flag7 = !this.AppendWriteRequests(ref exchanges, this.archiveManager, (string)objFileName, "SitStruct", 240u, 240u);
-					result = !flag7;
+					result = this.AppendWriteRequests(ref exchanges, this.archiveManager, (string)objFileName, "SitStruct", 240u, 240u);
 				}
 			}
 			return result;
@@ -375,11 +352,10 @@ namespace Mr140Diagnostics
 		private bool SendPatchBlocks(IExchangeStorage storage, uint startAddress, byte[] data, byte maxBlockLength)
 		{
 			uint num = 0u;
-			while ((ulong)num < (ulong)((long)data.Length))
+			while (num < data.Length)
 			{
 				byte b;
-				bool flag = (long)(data.Length - (int)num) > (long)maxBlockLength;
-				if (flag)
+				if (data.Length - (int)num > maxBlockLength)
 				{
 					b = maxBlockLength;
 				}
@@ -395,8 +371,7 @@ namespace Mr140Diagnostics
 				array[2] = (byte)(num2 & 255u);
 				array[3] = b2;
 				Array.Copy(data, (int)num, array, 4, (int)b2);
-				bool flag2 = !this.exchangeRecorder.SaveExchange(storage, 61, array, new byte[0], false);
-				if (flag2)
+				if (!this.exchangeRecorder.SaveExchange(storage, 61, array, new byte[0], false))
 				{
 					return false;
 				}
@@ -424,8 +399,7 @@ namespace Mr140Diagnostics
 				num ^= (uint)data[i];
 				for (int j = 0; j < 8; j++)
 				{
-					bool flag = (num & 1u) > 0u;
-					if (flag)
+					if ((num & 1u) > 0u)
 					{
 						num >>= 1;
 						num ^= 3988292384u;
