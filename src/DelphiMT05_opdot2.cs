@@ -18,8 +18,8 @@ namespace EcuProtocol2
 {
     class KwpEcuProtocol : ECUHelper
     {
-        private ExchangeScriptLoader m_scriptExchanger;
-        private Kwp2000ExchangeRecorder m_physicalCommandPacket;
+        private ExchangeScriptLoader m_scriptLoader;
+        private Kwp2000ExchangeRecorder m_exchangeRecorder;
         private ArchiveManager m_archive;
 
         private uint ImageLength;
@@ -33,8 +33,8 @@ namespace EcuProtocol2
         public KwpEcuProtocol(ECUHelper.ECUType e)
             : base(e)
         {
-            m_scriptExchanger = new ExchangeScriptLoader();
-            m_physicalCommandPacket = new Kwp2000ExchangeRecorder(KWP2000Packet_PacketType.Physical, true);
+            m_scriptLoader = new ExchangeScriptLoader();
+            m_exchangeRecorder = new Kwp2000ExchangeRecorder(KWP2000Packet_PacketType.Physical, true);
             ImageLength = 0x00020000;
             ProgramAddress = 0x00C00000;
             ProgramLength = 0x00005000;
@@ -175,14 +175,14 @@ namespace EcuProtocol2
             scriptBlock = new CoExchangeStorageClass();
             scriptSequence.Add(scriptBlock);
             scriptBlock.SetScriptEventByName(GetString(12088), GetString(12124));
-            if (!m_scriptExchanger.ExportScriptToStorage(scriptBlock, GetString(12282)))
+            if (!m_scriptLoader.ExportScriptToStorage(scriptBlock, GetString(12282)))
             {
                 return false;
             }
 
             if (ranges.ranges.Count > 0)
             {
-                if (!m_scriptExchanger.ExportScriptToStorage(scriptBlock, GetString(414) + name + GetString(450)))
+                if (!m_scriptLoader.ExportScriptToStorage(scriptBlock, GetString(414) + name + GetString(450)))
                 {
                     return false;
                 }
@@ -194,7 +194,7 @@ namespace EcuProtocol2
                         GetString(12340) + name + GetString(11218) +
                         string.Format(GetString(11250), range.Start, range.Length - 1) +
                         GetString(11380);
-                    if (!m_scriptExchanger.ExportScriptToStorage(scriptBlock, script))
+                    if (!m_scriptLoader.ExportScriptToStorage(scriptBlock, script))
                     {
                         return false;
                     }
@@ -202,7 +202,7 @@ namespace EcuProtocol2
                     for (offset = 0; offset < range.Length; offset += chunk)
                     {
                         chunk = range.Length - offset >= blockSize ? blockSize : range.Length - offset;
-                        if (!m_scriptExchanger.ExportScriptToStorage(scriptBlock, string.Format(GetString(476) + name + GetString(508), range.Start + offset, chunk)))
+                        if (!m_scriptLoader.ExportScriptToStorage(scriptBlock, string.Format(GetString(476) + name + GetString(508), range.Start + offset, chunk)))
                         {
                             return false;
                         }
@@ -222,7 +222,7 @@ namespace EcuProtocol2
                         index++;
                     }
 
-                    if (!m_scriptExchanger.ExportScriptToStorage(scriptBlock, settings +
+                    if (!m_scriptLoader.ExportScriptToStorage(scriptBlock, settings +
                         string.Format(GetString(414) + name + GetString(1182)) +
                         entry.TargetPath.Replace(GetString(1512), GetString(1518)) +
                         GetString(1526)))
@@ -232,7 +232,7 @@ namespace EcuProtocol2
                 }
             }
 
-            return m_scriptExchanger.ExportScriptToStorage(scriptBlock, GetString(1580));
+            return m_scriptLoader.ExportScriptToStorage(scriptBlock, GetString(1580));
         }
 
         public override bool GenerateWriteSequence(ref List<IExchangeStorage> scriptSequence, byte[] rawfile, object filename)
@@ -324,14 +324,14 @@ namespace EcuProtocol2
             scriptBlock = new CoExchangeStorageClass();
             scriptSequence.Add(scriptBlock);
             scriptBlock.SetScriptEventByName(GetString(12088), GetString(12124));
-            if (!m_scriptExchanger.ExportScriptToStorage(scriptBlock, GetString(12874)))
+            if (!m_scriptLoader.ExportScriptToStorage(scriptBlock, GetString(12874)))
             {
                 return false;
             }
 
             if (entries.Count > 0)
             {
-                if (!m_scriptExchanger.ExportScriptToStorage(scriptBlock, GetString(414) + name + GetString(450)))
+                if (!m_scriptLoader.ExportScriptToStorage(scriptBlock, GetString(414) + name + GetString(450)))
                 {
                     return false;
                 }
@@ -340,7 +340,7 @@ namespace EcuProtocol2
                 {
                     foreach (ResourceIndex.ChannelSetting setting in entry.Settings.Values)
                     {
-                        if (!m_scriptExchanger.ExportScriptToStorage(scriptBlock, string.Format(GetString(414) + name + GetString(13038),
+                        if (!m_scriptLoader.ExportScriptToStorage(scriptBlock, string.Format(GetString(414) + name + GetString(13038),
                             entry.SourcePath.Replace(GetString(1512), GetString(1518)), setting.FileOffset, setting.Size, setting.Offset)))
                         {
                             return false;
@@ -353,7 +353,7 @@ namespace EcuProtocol2
             {
                 foreach (RangeList.RangeEntry range in ranges.ranges)
                 {
-                    if (!m_scriptExchanger.ExportScriptToStorage(scriptBlock, string.Format(GetString(2300) + name + GetString(508), range.Start, range.Length)))
+                    if (!m_scriptLoader.ExportScriptToStorage(scriptBlock, string.Format(GetString(2300) + name + GetString(508), range.Start, range.Length)))
                     {
                         return false;
                     }
@@ -361,7 +361,7 @@ namespace EcuProtocol2
                     for (offset = 0; offset < range.Length; offset += chunk)
                     {
                         chunk = range.Length - offset >= blockSize ? blockSize : range.Length - offset;
-                        if (!m_scriptExchanger.ExportScriptToStorage(scriptBlock, string.Format(GetString(2334) + name + GetString(508), range.Start + offset, chunk)))
+                        if (!m_scriptLoader.ExportScriptToStorage(scriptBlock, string.Format(GetString(2334) + name + GetString(508), range.Start + offset, chunk)))
                         {
                             return false;
                         }
@@ -369,7 +369,7 @@ namespace EcuProtocol2
                 }
             }
 
-            return m_scriptExchanger.ExportScriptToStorage(scriptBlock, GetString(13212));
+            return m_scriptLoader.ExportScriptToStorage(scriptBlock, GetString(13212));
         }
 
         private static string GetString(int id)

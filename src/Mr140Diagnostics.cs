@@ -90,7 +90,7 @@ namespace Mr140Diagnostics
 			return true;
 		}
 
-		public override bool GenerateReadSequence(ref List<IExchangeStorage> exchanges, object objValidationInfo)
+		public override bool GenerateReadSequence(ref List<IExchangeStorage> exchanges, object readFileName)
 		{
 			if (exchanges == null)
 			{
@@ -112,8 +112,8 @@ namespace Mr140Diagnostics
 				this.archiveManager.SetFolderFlags("ReadNumberOfRowsAddress", true, false);
 			}
 			bool multiColumn = false;
-			uint[] checkStates = null;
-			string[] names = this.archiveManager.CollectNames(ref multiColumn, ref checkStates);
+			uint[] selectedIndexes = null;
+			string[] names = this.archiveManager.CollectNames(ref multiColumn, ref selectedIndexes);
 			uint[] array2 = new uint[1];
 			array2[0] = 100u;
 			uint[] array3 = array2;
@@ -125,7 +125,7 @@ namespace Mr140Diagnostics
 				array3 = array4;
 			}
 			CoScriptUtilities coScriptUtilities = new CoScriptUtilitiesClass();
-			string text = (string)coScriptUtilities.ShowCheckList("Reading SIT", "(Sub-fct Prog-Modes)", array3, names, checkStates, true, "");
+			string text = (string)coScriptUtilities.ShowCheckList("Reading SIT", "(Sub-fct Prog-Modes)", array3, names, selectedIndexes, true, "");
 			bool result;
 			if (string.IsNullOrEmpty(text))
 			{
@@ -137,13 +137,13 @@ namespace Mr140Diagnostics
 				{
 					'|'
 				}));
-				if (!this.AppendReadRequests(ref exchanges, this.archiveManager, (string)objValidationInfo, "SitCheck", 240u))
+				if (!this.AppendReadRequests(ref exchanges, this.archiveManager, (string)readFileName, "SitCheck", 240u))
 				{
 					result = false;
 				}
 				else
 				{
-					result = this.AppendReadRequests(ref exchanges, this.archiveManager, (string)objValidationInfo, "SitStruct", 240u);
+					result = this.AppendReadRequests(ref exchanges, this.archiveManager, (string)readFileName, "SitStruct", 240u);
 				}
 			}
 			return result;
@@ -312,8 +312,8 @@ namespace Mr140Diagnostics
 				}
 			}
 			bool multiColumn = false;
-			uint[] checkStates = null;
-			string[] names = this.archiveManager.CollectNames(ref multiColumn, ref checkStates);
+			uint[] selectedIndexes = null;
+			string[] names = this.archiveManager.CollectNames(ref multiColumn, ref selectedIndexes);
 			uint[] array2 = new uint[1];
 			array2[0] = 100u;
 			uint[] array3 = array2;
@@ -325,7 +325,7 @@ namespace Mr140Diagnostics
 				array3 = array4;
 			}
 			CoScriptUtilities coScriptUtilities = new CoScriptUtilitiesClass();
-			string text = (string)coScriptUtilities.ShowCheckList("Writing SIT", "(Memory Adresses)", array3, names, checkStates, true, "");
+			string text = (string)coScriptUtilities.ShowCheckList("Writing SIT", "(Memory Adresses)", array3, names, selectedIndexes, true, "");
 			bool result;
 			if (string.IsNullOrEmpty(text))
 			{
@@ -363,19 +363,19 @@ namespace Mr140Diagnostics
 				{
 					b = (byte)(data.Length - (int)num);
 				}
-				byte b2 = b;
-				uint num2 = startAddress + num;
-				byte[] array = new byte[4 + (int)b2];
-				array[0] = (byte)(num2 >> 16 & 255u);
-				array[1] = (byte)(num2 >> 8 & 255u);
-				array[2] = (byte)(num2 & 255u);
-				array[3] = b2;
-				Array.Copy(data, (int)num, array, 4, (int)b2);
+				byte chunkLength = b;
+				uint chunkAddress = startAddress + num;
+				byte[] array = new byte[4 + (int)chunkLength];
+				array[0] = (byte)(chunkAddress >> 16 & 255u);
+				array[1] = (byte)(chunkAddress >> 8 & 255u);
+				array[2] = (byte)(chunkAddress & 255u);
+				array[3] = chunkLength;
+				Array.Copy(data, (int)num, array, 4, (int)chunkLength);
 				if (!this.exchangeRecorder.SaveExchange(storage, 61, array, new byte[0], false))
 				{
 					return false;
 				}
-				num += (uint)b2;
+				num += (uint)chunkLength;
 			}
 			return true;
 		}

@@ -86,13 +86,13 @@ namespace EcuIsoTransfer
             return true;
         }
 
-        public override bool GenerateWriteSequence(ref System.Collections.Generic.List<CarExchangeStorageLib.IExchangeStorage> esData, byte[] bPartNumber, object fileOrFolder)
+        public override bool GenerateWriteSequence(ref System.Collections.Generic.List<CarExchangeStorageLib.IExchangeStorage> esData, byte[] fileData, object imagePath)
         {
             if (esData == null)
             {
                 return false;
             }
-            long num = new System.IO.FileInfo((string)fileOrFolder).Length;
+            long num = new System.IO.FileInfo((string)imagePath).Length;
             archiveManager.ApplyFlags(false, false);
             if (num != expectedFileLength)
             {
@@ -118,7 +118,7 @@ namespace EcuIsoTransfer
                 return true;
             }
             archiveManager.MarkSelectedFolders(text.Split('|'));
-            return AppendWriteBlocks(ref esData, archiveManager, (string)fileOrFolder, StringTable.StringTable.Resolve(64), 128u, 256u);
+            return AppendWriteBlocks(ref esData, archiveManager, (string)imagePath, StringTable.StringTable.Resolve(64), 128u, 256u);
         }
 
         internal static void InitializeRuntime()
