@@ -284,9 +284,9 @@ namespace Mr140Diagnostics
 			}
 			ScriptAPILib.IScriptHost scriptHost = (ScriptAPILib.IScriptHost)((ECUConfiguratorLib.IScript)((ECUConfiguratorLib.IProtocol)this.api.protocolManager.Protocol).Script).ScriptHost;
 			scriptHost.Evaluate(Strings.Resolve(12530), 1000.0);
-			long num = new FileInfo((string)objFileName).Length;
+			long fileLength = new FileInfo((string)objFileName).Length;
 			this.archiveManager.ApplyFlags(false, false);
-			if (num == this.primarySize)
+			if (fileLength == this.primarySize)
 			{
 				this.archiveManager.SetFolderFlags("DID", true, true);
 				this.archiveManager.SetRecordOffset("DID", "ReadMode", 0u);
@@ -295,14 +295,14 @@ namespace Mr140Diagnostics
 			}
 			else
 			{
-				if (num == this.mainSize)
+				if (fileLength == this.mainSize)
 				{
 					this.archiveManager.SetFolderFlags("ReadNumberOfRowsAddress", true, true);
 					this.archiveManager.SetRecordOffset("ReadNumberOfRowsAddress", "ReadMode", 0u);
 				}
 				else
 				{
-					if (num != this.bootSize)
+					if (fileLength != this.bootSize)
 					{
 						MessageBox.Show(string.Format("FATAL_ERROR|GenerateWriteSequence|ResultBinaryData.Length is not egual to the blockSize|FlashDataSize={0}|BlockSize={1}|SwdlHeaderSize={2}", this.primarySize, this.mainSize, this.bootSize));
 						return false;
@@ -354,16 +354,15 @@ namespace Mr140Diagnostics
 			uint num = 0u;
 			while (num < data.Length)
 			{
-				byte b;
+				byte chunkLength;
 				if (data.Length - (int)num > maxBlockLength)
 				{
-					b = maxBlockLength;
+					chunkLength = maxBlockLength;
 				}
 				else
 				{
-					b = (byte)(data.Length - (int)num);
+					chunkLength = (byte)(data.Length - (int)num);
 				}
-				byte chunkLength = b;
 				uint chunkAddress = startAddress + num;
 				byte[] array = new byte[4 + (int)chunkLength];
 				array[0] = (byte)(chunkAddress >> 16 & 255u);
