@@ -92,9 +92,9 @@ namespace EcuIsoTransfer
             {
                 return false;
             }
-            long num = new System.IO.FileInfo((string)imagePath).Length;
+            long fileLength = new System.IO.FileInfo((string)imagePath).Length;
             archiveManager.ApplyFlags(false, false);
-            if (num != expectedFileLength)
+            if (fileLength != expectedFileLength)
             {
                 System.Windows.Forms.MessageBox.Show(string.Format(StringTable.StringTable.Resolve(7806), expectedFileLength));
                 return false;
