@@ -53,9 +53,9 @@ namespace EcuScripts
             return RallaRix.Properties.Resources.M798_Script_Settings;
         }
 
-        public override bool OnECUConnected(out string sMessage)
+        public override bool OnECUConnected(out string unsupportedMessage)
         {
-            sMessage = null;
+            unsupportedMessage = null;
             if (api == null)
             {
                 return false;
@@ -73,35 +73,35 @@ namespace EcuScripts
             return true;
         }
 
-        public override bool GenerateReadSequence(ref List<IExchangeStorage> lst_args, object objSaveFile)
+        public override bool GenerateReadSequence(ref List<IExchangeStorage> exchangeSequences, object imagePath)
         {
-            if (lst_args == null)
+            if (exchangeSequences == null)
             {
                 return false;
             }
 
             ((ArchiveManager)archive).ApplyFlags(true, true);
 
-            bool fUnlock = false;
-            uint[] timeouts = null;
-            string[] regions = ((ArchiveManager)archive).CollectNames(ref fUnlock, ref timeouts);
+            bool hasFolderCategories = false;
+            uint[] selectedIndexes = null;
+            string[] folderNames = ((ArchiveManager)archive).CollectNames(ref hasFolderCategories, ref selectedIndexes);
 
-            uint[] offsets = new uint[1] { 100u };
-            if (fUnlock)
+            uint[] listColumnWidths = new uint[1] { 100u };
+            if (hasFolderCategories)
             {
-                offsets = new uint[2] { 70u, 30u };
+                listColumnWidths = new uint[2] { 70u, 30u };
             }
 
             ScriptAPILib.CoScriptUtilities util = new ScriptAPILib.CoScriptUtilitiesClass();
-            string sRegions = (string)util.ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), offsets, regions, timeouts, true, StringTable.StringTable.Resolve(348));
+            string selectedFolderNames = (string)util.ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
 
-            if (string.IsNullOrEmpty(sRegions))
+            if (string.IsNullOrEmpty(selectedFolderNames))
             {
                 return true;
             }
-            ((ArchiveManager)archive).MarkSelectedFolders(sRegions.Split('|'));
+            ((ArchiveManager)archive).MarkSelectedFolders(selectedFolderNames.Split('|'));
 
-            if (!GenerateReadSeq(ref lst_args, (ArchiveManager)archive, (string)objSaveFile, StringTable.StringTable.Resolve(64), 0x1000))
+            if (!GenerateReadSeq(ref exchangeSequences, (ArchiveManager)archive, (string)imagePath, StringTable.StringTable.Resolve(64), 0x1000))
             {
                 return false;
             }
@@ -109,20 +109,20 @@ namespace EcuScripts
             return true;
         }
 
-        bool GenerateReadSeq(ref List<IExchangeStorage> lst_args, ArchiveManager curr_cmd, string save_file, string ecu_type, uint len_one_step)
+        bool GenerateReadSeq(ref List<IExchangeStorage> exchangeSequences, ArchiveManager sectionArchive, string imagePath, string sectionName, uint readChunkSize)
         {
-            RangeList cmd_res = null;
-            List<ResourceIndex.IndexEntry> mapping_info = null;
+            RangeList sectionRanges = null;
+            List<ResourceIndex.IndexEntry> folderEntries = null;
 
-            curr_cmd.LookupRecords(ecu_type, save_file, out cmd_res, out mapping_info);
+            sectionArchive.LookupRecords(sectionName, imagePath, out sectionRanges, out folderEntries);
 
-            if (0 >= cmd_res.ranges.Count && 0 >= mapping_info.Count)
+            if (0 >= sectionRanges.ranges.Count && 0 >= folderEntries.Count)
             {
                 return true;
             }
 
             IExchangeStorage c = new CoExchangeStorageClass();
-            lst_args.Add(c);
+            exchangeSequences.Add(c);
 
             #region Command Body
 
@@ -132,20 +132,20 @@ namespace EcuScripts
             #endregion
 
             #region All Segments
-            if (0 < cmd_res.ranges.Count)
+            if (0 < sectionRanges.ranges.Count)
             {
-                if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, StringTable.StringTable.Resolve(414) + ecu_type + StringTable.StringTable.Resolve(450)))
+                if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(450)))
                     return false;
 
-                foreach (RangeList.RangeEntry seg in cmd_res.ranges)
+                foreach (RangeList.RangeEntry seg in sectionRanges.ranges)
                 {
-                    uint mstart, flen;
-                    uint wstart;
-                    for (mstart = 0; mstart < seg.Length; mstart += flen)
+                    uint rangeOffset, chunkLength;
+                    uint chunkAddress;
+                    for (rangeOffset = 0; rangeOffset < seg.Length; rangeOffset += chunkLength)
                     {
-                        wstart = seg.Start + mstart;
-                        flen = (seg.Length - mstart >= len_one_step) ? len_one_step : seg.Length - mstart;
-                        if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(476) + ecu_type + StringTable.StringTable.Resolve(508), wstart, flen)))
+                        chunkAddress = seg.Start + rangeOffset;
+                        chunkLength = (seg.Length - rangeOffset >= readChunkSize) ? readChunkSize : seg.Length - rangeOffset;
+                        if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(476) + sectionName + StringTable.StringTable.Resolve(508), chunkAddress, chunkLength)))
                             return false;
                     }
                 }
@@ -153,18 +153,18 @@ namespace EcuScripts
             #endregion
 
             #region Read Plan
-            if (0 < mapping_info.Count)
+            if (0 < folderEntries.Count)
             {
-                foreach (ResourceIndex.IndexEntry map in mapping_info)
+                foreach (ResourceIndex.IndexEntry folderEntry in folderEntries)
                 {
-                    string cmd_body = StringTable.StringTable.Resolve(598);
-                    int cnt = 0;
-                    foreach (ResourceIndex.ChannelSetting addr in map.Settings.Values)
+                    string blockScript = StringTable.StringTable.Resolve(598);
+                    int blockIndex = 0;
+                    foreach (ResourceIndex.ChannelSetting blockSetting in folderEntry.Settings.Values)
                     {
-                        cmd_body += String.Format(StringTable.StringTable.Resolve(976), cnt, addr.Offset, addr.Size, addr.FileOffset);
-                        cnt++;
+                        blockScript += String.Format(StringTable.StringTable.Resolve(976), blockIndex, blockSetting.Offset, blockSetting.Size, blockSetting.FileOffset);
+                        blockIndex++;
                     }
-                    if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, string.Concat(cmd_body, string.Format(StringTable.StringTable.Resolve(414) + ecu_type + StringTable.StringTable.Resolve(1182), new object[0]), map.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), StringTable.StringTable.Resolve(1526))))
+                    if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, string.Concat(blockScript, string.Format(StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(1182), new object[0]), folderEntry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), StringTable.StringTable.Resolve(1526))))
                     {
                         return false;
                     }
@@ -177,41 +177,41 @@ namespace EcuScripts
             return ((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, StringTable.StringTable.Resolve(1580));
         }
 
-        bool AppendWriteScripts(IExchangeStorage cmd_args)
+        bool AppendWriteScripts(IExchangeStorage sequenceStorage)
         {
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(33194))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(33332))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(33470))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(33608))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(33746))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(33884))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(34022))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(34160))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(34298))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(34436))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(34574))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(34712))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(34850))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(34988))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(35126))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(cmd_args, StringTable.StringTable.Resolve(35264))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33194))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33332))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33470))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33608))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33746))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33884))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34022))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34160))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34298))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34436))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34574))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34712))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34850))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34988))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(35126))) return false;
+            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(35264))) return false;
 
             return true;
         }
 
-        public override bool GenerateWriteSequence(ref List<IExchangeStorage> lst_args, byte[] ba, object objSaveFile)
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> exchangeSequences, byte[] imageBytes, object imagePath)
         {
-            if (lst_args == null)
+            if (exchangeSequences == null)
             {
                 return false;
             }
 
-            long fileLen;
-            fileLen = new System.IO.FileInfo((string)objSaveFile).Length;
+            long imageFileLength;
+            imageFileLength = new System.IO.FileInfo((string)imagePath).Length;
 
             ((ArchiveManager)archive).ApplyFlags(false, false);
 
-            if (fileLen != flashSize)
+            if (imageFileLength != flashSize)
             {
                 System.Windows.Forms.MessageBox.Show(string.Format(StringTable.StringTable.Resolve(7806), flashSize));
                 return false;
@@ -219,26 +219,26 @@ namespace EcuScripts
 
             ((ArchiveManager)archive).SetFolderFlags(StringTable.StringTable.Resolve(64), true, true);
 
-            bool fUnlock = false;
-            uint[] timeouts = null;
-            string[] regions = ((ArchiveManager)archive).CollectNames(ref fUnlock, ref timeouts);
+            bool hasFolderCategories = false;
+            uint[] selectedIndexes = null;
+            string[] folderNames = ((ArchiveManager)archive).CollectNames(ref hasFolderCategories, ref selectedIndexes);
 
-            uint[] offsets = new uint[1] { 100u };
-            if (fUnlock)
+            uint[] listColumnWidths = new uint[1] { 100u };
+            if (hasFolderCategories)
             {
-                offsets = new uint[2] { 70u, 30u };
+                listColumnWidths = new uint[2] { 70u, 30u };
             }
 
             ScriptAPILib.CoScriptUtilities util = new ScriptAPILib.CoScriptUtilitiesClass();
-            string sRegions = (string)util.ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), offsets, regions, timeouts, true, StringTable.StringTable.Resolve(348));
+            string selectedFolderNames = (string)util.ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
 
-            if (string.IsNullOrEmpty(sRegions))
+            if (string.IsNullOrEmpty(selectedFolderNames))
             {
                 return true;
             }
-            ((ArchiveManager)archive).MarkSelectedFolders(sRegions.Split('|'));
+            ((ArchiveManager)archive).MarkSelectedFolders(selectedFolderNames.Split('|'));
 
-            if (!GenerateWriteSeq(ref lst_args, (ArchiveManager)archive, (string)objSaveFile, StringTable.StringTable.Resolve(64), 0x8000, 0x1000))
+            if (!GenerateWriteSeq(ref exchangeSequences, (ArchiveManager)archive, (string)imagePath, StringTable.StringTable.Resolve(64), 0x8000, 0x1000))
             {
                 return false;
             }
@@ -246,36 +246,36 @@ namespace EcuScripts
             return true;
         }
 
-        bool GenerateWriteSeq(ref List<IExchangeStorage> lst_args, ArchiveManager curr_cmd, string save_file, string ecu_type, uint region_len, uint step)
+        bool GenerateWriteSeq(ref List<IExchangeStorage> exchangeSequences, ArchiveManager sectionArchive, string imagePath, string sectionName, uint eraseBlockSize, uint step)
         {
-            RangeList cmd_res = null;
-            List<ResourceIndex.IndexEntry> mapping_info = null;
+            RangeList sectionRanges = null;
+            List<ResourceIndex.IndexEntry> folderEntries = null;
 
-            curr_cmd.LookupRecords(ecu_type, save_file, out cmd_res, out mapping_info);
+            sectionArchive.LookupRecords(sectionName, imagePath, out sectionRanges, out folderEntries);
 
-            if (0 >= cmd_res.ranges.Count && 0 >= mapping_info.Count)
+            if (0 >= sectionRanges.ranges.Count && 0 >= folderEntries.Count)
             {
                 return true;
             }
 
             IExchangeStorage c = new CoExchangeStorageClass();
-            lst_args.Add(c);
+            exchangeSequences.Add(c);
 
             #region Command Body
 
             if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, StringTable.StringTable.Resolve(354))) return false;
 
             #region Write Plan
-            if (0 < mapping_info.Count)
+            if (0 < folderEntries.Count)
             {
-                if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, StringTable.StringTable.Resolve(414) + ecu_type + StringTable.StringTable.Resolve(450)))
+                if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(450)))
                     return false;
 
-                foreach (ResourceIndex.IndexEntry map in mapping_info)
+                foreach (ResourceIndex.IndexEntry folderEntry in folderEntries)
                 {
-                    foreach (ResourceIndex.ChannelSetting Item in map.Settings.Values)
+                    foreach (ResourceIndex.ChannelSetting Item in folderEntry.Settings.Values)
                     {
-                        if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(414) + ecu_type + StringTable.StringTable.Resolve(1960), map.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), Item.FileOffset, Item.Size, Item.Offset)))
+                        if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(1960), folderEntry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), Item.FileOffset, Item.Size, Item.Offset)))
                         {
                             return false;
                         }
@@ -285,20 +285,20 @@ namespace EcuScripts
             #endregion
 
             #region Write Segments
-            if (0 < cmd_res.ranges.Count)
+            if (0 < sectionRanges.ranges.Count)
             {
                 if (!AppendWriteScripts(c))
                     return false;
 
-                foreach (RangeList.RangeEntry seg in cmd_res.ranges)
+                foreach (RangeList.RangeEntry seg in sectionRanges.ranges)
                 {
-                    uint mstart, flen;
-                    uint wstart;
-                    for (mstart = 0; mstart < seg.Length; mstart += flen)
+                    uint rangeOffset, chunkLength;
+                    uint chunkAddress;
+                    for (rangeOffset = 0; rangeOffset < seg.Length; rangeOffset += chunkLength)
                     {
-                        wstart = seg.Start + mstart;
-                        flen = (seg.Length - mstart < step) ? seg.Length - mstart : step;
-                        if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(2334) + ecu_type + StringTable.StringTable.Resolve(508), wstart, flen)))
+                        chunkAddress = seg.Start + rangeOffset;
+                        chunkLength = (seg.Length - rangeOffset < step) ? seg.Length - rangeOffset : step;
+                        if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(2334) + sectionName + StringTable.StringTable.Resolve(508), chunkAddress, chunkLength)))
                             return false;
                     }
                 }
