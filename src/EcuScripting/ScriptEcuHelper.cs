@@ -67,9 +67,9 @@ namespace EcuScripting
 
         
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override bool OnECUConnected(out string wrongHardwareNumber)
+        public override bool OnECUConnected(out string unsupportedMessage)
         {
-            wrongHardwareNumber = null;
+            unsupportedMessage = null;
 
             if (api == null)
             {
@@ -137,14 +137,14 @@ namespace EcuScripting
             archiveManager.ApplyFlags(true, true);
             archiveManager.SetFolderFlags(Strings.Resolve(10504), true, false);
 
-            bool grouped = false;
-            uint[] cellsizes = null;
-            string[] readNames = archiveManager.CollectNames(ref grouped, ref cellsizes);
+            bool hasFolderCategories = false;
+            uint[] selectedIndexes = null;
+            string[] readNames = archiveManager.CollectNames(ref hasFolderCategories, ref selectedIndexes);
 
             uint[] columnWidths = new uint[1];
             columnWidths[0] = 100;
 
-            if (grouped)
+            if (hasFolderCategories)
             {
                 columnWidths = new uint[2];
                 columnWidths[0] = 70;
@@ -152,30 +152,30 @@ namespace EcuScripting
             }
 
             CoScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
-            string eddCheckingRes = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(Strings.Resolve(222), Strings.Resolve(268), columnWidths, readNames, cellsizes, true, Strings.Resolve(348));
-            if (String.IsNullOrEmpty(eddCheckingRes))
+            string selectedFolderNames = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(Strings.Resolve(222), Strings.Resolve(268), columnWidths, readNames, selectedIndexes, true, Strings.Resolve(348));
+            if (String.IsNullOrEmpty(selectedFolderNames))
             {
                 return true;
             }
 
-            archiveManager.MarkSelectedFolders(eddCheckingRes.Split('|'));
+            archiveManager.MarkSelectedFolders(selectedFolderNames.Split('|'));
 
-            if (!readEcuBlock(ref storages, archiveManager, (string)id, Strings.Resolve(64), 4096u))
+            if (!AppendSectionReadSequence(ref storages, archiveManager, (string)id, Strings.Resolve(64), 4096u))
             {
                 return false;
             }
 
-            return readEcuBlock(ref storages, archiveManager, (string)id, Strings.Resolve(8972), 256u);
+            return AppendSectionReadSequence(ref storages, archiveManager, (string)id, Strings.Resolve(8972), 256u);
         }
 
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool readEcuBlock(ref List<IExchangeStorage> storages, ArchiveManager helper, string utext_id, string key, uint stepSize)
+        private bool AppendSectionReadSequence(ref List<IExchangeStorage> storages, ArchiveManager helper, string imagePath, string key, uint stepSize)
         {
             RangeList rangeList = null;
             List<IndexEntry> entries = null;
 
-            helper.LookupRecords(key, utext_id, out rangeList, out entries);
+            helper.LookupRecords(key, imagePath, out rangeList, out entries);
 
             if (0 >= rangeList.ranges.Count && 0 >= entries.Count)
             {
@@ -300,14 +300,14 @@ namespace EcuScripting
                 return false;
             }
 
-            bool grouped = false;
-            uint[] cellsizes = null;
-            string[] writeNames = archiveManager.CollectNames(ref grouped, ref cellsizes);
+            bool hasFolderCategories = false;
+            uint[] selectedIndexes = null;
+            string[] writeNames = archiveManager.CollectNames(ref hasFolderCategories, ref selectedIndexes);
 
             uint[] columnWidths = new uint[1];
             columnWidths[0] = 100;
 
-            if (grouped)
+            if (hasFolderCategories)
             {
                 columnWidths = new uint[2];
                 columnWidths[0] = 70;
@@ -315,31 +315,31 @@ namespace EcuScripting
             }
 
             CoScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
-            string eddCheckingRes = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(Strings.Resolve(1832), Strings.Resolve(1878), columnWidths, writeNames, cellsizes, true, Strings.Resolve(348));
+            string selectedFolderNames = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(Strings.Resolve(1832), Strings.Resolve(1878), columnWidths, writeNames, selectedIndexes, true, Strings.Resolve(348));
 
-            if (string.IsNullOrEmpty(eddCheckingRes))
+            if (string.IsNullOrEmpty(selectedFolderNames))
             {
                 return true;
             }
 
-            archiveManager.MarkSelectedFolders(eddCheckingRes.Split('|'));
+            archiveManager.MarkSelectedFolders(selectedFolderNames.Split('|'));
 
-            if (!writeEcuBlock(ref storages, archiveManager, (string)pathToFile, Strings.Resolve(64), 32768u, 4096u))
+            if (!AppendSectionWriteSequence(ref storages, archiveManager, (string)pathToFile, Strings.Resolve(64), 32768u, 4096u))
             {
                 return false;
             }
 
-            return writeEcuBlock(ref storages, archiveManager, (string)pathToFile, Strings.Resolve(8972), 0u, 256u);
+            return AppendSectionWriteSequence(ref storages, archiveManager, (string)pathToFile, Strings.Resolve(8972), 0u, 256u);
         }
 
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool writeEcuBlock(ref List<IExchangeStorage> storages, ArchiveManager helper, string utext_id, string key, uint firstPassStep, uint secondPassStep)
+        private bool AppendSectionWriteSequence(ref List<IExchangeStorage> storages, ArchiveManager helper, string imagePath, string key, uint firstPassStep, uint secondPassStep)
         {
             RangeList rangeList = null;
             List<IndexEntry> entries = null;
 
-            helper.LookupRecords(key, utext_id, out rangeList, out entries);
+            helper.LookupRecords(key, imagePath, out rangeList, out entries);
 
             if (0 >= rangeList.ranges.Count && 0 >= entries.Count)
             {
