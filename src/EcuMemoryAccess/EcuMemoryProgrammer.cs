@@ -27,14 +27,14 @@ namespace EcuMemoryAccess
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool OnECUConnected(out string ecuBasicInfo)
+        public override bool OnECUConnected(out string unsupportedMessage)
         {
             if (ecuType != ECUType.ME17_9_7_Repair || null == api || this.archive != null)
             {
-                return base.OnECUConnected(out ecuBasicInfo);
+                return base.OnECUConnected(out unsupportedMessage);
             }
 
-            ecuBasicInfo = null;
+            unsupportedMessage = null;
             this.archive = new ArchiveManager();
             archive.AddEntry(LookupString(64));
             archive.AddFolder(LookupString(64), LookupString(64), LookupString(78), true, true, LookupString(92));

@@ -111,12 +111,12 @@ namespace EcuRepairScripts
         /// <summary>
         /// Called when an ECU has been connected to
         /// </summary>
-        /// <param name="ecuBasicInfo">Receives a message when the connected ECU variant is not supported</param>
+        /// <param name="unsupportedMessage">Receives a message when the connected ECU variant is not supported</param>
         /// <returns>Succesful or not</returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool OnECUConnected(out string ecuBasicInfo)
+        public override bool OnECUConnected(out string unsupportedMessage)
         {
-            ecuBasicInfo = null;
+            unsupportedMessage = null;
 
             if (null == api)
             {
@@ -130,24 +130,24 @@ namespace EcuRepairScripts
 
             string ecuInfo = (string)(object)GetScriptHost().Evaluate(LookupString(8780), 1000);
 
-            XDocument inf = XDocument.Parse(ecuInfo);
-            string ddtinfo = Convert.ToString(inf.Root.Attribute(LookupString(8822)).Value);
+            XDocument ecuInfoXml = XDocument.Parse(ecuInfo);
+            string ecuVariant = Convert.ToString(ecuInfoXml.Root.Attribute(LookupString(8822)).Value);
             uint flashAddr = 0;
-            uint flashSize = Convert.ToUInt32(inf.Root.Attribute(LookupString(8848)).Value, 16);
+            uint flashSize = Convert.ToUInt32(ecuInfoXml.Root.Attribute(LookupString(8848)).Value, 16);
             uint dataAddr = 0;
-            uint dataSize = Convert.ToUInt32(inf.Root.Attribute(LookupString(8872)).Value, 16);
+            uint dataSize = Convert.ToUInt32(ecuInfoXml.Root.Attribute(LookupString(8872)).Value, 16);
 
             this.archive = new ArchiveManager();
             archive.AddEntry(LookupString(64));
 
-            if (ddtinfo == LookupString(8900))
+            if (ecuVariant == LookupString(8900))
             {
                 flashAddr = 0;
                 archive.AddFolder(LookupString(64), LookupString(64), LookupString(78), true, true, LookupString(92));
                 archive.WriteBlock(LookupString(64), LookupString(64), LookupString(8956), flashAddr, 32 * 1024, 0);
                 archive.WriteBlock(LookupString(64), LookupString(64), LookupString(7758), 96 * 1024, flashSize - 96 * 1024, 96 * 1024);
             }
-            else if (ddtinfo == LookupString(8928))
+            else if (ecuVariant == LookupString(8928))
             {
                 flashAddr = 0x800000;
                 archive.AddFolder(LookupString(64), LookupString(64), LookupString(78), true, true, LookupString(92));
@@ -155,7 +155,7 @@ namespace EcuRepairScripts
             }
             else
             {
-                ecuBasicInfo = string.Concat(LookupString(9048), ddtinfo, LookupString(9068));
+                unsupportedMessage = string.Concat(LookupString(9048), ecuVariant, LookupString(9068));
                 return false;
             }
 
@@ -170,10 +170,10 @@ namespace EcuRepairScripts
         /// Generate a read sequence and returns its result in an exchange storage
         /// </summary>
         /// <param name="exchangeStorage">The exchange storage list to add the sequence to</param>
-        /// <param name="readToExchangeStorage">The path of the file to read to</param>
+        /// <param name="imagePath">The path of the file to read to</param>
         /// <returns>Successful or not</returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool GenerateReadSequence(ref List<IExchangeStorage> exchangeStorage, object readToExchangeStorage)
+        public override bool GenerateReadSequence(ref List<IExchangeStorage> exchangeStorage, object imagePath)
         {
             if (exchangeStorage == null)
             {
@@ -182,12 +182,12 @@ namespace EcuRepairScripts
 
             this.archive.ApplyFlags(true, true);
 
-            bool extended = false;
+            bool hasFolderCategories = false;
             uint[] states = null;
-            string[] names = this.archive.CollectNames(ref extended, ref states);
+            string[] names = this.archive.CollectNames(ref hasFolderCategories, ref states);
 
             uint[] widths;
-            if (extended)
+            if (hasFolderCategories)
             {
                 widths = new uint[] { 70, 30 };
             }
@@ -196,22 +196,22 @@ namespace EcuRepairScripts
                 widths = new uint[] { 100 };
             }
 
-            string resultCheckList = (string)(object)new CoScriptUtilitiesClass().ShowCheckList(LookupString(222), LookupString(268),
+            string selectedFolderNames = (string)(object)new CoScriptUtilitiesClass().ShowCheckList(LookupString(222), LookupString(268),
                 widths, names, states, true, LookupString(348));
 
-            if (string.IsNullOrEmpty(resultCheckList))
+            if (string.IsNullOrEmpty(selectedFolderNames))
             {
                 return true;
             }
 
-            this.archive.MarkSelectedFolders(resultCheckList.Split('|'));
+            this.archive.MarkSelectedFolders(selectedFolderNames.Split('|'));
 
-            if (!AppendReadSequence(ref exchangeStorage, this.archive, (string)readToExchangeStorage, LookupString(64), 4096))
+            if (!AppendReadSequence(ref exchangeStorage, this.archive, (string)imagePath, LookupString(64), 4096))
             {
                 return false;
             }
 
-            return AppendReadSequence(ref exchangeStorage, this.archive, (string)readToExchangeStorage, LookupString(8972), 256);
+            return AppendReadSequence(ref exchangeStorage, this.archive, (string)imagePath, LookupString(8972), 256);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -290,10 +290,10 @@ namespace EcuRepairScripts
         /// </summary>
         /// <param name="exchangeStorage">The exchange storage list to add the sequence to</param>
         /// <param name="contents">The contents of the binary file</param>
-        /// <param name="readToExchangeStorage">The path of the binary file</param>
+        /// <param name="imagePath">The path of the binary file</param>
         /// <returns>Successful or not</returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool GenerateWriteSequence(ref List<IExchangeStorage> exchangeStorage, byte[] contents, object readToExchangeStorage)
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> exchangeStorage, byte[] contents, object imagePath)
         {
             if (exchangeStorage == null)
             {
@@ -301,10 +301,10 @@ namespace EcuRepairScripts
             }
 
             string scriptResult = (string)(object)GetScriptHost().Evaluate(LookupString(8780), 1000);
-            var theXml = XDocument.Parse(scriptResult);
-            uint flashSize = Convert.ToUInt32(theXml.Root.Attribute(LookupString(8848)).Value, 16);
-            uint dataSize = Convert.ToUInt32(theXml.Root.Attribute(LookupString(8872)).Value, 16);
-            long fileLength = new FileInfo((string)readToExchangeStorage).Length;
+            var ecuInfoXml = XDocument.Parse(scriptResult);
+            uint flashSize = Convert.ToUInt32(ecuInfoXml.Root.Attribute(LookupString(8848)).Value, 16);
+            uint dataSize = Convert.ToUInt32(ecuInfoXml.Root.Attribute(LookupString(8872)).Value, 16);
+            long fileLength = new FileInfo((string)imagePath).Length;
 
             this.archive.ApplyFlags(false, false);
 
@@ -328,12 +328,12 @@ namespace EcuRepairScripts
                 return false;
             }
 
-            bool extended = false;
+            bool hasFolderCategories = false;
             uint[] states = null;
-            string[] names = this.archive.CollectNames(ref extended, ref states);
+            string[] names = this.archive.CollectNames(ref hasFolderCategories, ref states);
 
             uint[] widths;
-            if (extended)
+            if (hasFolderCategories)
             {
                 widths = new uint[] { 70, 30 };
             }
@@ -342,22 +342,22 @@ namespace EcuRepairScripts
                 widths = new uint[] { 100 };
             }
 
-            string resultCheckList = (string)(object)new CoScriptUtilitiesClass().ShowCheckList(LookupString(1832), LookupString(1878),
+            string selectedFolderNames = (string)(object)new CoScriptUtilitiesClass().ShowCheckList(LookupString(1832), LookupString(1878),
                 widths, names, states, true, LookupString(348));
 
-            if (string.IsNullOrEmpty(resultCheckList))
+            if (string.IsNullOrEmpty(selectedFolderNames))
             {
                 return true;
             }
 
-            this.archive.MarkSelectedFolders(resultCheckList.Split('|'));
+            this.archive.MarkSelectedFolders(selectedFolderNames.Split('|'));
 
-            if (!AppendWriteSequence(ref exchangeStorage, this.archive, (string)readToExchangeStorage, LookupString(64), uint.MaxValue, 4096))
+            if (!AppendWriteSequence(ref exchangeStorage, this.archive, (string)imagePath, LookupString(64), uint.MaxValue, 4096))
             {
                 return false;
             }
 
-            return AppendWriteSequence(ref exchangeStorage, this.archive, (string)readToExchangeStorage, LookupString(8972), 0, 256);
+            return AppendWriteSequence(ref exchangeStorage, this.archive, (string)imagePath, LookupString(8972), 0, 256);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
