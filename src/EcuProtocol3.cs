@@ -13,8 +13,8 @@ namespace EcuProtocol3
 {
   internal class AmtVazEcuProtocol : ECUHelper
   {
-    private object scriptLoader;
-    private object archive;
+    private ExchangeScriptLoader scriptLoader;
+    private ArchiveManager archive;
     private uint flashStart;
     private uint flashSize;
     private uint lowSectorsStart;
@@ -27,7 +27,7 @@ namespace EcuProtocol3
     public AmtVazEcuProtocol(RallaRix.ECUHelper.ECUType e)
       : base(e)
     {
-      this.scriptLoader = (object) new ExchangeScriptLoader();
+      this.scriptLoader = new ExchangeScriptLoader();
       this.flashStart = 2684354560U;
       this.flashSize = 2097152U;
       this.lowSectorsStart = 2684354560U;
@@ -64,17 +64,17 @@ namespace EcuProtocol3
         return false;
       if (this.archive != null)
         return true;
-      this.archive = (object) new ArchiveManager();
-      ((ArchiveManager) this.archive).AddEntry(StringTable.StringTable.Resolve(64));
-      ((ArchiveManager) this.archive).AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10504), StringTable.StringTable.Resolve(78), true, true, StringTable.StringTable.Resolve(92));
-      ((ArchiveManager) this.archive).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10504), StringTable.StringTable.Resolve(104), this.flashStart, this.flashSize, 0U);
-      ((ArchiveManager) this.archive).AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10848), StringTable.StringTable.Resolve(78), true, true, StringTable.StringTable.Resolve(92));
-      ((ArchiveManager) this.archive).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10848), StringTable.StringTable.Resolve(104), this.lowSectorsStart, this.lowSectorsSize, 0U);
-      ((ArchiveManager) this.archive).AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10872), StringTable.StringTable.Resolve(78), true, true, StringTable.StringTable.Resolve(92));
-      ((ArchiveManager) this.archive).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10872), StringTable.StringTable.Resolve(104), this.lowSectorsStart + this.lowSectorsSize, this.flashSize - this.lowSectorsSize, this.lowSectorsSize);
-      ((ArchiveManager) this.archive).AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(116), StringTable.StringTable.Resolve(144), true, true, StringTable.StringTable.Resolve(170));
-      ((ArchiveManager) this.archive).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(116), StringTable.StringTable.Resolve(194), this.dataFlashStart, this.dataFlashSize, 0U);
-      ((ArchiveManager) this.archive).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(116), StringTable.StringTable.Resolve(208), this.dataFlash2Start, this.dataFlash2Size, 65536U);
+      this.archive = new ArchiveManager();
+      this.archive.AddEntry(StringTable.StringTable.Resolve(64));
+      this.archive.AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10504), StringTable.StringTable.Resolve(78), true, true, StringTable.StringTable.Resolve(92));
+      this.archive.WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10504), StringTable.StringTable.Resolve(104), this.flashStart, this.flashSize, 0U);
+      this.archive.AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10848), StringTable.StringTable.Resolve(78), true, true, StringTable.StringTable.Resolve(92));
+      this.archive.WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10848), StringTable.StringTable.Resolve(104), this.lowSectorsStart, this.lowSectorsSize, 0U);
+      this.archive.AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10872), StringTable.StringTable.Resolve(78), true, true, StringTable.StringTable.Resolve(92));
+      this.archive.WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(10872), StringTable.StringTable.Resolve(104), this.lowSectorsStart + this.lowSectorsSize, this.flashSize - this.lowSectorsSize, this.lowSectorsSize);
+      this.archive.AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(116), StringTable.StringTable.Resolve(144), true, true, StringTable.StringTable.Resolve(170));
+      this.archive.WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(116), StringTable.StringTable.Resolve(194), this.dataFlashStart, this.dataFlashSize, 0U);
+      this.archive.WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(116), StringTable.StringTable.Resolve(208), this.dataFlash2Start, this.dataFlash2Size, 65536U);
       return true;
     }
 
@@ -82,12 +82,12 @@ namespace EcuProtocol3
     {
       if (sequences == null)
         return false;
-      ((ArchiveManager) this.archive).ApplyFlags(true, true);
-      ((ArchiveManager) this.archive).SetFolderFlags(StringTable.StringTable.Resolve(10848), false, false);
-      ((ArchiveManager) this.archive).SetFolderFlags(StringTable.StringTable.Resolve(10872), false, false);
+      this.archive.ApplyFlags(true, true);
+      this.archive.SetFolderFlags(StringTable.StringTable.Resolve(10848), false, false);
+      this.archive.SetFolderFlags(StringTable.StringTable.Resolve(10872), false, false);
       bool hasValues = false;
       uint[] values = (uint[]) null;
-      string[] names = ((ArchiveManager) this.archive).CollectNames(ref hasValues, ref values);
+      string[] names = this.archive.CollectNames(ref hasValues, ref values);
       uint[] columnWidths = new uint[1]{ 100U };
       if (hasValues)
         columnWidths = new uint[2]{ 70U, 30U };
@@ -95,8 +95,8 @@ namespace EcuProtocol3
       string str = coScriptUtilities.ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), (object) columnWidths, (object) names, (object) values, true, StringTable.StringTable.Resolve(348));
       if (string.IsNullOrEmpty(str))
         return true;
-      ((ArchiveManager) this.archive).MarkSelectedFolders(str.Split('|'));
-      return this.BuildReadScript(ref sequences, (ArchiveManager) this.archive, (string) o, StringTable.StringTable.Resolve(64), 4096U);
+      this.archive.MarkSelectedFolders(str.Split('|'));
+      return this.BuildReadScript(ref sequences, this.archive, (string) o, StringTable.StringTable.Resolve(64), 4096U);
     }
 
     private bool BuildReadScript(
@@ -113,11 +113,11 @@ namespace EcuProtocol3
         return true;
       IExchangeStorage storage = (IExchangeStorage) new CoExchangeStorageClass();
       sequences.Add(storage);
-      if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(354)))
+      if (!this.scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(354)))
         return false;
       if (0 < rangeList.ranges.Count)
       {
-        if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(450)))
+        if (!this.scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(450)))
           return false;
         foreach (RangeList.RangeEntry range in rangeList.ranges)
         {
@@ -128,13 +128,13 @@ namespace EcuProtocol3
             uint size = range.Length - offset >= maxChunkSize ? maxChunkSize : range.Length - offset;
             if (address == 2685403136U)
             {
-              if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(10898) + rootName + StringTable.StringTable.Resolve(10944) + string.Format(StringTable.StringTable.Resolve(10992), (object) 2685403136U, (object) 1536) + StringTable.StringTable.Resolve(11028) + rootName + StringTable.StringTable.Resolve(11218) + string.Format(StringTable.StringTable.Resolve(11250), (object) 2685403136U, (object) 1535) + StringTable.StringTable.Resolve(11380)))
+              if (!this.scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(10898) + rootName + StringTable.StringTable.Resolve(10944) + string.Format(StringTable.StringTable.Resolve(10992), 2685403136U, 1536) + StringTable.StringTable.Resolve(11028) + rootName + StringTable.StringTable.Resolve(11218) + string.Format(StringTable.StringTable.Resolve(11250), 2685403136U, 1535) + StringTable.StringTable.Resolve(11380)))
                 return false;
               address += 1536U;
               offset += 1536U;
               size = 2560U;
             }
-            if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(476) + rootName + StringTable.StringTable.Resolve(508), (object) address, (object) size)))
+            if (!this.scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(476) + rootName + StringTable.StringTable.Resolve(508), address, size)))
               return false;
             offset += size;
           }
@@ -151,11 +151,11 @@ namespace EcuProtocol3
             script += string.Format(StringTable.StringTable.Resolve(976), (object) index, (object) setting.Offset, (object) setting.Size, (object) setting.FileOffset);
             ++index;
           }
-          if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, script + string.Format(StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(1182), new object[0]) + entry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)) + StringTable.StringTable.Resolve(1526)))
+          if (!this.scriptLoader.ExportScriptToStorage(storage, script + string.Format(StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(1182), new object[0]) + entry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)) + StringTable.StringTable.Resolve(1526)))
             return false;
         }
       }
-      return ((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(1580));
+      return this.scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(1580));
     }
 
     public override bool GenerateWriteSequence(
@@ -165,7 +165,7 @@ namespace EcuProtocol3
     {
       if (sequences == null)
         return false;
-      ((ArchiveManager) this.archive).ApplyFlags(false, false);
+      this.archive.ApplyFlags(false, false);
       if ((long) data.Length < (long) this.flashSize)
       {
         if ((long) data.Length != (long) (this.dataFlashSize + this.dataFlash2Size))
@@ -173,7 +173,7 @@ namespace EcuProtocol3
           System.Windows.Forms.MessageBox.Show(string.Format(StringTable.StringTable.Resolve(1664), (object) this.flashSize, (object) (this.dataFlashSize + this.dataFlash2Size)));
           return false;
         }
-        ((ArchiveManager) this.archive).SetFolderFlags(StringTable.StringTable.Resolve(116), true, true);
+        this.archive.SetFolderFlags(StringTable.StringTable.Resolve(116), true, true);
       }
       else
       {
@@ -198,12 +198,12 @@ namespace EcuProtocol3
           }
         }
         if (hasLowSectorData)
-          ((ArchiveManager) this.archive).SetFolderFlags(StringTable.StringTable.Resolve(10848), true, true);
-        ((ArchiveManager) this.archive).SetFolderFlags(StringTable.StringTable.Resolve(10872), true, true);
+          this.archive.SetFolderFlags(StringTable.StringTable.Resolve(10848), true, true);
+        this.archive.SetFolderFlags(StringTable.StringTable.Resolve(10872), true, true);
       }
       bool hasValues = false;
       uint[] values = (uint[]) null;
-      string[] names = ((ArchiveManager) this.archive).CollectNames(ref hasValues, ref values);
+      string[] names = this.archive.CollectNames(ref hasValues, ref values);
       uint[] columnWidths = new uint[1]{ 100U };
       if (hasValues)
         columnWidths = new uint[2]{ 70U, 30U };
@@ -211,8 +211,8 @@ namespace EcuProtocol3
       string str = coScriptUtilities.ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), (object) columnWidths, (object) names, (object) values, true, StringTable.StringTable.Resolve(348));
       if (string.IsNullOrEmpty(str))
         return true;
-      ((ArchiveManager) this.archive).MarkSelectedFolders(str.Split('|'));
-      return this.BuildWriteScript(ref sequences, (ArchiveManager) this.archive, (string) o, StringTable.StringTable.Resolve(64), 65536U, 4096U);
+      this.archive.MarkSelectedFolders(str.Split('|'));
+      return this.BuildWriteScript(ref sequences, this.archive, (string) o, StringTable.StringTable.Resolve(64), 65536U, 4096U);
     }
 
     private bool BuildWriteScript(
@@ -230,17 +230,17 @@ namespace EcuProtocol3
         return true;
       IExchangeStorage storage = (IExchangeStorage) new CoExchangeStorageClass();
       sequences.Add(storage);
-      if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(354)))
+      if (!this.scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(354)))
         return false;
       if (0 < entries.Count)
       {
-        if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(450)))
+        if (!this.scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(450)))
           return false;
         foreach (ResourceIndex.IndexEntry entry in entries)
         {
           foreach (ResourceIndex.ChannelSetting setting in entry.Settings.Values)
           {
-            if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(1960), (object) entry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), (object) setting.FileOffset, (object) setting.Size, (object) setting.Offset)))
+            if (!this.scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(1960), entry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), setting.FileOffset, setting.Size, setting.Offset)))
               return false;
           }
         }
@@ -270,7 +270,7 @@ namespace EcuProtocol3
             while (erased < range.Length)
             {
               uint eraseSize = range.Length - erased >= maxEraseSize ? maxEraseSize : range.Length - erased;
-              if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(2300) + rootName + StringTable.StringTable.Resolve(508), (object) (range.Start + erased), (object) eraseSize)))
+              if (!this.scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(2300) + rootName + StringTable.StringTable.Resolve(508), range.Start + erased, eraseSize)))
                 return false;
               erased += eraseSize;
             }
@@ -279,13 +279,13 @@ namespace EcuProtocol3
           while (written < range.Length)
           {
             uint writeSize = range.Length - written < blockSize ? range.Length - written : blockSize;
-            if (!((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(2334) + rootName + StringTable.StringTable.Resolve(508), (object) (range.Start + written), (object) writeSize)))
+            if (!this.scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(2334) + rootName + StringTable.StringTable.Resolve(508), range.Start + written, writeSize)))
               return false;
             written += writeSize;
           }
         }
       }
-      return ((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(1580));
+      return this.scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(1580));
     }
 
     private bool EraseSectors(IExchangeStorage storage, uint firstSector, uint lastSector)
@@ -294,7 +294,7 @@ namespace EcuProtocol3
       for (uint sector = 0U; sector <= lastSector; ++sector)
       {
         ulong sectorSize = sector < 8U ? 16384UL : (sector == 8U ? 131072UL : 262144UL);
-        if (sector >= firstSector && !((ExchangeScriptLoader) this.scriptLoader).ExportScriptToStorage(storage, StringTable.StringTable.Resolve(11634) + string.Format(StringTable.StringTable.Resolve(10992), (object) address, (object) sectorSize) + StringTable.StringTable.Resolve(11684)))
+        if (sector >= firstSector && !this.scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(11634) + string.Format(StringTable.StringTable.Resolve(10992), address, sectorSize) + StringTable.StringTable.Resolve(11684)))
           return false;
         address += sectorSize;
       }
