@@ -59,7 +59,7 @@ namespace EcuProtocol3
 
     public override bool OnECUConnected(out string error)
     {
-      error = (string) null;
+      error = null;
       if (this.api == null)
         return false;
       if (this.archive != null)
@@ -85,17 +85,17 @@ namespace EcuProtocol3
       this.archive.ApplyFlags(true, true);
       this.archive.SetFolderFlags(StringTable.StringTable.Resolve(10848), false, false);
       this.archive.SetFolderFlags(StringTable.StringTable.Resolve(10872), false, false);
-      bool hasValues = false;
-      uint[] values = (uint[]) null;
-      string[] names = this.archive.CollectNames(ref hasValues, ref values);
+      bool hasFolderCategories = false;
+      uint[] selectedIndexes = null;
+      string[] names = this.archive.CollectNames(ref hasFolderCategories, ref selectedIndexes);
       uint[] columnWidths = new uint[1]{ 100U };
-      if (hasValues)
+      if (hasFolderCategories)
         columnWidths = new uint[2]{ 70U, 30U };
       CoScriptUtilities coScriptUtilities = new CoScriptUtilities();
-      string str = coScriptUtilities.ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), (object) columnWidths, (object) names, (object) values, true, StringTable.StringTable.Resolve(348));
-      if (string.IsNullOrEmpty(str))
+      string selectedFolderNames = coScriptUtilities.ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), columnWidths, names, selectedIndexes, true, StringTable.StringTable.Resolve(348));
+      if (string.IsNullOrEmpty(selectedFolderNames))
         return true;
-      this.archive.MarkSelectedFolders(str.Split('|'));
+      this.archive.MarkSelectedFolders(selectedFolderNames.Split('|'));
       return this.BuildReadScript(ref sequences, this.archive, (string) o, StringTable.StringTable.Resolve(64), 4096U);
     }
 
@@ -106,12 +106,12 @@ namespace EcuProtocol3
       string rootName,
       uint maxChunkSize)
     {
-      RangeList rangeList = (RangeList) null;
-      List<ResourceIndex.IndexEntry> entries = (List<ResourceIndex.IndexEntry>) null;
+      RangeList rangeList = null;
+      List<ResourceIndex.IndexEntry> entries = null;
       archiveManager.LookupRecords(rootName, fileName, out rangeList, out entries);
       if (rangeList.ranges.Count <= 0 && entries.Count <= 0)
         return true;
-      IExchangeStorage storage = (IExchangeStorage) new CoExchangeStorageClass();
+      IExchangeStorage storage = new CoExchangeStorageClass();
       sequences.Add(storage);
       if (!this.scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(354)))
         return false;
@@ -148,7 +148,7 @@ namespace EcuProtocol3
           int index = 0;
           foreach (ResourceIndex.ChannelSetting setting in entry.Settings.Values)
           {
-            script += string.Format(StringTable.StringTable.Resolve(976), (object) index, (object) setting.Offset, (object) setting.Size, (object) setting.FileOffset);
+            script += string.Format(StringTable.StringTable.Resolve(976), index, setting.Offset, setting.Size, setting.FileOffset);
             ++index;
           }
           if (!this.scriptLoader.ExportScriptToStorage(storage, script + string.Format(StringTable.StringTable.Resolve(414) + rootName + StringTable.StringTable.Resolve(1182), new object[0]) + entry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)) + StringTable.StringTable.Resolve(1526)))
@@ -166,11 +166,11 @@ namespace EcuProtocol3
       if (sequences == null)
         return false;
       this.archive.ApplyFlags(false, false);
-      if ((long) data.Length < (long) this.flashSize)
+      if (data.Length < this.flashSize)
       {
-        if ((long) data.Length != (long) (this.dataFlashSize + this.dataFlash2Size))
+        if (data.Length != this.dataFlashSize + this.dataFlash2Size)
         {
-          System.Windows.Forms.MessageBox.Show(string.Format(StringTable.StringTable.Resolve(1664), (object) this.flashSize, (object) (this.dataFlashSize + this.dataFlash2Size)));
+          System.Windows.Forms.MessageBox.Show(string.Format(StringTable.StringTable.Resolve(1664), this.flashSize, this.dataFlashSize + this.dataFlash2Size));
           return false;
         }
         this.archive.SetFolderFlags(StringTable.StringTable.Resolve(116), true, true);
@@ -178,7 +178,7 @@ namespace EcuProtocol3
       else
       {
         bool hasExtraData = false;
-        for (uint index = this.flashSize; (long) index < (long) data.Length; ++index)
+        for (uint index = this.flashSize; index < data.Length; ++index)
         {
           if (data[index] != (byte) 0)
             hasExtraData = true;
@@ -189,7 +189,7 @@ namespace EcuProtocol3
           return false;
         }
         bool hasLowSectorData = false;
-        for (int index = 0; (long) index < (long) this.lowSectorsSize; ++index)
+        for (int index = 0; index < this.lowSectorsSize; ++index)
         {
           if (data[index] != (byte) 0)
           {
@@ -201,17 +201,17 @@ namespace EcuProtocol3
           this.archive.SetFolderFlags(StringTable.StringTable.Resolve(10848), true, true);
         this.archive.SetFolderFlags(StringTable.StringTable.Resolve(10872), true, true);
       }
-      bool hasValues = false;
-      uint[] values = (uint[]) null;
-      string[] names = this.archive.CollectNames(ref hasValues, ref values);
+      bool hasFolderCategories = false;
+      uint[] selectedIndexes = null;
+      string[] names = this.archive.CollectNames(ref hasFolderCategories, ref selectedIndexes);
       uint[] columnWidths = new uint[1]{ 100U };
-      if (hasValues)
+      if (hasFolderCategories)
         columnWidths = new uint[2]{ 70U, 30U };
       CoScriptUtilities coScriptUtilities = new CoScriptUtilities();
-      string str = coScriptUtilities.ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), (object) columnWidths, (object) names, (object) values, true, StringTable.StringTable.Resolve(348));
-      if (string.IsNullOrEmpty(str))
+      string selectedFolderNames = coScriptUtilities.ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), columnWidths, names, selectedIndexes, true, StringTable.StringTable.Resolve(348));
+      if (string.IsNullOrEmpty(selectedFolderNames))
         return true;
-      this.archive.MarkSelectedFolders(str.Split('|'));
+      this.archive.MarkSelectedFolders(selectedFolderNames.Split('|'));
       return this.BuildWriteScript(ref sequences, this.archive, (string) o, StringTable.StringTable.Resolve(64), 65536U, 4096U);
     }
 
@@ -223,12 +223,12 @@ namespace EcuProtocol3
       uint maxEraseSize,
       uint blockSize)
     {
-      RangeList rangeList = (RangeList) null;
-      List<ResourceIndex.IndexEntry> entries = (List<ResourceIndex.IndexEntry>) null;
+      RangeList rangeList = null;
+      List<ResourceIndex.IndexEntry> entries = null;
       archiveManager.LookupRecords(rootName, fileName, out rangeList, out entries);
       if (rangeList.ranges.Count <= 0 && entries.Count <= 0)
         return true;
-      IExchangeStorage storage = (IExchangeStorage) new CoExchangeStorageClass();
+      IExchangeStorage storage = new CoExchangeStorageClass();
       sequences.Add(storage);
       if (!this.scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(354)))
         return false;
@@ -290,7 +290,7 @@ namespace EcuProtocol3
 
     private bool EraseSectors(IExchangeStorage storage, uint firstSector, uint lastSector)
     {
-      ulong address = 2684354560UL;
+      ulong address = this.flashStart;
       for (uint sector = 0U; sector <= lastSector; ++sector)
       {
         ulong sectorSize = sector < 8U ? 16384UL : (sector == 8U ? 131072UL : 262144UL);
