@@ -13,7 +13,7 @@ namespace EcuScripts
     class EcuScriptHandler : RallaRix.ECUHelper
     {
         object scriptLoader;
-        object archive;
+        ArchiveManager archive;
 
         uint bootStart;
         uint bootLength;
@@ -64,10 +64,10 @@ namespace EcuScripts
             if (archive == null)
             {
                 archive = new ArchiveManager();
-                ((ArchiveManager)archive).AddEntry(StringTable.StringTable.Resolve(64));
-                ((ArchiveManager)archive).AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(78), true, true, StringTable.StringTable.Resolve(92));
-                ((ArchiveManager)archive).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(33166), bootStart, bootLength, 0);
-                ((ArchiveManager)archive).WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(33180), dataStart, dataLength, 0x018000);
+                archive.AddEntry(StringTable.StringTable.Resolve(64));
+                archive.AddFolder(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(78), true, true, StringTable.StringTable.Resolve(92));
+                archive.WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(33166), bootStart, bootLength, 0);
+                archive.WriteBlock(StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(64), StringTable.StringTable.Resolve(33180), dataStart, dataLength, 0x018000);
             }
 
             return true;
@@ -80,11 +80,11 @@ namespace EcuScripts
                 return false;
             }
 
-            ((ArchiveManager)archive).ApplyFlags(true, true);
+            archive.ApplyFlags(true, true);
 
             bool hasFolderCategories = false;
             uint[] selectedIndexes = null;
-            string[] folderNames = ((ArchiveManager)archive).CollectNames(ref hasFolderCategories, ref selectedIndexes);
+            string[] folderNames = archive.CollectNames(ref hasFolderCategories, ref selectedIndexes);
 
             uint[] listColumnWidths = new uint[1] { 100u };
             if (hasFolderCategories)
@@ -99,9 +99,9 @@ namespace EcuScripts
             {
                 return true;
             }
-            ((ArchiveManager)archive).MarkSelectedFolders(selectedFolderNames.Split('|'));
+            archive.MarkSelectedFolders(selectedFolderNames.Split('|'));
 
-            if (!GenerateReadSeq(ref exchangeSequences, (ArchiveManager)archive, (string)imagePath, StringTable.StringTable.Resolve(64), 0x1000))
+            if (!GenerateReadSeq(ref exchangeSequences, archive, (string)imagePath, StringTable.StringTable.Resolve(64), 0x1000))
             {
                 return false;
             }
@@ -209,7 +209,7 @@ namespace EcuScripts
             long imageFileLength;
             imageFileLength = new System.IO.FileInfo((string)imagePath).Length;
 
-            ((ArchiveManager)archive).ApplyFlags(false, false);
+            archive.ApplyFlags(false, false);
 
             if (imageFileLength != flashSize)
             {
@@ -217,11 +217,11 @@ namespace EcuScripts
                 return false;
             }
 
-            ((ArchiveManager)archive).SetFolderFlags(StringTable.StringTable.Resolve(64), true, true);
+            archive.SetFolderFlags(StringTable.StringTable.Resolve(64), true, true);
 
             bool hasFolderCategories = false;
             uint[] selectedIndexes = null;
-            string[] folderNames = ((ArchiveManager)archive).CollectNames(ref hasFolderCategories, ref selectedIndexes);
+            string[] folderNames = archive.CollectNames(ref hasFolderCategories, ref selectedIndexes);
 
             uint[] listColumnWidths = new uint[1] { 100u };
             if (hasFolderCategories)
@@ -236,9 +236,9 @@ namespace EcuScripts
             {
                 return true;
             }
-            ((ArchiveManager)archive).MarkSelectedFolders(selectedFolderNames.Split('|'));
+            archive.MarkSelectedFolders(selectedFolderNames.Split('|'));
 
-            if (!GenerateWriteSeq(ref exchangeSequences, (ArchiveManager)archive, (string)imagePath, StringTable.StringTable.Resolve(64), 0x8000, 0x1000))
+            if (!GenerateWriteSeq(ref exchangeSequences, archive, (string)imagePath, StringTable.StringTable.Resolve(64), 0x8000, 0x1000))
             {
                 return false;
             }
