@@ -170,12 +170,12 @@ namespace EcuScripting
 
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool AppendSectionReadSequence(ref List<IExchangeStorage> storages, ArchiveManager helper, string imagePath, string key, uint stepSize)
+        private bool AppendSectionReadSequence(ref List<IExchangeStorage> storages, ArchiveManager archive, string imagePath, string key, uint stepSize)
         {
             RangeList rangeList = null;
             List<IndexEntry> entries = null;
 
-            helper.LookupRecords(key, imagePath, out rangeList, out entries);
+            archive.LookupRecords(key, imagePath, out rangeList, out entries);
 
             if (0 >= rangeList.ranges.Count && 0 >= entries.Count)
             {
@@ -334,12 +334,12 @@ namespace EcuScripting
 
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool AppendSectionWriteSequence(ref List<IExchangeStorage> storages, ArchiveManager helper, string imagePath, string key, uint firstPassStep, uint secondPassStep)
+        private bool AppendSectionWriteSequence(ref List<IExchangeStorage> storages, ArchiveManager archive, string imagePath, string key, uint firstPassStep, uint secondPassStep)
         {
             RangeList rangeList = null;
             List<IndexEntry> entries = null;
 
-            helper.LookupRecords(key, imagePath, out rangeList, out entries);
+            archive.LookupRecords(key, imagePath, out rangeList, out entries);
 
             if (0 >= rangeList.ranges.Count && 0 >= entries.Count)
             {
