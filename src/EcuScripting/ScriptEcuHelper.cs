@@ -118,7 +118,7 @@ namespace EcuScripting
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override bool GenerateReadSequence(ref List<IExchangeStorage> storages, Object id)
+        public override bool GenerateReadSequence(ref List<IExchangeStorage> storages, Object imagePath)
         {
             if (storages == null)
             {
@@ -160,12 +160,12 @@ namespace EcuScripting
 
             archiveManager.MarkSelectedFolders(selectedFolderNames.Split('|'));
 
-            if (!AppendSectionReadSequence(ref storages, archiveManager, (string)id, Strings.Resolve(64), 4096u))
+            if (!AppendSectionReadSequence(ref storages, archiveManager, (string)imagePath, Strings.Resolve(64), 4096u))
             {
                 return false;
             }
 
-            return AppendSectionReadSequence(ref storages, archiveManager, (string)id, Strings.Resolve(8972), 256u);
+            return AppendSectionReadSequence(ref storages, archiveManager, (string)imagePath, Strings.Resolve(8972), 256u);
         }
 
 
