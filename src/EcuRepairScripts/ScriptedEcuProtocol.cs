@@ -444,9 +444,9 @@ namespace EcuRepairScripts
 
         private IScriptHost GetScriptHost()
         {
-            var protocol = (ECUConfiguratorLib.IProtocol)(object)((CarAPILib.IProtocolManager)(object)api.protocolManager).Protocol;
-            var script = (ECUConfiguratorLib.IScript)(object)protocol.Script;
-            return (IScriptHost)(object)script.ScriptHost;
+            var protocol = (ECUConfiguratorLib.IProtocol)api.protocolManager.Protocol;
+            var script = protocol.Script;
+            return (IScriptHost)script.ScriptHost;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
