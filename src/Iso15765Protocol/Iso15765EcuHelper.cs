@@ -21,15 +21,15 @@ namespace Iso15765Protocol
         private ExchangeScriptLoader scriptLoader;
         private ArchiveManager archive;
 
-        // Read
-        private uint readStart;
-        private uint readLength;
+        // Program flash
+        private uint programFlashStart;
+        private uint programFlashLength;
 
-        //Write
-        private uint writeStart;
-        private uint writeLength;
+        // Data flash
+        private uint dataAreaStart;
+        private uint dataAreaLength;
 
-        //Write Variables
+        // Variables
         private uint variablesStart;
         private uint variablesLength;
 
@@ -39,11 +39,11 @@ namespace Iso15765Protocol
         {
             scriptLoader = new ExchangeScriptLoader();
             // Program flash
-            readStart = 0xA0000000U;
-            readLength = 0x180000U;
+            programFlashStart = 0xA0000000U;
+            programFlashLength = 0x180000U;
             // Data flash
-            writeStart = 0xAFE00000U;
-            writeLength = 0x8000U;
+            dataAreaStart = 0xAFE00000U;
+            dataAreaLength = 0x8000U;
             variablesStart = 0xAFE10000U;
             variablesLength = 0x8000U;
             if (e != ECUType.ME17_9_71)
@@ -84,8 +84,8 @@ namespace Iso15765Protocol
                     StringTable.StringTable.Resolve(64),
                     StringTable.StringTable.Resolve(64),
                     StringTable.StringTable.Resolve(104),
-                    readStart,
-                    readLength,
+                    programFlashStart,
+                    programFlashLength,
                     0
                 );
                 archive.AddFolder
@@ -102,8 +102,8 @@ namespace Iso15765Protocol
                     StringTable.StringTable.Resolve(64),
                     StringTable.StringTable.Resolve(116),
                     StringTable.StringTable.Resolve(194),
-                    writeStart,
-                    writeLength,
+                    dataAreaStart,
+                    dataAreaLength,
                     0
                 );
                 archive.WriteBlock
@@ -214,17 +214,17 @@ namespace Iso15765Protocol
             {
                 long length = new FileInfo((string)@ecu).Length;
                 archive.ApplyFlags(false, false);
-                if (length == readLength)
+                if (length == programFlashLength)
                 {
                     archive.SetFolderFlags(StringTable.StringTable.Resolve(64), true, true);
                 }
-                else if (length == (writeLength + variablesLength))
+                else if (length == (dataAreaLength + variablesLength))
                 {
                     archive.SetFolderFlags(StringTable.StringTable.Resolve(116), true, true);
                 }
                 else
                 {
-                    MessageBox.Show(string.Format(StringTable.StringTable.Resolve(1664), readLength, (writeLength + variablesLength)));
+                    MessageBox.Show(string.Format(StringTable.StringTable.Resolve(1664), programFlashLength, (dataAreaLength + variablesLength)));
                     return false;
                 }
                 bool showSizes = false;
@@ -289,9 +289,9 @@ namespace Iso15765Protocol
             }
             foreach (RangeList.RangeEntry range in rangeList.ranges)
             {
-                if (range.Start == 0xA0000000U && range.Length == 0x180000U)
+                if (range.Start == programFlashStart && range.Length == programFlashLength)
                 {
-                    if (!PrepareSpecialRegion(storage))
+                    if (!PrepareProgramFlash(storage))
                     {
                         return false;
                     }
@@ -334,7 +334,7 @@ namespace Iso15765Protocol
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool PrepareSpecialRegion(IExchangeStorage be)
+        private bool PrepareProgramFlash(IExchangeStorage be)
         {
             if (!scriptLoader.ExportScriptToStorage(be, StringTable.StringTable.Resolve(2368)))
             {
