@@ -150,11 +150,11 @@ namespace Iso15765Protocol
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool BuildReadSequence(ref List<IExchangeStorage> sequence, ArchiveManager handler, string @ecu, string file, uint _blockSize)
+        private bool BuildReadSequence(ref List<IExchangeStorage> sequence, ArchiveManager archiveManager, string filePath, string sectionName, uint readBlockSize)
         {
             RangeList rangeList = null;
             List<ResourceIndex.IndexEntry> entries = null;
-            handler.LookupRecords(file, @ecu, out rangeList, out entries);
+            archiveManager.LookupRecords(sectionName, filePath, out rangeList, out entries);
             if (0 >= rangeList.ranges.Count && 0 >= entries.Count)
             {
                 return true;
@@ -167,7 +167,7 @@ namespace Iso15765Protocol
             }
             if (0 < rangeList.ranges.Count)
             {
-                if (!scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(414) + file + StringTable.StringTable.Resolve(450)))
+                if (!scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(450)))
                 {
                     return false;
                 }
@@ -177,12 +177,12 @@ namespace Iso15765Protocol
                     while (offset < range.Length)
                     {
                         uint address = range.Start + offset;
-                        uint chunk = _blockSize;
-                        if (range.Length - offset < _blockSize)
+                        uint chunk = readBlockSize;
+                        if (range.Length - offset < readBlockSize)
                         {
                             chunk = range.Length - offset;
                         }
-                        if (!scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(476) + file + StringTable.StringTable.Resolve(508), address, chunk)))
+                        if (!scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(476) + sectionName + StringTable.StringTable.Resolve(508), address, chunk)))
                         {
                             return false;
                         }
@@ -199,7 +199,7 @@ namespace Iso15765Protocol
                     script = script + string.Format(StringTable.StringTable.Resolve(976), channel, setting.Offset, setting.Size, setting.FileOffset);
                     channel++;
                 }
-                if (!scriptLoader.ExportScriptToStorage(storage, script + string.Format(StringTable.StringTable.Resolve(414) + file + StringTable.StringTable.Resolve(1182)) + entry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)) + StringTable.StringTable.Resolve(1526)))
+                if (!scriptLoader.ExportScriptToStorage(storage, script + string.Format(StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(1182)) + entry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)) + StringTable.StringTable.Resolve(1526)))
                 {
                     return false;
                 }
@@ -251,11 +251,11 @@ namespace Iso15765Protocol
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool BuildWriteSequence(ref List<IExchangeStorage> sequence, ArchiveManager handler, string @ecu, string file, uint _blockSize1, uint _blockSize2)
+        private bool BuildWriteSequence(ref List<IExchangeStorage> sequence, ArchiveManager archiveManager, string filePath, string sectionName, uint eraseBlockSize, uint writeBlockSize)
         {
             RangeList rangeList = null;
             List<ResourceIndex.IndexEntry> entries = null;
-            handler.LookupRecords(file, @ecu, out rangeList, out entries);
+            archiveManager.LookupRecords(sectionName, filePath, out rangeList, out entries);
             if (0 >= rangeList.ranges.Count && 0 >= entries.Count)
             {
                 return true;
@@ -268,7 +268,7 @@ namespace Iso15765Protocol
             }
             if (0 < entries.Count)
             {
-                if (!scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(414) + file + StringTable.StringTable.Resolve(450)))
+                if (!scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(450)))
                 {
                     return false;
                 }
@@ -276,7 +276,7 @@ namespace Iso15765Protocol
                 {
                     foreach (ResourceIndex.ChannelSetting setting in entry.Settings.Values)
                     {
-                        if (!scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(414) + file + StringTable.StringTable.Resolve(1960), entry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), setting.FileOffset, setting.Size, setting.Offset)))
+                        if (!scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(1960), entry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), setting.FileOffset, setting.Size, setting.Offset)))
                         {
                             return false;
                         }
@@ -296,18 +296,18 @@ namespace Iso15765Protocol
                         return false;
                     }
                 }
-                else if (0U < _blockSize1)
+                else if (0U < eraseBlockSize)
                 {
                     uint offset = 0U;
                     while (offset < range.Length)
                     {
                         uint address = range.Start + offset;
-                        uint chunk = _blockSize1;
-                        if (range.Length - offset < _blockSize1)
+                        uint chunk = eraseBlockSize;
+                        if (range.Length - offset < eraseBlockSize)
                         {
                             chunk = range.Length - offset;
                         }
-                        if (!scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(2300) + file + StringTable.StringTable.Resolve(508), address, chunk)))
+                        if (!scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(2300) + sectionName + StringTable.StringTable.Resolve(508), address, chunk)))
                         {
                             return false;
                         }
@@ -318,12 +318,12 @@ namespace Iso15765Protocol
                 while (position < range.Length)
                 {
                     uint address = range.Start + position;
-                    uint chunk = _blockSize2;
-                    if (range.Length - position < _blockSize2)
+                    uint chunk = writeBlockSize;
+                    if (range.Length - position < writeBlockSize)
                     {
                         chunk = range.Length - position;
                     }
-                    if (!scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(2334) + file + StringTable.StringTable.Resolve(508), address, chunk)))
+                    if (!scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(2334) + sectionName + StringTable.StringTable.Resolve(508), address, chunk)))
                     {
                         return false;
                     }
