@@ -127,14 +127,14 @@ namespace Iso15765Protocol
             {
                 archive.ApplyFlags(true, true);
                 bool showSizes = false;
-                uint[] settings = null;
-                string[] items = archive.CollectNames(ref showSizes, ref settings);
+                uint[] selectedIndexes = null;
+                string[] items = archive.CollectNames(ref showSizes, ref selectedIndexes);
                 uint[] widths = new uint[] { 100U };
                 if (showSizes)
                 {
                     widths = new uint[] { 70U, 30U };
                 }
-                string text = (string)new CoScriptUtilitiesClass().ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), widths, items, settings, true, StringTable.StringTable.Resolve(348));
+                string text = (string)new CoScriptUtilitiesClass().ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), widths, items, selectedIndexes, true, StringTable.StringTable.Resolve(348));
                 if (string.IsNullOrEmpty(text))
                 {
                     return true;
@@ -228,14 +228,14 @@ namespace Iso15765Protocol
                     return false;
                 }
                 bool showSizes = false;
-                uint[] settings = null;
-                string[] items = archive.CollectNames(ref showSizes, ref settings);
+                uint[] selectedIndexes = null;
+                string[] items = archive.CollectNames(ref showSizes, ref selectedIndexes);
                 uint[] widths = new uint[] { 100U };
                 if (showSizes)
                 {
                     widths = new uint[] { 70U, 30U };
                 }
-                string text = (string)new CoScriptUtilitiesClass().ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), widths, items, settings, true, StringTable.StringTable.Resolve(348));
+                string text = (string)new CoScriptUtilitiesClass().ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), widths, items, selectedIndexes, true, StringTable.StringTable.Resolve(348));
                 if (string.IsNullOrEmpty(text))
                 {
                     return true;
@@ -372,12 +372,12 @@ namespace Iso15765Protocol
         {
             if (sequence != null)
             {
-                uint[] array = new uint[] { 100U };
-                string[] array2 = new string[]
+                uint[] widths = new uint[] { 100U };
+                string[] items = new string[]
                 {
                     StringTable.StringTable.Resolve(3472)
                 };
-                new CoScriptUtilitiesClass().ShowCheckList(StringTable.StringTable.Resolve(3546), StringTable.StringTable.Resolve(3576), array, array2, null, true, StringTable.StringTable.Resolve(348));
+                new CoScriptUtilitiesClass().ShowCheckList(StringTable.StringTable.Resolve(3546), StringTable.StringTable.Resolve(3576), widths, items, null, true, StringTable.StringTable.Resolve(348));
                 return true;
             }
             return false;
