@@ -9,12 +9,12 @@ namespace EcuIso15765Writer
 {
     class Iso15765WriteHelper : ECUHelper
     {
-        CarExchange.IsoTpPackets.IsoTpExchangeRecorder m_oFDCommands = null;
+        CarExchange.IsoTpPackets.IsoTpExchangeRecorder exchangeRecorder = null;
 
         public Iso15765WriteHelper(ECUType e)
             : base(e)
         {
-            m_oFDCommands = new CarExchange.IsoTpPackets.IsoTpExchangeRecorder(
+            exchangeRecorder = new CarExchange.IsoTpPackets.IsoTpExchangeRecorder(
                 CarExchangeStorageLib.ISOTPPacket_PacketType.Diagnostic_Physical,
                 CarExchangeStorageLib.ISOTPPacket_TargetAddressType.Diagnstic_Physical
                 );
@@ -44,7 +44,7 @@ namespace EcuIso15765Writer
 
         public override string GetProtocolData()
         {
-            return (string)Resources.M798_ISO15765_Settings;
+            return Resources.M798_ISO15765_Settings;
         }
 
         public override bool GenerateWriteSequence(ref List<IExchangeStorage> vCanStorage, byte[] flasherData, object options)
@@ -152,7 +152,7 @@ namespace EcuIso15765Writer
 
             byte[] msg = new byte[] { this.GetByte(len, 1), this.GetByte(len, 0) };
 
-            if (!m_oFDCommands.SaveExchange(storage, (byte)0x31,
+            if (!exchangeRecorder.SaveExchange(storage, 0x31,
                 msg, new byte[] { this.GetByte(len, 1) }, true))
             {
                 return false;
@@ -180,7 +180,7 @@ namespace EcuIso15765Writer
             if ((0 == maxBlockLength) || (254 < maxBlockLength))
                 return false;
 
-            if (!m_oFDCommands.SaveExchange(storage, (byte)0x34,
+            if (!exchangeRecorder.SaveExchange(storage, 0x34,
                                 new byte[] {
                 GetByte(startAddress, 2), GetByte(startAddress, 1), GetByte(startAddress, 0),
                 0,
@@ -199,13 +199,13 @@ namespace EcuIso15765Writer
 
                 Array.Copy(binary, (long)currentByte + (long)binaryOffset, tempMemoryArea, 0, (long)blockLength);
 
-                if (!m_oFDCommands.SaveExchange(storage, (byte)0x36, tempMemoryArea, new byte[0], false))
+                if (!exchangeRecorder.SaveExchange(storage, 0x36, tempMemoryArea, new byte[0], false))
                     return false;
 
                 currentByte += (int)blockLength;
             }
 
-            if (!m_oFDCommands.SaveExchange(storage, (byte)0x37, new byte[0], new byte[0], false))
+            if (!exchangeRecorder.SaveExchange(storage, 0x37, new byte[0], new byte[0], false))
                 return false;
 
             return true;
@@ -213,7 +213,7 @@ namespace EcuIso15765Writer
 
         bool ResetEcu(CarExchangeStorageLib.IExchangeStorage storage)
         {
-            if (!m_oFDCommands.SaveExchange(storage, (byte)0x11, new byte[] { 1 }, new byte[] {}, false))
+            if (!exchangeRecorder.SaveExchange(storage, 0x11, new byte[] { 1 }, new byte[] {}, false))
                 return false;
             return true;
         }
