@@ -52,13 +52,13 @@ namespace EcuIso15765Writer
             if (vCanStorage == null)
                 return false;
 
-            bool fReady = false;
+            bool sequenceBuilt = false;
 
             switch (ecuType)
             {
                 case ECUHelper.ECUType.M7_9_8:
                     {
-                        fReady = GenerateM798WriteSequence(ref vCanStorage, flasherData);
+                        sequenceBuilt = GenerateM798WriteSequence(ref vCanStorage, flasherData);
                         break;
                     }
                 default:
@@ -67,7 +67,7 @@ namespace EcuIso15765Writer
                     }
             }
 
-            return fReady;
+            return sequenceBuilt;
         }
 
         bool GenerateM798WriteSequence(ref List<IExchangeStorage> storage, byte[] flasherData)
@@ -83,20 +83,20 @@ namespace EcuIso15765Writer
                 return false;
             }
 
-            bool fReady = false;
+            bool firstAreaHasData = false;
 
             for (int s = 0; s < 32767; s++)
             {
                 if (0xFF == flasherData[s])
                     continue;
 
-                fReady = true;
+                firstAreaHasData = true;
                 break;
             }
 
             // Only when the first area holds data the user decides whether all areas are written.
             bool fullWrite = false;
-            if (fReady)
+            if (firstAreaHasData)
             {
                 if (MessageBox.Show(StringTable.StringTable.Resolve(7286),
                     StringTable.StringTable.Resolve(7344),
@@ -107,35 +107,35 @@ namespace EcuIso15765Writer
             }
 
             storage.Add(new CarExchangeStorageLib.CoExchangeStorageClass());
-            IExchangeStorage eeprom = storage[0];
+            IExchangeStorage flashStorage = storage[0];
 
             if (fullWrite)
             {
-                if (!EraseMemoryArea(eeprom, 0x0000, 0x7FFF, 10000))
+                if (!EraseMemoryArea(flashStorage, 0x0000, 0x7FFF, 10000))
                     return false;
-                if (!WriteMemoryArea(eeprom, 0x0000, 0x7FFF, flasherData, 0x0000, 254))
+                if (!WriteMemoryArea(flashStorage, 0x0000, 0x7FFF, flasherData, 0x0000, 254))
                     return false;
 
-                if (!EraseMemoryArea(eeprom, 0x18000, 0x9FFFF, 10000))
+                if (!EraseMemoryArea(flashStorage, 0x18000, 0x9FFFF, 10000))
                     return false;
-                if (!WriteMemoryArea(eeprom, 0x18000, 0x9FFFF, flasherData, 0x18000, 254))
+                if (!WriteMemoryArea(flashStorage, 0x18000, 0x9FFFF, flasherData, 0x18000, 254))
                     return false;
             }
 
-            if (!EraseMemoryArea(eeprom, 0xA0000, 0xBFFFF, 10000))
+            if (!EraseMemoryArea(flashStorage, 0xA0000, 0xBFFFF, 10000))
                 return false;
-            if (!WriteMemoryArea(eeprom, 0xA0000, 0xBFFFF, flasherData, 0xA0000, 254))
+            if (!WriteMemoryArea(flashStorage, 0xA0000, 0xBFFFF, flasherData, 0xA0000, 254))
                 return false;
 
             if (fullWrite)
             {
-                if (!EraseMemoryArea(eeprom, 0xC0000, 0xCFFFF, 10000))
+                if (!EraseMemoryArea(flashStorage, 0xC0000, 0xCFFFF, 10000))
                     return false;
-                if (!WriteMemoryArea(eeprom, 0xC0000, 0xCFFFF, flasherData, 0xC0000, 254))
+                if (!WriteMemoryArea(flashStorage, 0xC0000, 0xCFFFF, flasherData, 0xC0000, 254))
                     return false;
             }
 
-            if (!ResetEcu(eeprom))
+            if (!ResetEcu(flashStorage))
                 return false;
             // Writing done.
 
@@ -147,7 +147,7 @@ namespace EcuIso15765Writer
             UInt16 len = 0;
             CarExchangeStorageLib.IScriptableExchangeData tx;
 
-            if (!CalculateCommandMessageLength(startAddress, endAddress, out len))
+            if (!GetAreaId(startAddress, endAddress, out len))
                 return false;
 
             byte[] msg = new byte[] { this.GetByte(len, 1), this.GetByte(len, 0) };
@@ -174,7 +174,7 @@ namespace EcuIso15765Writer
             int currentByte = 0;
             ushort len = 0;
 
-            if (!CalculateCommandMessageLength(startAddress, endAddress, out len))
+            if (!GetAreaId(startAddress, endAddress, out len))
                 return false; // invalid addresses?
 
             if ((0 == maxBlockLength) || (254 < maxBlockLength))
@@ -195,11 +195,11 @@ namespace EcuIso15765Writer
                 if (blockLength > maxBlockLength)
                     blockLength = maxBlockLength;
 
-                byte[] tempMemoryArea = new byte[blockLength];
+                byte[] blockData = new byte[blockLength];
 
-                Array.Copy(binary, (long)currentByte + (long)binaryOffset, tempMemoryArea, 0, (long)blockLength);
+                Array.Copy(binary, currentByte + binaryOffset, blockData, 0, blockLength);
 
-                if (!exchangeRecorder.SaveExchange(storage, 0x36, tempMemoryArea, new byte[0], false))
+                if (!exchangeRecorder.SaveExchange(storage, 0x36, blockData, new byte[0], false))
                     return false;
 
                 currentByte += (int)blockLength;
@@ -218,7 +218,7 @@ namespace EcuIso15765Writer
             return true;
         }
 
-        bool CalculateCommandMessageLength(uint startAddress, uint endAddress, out UInt16 length)
+        bool GetAreaId(uint startAddress, uint endAddress, out UInt16 length)
         {
             length = 0;
 
