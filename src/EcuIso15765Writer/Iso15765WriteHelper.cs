@@ -144,16 +144,16 @@ namespace EcuIso15765Writer
 
         bool EraseMemoryArea(CarExchangeStorageLib.IExchangeStorage storage, uint startAddress, uint endAddress, double wait)
         {
-            UInt16 len = 0;
+            UInt16 areaId = 0;
             CarExchangeStorageLib.IScriptableExchangeData tx;
 
-            if (!GetAreaId(startAddress, endAddress, out len))
+            if (!GetAreaId(startAddress, endAddress, out areaId))
                 return false;
 
-            byte[] msg = new byte[] { this.GetByte(len, 1), this.GetByte(len, 0) };
+            byte[] msg = new byte[] { this.GetByte(areaId, 1), this.GetByte(areaId, 0) };
 
             if (!exchangeRecorder.SaveExchange(storage, 0x31,
-                msg, new byte[] { this.GetByte(len, 1) }, true))
+                msg, new byte[] { this.GetByte(areaId, 1) }, true))
             {
                 return false;
             }
@@ -172,9 +172,9 @@ namespace EcuIso15765Writer
         {
             uint bytesExpected = endAddress - startAddress + 1;
             int currentByte = 0;
-            ushort len = 0;
+            ushort areaId = 0;
 
-            if (!GetAreaId(startAddress, endAddress, out len))
+            if (!GetAreaId(startAddress, endAddress, out areaId))
                 return false; // invalid addresses?
 
             if ((0 == maxBlockLength) || (254 < maxBlockLength))
@@ -218,18 +218,18 @@ namespace EcuIso15765Writer
             return true;
         }
 
-        bool GetAreaId(uint startAddress, uint endAddress, out UInt16 length)
+        bool GetAreaId(uint startAddress, uint endAddress, out UInt16 areaId)
         {
-            length = 0;
+            areaId = 0;
 
             if ((0x0 == startAddress) && (0x7FFF == endAddress))
-                length = 0;
+                areaId = 0;
             else if ((0x18000 == startAddress) && (0x9FFFF == endAddress))
-                length = 1;
+                areaId = 1;
             else if ((0xC0000 == startAddress) && (0xCFFFF == endAddress))
-                length = 2;
+                areaId = 2;
             else if ((0xA0000 == startAddress) && (0xBFFFF == endAddress))
-                length = 256;
+                areaId = 256;
             else
                 return false;
 
