@@ -417,7 +417,7 @@ namespace EcuProtocolDriver
             {
                 exchange = new CoScriptableExchangeDataClass();
                 exchange.exchangeData = CreateExchangeData(sid, request, response);
-                storage.AddItem((IExchangeData)exchange);
+                storage.AddItem(exchange);
             }
             else
             {
@@ -444,17 +444,17 @@ namespace EcuProtocolDriver
             if (request != null)
             {
                 requestPacket.data = request;
-                exchange.Request = (IPacket)requestPacket;
+                exchange.Request = requestPacket;
             }
 
             if (response != null)
             {
                 responsePacket = (IKWP2000Packet)requestPacket.CreateEmptyPositiveResponse();
                 responsePacket.data = response;
-                exchange.Response = (IPacket)responsePacket;
+                exchange.Response = responsePacket;
             }
 
-            return (IExchangeData)exchange;
+            return exchange;
         }
 
         /// <summary>
