@@ -120,8 +120,8 @@ namespace EcuProtocolScripts
 			{
 				return true;
 			}
-			string fragment = (string)EvaluateScript((IScriptHost)GetScriptHost(((ECUConfiguratorLib.IProtocol)GetProtocol(api.protocolManager)).Script), LookupString(8780), 1000.0);
-			XDocument xDocument = (XDocument)ParseXml(fragment);
+			string ecuInfoXml = (string)EvaluateScript((IScriptHost)GetScriptHost(((ECUConfiguratorLib.IProtocol)GetProtocol(api.protocolManager)).Script), LookupString(8780), 1000.0);
+			XDocument xDocument = (XDocument)ParseXml(ecuInfoXml);
 			flashSize = ParseHexUInt(xDocument.Root.Attribute((XName)ToXName(LookupString(8848))).Value, 16);
 			object variant = GetAttributeValue(GetAttribute(GetRootElement(xDocument), ToXName(LookupString(16156))));
 			bool isProtected;
@@ -220,19 +220,19 @@ namespace EcuProtocolScripts
 				return false;
 			}
 			archive = new ArchiveManager();
-			SetBridgeTarget(archive, LookupString(64));
-			AddBridgeItem(archive, LookupString(64), LookupString(64), LookupString(78), true, true, LookupString(92));
+			AddArchiveSection(archive, LookupString(64));
+			AddArchiveFolder(archive, LookupString(64), LookupString(64), LookupString(78), true, true, LookupString(92));
 			((ArchiveManager)archive).WriteBlock((string)LookupString(64), (string)LookupString(64), (string)LookupString(11978), flashBase, headerSize, 0u);
-			AddBridgeRange(archive, LookupString(64), LookupString(64), LookupString(104), calibrationStart, calibrationLength, calibrationStart - flashBase);
+			WriteArchiveBlock(archive, LookupString(64), LookupString(64), LookupString(104), calibrationStart, calibrationLength, calibrationStart - flashBase);
 			if (0u < bootloaderLength)
 			{
-				AddBridgeRange(archive, LookupString(64), LookupString(64), LookupString(16408), bootloaderStart, bootloaderLength, bootloaderStart - flashBase);
+				WriteArchiveBlock(archive, LookupString(64), LookupString(64), LookupString(16408), bootloaderStart, bootloaderLength, bootloaderStart - flashBase);
 			}
 			((ArchiveManager)archive).AddFolder((string)LookupString(64), (string)LookupString(116), (string)LookupString(144), true, true, (string)LookupString(170));
 			((ArchiveManager)archive).WriteBlock((string)LookupString(64), (string)LookupString(116), (string)LookupString(104), idBlockStart, idBlockLength, 0u);
-			AddBridgeItem(archive, LookupString(64), LookupString(10504), LookupString(10526), true, false, LookupString(10550));
-			AddBridgeRange(archive, LookupString(64), LookupString(10504), LookupString(11978), flashBase, headerSize, 0u);
-			AddBridgeRange(archive, LookupString(64), LookupString(10504), LookupString(16432), calibrationStart, flashSize - headerSize, calibrationStart - flashBase);
+			AddArchiveFolder(archive, LookupString(64), LookupString(10504), LookupString(10526), true, false, LookupString(10550));
+			WriteArchiveBlock(archive, LookupString(64), LookupString(10504), LookupString(11978), flashBase, headerSize, 0u);
+			WriteArchiveBlock(archive, LookupString(64), LookupString(10504), LookupString(16432), calibrationStart, flashSize - headerSize, calibrationStart - flashBase);
 			return true;
 		}
 
@@ -243,11 +243,11 @@ namespace EcuProtocolScripts
 			{
 				return false;
 			}
-			SetBridgeFlag(archive, LookupString(64), LookupString(11978), true);
+			SetArchiveRecordFlag(archive, LookupString(64), LookupString(11978), true);
 			((ArchiveManager)archive).SetRecordFlag((string)LookupString(10504), (string)LookupString(11978), true);
-			SetBridgeValue(archive, LookupString(116), LookupString(104), 0u);
-			SetBridgeState(archive, true, true);
-			SetBridgeOption(archive, LookupString(10504), true, false);
+			SetArchiveRecordOffset(archive, LookupString(116), LookupString(104), 0u);
+			ApplyArchiveFlags(archive, true, true);
+			SetArchiveFolderFlags(archive, LookupString(10504), true, false);
 			bool hasDetails = false;
 			uint[] flags = null;
 			string[] names = ((ArchiveManager)archive).CollectNames(ref hasDetails, ref flags);
@@ -258,7 +258,7 @@ namespace EcuProtocolScripts
 			}
 			CoScriptUtilities utilities = new CoScriptUtilitiesClass();
 			string text = (string)ShowCheckListPrompt(utilities, LookupString(222), LookupString(268), columnWidths, names, flags, true, LookupString(348));
-			AddBridgeLines(archive, SplitString(text, new char[1] { '|' }));
+			MarkSelectedArchiveFolders(archive, SplitString(text, new char[1] { '|' }));
 			return BuildReadSteps(ref sequence, (ArchiveManager)archive, (string)file, (string)LookupString(64), 4096u);
 		}
 
@@ -268,7 +268,7 @@ namespace EcuProtocolScripts
 			RangeList ranges = null;
 			List<ScriptModels.ResourceIndex.IndexEntry> entries = null;
 			manager.LookupRecords(target, file, out ranges, out entries);
-			if (0 >= CountItems(ranges.ranges) && 0 >= entries.Count)
+			if (0 >= CountRanges(ranges.ranges) && 0 >= entries.Count)
 			{
 				return true;
 			}
@@ -291,7 +291,7 @@ namespace EcuProtocolScripts
 					{
 						uint address = range.Start + offset;
 						uint length = (range.Length - offset >= maxBlockLength) ? maxBlockLength : (range.Length - offset);
-						if (!CheckStorage(scriptLoader, exchangeStorage, FormatString(ConcatStrings(LookupString(476), target, LookupString(508)), address, length)))
+						if (!ExportScript(scriptLoader, exchangeStorage, FormatString(ConcatStrings(LookupString(476), target, LookupString(508)), address, length)))
 						{
 							return false;
 						}
@@ -299,7 +299,7 @@ namespace EcuProtocolScripts
 					}
 				}
 			}
-			if (0 < CountSegments(entries))
+			if (0 < CountEntries(entries))
 			{
 				foreach (ScriptModels.ResourceIndex.IndexEntry entry in entries)
 				{
@@ -321,7 +321,7 @@ namespace EcuProtocolScripts
 					}
 				}
 			}
-			return CheckStorage(scriptLoader, exchangeStorage, LookupString(1580));
+			return ExportScript(scriptLoader, exchangeStorage, LookupString(1580));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -346,8 +346,8 @@ namespace EcuProtocolScripts
 			case ECUType.M75_Repair:
 			case ECUType.Mikas12_Repair:
 			case ECUType.M86_Protect_Repair:
-				SetBridgeFlag(archive, LookupString(64), LookupString(11978), true);
-				SetBridgeFlag(archive, LookupString(10504), LookupString(11978), true);
+				SetArchiveRecordFlag(archive, LookupString(64), LookupString(11978), true);
+				SetArchiveRecordFlag(archive, LookupString(10504), LookupString(11978), true);
 				break;
 			default:
 				return false;
@@ -370,22 +370,22 @@ namespace EcuProtocolScripts
 				}
 				break;
 			}
-			SetBridgeState(archive, false, false);
+			ApplyArchiveFlags(archive, false, false);
 			uint calibrationSize = ((ArchiveManager)archive).GetRangeLength((string)LookupString(64));
 			if (fileLength == flashSize)
 			{
-				SetBridgeOption(archive, LookupString(64), true, true);
-				SetBridgeOption(archive, LookupString(116), true, false);
-				SetBridgeValue(archive, LookupString(116), LookupString(104), idBlockStart - flashBase);
+				SetArchiveFolderFlags(archive, LookupString(64), true, true);
+				SetArchiveFolderFlags(archive, LookupString(116), true, false);
+				SetArchiveRecordOffset(archive, LookupString(116), LookupString(104), idBlockStart - flashBase);
 			}
 			else if (fileLength == calibrationSize)
 			{
-				SetBridgeOption(archive, LookupString(64), true, true);
+				SetArchiveFolderFlags(archive, LookupString(64), true, true);
 			}
 			else if (fileLength == idBlockLength)
 			{
 				((ArchiveManager)archive).SetFolderFlags((string)LookupString(116), true, true);
-				SetBridgeValue(archive, LookupString(116), LookupString(104), 0u);
+				SetArchiveRecordOffset(archive, LookupString(116), LookupString(104), 0u);
 			}
 			else
 			{
@@ -402,7 +402,7 @@ namespace EcuProtocolScripts
 			}
 			CoScriptUtilities utilities = new CoScriptUtilitiesClass();
 			string text = (string)ShowCheckListPrompt(utilities, LookupString(1832), LookupString(1878), columnWidths, names, flags, true, LookupString(348));
-			AddBridgeLines(archive, SplitString(text, new char[1] { '|' }));
+			MarkSelectedArchiveFolders(archive, SplitString(text, new char[1] { '|' }));
 			return BuildWriteSteps(ref sequence, (ArchiveManager)archive, (string)file, (string)LookupString(64), 32768u, 4096u);
 		}
 
@@ -412,7 +412,7 @@ namespace EcuProtocolScripts
 			RangeList ranges = null;
 			List<ScriptModels.ResourceIndex.IndexEntry> entries = null;
 			manager.LookupRecords(target, file, out ranges, out entries);
-			if (0 >= CountItems(ranges.ranges) && 0 >= CountSegments(entries))
+			if (0 >= CountRanges(ranges.ranges) && 0 >= CountEntries(entries))
 			{
 				return true;
 			}
@@ -422,7 +422,7 @@ namespace EcuProtocolScripts
 			{
 				return false;
 			}
-			if (0 < CountSegments(entries))
+			if (0 < CountEntries(entries))
 			{
 				if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(exchangeStorage, (string)ConcatStrings(LookupString(414), target, LookupString(450))))
 				{
@@ -438,16 +438,16 @@ namespace EcuProtocolScripts
 						args[1] = setting.FileOffset;
 						args[2] = setting.Size;
 						args[3] = setting.Offset;
-						if (!CheckStorage(scriptLoader, exchangeStorage, FormatWithArgs(format, args)))
+						if (!ExportScript(scriptLoader, exchangeStorage, FormatWithArgs(format, args)))
 						{
 							return false;
 						}
 					}
 				}
 			}
-			if (0 < CountItems(ranges.ranges))
+			if (0 < CountRanges(ranges.ranges))
 			{
-				if (!CheckStorage(scriptLoader, exchangeStorage, FormatString(ConcatStrings(LookupString(2300), target, LookupString(508)), 12586752, 128)))
+				if (!ExportScript(scriptLoader, exchangeStorage, FormatString(ConcatStrings(LookupString(2300), target, LookupString(508)), 12586752, 128)))
 				{
 					return false;
 				}
@@ -460,7 +460,7 @@ namespace EcuProtocolScripts
 						{
 							uint address = range.Start + writeOffset;
 							uint length = (range.Length - writeOffset < maxBlockLength) ? (range.Length - writeOffset) : maxBlockLength;
-							if (!CheckStorage(scriptLoader, exchangeStorage, FormatString(ConcatStrings(LookupString(2300), target, LookupString(508)), address, length)))
+							if (!ExportScript(scriptLoader, exchangeStorage, FormatString(ConcatStrings(LookupString(2300), target, LookupString(508)), address, length)))
 							{
 								return false;
 							}
@@ -472,7 +472,7 @@ namespace EcuProtocolScripts
 					{
 						uint address = range.Start + verifyOffset;
 						uint length = (range.Length - verifyOffset >= maxDataLength) ? maxDataLength : (range.Length - verifyOffset);
-						if (!CheckStorage(scriptLoader, exchangeStorage, FormatString(ConcatStrings(LookupString(2334), target, LookupString(508)), address, length)))
+						if (!ExportScript(scriptLoader, exchangeStorage, FormatString(ConcatStrings(LookupString(2334), target, LookupString(508)), address, length)))
 						{
 							return false;
 						}
@@ -586,43 +586,43 @@ namespace EcuProtocolScripts
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetBridgeTarget(object A_0, object A_1)
+		internal static void AddArchiveSection(object A_0, object A_1)
 		{
 			((ArchiveManager)A_0).AddEntry((string)A_1);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void AddBridgeItem(object A_0, object A_1, object A_2, object A_3, bool A_4, bool A_5, object A_6)
+		internal static void AddArchiveFolder(object A_0, object A_1, object A_2, object A_3, bool A_4, bool A_5, object A_6)
 		{
 			((ArchiveManager)A_0).AddFolder((string)A_1, (string)A_2, (string)A_3, A_4, A_5, (string)A_6);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void AddBridgeRange(object A_0, object A_1, object A_2, object A_3, uint A_4, uint A_5, uint A_6)
+		internal static void WriteArchiveBlock(object A_0, object A_1, object A_2, object A_3, uint A_4, uint A_5, uint A_6)
 		{
 			((ArchiveManager)A_0).WriteBlock((string)A_1, (string)A_2, (string)A_3, A_4, A_5, A_6);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetBridgeFlag(object A_0, object A_1, object A_2, bool A_3)
+		internal static void SetArchiveRecordFlag(object A_0, object A_1, object A_2, bool A_3)
 		{
 			((ArchiveManager)A_0).SetRecordFlag((string)A_1, (string)A_2, A_3);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetBridgeValue(object A_0, object A_1, object A_2, uint A_3)
+		internal static void SetArchiveRecordOffset(object A_0, object A_1, object A_2, uint A_3)
 		{
 			((ArchiveManager)A_0).SetRecordOffset((string)A_1, (string)A_2, A_3);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetBridgeState(object A_0, bool A_1, bool A_2)
+		internal static void ApplyArchiveFlags(object A_0, bool A_1, bool A_2)
 		{
 			((ArchiveManager)A_0).ApplyFlags(A_1, A_2);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetBridgeOption(object A_0, object A_1, bool A_2, bool A_3)
+		internal static void SetArchiveFolderFlags(object A_0, object A_1, bool A_2, bool A_3)
 		{
 			((ArchiveManager)A_0).SetFolderFlags((string)A_1, A_2, A_3);
 		}
@@ -640,13 +640,13 @@ namespace EcuProtocolScripts
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void AddBridgeLines(object A_0, object A_1)
+		internal static void MarkSelectedArchiveFolders(object A_0, object A_1)
 		{
 			((ArchiveManager)A_0).MarkSelectedFolders((string[])A_1);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int CountItems(object A_0)
+		internal static int CountRanges(object A_0)
 		{
 			return ((List<RangeList.RangeEntry>)A_0).Count;
 		}
@@ -658,13 +658,13 @@ namespace EcuProtocolScripts
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool CheckStorage(object A_0, object A_1, object A_2)
+		internal static bool ExportScript(object A_0, object A_1, object A_2)
 		{
 			return ((ExchangeScriptLoader)A_0).ExportScriptToStorage((IExchangeStorage)A_1, (string)A_2);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int CountSegments(object A_0)
+		internal static int CountEntries(object A_0)
 		{
 			return ((List<ScriptModels.ResourceIndex.IndexEntry>)A_0).Count;
 		}

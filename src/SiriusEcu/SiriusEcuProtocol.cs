@@ -107,11 +107,11 @@ namespace SiriusEcu
             return BuildReadSequence(ref e, archive, (string)o, LookupString(64), 4096u);
         }
 
-        private bool BuildReadSequence(ref List<IExchangeStorage> e, ArchiveManager manager, string recordName, string prefix, uint chunkSize)
+        private bool BuildReadSequence(ref List<IExchangeStorage> e, ArchiveManager manager, string imagePath, string sectionName, uint chunkSize)
         {
             RangeList ranges = null;
             List<ResourceIndex.IndexEntry> entries = null;
-            manager.LookupRecords(prefix, recordName, out ranges, out entries);
+            manager.LookupRecords(sectionName, imagePath, out ranges, out entries);
 
             if (ranges.ranges.Count <= 0 && entries.Count <= 0)
             {
@@ -127,7 +127,7 @@ namespace SiriusEcu
 
             if (ranges.ranges.Count > 0)
             {
-                if (!scriptLoader.ExportScriptToStorage(storage, LookupString(414) + prefix + LookupString(450)))
+                if (!scriptLoader.ExportScriptToStorage(storage, LookupString(414) + sectionName + LookupString(450)))
                 {
                     return false;
                 }
@@ -139,7 +139,7 @@ namespace SiriusEcu
                     {
                         uint address = range.Start + offset;
                         uint length = range.Length - offset < chunkSize ? range.Length - offset : chunkSize;
-                        if (!scriptLoader.ExportScriptToStorage(storage, string.Format(LookupString(476) + prefix + LookupString(508), address, length)))
+                        if (!scriptLoader.ExportScriptToStorage(storage, string.Format(LookupString(476) + sectionName + LookupString(508), address, length)))
                         {
                             return false;
                         }
@@ -161,7 +161,7 @@ namespace SiriusEcu
                     }
 
                     string command = script
-                        + string.Format(LookupString(414) + prefix + LookupString(28006), new object[0])
+                        + string.Format(LookupString(414) + sectionName + LookupString(28006), new object[0])
                         + entry.TargetPath.Replace(LookupString(1512), LookupString(1518))
                         + LookupString(1526);
                     if (!scriptLoader.ExportScriptToStorage(storage, command))
@@ -232,11 +232,11 @@ namespace SiriusEcu
             return BuildWriteSequence(ref e, archive, (string)@as, LookupString(64), uint.MaxValue, 4096u);
         }
 
-        private bool BuildWriteSequence(ref List<IExchangeStorage> e, ArchiveManager manager, string recordName, string prefix, uint eraseChunkSize, uint writeChunkSize)
+        private bool BuildWriteSequence(ref List<IExchangeStorage> e, ArchiveManager manager, string imagePath, string sectionName, uint eraseChunkSize, uint writeChunkSize)
         {
             RangeList ranges = null;
             List<ResourceIndex.IndexEntry> entries = null;
-            manager.LookupRecords(prefix, recordName, out ranges, out entries);
+            manager.LookupRecords(sectionName, imagePath, out ranges, out entries);
 
             if (ranges.ranges.Count <= 0 && entries.Count <= 0)
             {
@@ -252,7 +252,7 @@ namespace SiriusEcu
 
             if (entries.Count > 0)
             {
-                if (!scriptLoader.ExportScriptToStorage(storage, LookupString(414) + prefix + LookupString(450)))
+                if (!scriptLoader.ExportScriptToStorage(storage, LookupString(414) + sectionName + LookupString(450)))
                 {
                     return false;
                 }
@@ -261,7 +261,7 @@ namespace SiriusEcu
                 {
                     foreach (ResourceIndex.ChannelSetting setting in entry.Settings.Values)
                     {
-                        string command = string.Format(LookupString(414) + prefix + LookupString(1960),
+                        string command = string.Format(LookupString(414) + sectionName + LookupString(1960),
                             entry.SourcePath.Replace(LookupString(1512), LookupString(1518)),
                             setting.FileOffset,
                             setting.Size,
@@ -285,7 +285,7 @@ namespace SiriusEcu
                         {
                             uint eraseAddress = range.Start + eraseOffset;
                             uint eraseLength = range.Length - eraseOffset < eraseChunkSize ? range.Length - eraseOffset : eraseChunkSize;
-                            if (!scriptLoader.ExportScriptToStorage(storage, string.Format(LookupString(2300) + prefix + LookupString(508), eraseAddress, eraseLength)))
+                            if (!scriptLoader.ExportScriptToStorage(storage, string.Format(LookupString(2300) + sectionName + LookupString(508), eraseAddress, eraseLength)))
                             {
                                 return false;
                             }
@@ -298,7 +298,7 @@ namespace SiriusEcu
                     {
                         uint writeAddress = range.Start + writeOffset;
                         uint writeLength = range.Length - writeOffset < writeChunkSize ? range.Length - writeOffset : writeChunkSize;
-                        if (!scriptLoader.ExportScriptToStorage(storage, string.Format(LookupString(2334) + prefix + LookupString(508), writeAddress, writeLength)))
+                        if (!scriptLoader.ExportScriptToStorage(storage, string.Format(LookupString(2334) + sectionName + LookupString(508), writeAddress, writeLength)))
                         {
                             return false;
                         }
