@@ -407,7 +407,7 @@ namespace EcuProtocolScripts
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private bool BuildWriteSteps(ref List<IExchangeStorage> sequence, ArchiveManager manager, string file, string target, uint maxBlockLength, uint maxDataLength)
+		private bool BuildWriteSteps(ref List<IExchangeStorage> sequence, ArchiveManager manager, string file, string target, uint maxEraseLength, uint maxDataLength)
 		{
 			RangeList ranges = null;
 			List<ScriptModels.ResourceIndex.IndexEntry> entries = null;
@@ -453,30 +453,30 @@ namespace EcuProtocolScripts
 				}
 				foreach (RangeList.RangeEntry range in ranges.ranges)
 				{
-					if (0u < maxBlockLength)
+					if (0u < maxEraseLength)
 					{
-						uint writeOffset = 0u;
-						while (writeOffset < range.Length)
+						uint eraseOffset = 0u;
+						while (eraseOffset < range.Length)
 						{
-							uint address = range.Start + writeOffset;
-							uint length = (range.Length - writeOffset < maxBlockLength) ? (range.Length - writeOffset) : maxBlockLength;
+							uint address = range.Start + eraseOffset;
+							uint length = (range.Length - eraseOffset < maxEraseLength) ? (range.Length - eraseOffset) : maxEraseLength;
 							if (!ExportScript(scriptLoader, exchangeStorage, FormatString(ConcatStrings(LookupString(2300), target, LookupString(508)), address, length)))
 							{
 								return false;
 							}
-							writeOffset += length;
+							eraseOffset += length;
 						}
 					}
-					uint verifyOffset = 0u;
-					while (verifyOffset < range.Length)
+					uint writeOffset = 0u;
+					while (writeOffset < range.Length)
 					{
-						uint address = range.Start + verifyOffset;
-						uint length = (range.Length - verifyOffset >= maxDataLength) ? maxDataLength : (range.Length - verifyOffset);
+						uint address = range.Start + writeOffset;
+						uint length = (range.Length - writeOffset >= maxDataLength) ? maxDataLength : (range.Length - writeOffset);
 						if (!ExportScript(scriptLoader, exchangeStorage, FormatString(ConcatStrings(LookupString(2334), target, LookupString(508)), address, length)))
 						{
 							return false;
 						}
-						verifyOffset += length;
+						writeOffset += length;
 					}
 				}
 			}
