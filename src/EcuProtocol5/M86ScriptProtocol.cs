@@ -20,7 +20,7 @@ namespace EcuProtocol5
 
 		private uint flashSize;
 
-		private ArchiveManager Archive => (ArchiveManager)archive;
+		private ArchiveManager Archive => archive;
 
 		private uint flashBase;
 

@@ -15,11 +15,11 @@ namespace EcuProtocolScripts
 {
 	internal class EcuProtocolHandler : ECUHelper
 	{
-		private object scriptLoader;
+		private ExchangeScriptLoader scriptLoader;
 
-		protected object archive;
+		protected ArchiveManager archive;
 
-		private object scriptName;
+		private string scriptName;
 
 		private uint flashSize;
 
@@ -222,14 +222,14 @@ namespace EcuProtocolScripts
 			archive = new ArchiveManager();
 			AddArchiveSection(archive, LookupString(64));
 			AddArchiveFolder(archive, LookupString(64), LookupString(64), LookupString(78), true, true, LookupString(92));
-			((ArchiveManager)archive).WriteBlock((string)LookupString(64), (string)LookupString(64), (string)LookupString(11978), flashBase, headerSize, 0u);
+			archive.WriteBlock((string)LookupString(64), (string)LookupString(64), (string)LookupString(11978), flashBase, headerSize, 0u);
 			WriteArchiveBlock(archive, LookupString(64), LookupString(64), LookupString(104), calibrationStart, calibrationLength, calibrationStart - flashBase);
 			if (0u < bootloaderLength)
 			{
 				WriteArchiveBlock(archive, LookupString(64), LookupString(64), LookupString(16408), bootloaderStart, bootloaderLength, bootloaderStart - flashBase);
 			}
-			((ArchiveManager)archive).AddFolder((string)LookupString(64), (string)LookupString(116), (string)LookupString(144), true, true, (string)LookupString(170));
-			((ArchiveManager)archive).WriteBlock((string)LookupString(64), (string)LookupString(116), (string)LookupString(104), idBlockStart, idBlockLength, 0u);
+			archive.AddFolder((string)LookupString(64), (string)LookupString(116), (string)LookupString(144), true, true, (string)LookupString(170));
+			archive.WriteBlock((string)LookupString(64), (string)LookupString(116), (string)LookupString(104), idBlockStart, idBlockLength, 0u);
 			AddArchiveFolder(archive, LookupString(64), LookupString(10504), LookupString(10526), true, false, LookupString(10550));
 			WriteArchiveBlock(archive, LookupString(64), LookupString(10504), LookupString(11978), flashBase, headerSize, 0u);
 			WriteArchiveBlock(archive, LookupString(64), LookupString(10504), LookupString(16432), calibrationStart, flashSize - headerSize, calibrationStart - flashBase);
@@ -244,13 +244,13 @@ namespace EcuProtocolScripts
 				return false;
 			}
 			SetArchiveRecordFlag(archive, LookupString(64), LookupString(11978), true);
-			((ArchiveManager)archive).SetRecordFlag((string)LookupString(10504), (string)LookupString(11978), true);
+			archive.SetRecordFlag((string)LookupString(10504), (string)LookupString(11978), true);
 			SetArchiveRecordOffset(archive, LookupString(116), LookupString(104), 0u);
 			ApplyArchiveFlags(archive, true, true);
 			SetArchiveFolderFlags(archive, LookupString(10504), true, false);
 			bool hasDetails = false;
 			uint[] flags = null;
-			string[] names = ((ArchiveManager)archive).CollectNames(ref hasDetails, ref flags);
+			string[] names = archive.CollectNames(ref hasDetails, ref flags);
 			uint[] columnWidths = new uint[1] { 100u };
 			if (hasDetails)
 			{
@@ -259,7 +259,7 @@ namespace EcuProtocolScripts
 			CoScriptUtilities utilities = new CoScriptUtilitiesClass();
 			string text = (string)ShowCheckListPrompt(utilities, LookupString(222), LookupString(268), columnWidths, names, flags, true, LookupString(348));
 			MarkSelectedArchiveFolders(archive, SplitString(text, new char[1] { '|' }));
-			return BuildReadSteps(ref sequence, (ArchiveManager)archive, (string)file, (string)LookupString(64), 4096u);
+			return BuildReadSteps(ref sequence, archive, (string)file, (string)LookupString(64), 4096u);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -274,13 +274,13 @@ namespace EcuProtocolScripts
 			}
 			IExchangeStorage exchangeStorage = new CoExchangeStorageClass();
 			sequence.Add(exchangeStorage);
-			if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(exchangeStorage, (string)LookupString(354)))
+			if (!scriptLoader.ExportScriptToStorage(exchangeStorage, (string)LookupString(354)))
 			{
 				return false;
 			}
 			if (0 < ranges.ranges.Count)
 			{
-				if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(exchangeStorage, (string)ConcatStrings(LookupString(414), target, LookupString(450))))
+				if (!scriptLoader.ExportScriptToStorage(exchangeStorage, (string)ConcatStrings(LookupString(414), target, LookupString(450))))
 				{
 					return false;
 				}
@@ -315,7 +315,7 @@ namespace EcuProtocolScripts
 						command = command + (string)FormatWithArgs(LookupString(9108), args);
 						index++;
 					}
-					if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(exchangeStorage, (string)ConcatParts(command, FormatWithArgs(string.Concat((string)LookupString(414), target, (string)LookupString(1182)), new object[0]), ReplaceString(entry.TargetPath, LookupString(1512), LookupString(1518)), LookupString(1526))))
+					if (!scriptLoader.ExportScriptToStorage(exchangeStorage, (string)ConcatParts(command, FormatWithArgs(string.Concat((string)LookupString(414), target, (string)LookupString(1182)), new object[0]), ReplaceString(entry.TargetPath, LookupString(1512), LookupString(1518)), LookupString(1526))))
 					{
 						return false;
 					}
@@ -339,8 +339,8 @@ namespace EcuProtocolScripts
 			case ECUType.M75_CAN:
 			case ECUType.Mikas12:
 			case ECUType.M86_Protect:
-				((ArchiveManager)archive).SetRecordFlag((string)LookupString(64), (string)LookupString(11978), false);
-				((ArchiveManager)archive).SetRecordFlag((string)LookupString(10504), (string)LookupString(11978), false);
+				archive.SetRecordFlag((string)LookupString(64), (string)LookupString(11978), false);
+				archive.SetRecordFlag((string)LookupString(10504), (string)LookupString(11978), false);
 				break;
 			case ECUType.M74_5_Repair:
 			case ECUType.M75_Repair:
@@ -371,7 +371,7 @@ namespace EcuProtocolScripts
 				break;
 			}
 			ApplyArchiveFlags(archive, false, false);
-			uint calibrationSize = ((ArchiveManager)archive).GetRangeLength((string)LookupString(64));
+			uint calibrationSize = archive.GetRangeLength((string)LookupString(64));
 			if (fileLength == flashSize)
 			{
 				SetArchiveFolderFlags(archive, LookupString(64), true, true);
@@ -384,7 +384,7 @@ namespace EcuProtocolScripts
 			}
 			else if (fileLength == idBlockLength)
 			{
-				((ArchiveManager)archive).SetFolderFlags((string)LookupString(116), true, true);
+				archive.SetFolderFlags((string)LookupString(116), true, true);
 				SetArchiveRecordOffset(archive, LookupString(116), LookupString(104), 0u);
 			}
 			else
@@ -394,7 +394,7 @@ namespace EcuProtocolScripts
 			}
 			bool hasDetails = false;
 			uint[] flags = null;
-			string[] names = ((ArchiveManager)archive).CollectNames(ref hasDetails, ref flags);
+			string[] names = archive.CollectNames(ref hasDetails, ref flags);
 			uint[] columnWidths = new uint[1] { 100u };
 			if (hasDetails)
 			{
@@ -403,7 +403,7 @@ namespace EcuProtocolScripts
 			CoScriptUtilities utilities = new CoScriptUtilitiesClass();
 			string text = (string)ShowCheckListPrompt(utilities, LookupString(1832), LookupString(1878), columnWidths, names, flags, true, LookupString(348));
 			MarkSelectedArchiveFolders(archive, SplitString(text, new char[1] { '|' }));
-			return BuildWriteSteps(ref sequence, (ArchiveManager)archive, (string)file, (string)LookupString(64), 32768u, 4096u);
+			return BuildWriteSteps(ref sequence, archive, (string)file, (string)LookupString(64), 32768u, 4096u);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -418,13 +418,13 @@ namespace EcuProtocolScripts
 			}
 			IExchangeStorage exchangeStorage = new CoExchangeStorageClass();
 			sequence.Add(exchangeStorage);
-			if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(exchangeStorage, (string)LookupString(354)))
+			if (!scriptLoader.ExportScriptToStorage(exchangeStorage, (string)LookupString(354)))
 			{
 				return false;
 			}
 			if (0 < CountEntries(entries))
 			{
-				if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(exchangeStorage, (string)ConcatStrings(LookupString(414), target, LookupString(450))))
+				if (!scriptLoader.ExportScriptToStorage(exchangeStorage, (string)ConcatStrings(LookupString(414), target, LookupString(450))))
 				{
 					return false;
 				}
@@ -480,7 +480,7 @@ namespace EcuProtocolScripts
 					}
 				}
 			}
-			return ((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(exchangeStorage, (string)LookupString(1580));
+			return scriptLoader.ExportScriptToStorage(exchangeStorage, (string)LookupString(1580));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
