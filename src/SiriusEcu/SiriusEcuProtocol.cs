@@ -42,9 +42,9 @@ namespace SiriusEcu
             return RallaRix.Properties.Resources.SiriusD3xorD4x_Script_Settings;
         }
 
-        public override bool OnECUConnected(out string e)
+        public override bool OnECUConnected(out string error)
         {
-            e = null;
+            error = null;
             if (api == null)
             {
                 return false;
@@ -72,9 +72,9 @@ namespace SiriusEcu
             return true;
         }
 
-        public override bool GenerateReadSequence(ref List<IExchangeStorage> e, object o)
+        public override bool GenerateReadSequence(ref List<IExchangeStorage> sequence, object file)
         {
-            if (e == null)
+            if (sequence == null)
             {
                 return false;
             }
@@ -97,17 +97,17 @@ namespace SiriusEcu
             }
 
             ScriptAPILib.CoScriptUtilities utilities = new ScriptAPILib.CoScriptUtilitiesClass();
-            string choice = (string)((ScriptAPILib.IScriptUtilities)utilities).ShowCheckList(LookupString(222), LookupString(268), columnWidths, items, states, true, LookupString(348));
+            string choice = ((ScriptAPILib.IScriptUtilities)utilities).ShowCheckList(LookupString(222), LookupString(268), columnWidths, items, states, true, LookupString(348));
             if (string.IsNullOrEmpty(choice))
             {
                 return true;
             }
 
             archive.MarkSelectedFolders(choice.Split(new char[] { '|' }));
-            return BuildReadSequence(ref e, archive, (string)o, LookupString(64), 4096u);
+            return BuildReadSequence(ref sequence, archive, (string)file, LookupString(64), 4096u);
         }
 
-        private bool BuildReadSequence(ref List<IExchangeStorage> e, ArchiveManager manager, string imagePath, string sectionName, uint chunkSize)
+        private bool BuildReadSequence(ref List<IExchangeStorage> sequence, ArchiveManager manager, string imagePath, string sectionName, uint chunkSize)
         {
             RangeList ranges = null;
             List<ResourceIndex.IndexEntry> entries = null;
@@ -119,7 +119,7 @@ namespace SiriusEcu
             }
 
             IExchangeStorage storage = new CoExchangeStorageClass();
-            e.Add(storage);
+            sequence.Add(storage);
             if (!scriptLoader.ExportScriptToStorage(storage, LookupString(354)))
             {
                 return false;
@@ -174,9 +174,9 @@ namespace SiriusEcu
             return scriptLoader.ExportScriptToStorage(storage, LookupString(1580));
         }
 
-        public override bool GenerateWriteSequence(ref List<IExchangeStorage> e, byte[] o, object @as)
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> sequence, byte[] data, object file)
         {
-            if (e == null)
+            if (sequence == null)
             {
                 return false;
             }
@@ -184,20 +184,20 @@ namespace SiriusEcu
             XDocument.Parse(EvaluateEcuInfo());
             archive.ApplyFlags(false, false);
 
-            if (o.Length == (long)(ulong)flashSize)
+            if (data.Length == flashSize)
             {
                 archive.SetRecordOffset(LookupString(116), LookupString(104), 16384u);
                 archive.SetRecordOffset(LookupString(12030), LookupString(104), 32768u);
-                archive.ApplyPatch(LookupString(64), LookupString(64), o, 255, false, false);
-                archive.ApplyPatch(LookupString(64), LookupString(12030), o, 255, false, false);
-                archive.ApplyPatch(LookupString(64), LookupString(116), o, 255, false, false);
+                archive.ApplyPatch(LookupString(64), LookupString(64), data, 255, false, false);
+                archive.ApplyPatch(LookupString(64), LookupString(12030), data, 255, false, false);
+                archive.ApplyPatch(LookupString(64), LookupString(116), data, 255, false, false);
             }
-            else if (o.Length == 32768L)
+            else if (data.Length == 32768)
             {
                 archive.SetFolderFlags(LookupString(12030), true, true);
                 archive.SetRecordOffset(LookupString(12030), LookupString(104), 0u);
             }
-            else if (o.Length == 16384L)
+            else if (data.Length == 16384)
             {
                 archive.SetFolderFlags(LookupString(116), true, true);
                 archive.SetRecordOffset(LookupString(116), LookupString(104), 0u);
@@ -222,17 +222,17 @@ namespace SiriusEcu
             }
 
             ScriptAPILib.CoScriptUtilities utilities = new ScriptAPILib.CoScriptUtilitiesClass();
-            string choice = (string)((ScriptAPILib.IScriptUtilities)utilities).ShowCheckList(LookupString(1832), LookupString(1878), columnWidths, items, states, true, LookupString(348));
+            string choice = ((ScriptAPILib.IScriptUtilities)utilities).ShowCheckList(LookupString(1832), LookupString(1878), columnWidths, items, states, true, LookupString(348));
             if (string.IsNullOrEmpty(choice))
             {
                 return true;
             }
 
             archive.MarkSelectedFolders(choice.Split(new char[] { '|' }));
-            return BuildWriteSequence(ref e, archive, (string)@as, LookupString(64), uint.MaxValue, 4096u);
+            return BuildWriteSequence(ref sequence, archive, (string)file, LookupString(64), uint.MaxValue, 4096u);
         }
 
-        private bool BuildWriteSequence(ref List<IExchangeStorage> e, ArchiveManager manager, string imagePath, string sectionName, uint eraseChunkSize, uint writeChunkSize)
+        private bool BuildWriteSequence(ref List<IExchangeStorage> sequence, ArchiveManager manager, string imagePath, string sectionName, uint eraseChunkSize, uint writeChunkSize)
         {
             RangeList ranges = null;
             List<ResourceIndex.IndexEntry> entries = null;
@@ -244,7 +244,7 @@ namespace SiriusEcu
             }
 
             IExchangeStorage storage = new CoExchangeStorageClass();
-            e.Add(storage);
+            sequence.Add(storage);
             if (!scriptLoader.ExportScriptToStorage(storage, LookupString(354)))
             {
                 return false;
@@ -312,7 +312,7 @@ namespace SiriusEcu
 
         private string EvaluateEcuInfo()
         {
-            ECUConfiguratorLib.IProtocol protocol = (ECUConfiguratorLib.IProtocol)((CarAPILib.IProtocolManager)api.protocolManager).Protocol;
+            ECUConfiguratorLib.IProtocol protocol = (ECUConfiguratorLib.IProtocol)api.protocolManager.Protocol;
             ScriptAPILib.IScriptHost scriptHost = (ScriptAPILib.IScriptHost)((ECUConfiguratorLib.IScript)protocol.Script).ScriptHost;
             return (string)scriptHost.Evaluate(LookupString(8780), 1000d);
         }
