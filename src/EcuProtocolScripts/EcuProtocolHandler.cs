@@ -307,12 +307,7 @@ namespace EcuProtocolScripts
 					int index = 0;
 					foreach (ScriptModels.ResourceIndex.ChannelSetting setting in entry.Settings.Values)
 					{
-						object[] args = new object[4];
-						args[0] = index;
-						args[1] = setting.Offset;
-						args[2] = setting.Size;
-						args[3] = setting.FileOffset;
-						command = command + (string)FormatWithArgs(LookupString(9108), args);
+						command = command + (string)FormatWithArgs(LookupString(9108), new object[] { index, setting.Offset, setting.Size, setting.FileOffset });
 						index++;
 					}
 					if (!scriptLoader.ExportScriptToStorage(exchangeStorage, (string)ConcatParts(command, FormatWithArgs(string.Concat((string)LookupString(414), target, (string)LookupString(1182)), new object[0]), ReplaceString(entry.TargetPath, LookupString(1512), LookupString(1518)), LookupString(1526))))
@@ -433,12 +428,7 @@ namespace EcuProtocolScripts
 					foreach (ScriptModels.ResourceIndex.ChannelSetting setting in entry.Settings.Values)
 					{
 						string format = string.Concat((string)LookupString(414), target, (string)LookupString(1960));
-						object[] args = new object[4];
-						args[0] = ReplaceString(entry.SourcePath, LookupString(1512), LookupString(1518));
-						args[1] = setting.FileOffset;
-						args[2] = setting.Size;
-						args[3] = setting.Offset;
-						if (!ExportScript(scriptLoader, exchangeStorage, FormatWithArgs(format, args)))
+						if (!ExportScript(scriptLoader, exchangeStorage, FormatWithArgs(format, new object[] { ReplaceString(entry.SourcePath, LookupString(1512), LookupString(1518)), setting.FileOffset, setting.Size, setting.Offset })))
 						{
 							return false;
 						}
