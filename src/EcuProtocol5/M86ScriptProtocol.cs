@@ -141,14 +141,14 @@ namespace EcuProtocol5
 				return false;
 			}
 			bool hasDetails = false;
-			uint[] flags = null;
-			string[] names = Archive.CollectNames(ref hasDetails, ref flags);
+			uint[] selectedIndexes = null;
+			string[] names = Archive.CollectNames(ref hasDetails, ref selectedIndexes);
 			uint[] columnWidths = new uint[1] { 100u };
 			if (hasDetails)
 			{
 				columnWidths = new uint[2] { 70u, 30u };
 			}
-			string text = ((IScriptUtilities)new CoScriptUtilitiesClass()).ShowCheckList(LookupString(1832), LookupString(1878), columnWidths, names, flags, true, LookupString(348));
+			string text = ((IScriptUtilities)new CoScriptUtilitiesClass()).ShowCheckList(LookupString(1832), LookupString(1878), columnWidths, names, selectedIndexes, true, LookupString(348));
 			if (string.IsNullOrEmpty(text))
 			{
 				return true;

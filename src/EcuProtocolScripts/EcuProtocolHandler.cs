@@ -249,15 +249,15 @@ namespace EcuProtocolScripts
 			ApplyArchiveFlags(archive, true, true);
 			SetArchiveFolderFlags(archive, LookupString(10504), true, false);
 			bool hasDetails = false;
-			uint[] flags = null;
-			string[] names = archive.CollectNames(ref hasDetails, ref flags);
+			uint[] selectedIndexes = null;
+			string[] names = archive.CollectNames(ref hasDetails, ref selectedIndexes);
 			uint[] columnWidths = new uint[1] { 100u };
 			if (hasDetails)
 			{
 				columnWidths = new uint[2] { 70u, 30u };
 			}
 			CoScriptUtilities utilities = new CoScriptUtilitiesClass();
-			string text = (string)ShowCheckListPrompt(utilities, LookupString(222), LookupString(268), columnWidths, names, flags, true, LookupString(348));
+			string text = (string)ShowCheckListPrompt(utilities, LookupString(222), LookupString(268), columnWidths, names, selectedIndexes, true, LookupString(348));
 			MarkSelectedArchiveFolders(archive, SplitString(text, new char[1] { '|' }));
 			return BuildReadSteps(ref sequence, archive, (string)file, (string)LookupString(64), 4096u);
 		}
@@ -388,15 +388,15 @@ namespace EcuProtocolScripts
 				return false;
 			}
 			bool hasDetails = false;
-			uint[] flags = null;
-			string[] names = archive.CollectNames(ref hasDetails, ref flags);
+			uint[] selectedIndexes = null;
+			string[] names = archive.CollectNames(ref hasDetails, ref selectedIndexes);
 			uint[] columnWidths = new uint[1] { 100u };
 			if (hasDetails)
 			{
 				columnWidths = new uint[2] { 70u, 30u };
 			}
 			CoScriptUtilities utilities = new CoScriptUtilitiesClass();
-			string text = (string)ShowCheckListPrompt(utilities, LookupString(1832), LookupString(1878), columnWidths, names, flags, true, LookupString(348));
+			string text = (string)ShowCheckListPrompt(utilities, LookupString(1832), LookupString(1878), columnWidths, names, selectedIndexes, true, LookupString(348));
 			MarkSelectedArchiveFolders(archive, SplitString(text, new char[1] { '|' }));
 			return BuildWriteSteps(ref sequence, archive, (string)file, (string)LookupString(64), 32768u, 4096u);
 		}
