@@ -148,12 +148,12 @@ namespace EcuProtocol5
 			{
 				columnWidths = new uint[2] { 70u, 30u };
 			}
-			string text = ((IScriptUtilities)new CoScriptUtilitiesClass()).ShowCheckList(LookupString(1832), LookupString(1878), columnWidths, names, selectedIndexes, true, LookupString(348));
-			if (string.IsNullOrEmpty(text))
+			string selection = ((IScriptUtilities)new CoScriptUtilitiesClass()).ShowCheckList(LookupString(1832), LookupString(1878), columnWidths, names, selectedIndexes, true, LookupString(348));
+			if (string.IsNullOrEmpty(selection))
 			{
 				return true;
 			}
-			Archive.MarkSelectedFolders(text.Split('|'));
+			Archive.MarkSelectedFolders(selection.Split('|'));
 			return BuildWriteSteps(ref sequence, Archive, (string)file, LookupString(64), 32768u, 4096u);
 		}
 

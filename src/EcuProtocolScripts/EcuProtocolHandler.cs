@@ -257,8 +257,8 @@ namespace EcuProtocolScripts
 				columnWidths = new uint[2] { 70u, 30u };
 			}
 			CoScriptUtilities utilities = new CoScriptUtilitiesClass();
-			string text = (string)ShowCheckListPrompt(utilities, LookupString(222), LookupString(268), columnWidths, names, selectedIndexes, true, LookupString(348));
-			MarkSelectedArchiveFolders(archive, SplitString(text, new char[1] { '|' }));
+			string selection = (string)ShowCheckListPrompt(utilities, LookupString(222), LookupString(268), columnWidths, names, selectedIndexes, true, LookupString(348));
+			MarkSelectedArchiveFolders(archive, SplitString(selection, new char[1] { '|' }));
 			return BuildReadSteps(ref sequence, archive, (string)file, (string)LookupString(64), 4096u);
 		}
 
@@ -396,8 +396,8 @@ namespace EcuProtocolScripts
 				columnWidths = new uint[2] { 70u, 30u };
 			}
 			CoScriptUtilities utilities = new CoScriptUtilitiesClass();
-			string text = (string)ShowCheckListPrompt(utilities, LookupString(1832), LookupString(1878), columnWidths, names, selectedIndexes, true, LookupString(348));
-			MarkSelectedArchiveFolders(archive, SplitString(text, new char[1] { '|' }));
+			string selection = (string)ShowCheckListPrompt(utilities, LookupString(1832), LookupString(1878), columnWidths, names, selectedIndexes, true, LookupString(348));
+			MarkSelectedArchiveFolders(archive, SplitString(selection, new char[1] { '|' }));
 			return BuildWriteSteps(ref sequence, archive, (string)file, (string)LookupString(64), 32768u, 4096u);
 		}
 
