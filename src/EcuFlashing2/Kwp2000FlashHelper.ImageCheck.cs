@@ -7,9 +7,9 @@ namespace EcuFlashing2
     {
         // ME7.9.7 and MSE3.0: before the erase, the ECU checks the whole image against its CRC-32
         // with the same check routine that verifies each written block.
-        private bool VerifyImage(IExchangeStorage response, byte[] data)
+        private bool VerifyImage(IExchangeStorage storage, byte[] data)
         {
-            return VerifyChecksum(response, 0, (uint)data.Length - 1, data, 0);
+            return VerifyChecksum(storage, 0, (uint)data.Length - 1, data, 0);
         }
     }
 }

@@ -114,18 +114,18 @@ namespace EcuFlashing2
 
         }
 
-        public override bool GenerateWriteSequence(ref List<IExchangeStorage> readSequence, byte[] d, object filePath)
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> writeSequence, byte[] fileData, object filePath)
         {
-            IExchangeStorage response;
+            IExchangeStorage storage;
             long fileSize;
 
-            if (readSequence == null)
+            if (writeSequence == null)
             {
                 return false;
             }
 
-            readSequence.Add(new CoExchangeStorageClass());
-            response = readSequence[0];
+            writeSequence.Add(new CoExchangeStorageClass());
+            storage = writeSequence[0];
             fileSize = new FileInfo((string)filePath).Length;
 
             switch (ecuType)
@@ -137,41 +137,41 @@ namespace EcuFlashing2
                         return false;
                     }
 
-                    if (EraseMemory(response, 0x800000, 0x80FFFF, 15000) == false)
+                    if (EraseMemory(storage, 0x800000, 0x80FFFF, 15000) == false)
                     {
                         return false;
                     }
-                    if (FlashMemory(response, 0x800000, 0x80FFFF, d, 0, 240) == false)
+                    if (FlashMemory(storage, 0x800000, 0x80FFFF, fileData, 0, 240) == false)
                     {
                         return false;
                     }
-                    if (VerifyChecksum(response, 0x800000, 0x80FFFF, d, 0) == false)
-                    {
-                        return false;
-                    }
-
-                    if (EraseMemory(response, 0x820000, 0x87FFFF, 15000) == false)
-                    {
-                        return false;
-                    }
-                    if (FlashMemory(response, 0x820000, 0x87FFFF, d, 0x20000, 240) == false)
-                    {
-                        return false;
-                    }
-                    if (VerifyChecksum(response, 0x820000, 0x87FFFF, d, 0x20000) == false)
+                    if (VerifyChecksum(storage, 0x800000, 0x80FFFF, fileData, 0) == false)
                     {
                         return false;
                     }
 
-                    if (EraseMemory(response, 0x810000, 0x81FFFF, 15000) == false)
+                    if (EraseMemory(storage, 0x820000, 0x87FFFF, 15000) == false)
                     {
                         return false;
                     }
-                    if (FlashMemory(response, 0x810000, 0x81FFFF, d, 0x10000, 240) == false)
+                    if (FlashMemory(storage, 0x820000, 0x87FFFF, fileData, 0x20000, 240) == false)
                     {
                         return false;
                     }
-                    if (VerifyChecksum(response, 0x810000, 0x81FFFF, d, 0x10000) == false)
+                    if (VerifyChecksum(storage, 0x820000, 0x87FFFF, fileData, 0x20000) == false)
+                    {
+                        return false;
+                    }
+
+                    if (EraseMemory(storage, 0x810000, 0x81FFFF, 15000) == false)
+                    {
+                        return false;
+                    }
+                    if (FlashMemory(storage, 0x810000, 0x81FFFF, fileData, 0x10000, 240) == false)
+                    {
+                        return false;
+                    }
+                    if (VerifyChecksum(storage, 0x810000, 0x81FFFF, fileData, 0x10000) == false)
                     {
                         return false;
                     }
@@ -189,29 +189,29 @@ namespace EcuFlashing2
 
                     if (ecuType == ECUType.ME7_9_7 || ecuType == ECUType.MSE3_0)
                     {
-                        if (VerifyImage(response, d) == false)
+                        if (VerifyImage(storage, fileData) == false)
                         {
                             return false;
                         }
                     }
 
-                    if (EraseMemory(response, 0, 0xCFFFF, 15000) == false)
+                    if (EraseMemory(storage, 0, 0xCFFFF, 15000) == false)
                     {
                         return false;
                     }
-                    if (FlashMemory(response, 0, 0x7FFF, d, 0, 240) == false)
+                    if (FlashMemory(storage, 0, 0x7FFF, fileData, 0, 240) == false)
                     {
                         return false;
                     }
-                    if (VerifyChecksum(response, 0, 0x7FFF, d, 0) == false)
+                    if (VerifyChecksum(storage, 0, 0x7FFF, fileData, 0) == false)
                     {
                         return false;
                     }
-                    if (FlashMemory(response, 0x18000, 0xCFFFF, d, 0x18000, 240) == false)
+                    if (FlashMemory(storage, 0x18000, 0xCFFFF, fileData, 0x18000, 240) == false)
                     {
                         return false;
                     }
-                    if (VerifyChecksum(response, 0x18000, 0xCFFFF, d, 0x18000) == false)
+                    if (VerifyChecksum(storage, 0x18000, 0xCFFFF, fileData, 0x18000) == false)
                     {
                         return false;
                     }
@@ -228,50 +228,50 @@ namespace EcuFlashing2
 
         #region Helper functions
 
-        private bool EraseMemory(IExchangeStorage response, uint start, uint end, double timeout)
+        private bool EraseMemory(IExchangeStorage storage, uint start, uint end, double timeout)
         {
-            IScriptableExchangeData lastResponse;
+            IScriptableExchangeData lastExchange;
 
             if (IsAddressRangeValid(start, end) == false)
             {
                 return false;
             }
 
-            if (recorder.SaveExchange(response,
+            if (recorder.SaveExchange(storage,
                         0x31,
                         new byte[] { 0x02, GetByte(start, 2), GetByte(start, 1), GetByte(start, 0), GetByte(end, 2), GetByte(end, 1), GetByte(end, 0) }, new byte[] { 0x02 }, true) == false)
             {
                 return false;
             }
 
-            lastResponse = (IScriptableExchangeData)response.get_Items(response.count - 1);
-            lastResponse.SetScriptEventByName(StringTable.Resolve(5318), string.Concat(StringTable.Resolve(7482), timeout, StringTable.Resolve(6024)));
+            lastExchange = (IScriptableExchangeData)storage.get_Items(storage.count - 1);
+            lastExchange.SetScriptEventByName(StringTable.Resolve(5318), string.Concat(StringTable.Resolve(7482), timeout, StringTable.Resolve(6024)));
 
-            if (recorder.SaveExchange(response,
+            if (recorder.SaveExchange(storage,
                         0x33,
                         new byte[] { 0x02 }, new byte[] { 0x02 }, true) == false)
             {
                 return false;
             }
 
-            lastResponse = (IScriptableExchangeData)response.get_Items(response.count - 1);
-            lastResponse.SetScriptEventByName("_ValidationStatus", "Checksum OK!");
+            lastExchange = (IScriptableExchangeData)storage.get_Items(storage.count - 1);
+            lastExchange.SetScriptEventByName("_ValidationStatus", "Checksum OK!");
 
             return true;
         }
 
-        private bool VerifyChecksum(IExchangeStorage response, uint start, uint end, byte[] buffer, uint offset)
+        private bool VerifyChecksum(IExchangeStorage storage, uint start, uint end, byte[] buffer, uint offset)
         {
             uint csm;
 
-            IScriptableExchangeData lastResponse;
+            IScriptableExchangeData lastExchange;
 
             if (IsAddressRangeValid(start, end) == true)
             {
                 csm = ComputeCrc32(buffer, offset, end - start + 1);
 
                 if (
-                        (recorder.SaveExchange(response,
+                        (recorder.SaveExchange(storage,
                                     0x31,
                                     new byte[] { 0x01, GetByte(start, 2), GetByte(start, 1), GetByte(start, 0), GetByte(end, 2), GetByte(end, 1), GetByte(end, 0), GetByte(csm, 3), GetByte(csm, 2), GetByte(csm, 1), GetByte(csm, 0) }, new byte[] { 0x01 }, false) == false)
                         )
@@ -279,15 +279,15 @@ namespace EcuFlashing2
                     return false;
                 }
 
-                if (recorder.SaveExchange(response,
+                if (recorder.SaveExchange(storage,
                             0x33,
                             new byte[] { 0x01 }, new byte[] { 0x01 }, true) == false)
                 {
                     return false;
                 }
 
-                lastResponse = (IScriptableExchangeData)response.get_Items(response.count - 1);
-                lastResponse.SetScriptEventByName("_ValidationStatus", "Checksum OK!");
+                lastExchange = (IScriptableExchangeData)storage.get_Items(storage.count - 1);
+                lastExchange.SetScriptEventByName("_ValidationStatus", "Checksum OK!");
 
                 return true;
             }
@@ -297,7 +297,7 @@ namespace EcuFlashing2
             }
         }
 
-        private bool FlashMemory(IExchangeStorage response, uint start, uint end, byte[] buffer, uint offset, uint blockSize)
+        private bool FlashMemory(IExchangeStorage storage, uint start, uint end, byte[] buffer, uint offset, uint blockSize)
         {
             int ptr = 0;
             uint length = end - start + 1, l;
@@ -313,7 +313,7 @@ namespace EcuFlashing2
             }
 
             if (
-                    (recorder.SaveExchange(response,
+                    (recorder.SaveExchange(storage,
                                 0x34,
                                 new byte[] { GetByte(start, 2), GetByte(start, 1), GetByte(start, 0), 0x00, GetByte(length, 2), GetByte(length, 1), GetByte(length, 0) }, new byte[] { 0xFE }, false) == false)
                     )
@@ -335,7 +335,7 @@ namespace EcuFlashing2
                 System.Array.Copy(buffer, ptr + offset, b, 0, l);
 
                 if (
-                        (recorder.SaveExchange(response,
+                        (recorder.SaveExchange(storage,
                                     0x36,
                                     b, new byte[0], false) == false)
                         )
@@ -348,7 +348,7 @@ namespace EcuFlashing2
 
             // end download
             if (
-                    (recorder.SaveExchange(response,
+                    (recorder.SaveExchange(storage,
                                 0x37,
                                 new byte[0], new byte[0], false) == false)
                     )
