@@ -88,9 +88,7 @@ namespace EcuFlashing2
             archive.AddEntry(StringTable.Resolve(64));
             archive.AddFolder(StringTable.Resolve(64), StringTable.Resolve(64), StringTable.Resolve(78), true, true, StringTable.Resolve(92));
 
-            ECUHelper.ECUType ecu = ecuType;
-
-            switch (ecu)
+            switch (ecuType)
             {
                 case ECUType.M7_9_7:
                     archive.WriteBlock(StringTable.Resolve(64), StringTable.Resolve(64), StringTable.Resolve(9758), 0x800000, 0x10000, 0);
@@ -262,18 +260,18 @@ namespace EcuFlashing2
 
         private bool VerifyChecksum(IExchangeStorage storage, uint start, uint end, byte[] buffer, uint offset)
         {
-            uint csm;
+            uint checksum;
 
             IScriptableExchangeData lastExchange;
 
             if (IsAddressRangeValid(start, end) == true)
             {
-                csm = ComputeCrc32(buffer, offset, end - start + 1);
+                checksum = ComputeCrc32(buffer, offset, end - start + 1);
 
                 if (
                         (recorder.SaveExchange(storage,
                                     0x31,
-                                    new byte[] { 0x01, GetByte(start, 2), GetByte(start, 1), GetByte(start, 0), GetByte(end, 2), GetByte(end, 1), GetByte(end, 0), GetByte(csm, 3), GetByte(csm, 2), GetByte(csm, 1), GetByte(csm, 0) }, new byte[] { 0x01 }, false) == false)
+                                    new byte[] { 0x01, GetByte(start, 2), GetByte(start, 1), GetByte(start, 0), GetByte(end, 2), GetByte(end, 1), GetByte(end, 0), GetByte(checksum, 3), GetByte(checksum, 2), GetByte(checksum, 1), GetByte(checksum, 0) }, new byte[] { 0x01 }, false) == false)
                         )
                 {
                     return false;
