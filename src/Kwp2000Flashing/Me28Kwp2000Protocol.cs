@@ -16,7 +16,7 @@ namespace Kwp2000Flashing
     class Me28Kwp2000Protocol : ECUHelper
     {
         private Kwp2000ExchangeRecorder recorder;
-        private ArchiveManager diagServer;
+        private ArchiveManager archive;
 
         public Me28Kwp2000Protocol(ECUHelper.ECUType e) : base(e)
         {
@@ -62,18 +62,18 @@ namespace Kwp2000Flashing
             if (api == null)
                 return false;
 
-            if (diagServer != null)
+            if (archive != null)
                 return true;
 
-            diagServer = new ArchiveManager();
-            diagServer.AddEntry(GetString(64));
-            diagServer.AddFolder(GetString(64), GetString(64), GetString(78), true, true, GetString(92));
+            archive = new ArchiveManager();
+            archive.AddEntry(GetString(64));
+            archive.AddFolder(GetString(64), GetString(64), GetString(78), true, true, GetString(92));
 
             // get the current ecu type
             switch (ecuType)
             {
                 case ECUType.ME28:
-                    diagServer.WriteBlock(GetString(64), GetString(64), GetString(9758), 0x4000, 0x78000, 0x4000);
+                    archive.WriteBlock(GetString(64), GetString(64), GetString(9758), 0x4000, 0x78000, 0x4000);
 
                     // now upload some parameters
                     ((IResponseParameter)((IParameters)((IProtocol)api.protocolManager.Protocol).Parameters)

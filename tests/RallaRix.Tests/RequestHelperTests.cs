@@ -170,7 +170,7 @@ namespace RallaRix.Tests
         [Theory]
         [InlineData(typeof(EcuFlashing2.Kwp2000FlashHelper), T.M7_9_7, "archive", "d_VIN_POST", 0x80000, "Area 1=800000+10000@0 Area 2=820000+60000@20000 Area 3=810000+10000@10000")]
         [InlineData(typeof(EcuFlashing2.Kwp2000FlashHelper), T.ME7_9_7, "archive", "d_VIN_POST", 0xD0000, "Boot=0+8000@0 Program=18000+B8000@0")]
-        [InlineData(typeof(Kwp2000Flashing.Me28Kwp2000Protocol), T.ME28, "diagServer", "d_FLASH_SIZE", 0x80000, "Area 1=4000+78000@4000")]
+        [InlineData(typeof(Kwp2000Flashing.Me28Kwp2000Protocol), T.ME28, "archive", "d_FLASH_SIZE", 0x80000, "Area 1=4000+78000@4000")]
         public void KwpFlashLayoutAndFlashSize(Type type, T e, string field, string parameter, int size, string layout)
         {
             ECUHelper h = Connect(type, e);
