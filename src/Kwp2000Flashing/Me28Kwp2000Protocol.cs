@@ -150,9 +150,9 @@ namespace Kwp2000Flashing
         // from: where to start (must be between sector addresses)
         // to: where to stop (inclusive, must be between sector addresses)
         // data: the complete data array
-        // destination: from where to start taking the data
+        // fileOffset: from where to start taking the data
         // blockSize: the number of bytes sent per transfer packet
-        bool ValidateAndAppendData(IExchangeStorage entry, uint from, uint to, byte[] data, uint destination,
+        bool ValidateAndAppendData(IExchangeStorage entry, uint from, uint to, byte[] data, uint fileOffset,
             uint blockSize)
         {
             // calculate sizes, for mass data
@@ -184,12 +184,12 @@ namespace Kwp2000Flashing
                 if (writeLength > blockSize)
                     writeLength = blockSize;
 
-                byte[] arrWriteLength = new byte[writeLength];
+                byte[] packetData = new byte[writeLength];
 
-                Array.Copy(data, current + destination, arrWriteLength, 0L, writeLength);
+                Array.Copy(data, current + fileOffset, packetData, 0L, writeLength);
 
                 if (!recorder.SaveExchange(entry, 0x36,
-                    arrWriteLength, new byte[0], false))
+                    packetData, new byte[0], false))
                     return false;
 
                 // goto the next data set
