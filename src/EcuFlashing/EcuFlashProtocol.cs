@@ -193,15 +193,15 @@ namespace EcuFlashing
                     return false;
             }
             if (DialogResult.Yes != MessageBox.Show(LookupString(7286), LookupString(7344), MessageBoxButtons.YesNo))
-                if (AppendSegmentSequence(ref sequence, binData, fileName) == false)
+                if (AppendProgramSequence(ref sequence, binData, fileName) == false)
                     return false;
-            if (AppendPrimarySegments(ref sequence, binData, fileName) == false)
+            if (AppendCalibrationSequence(ref sequence, binData, fileName) == false)
                 return false;
             return true;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public bool AppendSegmentSequence(ref List<IExchangeStorage> sequence, byte[] binData, object fileName)
+        public bool AppendProgramSequence(ref List<IExchangeStorage> sequence, byte[] binData, object fileName)
         {
             IExchangeStorage storage = new CoExchangeStorageClass();
             sequence.Add(storage);
@@ -213,7 +213,7 @@ namespace EcuFlashing
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public bool AppendPrimarySegments(ref List<IExchangeStorage> sequence, byte[] binData, object fileName)
+        public bool AppendCalibrationSequence(ref List<IExchangeStorage> sequence, byte[] binData, object fileName)
         {
             IExchangeStorage storage = new CoExchangeStorageClass();
             sequence.Add(storage);
