@@ -85,17 +85,17 @@ namespace Kwp2000Flashing
             return false;
         }
 
-        public override bool GenerateWriteSequence(ref List<IExchangeStorage> exchange, byte[] data,
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> writeSequence, byte[] data,
             object tag)
         {
             // this code does not use tag
 
-            if (exchange == null)
+            if (writeSequence == null)
                 return false;
 
-            exchange.Add(new CoExchangeStorageClass());
+            writeSequence.Add(new CoExchangeStorageClass());
 
-            IExchangeStorage entry = exchange[0];
+            IExchangeStorage entry = writeSequence[0];
 
             // get the current ecu type
             switch (ecuType)
