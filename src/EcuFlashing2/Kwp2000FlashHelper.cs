@@ -59,10 +59,10 @@ namespace EcuFlashing2
             switch (ecuType)
             {
                 case ECUHelper.ECUType.ME7_9_7:
-                    ((ScriptAPILib.IScriptHost)((ECUConfiguratorLib.IProtocol)((IProtocolManager)api.protocolManager).Protocol).Script.ScriptHost).Evaluate(StringTable.Resolve(9580), (double)1000);
+                    ((ScriptAPILib.IScriptHost)((ECUConfiguratorLib.IProtocol)((IProtocolManager)api.protocolManager).Protocol).Script.ScriptHost).Evaluate(StringTable.Resolve(9580), 1000);
                     break;
                 case ECUHelper.ECUType.MSE3_0:
-                    ((ScriptAPILib.IScriptHost)((ECUConfiguratorLib.IProtocol)((IProtocolManager)api.protocolManager).Protocol).Script.ScriptHost).Evaluate(StringTable.Resolve(9658), (double)1000);
+                    ((ScriptAPILib.IScriptHost)((ECUConfiguratorLib.IProtocol)((IProtocolManager)api.protocolManager).Protocol).Script.ScriptHost).Evaluate(StringTable.Resolve(9658), 1000);
                     break;
                 default:
                     break;

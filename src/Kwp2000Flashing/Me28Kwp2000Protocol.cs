@@ -273,9 +273,9 @@ namespace Kwp2000Flashing
 
             for (i = 0; i < len; i++)
             {
-                byt = (uint) (crc ^ buf[offset + i]);
+                byt = crc ^ buf[offset + i];
 
-                crc = (uint)((crc >> 8) ^ crc32_tab[byt & 0xff]);
+                crc = (crc >> 8) ^ crc32_tab[byt & 0xff];
             }
 
             return ~crc;
