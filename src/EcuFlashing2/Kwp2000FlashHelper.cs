@@ -297,7 +297,7 @@ namespace EcuFlashing2
 
         private bool FlashMemory(IExchangeStorage storage, uint start, uint end, byte[] buffer, uint offset, uint blockSize)
         {
-            int ptr = 0;
+            int bytesSent = 0;
             uint length = end - start + 1, l;
 
             if (IsAddressRangeValid(start, end) == false)
@@ -319,9 +319,9 @@ namespace EcuFlashing2
                 return false;
             }
 
-            while (ptr < length)
+            while (bytesSent < length)
             {
-                l = length - (uint)ptr;
+                l = length - (uint)bytesSent;
 
                 if (blockSize < l)
                 {
@@ -330,7 +330,7 @@ namespace EcuFlashing2
 
                 byte[] b = new byte[l];
 
-                System.Array.Copy(buffer, ptr + offset, b, 0, l);
+                System.Array.Copy(buffer, bytesSent + offset, b, 0, l);
 
                 if (
                         (recorder.SaveExchange(storage,
@@ -341,7 +341,7 @@ namespace EcuFlashing2
                     return false;
                 }
 
-                ptr += (int)l;
+                bytesSent += (int)l;
             }
 
             // end download
