@@ -219,18 +219,18 @@ namespace Kwp2000Flashing
                 new byte[] { 2 }, true))
                 return false;
 
-            IScriptableExchangeData sentItem = (IScriptableExchangeData)entry.get_Items(entry.count - 1u);
+            IScriptableExchangeData lastExchange = (IScriptableExchangeData)entry.get_Items(entry.count - 1u);
 
-            sentItem.SetScriptEventByName(GetString(5318), GetString(7482) + timeout + GetString(6024));
+            lastExchange.SetScriptEventByName(GetString(5318), GetString(7482) + timeout + GetString(6024));
 
             // request the routine results
             if (!recorder.SaveExchange(entry, 0x33,
                 new byte[] { 2 }, new byte[] { 2 }, true))
                 return false;
 
-            sentItem = (IScriptableExchangeData)entry.get_Items(entry.count - 1u);
+            lastExchange = (IScriptableExchangeData)entry.get_Items(entry.count - 1u);
 
-            sentItem.SetScriptEventByName(GetString(5052), GetString(9928));
+            lastExchange.SetScriptEventByName(GetString(5052), GetString(9928));
 
             return true;
         }
