@@ -61,8 +61,7 @@ namespace Mr140Diagnostics
 				check1,
 				check0
 			};
-			bool flag = !this.SendPatchBlocks(storage, routineAddress + (uint)this.patchData.Length, parameters, 240);
-			if (flag)
+			if (!this.SendPatchBlocks(storage, routineAddress + (uint)this.patchData.Length, parameters, 240))
 			{
 				return false;
 			}
@@ -76,28 +75,24 @@ namespace Mr140Diagnostics
 			BlockModel.RangeList rangeList = null;
 			List<ScriptModels.ResourceIndex.IndexEntry> entries = null;
 			manager.LookupRecords(section, fileName, out rangeList, out entries);
-			bool flag = 0 >= rangeList.ranges.Count && 0 >= entries.Count;
-			if (flag)
+			if (0 >= rangeList.ranges.Count && 0 >= entries.Count)
 			{
 				return true;
 			}
 			IExchangeStorage exchangeStorage = new CoExchangeStorageClass();
 			exchanges.Add(exchangeStorage);
-			bool flag2 = !this.scriptLoader.ExportScriptToStorage(exchangeStorage, "ScriptName");
-			if (flag2)
+			if (!this.scriptLoader.ExportScriptToStorage(exchangeStorage, "ScriptName"))
 			{
 				return false;
 			}
 			bool isStruct = section == "SitStruct";
 			if (0 < entries.Count)
 			{
-				bool flag3 = !this.scriptLoader.ExportScriptToStorage(exchangeStorage, Strings.Resolve(414) + section + Strings.Resolve(450));
-				if (flag3)
+				if (!this.scriptLoader.ExportScriptToStorage(exchangeStorage, Strings.Resolve(414) + section + Strings.Resolve(450)))
 				{
 					return false;
 				}
-				bool flag4 = !this.SendPatchBlocks(exchangeStorage, this.patchAddress, this.patchData, (byte)maxPatchChunk);
-				if (flag4)
+				if (!this.SendPatchBlocks(exchangeStorage, this.patchAddress, this.patchData, (byte)maxPatchChunk))
 				{
 					return false;
 				}
@@ -117,14 +112,12 @@ namespace Mr140Diagnostics
 						{
 							address += 16756736u;
 						}
-						bool flag5 = !this.SendPatchBlocks(exchangeStorage, address, block, (byte)maxChunk);
-						if (flag5)
+						if (!this.SendPatchBlocks(exchangeStorage, address, block, (byte)maxChunk))
 						{
 							return false;
 						}
 						uint checksum = this.ComputeChecksum(block);
-						bool flag6 = !this.RunRamRoutine(exchangeStorage, this.patchAddress, 226, channelSetting.Offset, channelSetting.Size, (byte)(checksum >> 24), (byte)(checksum >> 16), (byte)(checksum >> 8), (byte)checksum);
-						if (flag6)
+						if (!this.RunRamRoutine(exchangeStorage, this.patchAddress, 226, channelSetting.Offset, channelSetting.Size, (byte)(checksum >> 24), (byte)(checksum >> 16), (byte)(checksum >> 8), (byte)checksum))
 						{
 							return false;
 						}

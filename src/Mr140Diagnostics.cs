@@ -114,18 +114,13 @@ namespace Mr140Diagnostics
 			bool multiColumn = false;
 			uint[] selectedIndexes = null;
 			string[] names = this.archiveManager.CollectNames(ref multiColumn, ref selectedIndexes);
-			uint[] array2 = new uint[1];
-			array2[0] = 100u;
-			uint[] array3 = array2;
+			uint[] columnWidths = new uint[] { 100u };
 			if (multiColumn)
 			{
-				uint[] array4 = new uint[2];
-				array4[0] = 70u;
-				array4[1] = 30u;
-				array3 = array4;
+				columnWidths = new uint[] { 70u, 30u };
 			}
 			CoScriptUtilities coScriptUtilities = new CoScriptUtilitiesClass();
-			string text = (string)coScriptUtilities.ShowCheckList("Reading SIT", "(Sub-fct Prog-Modes)", array3, names, selectedIndexes, true, "");
+			string text = (string)coScriptUtilities.ShowCheckList("Reading SIT", "(Sub-fct Prog-Modes)", columnWidths, names, selectedIndexes, true, "");
 			bool result;
 			if (string.IsNullOrEmpty(text))
 			{
@@ -180,15 +175,8 @@ namespace Mr140Diagnostics
 				}
 				foreach (BlockModel.RangeList.RangeEntry rangeEntry in rangeList.ranges)
 				{
-					string[] array = new string[7];
-					array[0] = "[ReadMemoryByAddress:";
-					array[1] = section;
-					array[2] = "]\r\nAddress=";
-					array[3] = string.Format("{0}", rangeEntry.Start);
-					array[4] = "\r\nSize=";
-					array[5] = string.Format("{0}", rangeEntry.Length);
-					array[6] = "\r\nCaptureObject=TRUE\r\nCaptureEvalScript=Name.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Dsc.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Scl.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Unit.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Nr_Val.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"))";
-					if (!this.scriptLoader.ExportScriptToStorage(exchangeStorage, string.Concat(array)))
+					if (!this.scriptLoader.ExportScriptToStorage(exchangeStorage, string.Concat("[ReadMemoryByAddress:", section, "]\r\nAddress=", string.Format("{0}", rangeEntry.Start), "\r\nSize=", string.Format("{0}", rangeEntry.Length),
+						"\r\nCaptureObject=TRUE\r\nCaptureEvalScript=Name.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Dsc.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Scl.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Unit.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"));Nr_Val.Add(CreateDataObject(\"LS_DataListEntry\", \"LS_DataListEntries\", \"[RetVal]\"))")))
 					{
 						return false;
 					}
@@ -236,15 +224,7 @@ namespace Mr140Diagnostics
 							return false;
 						}
 						IScriptableExchangeData scriptableExchangeData = (IScriptableExchangeData)exchangeStorage.get_Items(exchangeStorage.count - 1u);
-						string[] array2 = new string[7];
-						array2[0] = Strings.Resolve(414);
-						array2[1] = section;
-						array2[2] = Strings.Resolve(13880);
-						array2[3] = string.Format(Strings.Resolve(5026), address);
-						array2[4] = Strings.Resolve(13910);
-						array2[5] = string.Format(Strings.Resolve(5026), chunk);
-						array2[6] = Strings.Resolve(11684);
-						scriptableExchangeData.SetScriptEventByName("ReadSegment", string.Concat(array2));
+						scriptableExchangeData.SetScriptEventByName("ReadSegment", string.Concat(Strings.Resolve(414), section, Strings.Resolve(13880), string.Format(Strings.Resolve(5026), address), Strings.Resolve(13910), string.Format(Strings.Resolve(5026), chunk), Strings.Resolve(11684)));
 						offset += chunk;
 					}
 				}
@@ -314,18 +294,13 @@ namespace Mr140Diagnostics
 			bool multiColumn = false;
 			uint[] selectedIndexes = null;
 			string[] names = this.archiveManager.CollectNames(ref multiColumn, ref selectedIndexes);
-			uint[] array2 = new uint[1];
-			array2[0] = 100u;
-			uint[] array3 = array2;
+			uint[] columnWidths = new uint[] { 100u };
 			if (multiColumn)
 			{
-				uint[] array4 = new uint[2];
-				array4[0] = 70u;
-				array4[1] = 30u;
-				array3 = array4;
+				columnWidths = new uint[] { 70u, 30u };
 			}
 			CoScriptUtilities coScriptUtilities = new CoScriptUtilitiesClass();
-			string text = (string)coScriptUtilities.ShowCheckList("Writing SIT", "(Memory Adresses)", array3, names, selectedIndexes, true, "");
+			string text = (string)coScriptUtilities.ShowCheckList("Writing SIT", "(Memory Adresses)", columnWidths, names, selectedIndexes, true, "");
 			bool result;
 			if (string.IsNullOrEmpty(text))
 			{
