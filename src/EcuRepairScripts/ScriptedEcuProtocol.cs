@@ -128,7 +128,7 @@ namespace EcuRepairScripts
                 return true;
             }
 
-            string ecuInfo = (string)(object)GetScriptHost().Evaluate(LookupString(8780), 1000);
+            string ecuInfo = (string)GetScriptHost().Evaluate(LookupString(8780), 1000);
 
             XDocument ecuInfoXml = XDocument.Parse(ecuInfo);
             string ecuVariant = Convert.ToString(ecuInfoXml.Root.Attribute(LookupString(8822)).Value);
@@ -196,7 +196,7 @@ namespace EcuRepairScripts
                 widths = new uint[] { 100 };
             }
 
-            string selectedFolderNames = (string)(object)new CoScriptUtilitiesClass().ShowCheckList(LookupString(222), LookupString(268),
+            string selectedFolderNames = (string)new CoScriptUtilitiesClass().ShowCheckList(LookupString(222), LookupString(268),
                 widths, names, states, true, LookupString(348));
 
             if (string.IsNullOrEmpty(selectedFolderNames))
@@ -300,7 +300,7 @@ namespace EcuRepairScripts
                 return false;
             }
 
-            string scriptResult = (string)(object)GetScriptHost().Evaluate(LookupString(8780), 1000);
+            string scriptResult = (string)GetScriptHost().Evaluate(LookupString(8780), 1000);
             var ecuInfoXml = XDocument.Parse(scriptResult);
             uint flashSize = Convert.ToUInt32(ecuInfoXml.Root.Attribute(LookupString(8848)).Value, 16);
             uint dataSize = Convert.ToUInt32(ecuInfoXml.Root.Attribute(LookupString(8872)).Value, 16);
@@ -342,7 +342,7 @@ namespace EcuRepairScripts
                 widths = new uint[] { 100 };
             }
 
-            string selectedFolderNames = (string)(object)new CoScriptUtilitiesClass().ShowCheckList(LookupString(1832), LookupString(1878),
+            string selectedFolderNames = (string)new CoScriptUtilitiesClass().ShowCheckList(LookupString(1832), LookupString(1878),
                 widths, names, states, true, LookupString(348));
 
             if (string.IsNullOrEmpty(selectedFolderNames))
