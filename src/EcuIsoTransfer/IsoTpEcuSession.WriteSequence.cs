@@ -15,14 +15,13 @@ namespace EcuIsoTransfer
             }
             CarExchangeStorageLib.IExchangeStorage storage = new CarExchangeStorageLib.CoExchangeStorageClass();
             esData.Add(storage);
-            ExchangeScripting.ExchangeScriptLoader loader = scriptLoader;
-            if (!loader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(354)))
+            if (!scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(354)))
             {
                 return false;
             }
             if (0 < entries.Count)
             {
-                if (!loader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(414) + section + StringTable.StringTable.Resolve(450)))
+                if (!scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(414) + section + StringTable.StringTable.Resolve(450)))
                 {
                     return false;
                 }
@@ -30,7 +29,7 @@ namespace EcuIsoTransfer
                 {
                     foreach (ScriptModels.ResourceIndex.ChannelSetting setting in entry.Settings.Values)
                     {
-                        if (!loader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(414) + section + StringTable.StringTable.Resolve(1960), entry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), setting.FileOffset, setting.Size, setting.Offset)))
+                        if (!scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(414) + section + StringTable.StringTable.Resolve(1960), entry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), setting.FileOffset, setting.Size, setting.Offset)))
                         {
                             return false;
                         }
@@ -42,7 +41,7 @@ namespace EcuIsoTransfer
                 for (uint offset = 0u; offset < range.Length; offset += eraseBlockSize)
                 {
                     uint length = range.Length - offset < eraseBlockSize ? range.Length - offset : eraseBlockSize;
-                    if (!loader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(2300) + section + StringTable.StringTable.Resolve(508), range.Start + offset, length)))
+                    if (!scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(2300) + section + StringTable.StringTable.Resolve(508), range.Start + offset, length)))
                     {
                         return false;
                     }
@@ -50,13 +49,13 @@ namespace EcuIsoTransfer
                 for (uint offset = 0u; offset < range.Length; offset += writeBlockSize)
                 {
                     uint length = range.Length - offset < writeBlockSize ? range.Length - offset : writeBlockSize;
-                    if (!loader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(2334) + section + StringTable.StringTable.Resolve(508), range.Start + offset, length)))
+                    if (!scriptLoader.ExportScriptToStorage(storage, string.Format(StringTable.StringTable.Resolve(2334) + section + StringTable.StringTable.Resolve(508), range.Start + offset, length)))
                     {
                         return false;
                     }
                 }
             }
-            if (!loader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(1580)))
+            if (!scriptLoader.ExportScriptToStorage(storage, StringTable.StringTable.Resolve(1580)))
             {
                 return false;
             }
