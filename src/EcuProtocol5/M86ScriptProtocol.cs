@@ -20,8 +20,6 @@ namespace EcuProtocol5
 
 		private uint flashSize;
 
-		private ArchiveManager Archive => archive;
-
 		private uint flashBase;
 
 		private uint headerSize;
@@ -95,18 +93,18 @@ namespace EcuProtocol5
 			bootloaderStart = idBlockStart + idBlockLength;
 			bootloaderLength = 786432u;
 			archive = new ArchiveManager();
-			Archive.AddEntry(LookupString(64));
-			Archive.AddFolder(LookupString(64), LookupString(64), LookupString(78), true, true, LookupString(92));
-			Archive.WriteBlock(LookupString(64), LookupString(64), LookupString(11978), flashBase, headerSize, 0u);
-			Archive.WriteBlock(LookupString(64), LookupString(64), LookupString(104), calibrationStart, calibrationLength, calibrationStart - flashBase);
-			Archive.WriteBlock(LookupString(64), LookupString(64), LookupString(16408), bootloaderStart, bootloaderLength, bootloaderStart - flashBase);
-			Archive.AddFolder(LookupString(64), LookupString(12030), LookupString(12042), true, true, LookupString(12066));
-			Archive.WriteBlock(LookupString(64), LookupString(12030), LookupString(104), calibrationStart, calibrationLength, 0u);
-			Archive.AddFolder(LookupString(64), LookupString(116), LookupString(144), true, true, LookupString(170));
-			Archive.WriteBlock(LookupString(64), LookupString(116), LookupString(104), idBlockStart, idBlockLength, 0u);
-			Archive.AddFolder(LookupString(64), LookupString(10504), LookupString(10526), true, false, LookupString(10550));
-			Archive.WriteBlock(LookupString(64), LookupString(10504), LookupString(11978), flashBase, headerSize, 0u);
-			Archive.WriteBlock(LookupString(64), LookupString(10504), LookupString(16432), calibrationStart, flashSize - headerSize, calibrationStart - flashBase);
+			archive.AddEntry(LookupString(64));
+			archive.AddFolder(LookupString(64), LookupString(64), LookupString(78), true, true, LookupString(92));
+			archive.WriteBlock(LookupString(64), LookupString(64), LookupString(11978), flashBase, headerSize, 0u);
+			archive.WriteBlock(LookupString(64), LookupString(64), LookupString(104), calibrationStart, calibrationLength, calibrationStart - flashBase);
+			archive.WriteBlock(LookupString(64), LookupString(64), LookupString(16408), bootloaderStart, bootloaderLength, bootloaderStart - flashBase);
+			archive.AddFolder(LookupString(64), LookupString(12030), LookupString(12042), true, true, LookupString(12066));
+			archive.WriteBlock(LookupString(64), LookupString(12030), LookupString(104), calibrationStart, calibrationLength, 0u);
+			archive.AddFolder(LookupString(64), LookupString(116), LookupString(144), true, true, LookupString(170));
+			archive.WriteBlock(LookupString(64), LookupString(116), LookupString(104), idBlockStart, idBlockLength, 0u);
+			archive.AddFolder(LookupString(64), LookupString(10504), LookupString(10526), true, false, LookupString(10550));
+			archive.WriteBlock(LookupString(64), LookupString(10504), LookupString(11978), flashBase, headerSize, 0u);
+			archive.WriteBlock(LookupString(64), LookupString(10504), LookupString(16432), calibrationStart, flashSize - headerSize, calibrationStart - flashBase);
 			return true;
 		}
 
@@ -117,23 +115,23 @@ namespace EcuProtocol5
 			{
 				return false;
 			}
-			Archive.SetRecordFlag(LookupString(64), LookupString(11978), false);
-			Archive.SetRecordFlag(LookupString(10504), LookupString(11978), false);
-			Archive.ApplyFlags(false, false);
+			archive.SetRecordFlag(LookupString(64), LookupString(11978), false);
+			archive.SetRecordFlag(LookupString(10504), LookupString(11978), false);
+			archive.ApplyFlags(false, false);
 			if (data.Length == flashSize)
 			{
-				Archive.SetFolderFlags(LookupString(64), true, true);
-				Archive.SetFolderFlags(LookupString(116), true, false);
-				Archive.SetRecordOffset(LookupString(116), LookupString(104), idBlockStart - flashBase);
+				archive.SetFolderFlags(LookupString(64), true, true);
+				archive.SetFolderFlags(LookupString(116), true, false);
+				archive.SetRecordOffset(LookupString(116), LookupString(104), idBlockStart - flashBase);
 			}
 			else if (data.Length == calibrationLength)
 			{
-				Archive.SetFolderFlags(LookupString(12030), true, true);
+				archive.SetFolderFlags(LookupString(12030), true, true);
 			}
 			else if (data.Length == idBlockLength)
 			{
-				Archive.SetFolderFlags(LookupString(116), true, true);
-				Archive.SetRecordOffset(LookupString(116), LookupString(104), 0u);
+				archive.SetFolderFlags(LookupString(116), true, true);
+				archive.SetRecordOffset(LookupString(116), LookupString(104), 0u);
 			}
 			else
 			{
@@ -142,7 +140,7 @@ namespace EcuProtocol5
 			}
 			bool hasDetails = false;
 			uint[] selectedIndexes = null;
-			string[] names = Archive.CollectNames(ref hasDetails, ref selectedIndexes);
+			string[] names = archive.CollectNames(ref hasDetails, ref selectedIndexes);
 			uint[] columnWidths = new uint[1] { 100u };
 			if (hasDetails)
 			{
@@ -153,8 +151,8 @@ namespace EcuProtocol5
 			{
 				return true;
 			}
-			Archive.MarkSelectedFolders(selection.Split('|'));
-			return BuildWriteSteps(ref sequence, Archive, (string)file, LookupString(64), 32768u, 4096u);
+			archive.MarkSelectedFolders(selection.Split('|'));
+			return BuildWriteSteps(ref sequence, archive, (string)file, LookupString(64), 32768u, 4096u);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
