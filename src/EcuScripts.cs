@@ -12,7 +12,7 @@ namespace EcuScripts
 {
     class EcuScriptHandler : RallaRix.ECUHelper
     {
-        object scriptLoader;
+        ExchangeScriptLoader scriptLoader;
         ArchiveManager archive;
 
         uint bootStart;
@@ -127,14 +127,14 @@ namespace EcuScripts
             #region Command Body
 
             #region Read Command
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, StringTable.StringTable.Resolve(354)))
+            if (!scriptLoader.ExportScriptToStorage(c, StringTable.StringTable.Resolve(354)))
                 return false;
             #endregion
 
             #region All Segments
             if (0 < sectionRanges.ranges.Count)
             {
-                if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(450)))
+                if (!scriptLoader.ExportScriptToStorage(c, StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(450)))
                     return false;
 
                 foreach (RangeList.RangeEntry seg in sectionRanges.ranges)
@@ -145,7 +145,7 @@ namespace EcuScripts
                     {
                         chunkAddress = seg.Start + rangeOffset;
                         chunkLength = (seg.Length - rangeOffset >= readChunkSize) ? readChunkSize : seg.Length - rangeOffset;
-                        if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(476) + sectionName + StringTable.StringTable.Resolve(508), chunkAddress, chunkLength)))
+                        if (!scriptLoader.ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(476) + sectionName + StringTable.StringTable.Resolve(508), chunkAddress, chunkLength)))
                             return false;
                     }
                 }
@@ -164,7 +164,7 @@ namespace EcuScripts
                         blockScript += String.Format(StringTable.StringTable.Resolve(976), blockIndex, blockSetting.Offset, blockSetting.Size, blockSetting.FileOffset);
                         blockIndex++;
                     }
-                    if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, string.Concat(blockScript, string.Format(StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(1182), new object[0]), folderEntry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), StringTable.StringTable.Resolve(1526))))
+                    if (!scriptLoader.ExportScriptToStorage(c, string.Concat(blockScript, string.Format(StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(1182), new object[0]), folderEntry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), StringTable.StringTable.Resolve(1526))))
                     {
                         return false;
                     }
@@ -174,27 +174,27 @@ namespace EcuScripts
 
             #endregion
 
-            return ((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, StringTable.StringTable.Resolve(1580));
+            return scriptLoader.ExportScriptToStorage(c, StringTable.StringTable.Resolve(1580));
         }
 
         bool AppendWriteScripts(IExchangeStorage sequenceStorage)
         {
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33194))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33332))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33470))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33608))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33746))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33884))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34022))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34160))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34298))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34436))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34574))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34712))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34850))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34988))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(35126))) return false;
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(35264))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33194))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33332))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33470))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33608))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33746))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(33884))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34022))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34160))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34298))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34436))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34574))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34712))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34850))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(34988))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(35126))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(35264))) return false;
 
             return true;
         }
@@ -263,19 +263,19 @@ namespace EcuScripts
 
             #region Command Body
 
-            if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, StringTable.StringTable.Resolve(354))) return false;
+            if (!scriptLoader.ExportScriptToStorage(c, StringTable.StringTable.Resolve(354))) return false;
 
             #region Write Plan
             if (0 < folderEntries.Count)
             {
-                if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(450)))
+                if (!scriptLoader.ExportScriptToStorage(c, StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(450)))
                     return false;
 
                 foreach (ResourceIndex.IndexEntry folderEntry in folderEntries)
                 {
                     foreach (ResourceIndex.ChannelSetting Item in folderEntry.Settings.Values)
                     {
-                        if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(1960), folderEntry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), Item.FileOffset, Item.Size, Item.Offset)))
+                        if (!scriptLoader.ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(1960), folderEntry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), Item.FileOffset, Item.Size, Item.Offset)))
                         {
                             return false;
                         }
@@ -298,7 +298,7 @@ namespace EcuScripts
                     {
                         chunkAddress = seg.Start + rangeOffset;
                         chunkLength = (seg.Length - rangeOffset < step) ? seg.Length - rangeOffset : step;
-                        if (!((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(2334) + sectionName + StringTable.StringTable.Resolve(508), chunkAddress, chunkLength)))
+                        if (!scriptLoader.ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(2334) + sectionName + StringTable.StringTable.Resolve(508), chunkAddress, chunkLength)))
                             return false;
                     }
                 }
@@ -307,7 +307,7 @@ namespace EcuScripts
 
             #endregion
 
-            return ((ExchangeScriptLoader)scriptLoader).ExportScriptToStorage(c, StringTable.StringTable.Resolve(1580));
+            return scriptLoader.ExportScriptToStorage(c, StringTable.StringTable.Resolve(1580));
         }
     }
 }
