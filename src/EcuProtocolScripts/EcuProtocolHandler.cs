@@ -480,9 +480,9 @@ namespace EcuProtocolScripts
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void RaiseError(object A_0, object A_1)
+		internal static void RaiseError(object helper, object errorArgs)
 		{
-			((ECUHelper)A_0).FireOnError((RallaRix.ErrorEventArgs)A_1);
+			((ECUHelper)helper).FireOnError((RallaRix.ErrorEventArgs)errorArgs);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -504,189 +504,189 @@ namespace EcuProtocolScripts
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetProtocolScript(object A_0)
+		internal static object GetProtocolScript(object ecuProtocol)
 		{
-			return ((ECUConfiguratorLib.IProtocol)A_0).Script;
+			return ((ECUConfiguratorLib.IProtocol)ecuProtocol).Script;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetScriptHost(object A_0)
+		internal static object GetScriptHost(object ecuScript)
 		{
-			return ((ECUConfiguratorLib.IScript)A_0).ScriptHost;
+			return ((ECUConfiguratorLib.IScript)ecuScript).ScriptHost;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object ConcatStrings(object A_0, object A_1, object A_2)
+		internal static object ConcatStrings(object firstPart, object secondPart, object thirdPart)
 		{
-			return string.Concat((string)A_0, (string)A_1, (string)A_2);
+			return string.Concat((string)firstPart, (string)secondPart, (string)thirdPart);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetProtocol(object A_0)
+		internal static object GetProtocol(object protocolManager)
 		{
-			return ((CarAPILib.IProtocolManager)A_0).Protocol;
+			return ((CarAPILib.IProtocolManager)protocolManager).Protocol;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object EvaluateScript(object A_0, object A_1, double A_2)
+		internal static object EvaluateScript(object scriptHost, object expression, double timeoutMs)
 		{
-			return ((IScriptHost)A_0).Evaluate((string)A_1, A_2);
+			return ((IScriptHost)scriptHost).Evaluate((string)expression, timeoutMs);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object ParseXml(object A_0)
+		internal static object ParseXml(object xmlText)
 		{
-			return XDocument.Parse((string)A_0);
+			return XDocument.Parse((string)xmlText);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object ToXName(object A_0)
+		internal static object ToXName(object expandedName)
 		{
-			return (XName)(string)A_0;
+			return (XName)(string)expandedName;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static uint ParseHexUInt(object A_0, int A_1)
+		internal static uint ParseHexUInt(object hexText, int radix)
 		{
-			return Convert.ToUInt32((string)A_0, A_1);
+			return Convert.ToUInt32((string)hexText, radix);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetAttribute(object A_0, object A_1)
+		internal static object GetAttribute(object xmlElement, object attributeName)
 		{
-			return ((XElement)A_0).Attribute((XName)A_1);
+			return ((XElement)xmlElement).Attribute((XName)attributeName);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetAttributeValue(object A_0)
+		internal static object GetAttributeValue(object attribute)
 		{
-			return ((XAttribute)A_0).Value;
+			return ((XAttribute)attribute).Value;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool StringEquals(object A_0, object A_1)
+		internal static bool StringEquals(object expectedText, object actual)
 		{
-			return (string)A_0 == (string)A_1;
+			return (string)expectedText == (string)actual;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetRootElement(object A_0)
+		internal static object GetRootElement(object xmlDocument)
 		{
-			return ((XDocument)A_0).Root;
+			return ((XDocument)xmlDocument).Root;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void AddArchiveSection(object A_0, object A_1)
+		internal static void AddArchiveSection(object manager, object sectionName)
 		{
-			((ArchiveManager)A_0).AddEntry((string)A_1);
+			((ArchiveManager)manager).AddEntry((string)sectionName);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void AddArchiveFolder(object A_0, object A_1, object A_2, object A_3, bool A_4, bool A_5, object A_6)
+		internal static void AddArchiveFolder(object manager, object sectionName, object folderName, object folderCategory, bool isListed, bool isSelected, object fileExtension)
 		{
-			((ArchiveManager)A_0).AddFolder((string)A_1, (string)A_2, (string)A_3, A_4, A_5, (string)A_6);
+			((ArchiveManager)manager).AddFolder((string)sectionName, (string)folderName, (string)folderCategory, isListed, isSelected, (string)fileExtension);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void WriteArchiveBlock(object A_0, object A_1, object A_2, object A_3, uint A_4, uint A_5, uint A_6)
+		internal static void WriteArchiveBlock(object manager, object sectionName, object folderName, object blockName, uint blockStart, uint length, uint blockFileOffset)
 		{
-			((ArchiveManager)A_0).WriteBlock((string)A_1, (string)A_2, (string)A_3, A_4, A_5, A_6);
+			((ArchiveManager)manager).WriteBlock((string)sectionName, (string)folderName, (string)blockName, blockStart, length, blockFileOffset);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetArchiveRecordFlag(object A_0, object A_1, object A_2, bool A_3)
+		internal static void SetArchiveRecordFlag(object manager, object folderName, object blockName, bool isActive)
 		{
-			((ArchiveManager)A_0).SetRecordFlag((string)A_1, (string)A_2, A_3);
+			((ArchiveManager)manager).SetRecordFlag((string)folderName, (string)blockName, isActive);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetArchiveRecordOffset(object A_0, object A_1, object A_2, uint A_3)
+		internal static void SetArchiveRecordOffset(object manager, object folderName, object blockName, uint blockFileOffset)
 		{
-			((ArchiveManager)A_0).SetRecordOffset((string)A_1, (string)A_2, A_3);
+			((ArchiveManager)manager).SetRecordOffset((string)folderName, (string)blockName, blockFileOffset);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void ApplyArchiveFlags(object A_0, bool A_1, bool A_2)
+		internal static void ApplyArchiveFlags(object manager, bool isListed, bool isSelected)
 		{
-			((ArchiveManager)A_0).ApplyFlags(A_1, A_2);
+			((ArchiveManager)manager).ApplyFlags(isListed, isSelected);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetArchiveFolderFlags(object A_0, object A_1, bool A_2, bool A_3)
+		internal static void SetArchiveFolderFlags(object manager, object folderName, bool isListed, bool isSelected)
 		{
-			((ArchiveManager)A_0).SetFolderFlags((string)A_1, A_2, A_3);
+			((ArchiveManager)manager).SetFolderFlags((string)folderName, isListed, isSelected);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object ShowCheckListPrompt(object A_0, object A_1, object A_2, object A_3, object A_4, object A_5, bool A_6, object A_7)
+		internal static object ShowCheckListPrompt(object utilities, object title, object caption, object columnWidths, object items, object checkedItems, bool modal, object footer)
 		{
-			return ((IScriptUtilities)A_0).ShowCheckList((string)A_1, (string)A_2, A_3, A_4, A_5, A_6, (string)A_7);
+			return ((IScriptUtilities)utilities).ShowCheckList((string)title, (string)caption, columnWidths, items, checkedItems, modal, (string)footer);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object SplitString(object A_0, object A_1)
+		internal static object SplitString(object joined, object separators)
 		{
-			return ((string)A_0).Split((char[])A_1);
+			return ((string)joined).Split((char[])separators);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void MarkSelectedArchiveFolders(object A_0, object A_1)
+		internal static void MarkSelectedArchiveFolders(object manager, object selectedFolders)
 		{
-			((ArchiveManager)A_0).MarkSelectedFolders((string[])A_1);
+			((ArchiveManager)manager).MarkSelectedFolders((string[])selectedFolders);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int CountRanges(object A_0)
+		internal static int CountRanges(object rangeEntries)
 		{
-			return ((List<RangeList.RangeEntry>)A_0).Count;
+			return ((List<RangeList.RangeEntry>)rangeEntries).Count;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object FormatString(object A_0, object A_1, object A_2)
+		internal static object FormatString(object formatText, object firstArg, object secondArg)
 		{
-			return string.Format((string)A_0, A_1, A_2);
+			return string.Format((string)formatText, firstArg, secondArg);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool ExportScript(object A_0, object A_1, object A_2)
+		internal static bool ExportScript(object loader, object targetStorage, object scriptText)
 		{
-			return ((ExchangeScriptLoader)A_0).ExportScriptToStorage((IExchangeStorage)A_1, (string)A_2);
+			return ((ExchangeScriptLoader)loader).ExportScriptToStorage((IExchangeStorage)targetStorage, (string)scriptText);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int CountEntries(object A_0)
+		internal static int CountEntries(object indexEntries)
 		{
-			return ((List<ScriptModels.ResourceIndex.IndexEntry>)A_0).Count;
+			return ((List<ScriptModels.ResourceIndex.IndexEntry>)indexEntries).Count;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object FormatWithArgs(object A_0, object A_1)
+		internal static object FormatWithArgs(object formatText, object formatArgs)
 		{
-			return string.Format((string)A_0, (object[])A_1);
+			return string.Format((string)formatText, (object[])formatArgs);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object ReplaceString(object A_0, object A_1, object A_2)
+		internal static object ReplaceString(object original, object oldValue, object newValue)
 		{
-			return ((string)A_0).Replace((string)A_1, (string)A_2);
+			return ((string)original).Replace((string)oldValue, (string)newValue);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object ConcatParts(object A_0, object A_1, object A_2, object A_3)
+		internal static object ConcatParts(object firstPart, object secondPart, object thirdPart, object fourthPart)
 		{
-			return string.Concat((string)A_0, (string)A_1, (string)A_2, (string)A_3);
+			return string.Concat((string)firstPart, (string)secondPart, (string)thirdPart, (string)fourthPart);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static long GetFileLength(object A_0)
+		internal static long GetFileLength(object fileInfo)
 		{
-			return ((FileInfo)A_0).Length;
+			return ((FileInfo)fileInfo).Length;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static DialogResult ShowMessage(object A_0)
+		internal static DialogResult ShowMessage(object messageText)
 		{
-			return MessageBox.Show((string)A_0);
+			return MessageBox.Show((string)messageText);
 		}
 	}
 }
