@@ -121,7 +121,7 @@ namespace Iso15765Protocol
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool GenerateReadSequence(ref List<IExchangeStorage> sequence, object @ecu)
+        public override bool GenerateReadSequence(ref List<IExchangeStorage> sequence, object file)
         {
             if (sequence != null)
             {
@@ -140,7 +140,7 @@ namespace Iso15765Protocol
                     return true;
                 }
                 archive.MarkSelectedFolders(text.Split('|'));
-                if (BuildReadSequence(ref sequence, archive, (string)@ecu, StringTable.StringTable.Resolve(64), 4096U))
+                if (BuildReadSequence(ref sequence, archive, (string)file, StringTable.StringTable.Resolve(64), 4096U))
                 {
                     return true;
                 }
@@ -208,11 +208,11 @@ namespace Iso15765Protocol
         }
         
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool GenerateWriteSequence(ref List<IExchangeStorage> sequence, byte[] data, object @ecu)
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> sequence, byte[] data, object file)
         {
             if (sequence != null)
             {
-                long length = new FileInfo((string)@ecu).Length;
+                long length = new FileInfo((string)file).Length;
                 archive.ApplyFlags(false, false);
                 if (length == programFlashLength)
                 {
@@ -241,7 +241,7 @@ namespace Iso15765Protocol
                     return true;
                 }
                 archive.MarkSelectedFolders(text.Split('|'));
-                if (BuildWriteSequence(ref sequence, archive, (string)@ecu, StringTable.StringTable.Resolve(64), 32768, 4096))
+                if (BuildWriteSequence(ref sequence, archive, (string)file, StringTable.StringTable.Resolve(64), 32768, 4096))
                 {
                     return true;
                 }
@@ -368,7 +368,7 @@ namespace Iso15765Protocol
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool GenerateUtilitiesSequence(ref List<IExchangeStorage> sequence, object @ecu)
+        public override bool GenerateUtilitiesSequence(ref List<IExchangeStorage> sequence, object file)
         {
             if (sequence != null)
             {
@@ -384,9 +384,9 @@ namespace Iso15765Protocol
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void RaiseError(object @this, object @arg)
+        internal static void RaiseError(object helper, object errorArgs)
         {
-            ((RallaRix.ECUHelper)@this).FireOnError((RallaRix.ErrorEventArgs)@arg);
+            ((RallaRix.ECUHelper)helper).FireOnError((RallaRix.ErrorEventArgs)errorArgs);
         }
     }
 }
