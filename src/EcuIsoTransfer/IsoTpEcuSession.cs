@@ -100,24 +100,21 @@ namespace EcuIsoTransfer
                 return false;
             }
             archiveManager.SetFolderFlags(StringTable.StringTable.Resolve(64), true, true);
-            bool flag = false;
-            uint[] array2 = null;
-            string[] array = archiveManager.CollectNames(ref flag, ref array2);
-            uint[] array3 = new uint[1];
-            array3[0] = 100u;
-            if (flag)
+            bool hasDetails = false;
+            uint[] selectedIndexes = null;
+            string[] names = archiveManager.CollectNames(ref hasDetails, ref selectedIndexes);
+            uint[] columnWidths = new uint[1] { 100u };
+            if (hasDetails)
             {
-                array3 = new uint[2];
-                array3[0] = 70u;
-                array3[1] = 30u;
+                columnWidths = new uint[2] { 70u, 30u };
             }
             ScriptAPILib.CoScriptUtilities coScriptUtilities = new ScriptAPILib.CoScriptUtilitiesClass();
-            string text = (string)coScriptUtilities.ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), array3, array, array2, true, StringTable.StringTable.Resolve(348));
-            if (string.IsNullOrEmpty(text))
+            string selection = (string)coScriptUtilities.ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), columnWidths, names, selectedIndexes, true, StringTable.StringTable.Resolve(348));
+            if (string.IsNullOrEmpty(selection))
             {
                 return true;
             }
-            archiveManager.MarkSelectedFolders(text.Split('|'));
+            archiveManager.MarkSelectedFolders(selection.Split('|'));
             return AppendWriteBlocks(ref esData, archiveManager, (string)imagePath, StringTable.StringTable.Resolve(64), 128u, 256u);
         }
 
