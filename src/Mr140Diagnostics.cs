@@ -233,20 +233,20 @@ namespace Mr140Diagnostics
 			{
 				foreach (ScriptModels.ResourceIndex.IndexEntry indexEntry in entries)
 				{
-					string text = string.Empty;
-					int num = 0;
+					string command = string.Empty;
+					int index = 0;
 					foreach (ScriptModels.ResourceIndex.ChannelSetting channelSetting in indexEntry.Settings.Values)
 					{
-						text += string.Format("|AdditionalLines{0}={1}={2}={3}", new object[]
+						command += string.Format("|AdditionalLines{0}={1}={2}={3}", new object[]
 						{
-							num,
+							index,
 							channelSetting.Offset,
 							channelSetting.Size,
 							channelSetting.FileOffset
 						});
-						num++;
+						index++;
 					}
-					string script = text + string.Format(Strings.Resolve(414) + section + Strings.Resolve(1182)) + indexEntry.TargetPath.Replace(Strings.Resolve(1512), Strings.Resolve(1518)) + Strings.Resolve(1526);
+					string script = command + string.Format(Strings.Resolve(414) + section + Strings.Resolve(1182)) + indexEntry.TargetPath.Replace(Strings.Resolve(1512), Strings.Resolve(1518)) + Strings.Resolve(1526);
 					if (!this.scriptLoader.ExportScriptToStorage(exchangeStorage, script))
 					{
 						return false;
@@ -367,24 +367,24 @@ namespace Mr140Diagnostics
 
 		private uint ComputeChecksum(byte[] data)
 		{
-			uint num = uint.MaxValue;
+			uint crc = uint.MaxValue;
 			for (int i = 0; i < data.Length; i++)
 			{
-				num ^= (uint)data[i];
+				crc ^= (uint)data[i];
 				for (int j = 0; j < 8; j++)
 				{
-					if ((num & 1u) > 0u)
+					if ((crc & 1u) > 0u)
 					{
-						num >>= 1;
-						num ^= 3988292384u;
+						crc >>= 1;
+						crc ^= 3988292384u;
 					}
 					else
 					{
-						num >>= 1;
+						crc >>= 1;
 					}
 				}
 			}
-			return num;
+			return crc;
 		}
 	}
 }
