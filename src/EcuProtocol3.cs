@@ -78,7 +78,7 @@ namespace EcuProtocol3
       return true;
     }
 
-    public override bool GenerateReadSequence(ref List<IExchangeStorage> sequences, object o)
+    public override bool GenerateReadSequence(ref List<IExchangeStorage> sequences, object file)
     {
       if (sequences == null)
         return false;
@@ -96,7 +96,7 @@ namespace EcuProtocol3
       if (string.IsNullOrEmpty(selectedFolderNames))
         return true;
       this.archive.MarkSelectedFolders(selectedFolderNames.Split('|'));
-      return this.BuildReadScript(ref sequences, this.archive, (string) o, StringTable.StringTable.Resolve(64), 4096U);
+      return this.BuildReadScript(ref sequences, this.archive, (string) file, StringTable.StringTable.Resolve(64), 4096U);
     }
 
     private bool BuildReadScript(
@@ -161,7 +161,7 @@ namespace EcuProtocol3
     public override bool GenerateWriteSequence(
       ref List<IExchangeStorage> sequences,
       byte[] data,
-      object o)
+      object file)
     {
       if (sequences == null)
         return false;
@@ -212,7 +212,7 @@ namespace EcuProtocol3
       if (string.IsNullOrEmpty(selectedFolderNames))
         return true;
       this.archive.MarkSelectedFolders(selectedFolderNames.Split('|'));
-      return this.BuildWriteScript(ref sequences, this.archive, (string) o, StringTable.StringTable.Resolve(64), 65536U, 4096U);
+      return this.BuildWriteScript(ref sequences, this.archive, (string) file, StringTable.StringTable.Resolve(64), 65536U, 4096U);
     }
 
     private bool BuildWriteScript(

@@ -70,7 +70,7 @@ namespace Kwp2000Simos
         }
 
         #region Reading
-        public override Boolean GenerateReadSequence(ref List<IExchangeStorage> exchanges, object obj)
+        public override Boolean GenerateReadSequence(ref List<IExchangeStorage> exchanges, object file)
         {
             string[] folderNames;
             uint[] selectedIndexes, listColumnWidths;
@@ -91,7 +91,7 @@ namespace Kwp2000Simos
             selectedNames = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
             if (string.IsNullOrEmpty(selectedNames)) return true;
             ecuArchive.MarkSelectedFolders(selectedNames.Split(new char[] { '|' }));
-            if (!BuildReadExchanges(ref exchanges, ecuArchive, (string)obj, StringTable.StringTable.Resolve(64), 254)) return false;
+            if (!BuildReadExchanges(ref exchanges, ecuArchive, (string)file, StringTable.StringTable.Resolve(64), 254)) return false;
             return true;
         }
 
@@ -180,7 +180,7 @@ namespace Kwp2000Simos
         #endregion
 
         #region Writing
-        public override Boolean GenerateWriteSequence(ref List<IExchangeStorage> exchanges, byte[] data, object obj)
+        public override Boolean GenerateWriteSequence(ref List<IExchangeStorage> exchanges, byte[] data, object file)
         {
             string[] folderNames;
             uint[] selectedIndexes, listColumnWidths;
@@ -215,7 +215,7 @@ namespace Kwp2000Simos
             selectedNames = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
             if (string.IsNullOrEmpty(selectedNames)) return true;
             ecuArchive.MarkSelectedFolders(selectedNames.Split(new char[] { '|' }));
-            if (!BuildWriteExchanges(ref exchanges, ecuArchive, (string)obj, StringTable.StringTable.Resolve(64), 254)) return false;
+            if (!BuildWriteExchanges(ref exchanges, ecuArchive, (string)file, StringTable.StringTable.Resolve(64), 254)) return false;
             return true;
         }
 

@@ -70,9 +70,9 @@ namespace EcuFlashing2
             return true;
         }
 
-        public override bool OnECUConnected(out string s)
+        public override bool OnECUConnected(out string error)
         {
-            s = null;
+            error = null;
 
             if (api == null)
             {
@@ -104,7 +104,7 @@ namespace EcuFlashing2
                     ((IResponseParameter)((ECUConfiguratorLib.IProtocol)((IProtocolManager)api.protocolManager).Protocol).Parameters.ParametersList.ItemByName("d_VIN_POST")).value = 0xD0000;
                     break;
                 default:
-                    s = "Unsupported ECU type!";
+                    error = "Unsupported ECU type!";
                     return false;
             }
 

@@ -47,7 +47,7 @@ namespace EcuIso15765Writer
             return Resources.M798_ISO15765_Settings;
         }
 
-        public override bool GenerateWriteSequence(ref List<IExchangeStorage> vCanStorage, byte[] flasherData, object options)
+        public override bool GenerateWriteSequence(ref List<IExchangeStorage> vCanStorage, byte[] flasherData, object file)
         {
             if (vCanStorage == null)
                 return false;

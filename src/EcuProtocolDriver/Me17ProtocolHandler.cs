@@ -60,7 +60,7 @@ namespace EcuProtocolDriver
         /// <param name="result">The sequence IExchangeStorage list, which will be generated.</param>
         /// <param name="mem">Memory array holding the data to write.</param>
         /// <returns>True if the sequence generation is successful, false otherwise</returns>
-        public override bool GenerateWriteSequence(ref System.Collections.Generic.List<IExchangeStorage> result, byte[] mem, object MyLock)
+        public override bool GenerateWriteSequence(ref System.Collections.Generic.List<IExchangeStorage> result, byte[] mem, object file)
         {
             bool success;
             ECUType myECUType;

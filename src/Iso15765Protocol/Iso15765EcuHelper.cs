@@ -59,9 +59,9 @@ namespace Iso15765Protocol
             return RallaRix.Properties.Resources.ME17971_ISO15765_Settings;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool OnECUConnected(out string value)
+        public override bool OnECUConnected(out string error)
         {
-            value = null;
+            error = null;
             if (api == null)
             {
                 return false;
