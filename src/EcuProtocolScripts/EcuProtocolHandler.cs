@@ -528,9 +528,9 @@ namespace EcuProtocolScripts
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object EvaluateScript(object scriptHost, object expression, double timeoutMs)
+		internal static object EvaluateScript(object scriptHost, object expression, double timeout)
 		{
-			return ((IScriptHost)scriptHost).Evaluate((string)expression, timeoutMs);
+			return ((IScriptHost)scriptHost).Evaluate((string)expression, timeout);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -564,9 +564,9 @@ namespace EcuProtocolScripts
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool StringEquals(object expectedText, object actual)
+		internal static bool StringEquals(object expectedText, object actualText)
 		{
-			return (string)expectedText == (string)actual;
+			return (string)expectedText == (string)actualText;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
