@@ -47,9 +47,7 @@ namespace EcuIsoTransfer
         {
             get
             {
-                RallaRix.ECUHelper.ECUFunctions[] array = new RallaRix.ECUHelper.ECUFunctions[1];
-                array[0] = RallaRix.ECUHelper.ECUFunctions.Write;
-                return array;
+                return new RallaRix.ECUHelper.ECUFunctions[] { RallaRix.ECUHelper.ECUFunctions.Write };
             }
         }
 

@@ -69,9 +69,7 @@ namespace EcuProtocolScripts
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				ECUFunctions[] array = new ECUFunctions[2];
-				array[1] = ECUFunctions.Write;
-				return array;
+				return new ECUFunctions[] { ECUFunctions.Read, ECUFunctions.Write };
 			}
 		}
 
