@@ -53,9 +53,7 @@ namespace Mr140Diagnostics
 		{
 			get
 			{
-				ECUHelper.ECUFunctions[] array = new ECUHelper.ECUFunctions[2];
-				array[0] = ECUHelper.ECUFunctions.Write;
-				return array;
+				return new ECUHelper.ECUFunctions[] { ECUHelper.ECUFunctions.Write, ECUHelper.ECUFunctions.Read };
 			}
 		}
 
@@ -326,30 +324,30 @@ namespace Mr140Diagnostics
 
 		private bool SendPatchBlocks(IExchangeStorage storage, uint startAddress, byte[] data, byte maxBlockLength)
 		{
-			uint num = 0u;
-			while (num < data.Length)
+			uint chunkOffset = 0u;
+			while (chunkOffset < data.Length)
 			{
 				byte chunkLength;
-				if (data.Length - (int)num > maxBlockLength)
+				if (data.Length - (int)chunkOffset > maxBlockLength)
 				{
 					chunkLength = maxBlockLength;
 				}
 				else
 				{
-					chunkLength = (byte)(data.Length - (int)num);
+					chunkLength = (byte)(data.Length - (int)chunkOffset);
 				}
-				uint chunkAddress = startAddress + num;
-				byte[] array = new byte[4 + (int)chunkLength];
-				array[0] = (byte)(chunkAddress >> 16 & 255u);
-				array[1] = (byte)(chunkAddress >> 8 & 255u);
-				array[2] = (byte)(chunkAddress & 255u);
-				array[3] = chunkLength;
-				Array.Copy(data, (int)num, array, 4, (int)chunkLength);
-				if (!this.exchangeRecorder.SaveExchange(storage, 61, array, new byte[0], false))
+				uint chunkAddress = startAddress + chunkOffset;
+				byte[] chunkRequest = new byte[4 + (int)chunkLength];
+				chunkRequest[0] = (byte)(chunkAddress >> 16 & 255u);
+				chunkRequest[1] = (byte)(chunkAddress >> 8 & 255u);
+				chunkRequest[2] = (byte)(chunkAddress & 255u);
+				chunkRequest[3] = chunkLength;
+				Array.Copy(data, (int)chunkOffset, chunkRequest, 4, (int)chunkLength);
+				if (!this.exchangeRecorder.SaveExchange(storage, 61, chunkRequest, new byte[0], false))
 				{
 					return false;
 				}
-				num += (uint)chunkLength;
+				chunkOffset += (uint)chunkLength;
 			}
 			return true;
 		}

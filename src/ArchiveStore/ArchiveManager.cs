@@ -310,9 +310,9 @@ namespace ArchiveStore
 						continue;
 					}
 					bool differs = false;
-					for (uint num = 0U; num < setting.Size; num++)
+					for (uint byteIndex = 0U; byteIndex < setting.Size; byteIndex++)
 					{
-						if (fillValue != ecuData[setting.FileOffset + num])
+						if (fillValue != ecuData[setting.FileOffset + byteIndex])
 						{
 							differs = true;
 							usedRecords.Add(key);
