@@ -254,7 +254,7 @@ namespace Mr140Diagnostics
 			return this.scriptLoader.ExportScriptToStorage(exchangeStorage, "Action");
 		}
 
-		public override bool GenerateWriteSequence(ref List<IExchangeStorage> exchanges, byte[] binaryData, object objFileName)
+		public override bool GenerateWriteSequence(ref List<IExchangeStorage> exchanges, byte[] binaryData, object writeFileName)
 		{
 			if (exchanges == null)
 			{
@@ -262,7 +262,7 @@ namespace Mr140Diagnostics
 			}
 			ScriptAPILib.IScriptHost scriptHost = (ScriptAPILib.IScriptHost)((ECUConfiguratorLib.IScript)((ECUConfiguratorLib.IProtocol)this.api.protocolManager.Protocol).Script).ScriptHost;
 			scriptHost.Evaluate(Strings.Resolve(12530), 1000.0);
-			long fileLength = new FileInfo((string)objFileName).Length;
+			long fileLength = new FileInfo((string)writeFileName).Length;
 			this.archiveManager.ApplyFlags(false, false);
 			if (fileLength == this.primarySize)
 			{
@@ -310,13 +310,13 @@ namespace Mr140Diagnostics
 				{
 					'|'
 				}));
-				if (!this.AppendWriteRequests(ref exchanges, this.archiveManager, (string)objFileName, "SitCheck", 240u, 240u))
+				if (!this.AppendWriteRequests(ref exchanges, this.archiveManager, (string)writeFileName, "SitCheck", 240u, 240u))
 				{
 					result = false;
 				}
 				else
 				{
-					result = this.AppendWriteRequests(ref exchanges, this.archiveManager, (string)objFileName, "SitStruct", 240u, 240u);
+					result = this.AppendWriteRequests(ref exchanges, this.archiveManager, (string)writeFileName, "SitStruct", 240u, 240u);
 				}
 			}
 			return result;
