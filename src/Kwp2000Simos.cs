@@ -75,22 +75,22 @@ namespace Kwp2000Simos
             string[] folderNames;
             uint[] selectedIndexes, listColumnWidths;
             CoScriptUtilities scriptUtilities;
-            string selectedNames;
+            string selectedFolderNames;
 
             if (exchanges == null) return false;
             ecuArchive.SetRecordOffset(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32028), 0u);
             ecuArchive.SetRecordFlag(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32044), true);
             ecuArchive.ApplyFlags(true, true);
 
-            bool withCategories = false;
+            bool hasFolderCategories = false;
             selectedIndexes = null;
-            folderNames = ecuArchive.CollectNames(ref withCategories, ref selectedIndexes);
+            folderNames = ecuArchive.CollectNames(ref hasFolderCategories, ref selectedIndexes);
             listColumnWidths = new uint[] { 100 };
-            if (withCategories) listColumnWidths = new uint[] { 70, 30 };
+            if (hasFolderCategories) listColumnWidths = new uint[] { 70, 30 };
             scriptUtilities = new CoScriptUtilitiesClass();
-            selectedNames = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
-            if (string.IsNullOrEmpty(selectedNames)) return true;
-            ecuArchive.MarkSelectedFolders(selectedNames.Split(new char[] { '|' }));
+            selectedFolderNames = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
+            if (string.IsNullOrEmpty(selectedFolderNames)) return true;
+            ecuArchive.MarkSelectedFolders(selectedFolderNames.Split(new char[] { '|' }));
             if (!BuildReadExchanges(ref exchanges, ecuArchive, (string)file, StringTable.StringTable.Resolve(64), 254)) return false;
             return true;
         }
@@ -185,7 +185,7 @@ namespace Kwp2000Simos
             string[] folderNames;
             uint[] selectedIndexes, listColumnWidths;
             CoScriptUtilities scriptUtilities;
-            string selectedNames;
+            string selectedFolderNames;
 
             if (exchanges == null) return false;
             ecuArchive.SetRecordFlag(StringTable.StringTable.Resolve(12030), StringTable.StringTable.Resolve(32044), false);
@@ -206,15 +206,15 @@ namespace Kwp2000Simos
                 return false;
             }
 
-            bool withCategories = false;
+            bool hasFolderCategories = false;
             selectedIndexes = null;
-            folderNames = ecuArchive.CollectNames(ref withCategories, ref selectedIndexes);
+            folderNames = ecuArchive.CollectNames(ref hasFolderCategories, ref selectedIndexes);
             listColumnWidths = new uint[] { 100 };
-            if (withCategories) listColumnWidths = new uint[] { 70, 30 };
+            if (hasFolderCategories) listColumnWidths = new uint[] { 70, 30 };
             scriptUtilities = new CoScriptUtilitiesClass();
-            selectedNames = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
-            if (string.IsNullOrEmpty(selectedNames)) return true;
-            ecuArchive.MarkSelectedFolders(selectedNames.Split(new char[] { '|' }));
+            selectedFolderNames = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
+            if (string.IsNullOrEmpty(selectedFolderNames)) return true;
+            ecuArchive.MarkSelectedFolders(selectedFolderNames.Split(new char[] { '|' }));
             if (!BuildWriteExchanges(ref exchanges, ecuArchive, (string)file, StringTable.StringTable.Resolve(64), 254)) return false;
             return true;
         }
