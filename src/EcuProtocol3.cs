@@ -46,9 +46,7 @@ namespace EcuProtocol3
     {
       get
       {
-        RallaRix.ECUHelper.ECUFunctions[] ecuFunctionsArray = new RallaRix.ECUHelper.ECUFunctions[2];
-        ecuFunctionsArray[1] = RallaRix.ECUHelper.ECUFunctions.Write;
-        return ecuFunctionsArray;
+        return new RallaRix.ECUHelper.ECUFunctions[] { RallaRix.ECUHelper.ECUFunctions.Read, RallaRix.ECUHelper.ECUFunctions.Write };
       }
     }
 
@@ -180,7 +178,7 @@ namespace EcuProtocol3
         bool hasExtraData = false;
         for (uint index = this.flashSize; index < data.Length; ++index)
         {
-          if (data[index] != (byte) 0)
+          if (data[index] != 0)
             hasExtraData = true;
         }
         if (hasExtraData)
@@ -191,7 +189,7 @@ namespace EcuProtocol3
         bool hasLowSectorData = false;
         for (int index = 0; index < this.lowSectorsSize; ++index)
         {
-          if (data[index] != (byte) 0)
+          if (data[index] != 0)
           {
             hasLowSectorData = true;
             break;

@@ -42,9 +42,7 @@ namespace EcuScripts
         {
             get
             {
-                RallaRix.ECUHelper.ECUFunctions[] m = new RallaRix.ECUHelper.ECUFunctions[2];
-                m[1] = RallaRix.ECUHelper.ECUFunctions.Write;
-                return m;
+                return new RallaRix.ECUHelper.ECUFunctions[] { RallaRix.ECUHelper.ECUFunctions.Read, RallaRix.ECUHelper.ECUFunctions.Write };
             }
         }
 
