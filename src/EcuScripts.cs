@@ -119,20 +119,20 @@ namespace EcuScripts
                 return true;
             }
 
-            IExchangeStorage c = new CoExchangeStorageClass();
-            exchangeSequences.Add(c);
+            IExchangeStorage sequenceStorage = new CoExchangeStorageClass();
+            exchangeSequences.Add(sequenceStorage);
 
             #region Command Body
 
             #region Read Command
-            if (!scriptLoader.ExportScriptToStorage(c, StringTable.StringTable.Resolve(354)))
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(354)))
                 return false;
             #endregion
 
             #region All Segments
             if (0 < sectionRanges.ranges.Count)
             {
-                if (!scriptLoader.ExportScriptToStorage(c, StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(450)))
+                if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(450)))
                     return false;
 
                 foreach (RangeList.RangeEntry seg in sectionRanges.ranges)
@@ -143,7 +143,7 @@ namespace EcuScripts
                     {
                         chunkAddress = seg.Start + rangeOffset;
                         chunkLength = (seg.Length - rangeOffset >= readChunkSize) ? readChunkSize : seg.Length - rangeOffset;
-                        if (!scriptLoader.ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(476) + sectionName + StringTable.StringTable.Resolve(508), chunkAddress, chunkLength)))
+                        if (!scriptLoader.ExportScriptToStorage(sequenceStorage, string.Format(StringTable.StringTable.Resolve(476) + sectionName + StringTable.StringTable.Resolve(508), chunkAddress, chunkLength)))
                             return false;
                     }
                 }
@@ -162,7 +162,7 @@ namespace EcuScripts
                         blockScript += String.Format(StringTable.StringTable.Resolve(976), blockIndex, blockSetting.Offset, blockSetting.Size, blockSetting.FileOffset);
                         blockIndex++;
                     }
-                    if (!scriptLoader.ExportScriptToStorage(c, string.Concat(blockScript, string.Format(StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(1182), new object[0]), folderEntry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), StringTable.StringTable.Resolve(1526))))
+                    if (!scriptLoader.ExportScriptToStorage(sequenceStorage, string.Concat(blockScript, string.Format(StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(1182), new object[0]), folderEntry.TargetPath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), StringTable.StringTable.Resolve(1526))))
                     {
                         return false;
                     }
@@ -172,7 +172,7 @@ namespace EcuScripts
 
             #endregion
 
-            return scriptLoader.ExportScriptToStorage(c, StringTable.StringTable.Resolve(1580));
+            return scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(1580));
         }
 
         bool AppendWriteScripts(IExchangeStorage sequenceStorage)
@@ -256,24 +256,24 @@ namespace EcuScripts
                 return true;
             }
 
-            IExchangeStorage c = new CoExchangeStorageClass();
-            exchangeSequences.Add(c);
+            IExchangeStorage sequenceStorage = new CoExchangeStorageClass();
+            exchangeSequences.Add(sequenceStorage);
 
             #region Command Body
 
-            if (!scriptLoader.ExportScriptToStorage(c, StringTable.StringTable.Resolve(354))) return false;
+            if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(354))) return false;
 
             #region Write Plan
             if (0 < folderEntries.Count)
             {
-                if (!scriptLoader.ExportScriptToStorage(c, StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(450)))
+                if (!scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(450)))
                     return false;
 
                 foreach (ResourceIndex.IndexEntry folderEntry in folderEntries)
                 {
                     foreach (ResourceIndex.ChannelSetting Item in folderEntry.Settings.Values)
                     {
-                        if (!scriptLoader.ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(1960), folderEntry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), Item.FileOffset, Item.Size, Item.Offset)))
+                        if (!scriptLoader.ExportScriptToStorage(sequenceStorage, string.Format(StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(1960), folderEntry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), Item.FileOffset, Item.Size, Item.Offset)))
                         {
                             return false;
                         }
@@ -285,7 +285,7 @@ namespace EcuScripts
             #region Write Segments
             if (0 < sectionRanges.ranges.Count)
             {
-                if (!AppendWriteScripts(c))
+                if (!AppendWriteScripts(sequenceStorage))
                     return false;
 
                 foreach (RangeList.RangeEntry seg in sectionRanges.ranges)
@@ -296,7 +296,7 @@ namespace EcuScripts
                     {
                         chunkAddress = seg.Start + rangeOffset;
                         chunkLength = (seg.Length - rangeOffset < step) ? seg.Length - rangeOffset : step;
-                        if (!scriptLoader.ExportScriptToStorage(c, string.Format(StringTable.StringTable.Resolve(2334) + sectionName + StringTable.StringTable.Resolve(508), chunkAddress, chunkLength)))
+                        if (!scriptLoader.ExportScriptToStorage(sequenceStorage, string.Format(StringTable.StringTable.Resolve(2334) + sectionName + StringTable.StringTable.Resolve(508), chunkAddress, chunkLength)))
                             return false;
                     }
                 }
@@ -305,7 +305,7 @@ namespace EcuScripts
 
             #endregion
 
-            return scriptLoader.ExportScriptToStorage(c, StringTable.StringTable.Resolve(1580));
+            return scriptLoader.ExportScriptToStorage(sequenceStorage, StringTable.StringTable.Resolve(1580));
         }
     }
 }
