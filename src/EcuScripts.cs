@@ -271,9 +271,9 @@ namespace EcuScripts
 
                 foreach (ResourceIndex.IndexEntry folderEntry in folderEntries)
                 {
-                    foreach (ResourceIndex.ChannelSetting Item in folderEntry.Settings.Values)
+                    foreach (ResourceIndex.ChannelSetting blockSetting in folderEntry.Settings.Values)
                     {
-                        if (!scriptLoader.ExportScriptToStorage(sequenceStorage, string.Format(StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(1960), folderEntry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), Item.FileOffset, Item.Size, Item.Offset)))
+                        if (!scriptLoader.ExportScriptToStorage(sequenceStorage, string.Format(StringTable.StringTable.Resolve(414) + sectionName + StringTable.StringTable.Resolve(1960), folderEntry.SourcePath.Replace(StringTable.StringTable.Resolve(1512), StringTable.StringTable.Resolve(1518)), blockSetting.FileOffset, blockSetting.Size, blockSetting.Offset)))
                         {
                             return false;
                         }
