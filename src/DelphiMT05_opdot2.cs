@@ -144,7 +144,7 @@ namespace EcuProtocol2
                 columnWidths = new uint[] { 70, 30 };
             }
 
-            selection = (string)((ScriptAPILib.IScriptUtilities)new ScriptAPILib.CoScriptUtilitiesClass()).ShowCheckList(GetString(222), GetString(268), columnWidths, partDescriptions, defaultSelection, true, GetString(348));
+            selection = new ScriptAPILib.CoScriptUtilitiesClass().ShowCheckList(GetString(222), GetString(268), columnWidths, partDescriptions, defaultSelection, true, GetString(348));
             if (string.IsNullOrEmpty(selection))
             {
                 return true;
@@ -294,7 +294,7 @@ namespace EcuProtocol2
                 columnWidths = new uint[] { 70, 30 };
             }
 
-            selection = (string)((ScriptAPILib.IScriptUtilities)new ScriptAPILib.CoScriptUtilitiesClass()).ShowCheckList(GetString(1832), GetString(1878), columnWidths, partDescriptions, defaultSelection, true, GetString(348));
+            selection = new ScriptAPILib.CoScriptUtilitiesClass().ShowCheckList(GetString(1832), GetString(1878), columnWidths, partDescriptions, defaultSelection, true, GetString(348));
             if (string.IsNullOrEmpty(selection))
             {
                 return true;

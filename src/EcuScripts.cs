@@ -91,7 +91,7 @@ namespace EcuScripts
             }
 
             ScriptAPILib.CoScriptUtilities util = new ScriptAPILib.CoScriptUtilitiesClass();
-            string selectedFolderNames = (string)util.ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
+            string selectedFolderNames = util.ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
 
             if (string.IsNullOrEmpty(selectedFolderNames))
             {
@@ -228,7 +228,7 @@ namespace EcuScripts
             }
 
             ScriptAPILib.CoScriptUtilities util = new ScriptAPILib.CoScriptUtilitiesClass();
-            string selectedFolderNames = (string)util.ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
+            string selectedFolderNames = util.ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
 
             if (string.IsNullOrEmpty(selectedFolderNames))
             {

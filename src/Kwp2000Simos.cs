@@ -88,7 +88,7 @@ namespace Kwp2000Simos
             listColumnWidths = new uint[] { 100 };
             if (hasFolderCategories) listColumnWidths = new uint[] { 70, 30 };
             scriptUtilities = new CoScriptUtilitiesClass();
-            selectedFolderNames = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
+            selectedFolderNames = scriptUtilities.ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
             if (string.IsNullOrEmpty(selectedFolderNames)) return true;
             ecuArchive.MarkSelectedFolders(selectedFolderNames.Split(new char[] { '|' }));
             if (!BuildReadExchanges(ref exchanges, ecuArchive, (string)file, StringTable.StringTable.Resolve(64), 254)) return false;
@@ -212,7 +212,7 @@ namespace Kwp2000Simos
             listColumnWidths = new uint[] { 100 };
             if (hasFolderCategories) listColumnWidths = new uint[] { 70, 30 };
             scriptUtilities = new CoScriptUtilitiesClass();
-            selectedFolderNames = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
+            selectedFolderNames = scriptUtilities.ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), listColumnWidths, folderNames, selectedIndexes, true, StringTable.StringTable.Resolve(348));
             if (string.IsNullOrEmpty(selectedFolderNames)) return true;
             ecuArchive.MarkSelectedFolders(selectedFolderNames.Split(new char[] { '|' }));
             if (!BuildWriteExchanges(ref exchanges, ecuArchive, (string)file, StringTable.StringTable.Resolve(64), 254)) return false;

@@ -118,7 +118,7 @@ namespace Mr140Diagnostics
 				columnWidths = new uint[] { 70u, 30u };
 			}
 			CoScriptUtilities coScriptUtilities = new CoScriptUtilitiesClass();
-			string text = (string)coScriptUtilities.ShowCheckList("Reading SIT", "(Sub-fct Prog-Modes)", columnWidths, names, selectedIndexes, true, "");
+			string text = coScriptUtilities.ShowCheckList("Reading SIT", "(Sub-fct Prog-Modes)", columnWidths, names, selectedIndexes, true, "");
 			bool result;
 			if (string.IsNullOrEmpty(text))
 			{
@@ -298,7 +298,7 @@ namespace Mr140Diagnostics
 				columnWidths = new uint[] { 70u, 30u };
 			}
 			CoScriptUtilities coScriptUtilities = new CoScriptUtilitiesClass();
-			string text = (string)coScriptUtilities.ShowCheckList("Writing SIT", "(Memory Adresses)", columnWidths, names, selectedIndexes, true, "");
+			string text = coScriptUtilities.ShowCheckList("Writing SIT", "(Memory Adresses)", columnWidths, names, selectedIndexes, true, "");
 			bool result;
 			if (string.IsNullOrEmpty(text))
 			{

@@ -107,7 +107,7 @@ namespace EcuIsoTransfer
                 columnWidths = new uint[2] { 70u, 30u };
             }
             ScriptAPILib.CoScriptUtilities coScriptUtilities = new ScriptAPILib.CoScriptUtilitiesClass();
-            string selection = (string)coScriptUtilities.ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), columnWidths, names, selectedIndexes, true, StringTable.StringTable.Resolve(348));
+            string selection = coScriptUtilities.ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), columnWidths, names, selectedIndexes, true, StringTable.StringTable.Resolve(348));
             if (string.IsNullOrEmpty(selection))
             {
                 return true;

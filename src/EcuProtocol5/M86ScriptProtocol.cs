@@ -146,7 +146,7 @@ namespace EcuProtocol5
 			{
 				columnWidths = new uint[2] { 70u, 30u };
 			}
-			string selection = ((IScriptUtilities)new CoScriptUtilitiesClass()).ShowCheckList(LookupString(1832), LookupString(1878), columnWidths, names, selectedIndexes, true, LookupString(348));
+			string selection = new CoScriptUtilitiesClass().ShowCheckList(LookupString(1832), LookupString(1878), columnWidths, names, selectedIndexes, true, LookupString(348));
 			if (string.IsNullOrEmpty(selection))
 			{
 				return true;

@@ -196,7 +196,7 @@ namespace EcuRepairScripts
                 widths = new uint[] { 100 };
             }
 
-            string selectedFolderNames = (string)new CoScriptUtilitiesClass().ShowCheckList(LookupString(222), LookupString(268),
+            string selectedFolderNames = new CoScriptUtilitiesClass().ShowCheckList(LookupString(222), LookupString(268),
                 widths, names, states, true, LookupString(348));
 
             if (string.IsNullOrEmpty(selectedFolderNames))
@@ -342,7 +342,7 @@ namespace EcuRepairScripts
                 widths = new uint[] { 100 };
             }
 
-            string selectedFolderNames = (string)new CoScriptUtilitiesClass().ShowCheckList(LookupString(1832), LookupString(1878),
+            string selectedFolderNames = new CoScriptUtilitiesClass().ShowCheckList(LookupString(1832), LookupString(1878),
                 widths, names, states, true, LookupString(348));
 
             if (string.IsNullOrEmpty(selectedFolderNames))

@@ -152,7 +152,7 @@ namespace EcuScripting
             }
 
             CoScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
-            string selectedFolderNames = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(Strings.Resolve(222), Strings.Resolve(268), columnWidths, readNames, selectedIndexes, true, Strings.Resolve(348));
+            string selectedFolderNames = scriptUtilities.ShowCheckList(Strings.Resolve(222), Strings.Resolve(268), columnWidths, readNames, selectedIndexes, true, Strings.Resolve(348));
             if (String.IsNullOrEmpty(selectedFolderNames))
             {
                 return true;
@@ -315,7 +315,7 @@ namespace EcuScripting
             }
 
             CoScriptUtilities scriptUtilities = new CoScriptUtilitiesClass();
-            string selectedFolderNames = (string)((IScriptUtilities)scriptUtilities).ShowCheckList(Strings.Resolve(1832), Strings.Resolve(1878), columnWidths, writeNames, selectedIndexes, true, Strings.Resolve(348));
+            string selectedFolderNames = scriptUtilities.ShowCheckList(Strings.Resolve(1832), Strings.Resolve(1878), columnWidths, writeNames, selectedIndexes, true, Strings.Resolve(348));
 
             if (string.IsNullOrEmpty(selectedFolderNames))
             {

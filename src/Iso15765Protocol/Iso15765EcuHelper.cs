@@ -134,7 +134,7 @@ namespace Iso15765Protocol
                 {
                     widths = new uint[] { 70U, 30U };
                 }
-                string text = (string)new CoScriptUtilitiesClass().ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), widths, items, selectedIndexes, true, StringTable.StringTable.Resolve(348));
+                string text = new CoScriptUtilitiesClass().ShowCheckList(StringTable.StringTable.Resolve(222), StringTable.StringTable.Resolve(268), widths, items, selectedIndexes, true, StringTable.StringTable.Resolve(348));
                 if (string.IsNullOrEmpty(text))
                 {
                     return true;
@@ -235,7 +235,7 @@ namespace Iso15765Protocol
                 {
                     widths = new uint[] { 70U, 30U };
                 }
-                string text = (string)new CoScriptUtilitiesClass().ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), widths, items, selectedIndexes, true, StringTable.StringTable.Resolve(348));
+                string text = new CoScriptUtilitiesClass().ShowCheckList(StringTable.StringTable.Resolve(1832), StringTable.StringTable.Resolve(1878), widths, items, selectedIndexes, true, StringTable.StringTable.Resolve(348));
                 if (string.IsNullOrEmpty(text))
                 {
                     return true;

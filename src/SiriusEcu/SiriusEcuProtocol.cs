@@ -97,7 +97,7 @@ namespace SiriusEcu
             }
 
             ScriptAPILib.CoScriptUtilities utilities = new ScriptAPILib.CoScriptUtilitiesClass();
-            string choice = ((ScriptAPILib.IScriptUtilities)utilities).ShowCheckList(LookupString(222), LookupString(268), columnWidths, items, states, true, LookupString(348));
+            string choice = utilities.ShowCheckList(LookupString(222), LookupString(268), columnWidths, items, states, true, LookupString(348));
             if (string.IsNullOrEmpty(choice))
             {
                 return true;
@@ -222,7 +222,7 @@ namespace SiriusEcu
             }
 
             ScriptAPILib.CoScriptUtilities utilities = new ScriptAPILib.CoScriptUtilitiesClass();
-            string choice = ((ScriptAPILib.IScriptUtilities)utilities).ShowCheckList(LookupString(1832), LookupString(1878), columnWidths, items, states, true, LookupString(348));
+            string choice = utilities.ShowCheckList(LookupString(1832), LookupString(1878), columnWidths, items, states, true, LookupString(348));
             if (string.IsNullOrEmpty(choice))
             {
                 return true;
