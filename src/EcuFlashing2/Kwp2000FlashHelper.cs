@@ -357,11 +357,11 @@ namespace EcuFlashing2
             return true;
         }
 
-        public static uint ComputeCrc32(object buffer, uint offset, uint len)
+        public static uint ComputeCrc32(byte[] buffer, uint offset, uint len)
         {
             uint[] CRCTable = new uint[256];
 
-            if (((byte[])buffer).Length < offset + len) 
+            if (buffer.Length < offset + len) 
             {
                 throw new Exception("Buffer overflow");
             }
@@ -386,7 +386,7 @@ namespace EcuFlashing2
             uint result = 0xFFFFFFFF;
             for (uint i = 0; i < len; ++i)
             {
-                result = (result >> 8) ^ CRCTable[((byte[])buffer)[offset + i] ^ (byte)(result & 0xFF)];
+                result = (result >> 8) ^ CRCTable[buffer[offset + i] ^ (byte)(result & 0xFF)];
             }
             return ~result;
         }
