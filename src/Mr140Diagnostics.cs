@@ -337,17 +337,17 @@ namespace Mr140Diagnostics
 					chunkLength = (byte)(data.Length - (int)chunkOffset);
 				}
 				uint chunkAddress = startAddress + chunkOffset;
-				byte[] chunkRequest = new byte[4 + (int)chunkLength];
+				byte[] chunkRequest = new byte[4 + chunkLength];
 				chunkRequest[0] = (byte)(chunkAddress >> 16 & 255u);
 				chunkRequest[1] = (byte)(chunkAddress >> 8 & 255u);
 				chunkRequest[2] = (byte)(chunkAddress & 255u);
 				chunkRequest[3] = chunkLength;
-				Array.Copy(data, (int)chunkOffset, chunkRequest, 4, (int)chunkLength);
+				Array.Copy(data, (int)chunkOffset, chunkRequest, 4, chunkLength);
 				if (!this.exchangeRecorder.SaveExchange(storage, 61, chunkRequest, new byte[0], false))
 				{
 					return false;
 				}
-				chunkOffset += (uint)chunkLength;
+				chunkOffset += chunkLength;
 			}
 			return true;
 		}
@@ -368,7 +368,7 @@ namespace Mr140Diagnostics
 			uint crc = uint.MaxValue;
 			for (int i = 0; i < data.Length; i++)
 			{
-				crc ^= (uint)data[i];
+				crc ^= data[i];
 				for (int j = 0; j < 8; j++)
 				{
 					if ((crc & 1u) > 0u)
