@@ -26,7 +26,7 @@ namespace EcuFlashing2
             if (e != ECUHelper.ECUType.M7_9_7 && e != ECUHelper.ECUType.ME7_9_7 && e != ECUHelper.ECUType.M7_9_7_P && e != ECUHelper.ECUType.MSE3_0)
             {
                 FireOnError(new RallaRix.ErrorEventArgs(RallaRix.ErrorEventArgs.ErrorType.GeneralError, ""));
-                throw (new Exception("Invalid ECU type!"));
+                throw new Exception("Invalid ECU type!");
             }
         }
 

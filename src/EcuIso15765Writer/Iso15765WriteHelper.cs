@@ -72,7 +72,7 @@ namespace EcuIso15765Writer
 
         bool GenerateM798WriteSequence(ref List<IExchangeStorage> storage, byte[] flasherData)
         {
-            if ((storage == null))
+            if (storage == null)
                 return false;
 
             // check the length of flasherData.
