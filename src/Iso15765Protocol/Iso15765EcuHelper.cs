@@ -224,7 +224,7 @@ namespace Iso15765Protocol
                 }
                 else
                 {
-                    MessageBox.Show(string.Format(StringTable.StringTable.Resolve(1664), programFlashLength, (dataAreaLength + variablesLength)));
+                    MessageBox.Show(string.Format(StringTable.StringTable.Resolve(1664), programFlashLength, dataAreaLength + variablesLength));
                     return false;
                 }
                 bool showSizes = false;

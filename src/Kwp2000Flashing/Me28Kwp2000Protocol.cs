@@ -249,7 +249,7 @@ namespace Kwp2000Flashing
 
             buf = (byte[])buf_in;
 
-            if ((offset + len) > (buf.Length))
+            if (offset + len > buf.Length)
                 throw new Exception(GetString(10004));
 
             crc32_tab = new uint[256];
